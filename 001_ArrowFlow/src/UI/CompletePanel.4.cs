@@ -1,0 +1,7 @@
+using Godot;
+
+namespace ArrowFlow.UI;
+
+public partial class CompletePanel : Control
+{
+}
