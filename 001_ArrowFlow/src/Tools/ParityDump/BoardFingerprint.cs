@@ -50,9 +50,9 @@ public static class BoardFingerprint
             return DailyChallenge.GenerateTodays(DateTime.ParseExact(
                 key["daily:".Length..], "yyyy-MM-dd", CultureInfo.InvariantCulture,
                 DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal));
-        // Seed argument 0 and the RayCater version are pinned. Changing either changes every level
+        // Seed argument 0 and the V4 version are pinned. Changing either changes every level
         // board and so every level golden.
-        return LevelGenerator.GenerateLevel(LevelId(key), 0, LevelGenerator.GeneratorVersion.RayCater);
+        return LevelGenerator.GenerateLevel(LevelId(key), 0, LevelGenerator.GeneratorVersion.V4);
     }
 
     /// <summary>

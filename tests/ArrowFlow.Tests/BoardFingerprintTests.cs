@@ -1,0 +1,29 @@
+using ArrowFlow.Tools.ParityDump;
+using Xunit;
+
+namespace ArrowFlow.Tests;
+
+/// <summary>The board fingerprint check: the generator's boards against the shipped golden file.</summary>
+public class BoardFingerprintTests
+{
+    static string Fixture([System.Runtime.CompilerServices.CallerFilePath] string here = "") =>
+        Path.Combine(Path.GetDirectoryName(here)!, "../../001_ArrowFlow/tests/fixtures/board-fingerprints.txt");
+
+    [Theory]
+    [InlineData("level:12")]
+    [InlineData("daily:2026-01-01")]
+    public void BoardMatchesItsGolden(string key)
+    {
+        var goldens = BoardFingerprint.ParseGoldens(File.ReadAllLines(Fixture()));
+        Assert.Equal(110, goldens.Count);
+        Assert.Equal(goldens[key], BoardFingerprint.Sha256Hex(BoardFingerprint.CanonicalText(key, BoardFingerprint.Build(key))));
+    }
+
+    [Fact]
+    public void MalformedOrRepeatedGoldenLinesAreRefused()
+    {
+        Assert.Throws<FormatException>(() => BoardFingerprint.ParseGoldens(new[] { "level:1 abc extra" }));
+        Assert.Throws<ArgumentException>(() => BoardFingerprint.ParseGoldens(new[] { "level:1 a", "level:1 b" }));
+        Assert.Throws<ArgumentException>(() => BoardFingerprint.Build("board:5"));
+    }
+}
