@@ -145,6 +145,43 @@ public sealed class BakedBoards
         return new BakedBoards(payload, offsets);
     }
 
+    /// <summary>
+    /// The file image of <paramref name="levels"/>, in order (the first becomes id 1), each
+    /// level's paths in its own order. A value that does not fit a byte throws ArgumentException.
+    /// </summary>
+    public static byte[] Write(IReadOnlyList<Level> levels)
+    {
+        using var raw = new MemoryStream();
+        foreach (Level level in levels)
+        {
+            raw.WriteByte(ToByte(level.Width, level.Id));
+            raw.WriteByte(ToByte(level.Height, level.Id));
+            raw.WriteByte(ToByte(level.Arrows.Count, level.Id));
+            foreach (ArrowPath arrow in level.Arrows)
+            {
+                raw.WriteByte(ToByte(arrow.Cells.Count, level.Id));
+                foreach (GridPos cell in arrow.Cells)
+                {
+                    raw.WriteByte(ToByte(cell.X, level.Id));
+                    raw.WriteByte(ToByte(cell.Y, level.Id));
+                }
+            }
+        }
+        byte[] payload = raw.ToArray();
+
+        using var file = new MemoryStream();
+        file.Write(Magic);
+        Span<byte> fields = stackalloc byte[6];
+        BinaryPrimitives.WriteUInt16LittleEndian(fields, FormatVersion);
+        BinaryPrimitives.WriteUInt16LittleEndian(fields[2..], BoardsVersion);
+        BinaryPrimitives.WriteUInt16LittleEndian(fields[4..], (ushort)levels.Count);
+        file.Write(fields);
+        file.Write(SHA256.HashData(payload));
+        using (var gzip = new GZipStream(file, CompressionLevel.Optimal, leaveOpen: true))
+            gzip.Write(payload);
+        return file.ToArray();
+    }
+
     private static void Need(byte[] payload, int at, int bytes, int index)
     {
         if (at + bytes > payload.Length)

@@ -12,7 +12,7 @@ public readonly record struct RunSetup(
     RunMode Mode,
     int StartingDroplets,
     int DropletCap,
-    Action OnDropletDrained,
+    Action OnDropletDrained = null,
     // Arcade tap-safety: shields the run starts with; 0 off. See GameState.Tap.
     int StartingShields = 0,
     // Fired when a shield absorbs a mistake.

@@ -22,7 +22,7 @@ public partial class UserSettings : Node
         public bool ThemeChosen { get; set; }
         public int SfxVolumeStep { get; set; } = 3;
         public int MusicVolumeStep { get; set; } = 3;
-        public int SelectedRunMode { get; set; } = (int)RunMode.Normal;
+        public int SelectedRunMode { get; set; } = (int)RunMode.Softcore;
         public bool VibrationEnabled { get; set; } = true;
         public bool OnlineEnabled { get; set; } = true;
         public int ArrowSpeedNotch { get; set; } = 4;
@@ -156,7 +156,7 @@ public partial class UserSettings : Node
     public float SfxVolumeFraction => SfxVolumeStep / 3f;
     public float MusicVolumeFraction => MusicVolumeStep / 3f;
 
-    public RunMode SelectedRunMode { get; private set; } = RunMode.Normal;
+    public RunMode SelectedRunMode { get; private set; } = RunMode.Softcore;
 
     /// <summary>Fires after <see cref="SetRunMode"/> actually changes the
     /// mode.</summary>
@@ -165,9 +165,9 @@ public partial class UserSettings : Node
     /// <summary>Stores a valid run mode and persists it.</summary>
     public void SetRunMode(RunMode mode)
     {
-        // Only Normal and Tutorial can be selected. Other values are dropped silently, with no
+        // Only Softcore and Hardcore can be selected. Other values are dropped silently, with no
         // save and no event.
-        if (mode is not (RunMode.Normal or RunMode.Tutorial)) return;
+        if (mode is not (RunMode.Softcore or RunMode.Hardcore)) return;
         if (SelectedRunMode == mode) return;
         SelectedRunMode = mode;
         if (DiskIoEnabled) Save();
@@ -485,10 +485,10 @@ public partial class UserSettings : Node
         DarkModeEnabled = !data.ThemeChosen || data.DarkModeEnabled;
         SfxVolumeStep = Mathf.Clamp(data.SfxVolumeStep, 0, 3);
         MusicVolumeStep = Mathf.Clamp(data.MusicVolumeStep, 0, 3);
-        // Only 0 and 1 are accepted as stored run modes. Any other number loads as Normal, so an
+        // Only 0 and 1 are accepted as stored run modes. Any other number loads as Softcore, so an
         // unknown mode can't be restored.
         SelectedRunMode = data.SelectedRunMode is 0 or 1
-            ? (RunMode)data.SelectedRunMode : RunMode.Normal;
+            ? (RunMode)data.SelectedRunMode : RunMode.Softcore;
         VibrationEnabled = data.VibrationEnabled;
         OnlineEnabled = data.OnlineEnabled;
         ArrowSpeedNotch = ExitSpeed.Clamp(data.ArrowSpeedNotch);

@@ -220,8 +220,8 @@ internal static class ArenaDuels
         }
         UI.SceneTransition.Instance.HideFixedWordmark();
         // roundIndex must be a valid index into RoundLevelIds, or this throws.
-        GameManager.Instance.StartCasual(match.RoundLevelIds[roundIndex], ArrowFlow.Core.RunMode.FreePlay,
-            arenaMode: (match.DuelId, roundIndex));
+        GameManager.Instance.StartCasual(match.RoundLevelIds[roundIndex], ArrowFlow.Core.RunMode.Softcore,
+            duelRound: (match.DuelId, roundIndex));
         UI.SceneTransition.Instance.TransitionTo("res://src/Gameplay/LevelScene.tscn");
         return true;
     }
@@ -250,7 +250,7 @@ internal static class ArenaDuels
 
     internal static ArenaMatch BeginCreated(ArenaCreateDuelBody body)
     {
-        var match = ArenaMatch.Begin(body.DuelId, body.Code, body.BestOf, creator: true);
+        var match = ArenaMatch.Begin(body.DuelId, body.Code, body.BestOf, isCreator: true);
         // A created duel waits for an opponent; the level ids and arrow minimum come from the
         // create reply.
         match.ApplyServerState(new ArenaDuelBody

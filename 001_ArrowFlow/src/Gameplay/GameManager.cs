@@ -68,7 +68,7 @@ public partial class GameManager : Node
             BackNav.Press();
     }
 
-    public void StartCasual(int levelId = 1, RunMode mode = RunMode.Casual, (string id, int index)? duelRound = null)
+    public void StartCasual(int levelId = 1, RunMode mode = RunMode.Softcore, (string id, int index)? duelRound = null)
     {
         // Ids outside the 1..999 board range fall back to the first board.
         if (levelId < 1 || levelId > 999) levelId = 1;
@@ -76,7 +76,7 @@ public partial class GameManager : Node
         StartLevel(AuthoredLevels.GetLevel(levelId), mode, duelRound: duelRound);
     }
 
-    public void StartDailyChallenge(RunMode mode = RunMode.Casual)
+    public void StartDailyChallenge(RunMode mode = RunMode.Softcore)
     {
         IsDailyChallenge = true;
         DailyDate = GameDay.Today(DateTime.UtcNow);
@@ -150,7 +150,7 @@ public partial class GameManager : Node
 
     /// <summary>`shields` null takes the stocked count at run start; an explicit
     /// value overrides it (resumed runs).</summary>
-    public void StartLevel(Level level, RunMode mode, int? hardcoreHearts = null,
+    public void StartLevel(Level level, RunMode mode = RunMode.Softcore, int? hardcoreHearts = null,
         int? shields = null, (string id, int index)? duelRound = null)
     {
         CurrentLevel = level;
@@ -175,8 +175,8 @@ public partial class GameManager : Node
         // Hearts are clamped to 1..HardcoreDropletCap, so a bank of 7 starts with 3 and a passed
         // value of 0 still starts with 1.
         RunSetup setup = mode == RunMode.Hardcore
-            ? new RunSetup(RunMode.Hardcore, Mathf.Clamp(hardcoreHearts ?? Progress.Instance.BankDroplets, 1, HardcoreDropletCap), 3, shieldsLeft: shieldsLeft, guidancePlus: guidance, parFreeze: parFreeze, mistakeEraser: mistakeEraser)
-            : new RunSetup(RunMode.Casual, SoftcoreDroplets, 3, shieldsLeft: shieldsLeft, guidancePlus: guidance, parFreeze: parFreeze, mistakeEraser: mistakeEraser);
+            ? new RunSetup(RunMode.Hardcore, Mathf.Clamp(hardcoreHearts ?? Progress.Instance.BankDroplets, 1, HardcoreDropletCap), 3, null, StartingShields: shieldsLeft, StartingGuidancePlus: guidance, StartingParFreeze: parFreeze, StartingMistakeEraser: mistakeEraser)
+            : new RunSetup(RunMode.Softcore, SoftcoreDroplets, 3, null, StartingShields: shieldsLeft, StartingGuidancePlus: guidance, StartingParFreeze: parFreeze, StartingMistakeEraser: mistakeEraser);
         CurrentState = new GameState(level, setup);
         // Ask for the run token before the first tap.
         OnlineRuns.RequestRunToken(CurrentRun);
@@ -301,7 +301,7 @@ public partial class GameManager : Node
 
     public TapResult Tap(int arrowId)
     {
-        if (CurrentState == null) return TapResult.NotRunning;
+        if (CurrentState == null) return TapResult.Invalid;
         // Once the board is done, the run record stops at the finishing tap.
         if (CurrentState.IsComplete || CurrentState.IsFailed || CurrentRun == null) return CurrentState.Tap(arrowId);
         CurrentRun.Taps.Add(arrowId);
@@ -314,9 +314,9 @@ public partial class GameManager : Node
     /// marker.</summary>
     public TapResult UseGuidance()
     {
-        if (CurrentState == null) return TapResult.NotRunning;
+        if (CurrentState == null) return TapResult.Invalid;
         TapResult result = CurrentState.UseGuidance();
-        if (result != TapResult.NotRunning && CurrentRun != null)
+        if (result != TapResult.Invalid && CurrentRun != null)
         {
             // -1 marks a Guidance+ use in the tap sequence, so arrow ids never use -1.
             CurrentRun.Taps.Add(-1);

@@ -59,6 +59,8 @@ namespace ArrowFlow.Gameplay
 		private double _lastEmptyTapSec = -10.0;
 		private Vector2 _lastEmptyTapPos;
 		private const float SnapRadiusRatio = 0.45f;
+		/// <summary>Seconds a press must be held before it stops being a tap.</summary>
+		public const double PressHoldSec = 0.5;
 		#endregion
 
 		#region Active-Arrow Guidance (PipeDream-style; PLY-240)
@@ -311,6 +313,13 @@ namespace ArrowFlow.Gameplay
 		/// <summary>Cell (x, y) center in local (unzoomed) coordinates.</summary>
 		private Vector2 CellCenter(int x, int y)
 			=> new Vector2(x * CellSize + CellSize / 2f, y * CellSize + CellSize / 2f);
+
+		/// <summary>The centre of <paramref name="cell"/> in global coordinates, pan and zoom included.</summary>
+		public Vector2 GridToWorldCenter(GridPos cell) => ToGlobal(CellCenter(cell.X, cell.Y));
+
+		/// <summary>Rows of the board on show (0 before a grid is set).</summary>
+		public int ActualRows => _grid?.Height ?? 0;
+
 
 		#region Input Handling
 
@@ -576,7 +585,7 @@ namespace ArrowFlow.Gameplay
 				_pressAge += delta;
 				// The hold only arms when the press began on an arrow. A long press on empty board
 				// never sets _holdActivated.
-				if (_pressedArrowId.HasValue && _pressAge >= 0.5)
+				if (_pressedArrowId.HasValue && _pressAge >= PressHoldSec)
 					_holdActivated = true;
 			}
 

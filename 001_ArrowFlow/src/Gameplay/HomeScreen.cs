@@ -198,7 +198,7 @@ public partial class HomeScreen : Control
         CheckNameReleased();
 
         ArrowFlow.UI.AvatarFrames.AnnounceNewlyUnlocked();
-        InviteNudge.MaybeShow(this);
+        InviteNudge.MaybeShow(this, false);
 
         _topBar = new TopBar { ShowBack = false, ShowProfile = true, ShowTheme = false, SettingsPressed = OnSettingsPressed };
         if (ArrowFlow.UI.MusicControls.Available)
@@ -609,10 +609,10 @@ public partial class HomeScreen : Control
         if (p.HighestClearedLevel + 1 < 25)
             return (HomeModeCardState.Locked, $"Unlock Lv.{25}");
         string footer = DailyCountdown(Core.GameDay.NextStartUtc(utcNow) - utcNow);
-        // A claim already made today marks the card Asked. Both states show the countdown to the
+        // A claim already made today marks the card Done. Both states show the countdown to the
         // next game day.
         return p.DailyChallengeClaimedToday(Core.GameDay.Today(utcNow))
-            ? (HomeModeCardState.Asked, footer)
+            ? (HomeModeCardState.Done, footer)
             : (HomeModeCardState.Available, footer);
     }
 
@@ -1307,7 +1307,7 @@ public partial class HomeScreen : Control
     private void BuildFounderChip()
     {
         _founderChipBtn = new Button { Name = "FounderChipBtn", Theme = InvisibleButtonTheme(), Visible = false };
-        _founderChipBtn.Pressed += () => ArrowFlow.UI.ShopPanel.OpenAt(this, "founder");
+        _founderChipBtn.Pressed += () => ArrowFlow.UI.ShopPanel.OpenAt(this, "founder", null);
         AddChild(_founderChipBtn);
     }
 
@@ -1573,7 +1573,7 @@ public partial class HomeScreen : Control
         bool readThisSession = OnlineEconomy.WalletReadThisSession;
         // Before the wallet is read this session, an offer is only considered while signing in or
         // syncing. Outside tests, other states wait for OnWalletRead.
-        if (!readThisSession && OnlineEconomy.RpcForTest == null && network is not (OnlineState.Authenticating or OnlineState.Syncing))
+        if (!readThisSession && OnlineEconomy.RpcForTest == null && network is not (OnlineState.Connecting or OnlineState.Online))
             return;
         var candidate = ActiveRun;
         if (candidate == null)

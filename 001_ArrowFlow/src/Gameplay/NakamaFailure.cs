@@ -13,4 +13,5 @@ internal enum NakamaFailure
     NotFound,
     Server,
     Cancelled,
+    Unknown,
 }

@@ -23,6 +23,18 @@ internal sealed class WalletBody
 
 }
 
+/// <summary>
+/// One row of the account's inventory: an owned item, when it was bought, and until when it can be
+/// sold back (0 = never).
+/// </summary>
+internal sealed class OwnedItemBody
+{
+    [JsonPropertyName("kind")] public string Kind { get; set; } = "";
+    [JsonPropertyName("item_id")] public string ItemId { get; set; } = "";
+    [JsonPropertyName("purchased_at")] public long PurchasedAt { get; set; }
+    [JsonPropertyName("refundable_until")] public long RefundableUntil { get; set; }
+}
+
 internal sealed class ActiveHardcoreBody
 {
     [JsonPropertyName("level_id")] public int LevelId { get; set; }

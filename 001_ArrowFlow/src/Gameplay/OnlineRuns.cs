@@ -366,7 +366,7 @@ public static class OnlineRuns
             {
                 GD.Print($"OnlineRuns: replay synced {synced} run(s), +{coins} coins");
                 // One toast at a time: held while another is showing.
-                NetworkService.Instance?.ShowOrHoldToast(BackOnlineToast(synced, coins), showCoinIcon: false);
+                NetworkService.Instance?.ShowOrHoldToast(BackOnlineToast(synced, coins), offlineMessage: false);
             }
             onDone?.Invoke(synced, coins);
         }
@@ -400,7 +400,7 @@ public static class OnlineRuns
 
     /// <summary>A response the server definitely recorded as an outcome.</summary>
     internal static bool IsDefinitiveRejection(NakamaFailure failure)
-        => failure is NakamaFailure.Rejected or NakamaFailure.Decode;
+        => failure is NakamaFailure.InvalidArgument or NakamaFailure.NotFound;
 
     private static void RemoveFromQueue(QueuedRun entry)
     {

@@ -165,7 +165,7 @@ namespace ArrowFlow.Tests
 
         {
 
-            UserSettings.Instance.SetRunMode(RunMode.Casual);
+            UserSettings.Instance.SetRunMode(RunMode.Softcore);
 
             UserSettings.Instance.SetAvatar(OwnAvatar);
 
@@ -175,7 +175,7 @@ namespace ArrowFlow.Tests
             // star counts.
             for (int id = 1; id <= ClearedThrough; id++)
 
-                Progress.Instance.ReportCompletion(id, id % 5 == 0 ? 2 : 3, RunMode.Casual);
+                Progress.Instance.ReportCompletion(id, id % 5 == 0 ? 2 : 3, RunMode.Softcore);
 
             Progress.Instance.ApplyWallet(1240, 5, 2, 0, DateTime.UtcNow, false);
 
@@ -591,7 +591,7 @@ namespace ArrowFlow.Tests
 
             // The league screen is shown in ranked mode, and afterwards the mode returns to casual
             // to match Seed.
-            UserSettings.Instance.SetRunMode(RunMode.Ranked);
+            UserSettings.Instance.SetRunMode(RunMode.Hardcore);
 
             var screen = new LeagueScreen();
 
@@ -604,7 +604,7 @@ namespace ArrowFlow.Tests
 
             await Wait(1.2);
 
-            UserSettings.Instance.SetRunMode(RunMode.Casual);
+            UserSettings.Instance.SetRunMode(RunMode.Softcore);
 
             NetworkService.GetUsersForTest = null;
 
@@ -697,7 +697,7 @@ namespace ArrowFlow.Tests
 
             var state = new GameState(AuthoredLevels.GetLevel(WinLevelId),
 
-                new RunSetup(RunMode.Casual, 5, 5));
+                new RunSetup(RunMode.Softcore, 5, 5));
 
             // The state is driven directly, not through a scene. The clock is ticked to 90% of par
             // before the clearing taps.

@@ -209,8 +209,8 @@ namespace ArrowFlow.Tests
             ArenaOpponentRuns.ClearForTest();
             // The duel id and the round index 0 passed to StartCasual must match the duel the
             // faked server returns.
-            ArenaMatch.Begin("d-shot", "", best: 3, isCreator: true, opponent: "BraveBison427");
-            gm.StartCasual(41, RunMode.Normal, ("d-shot", 0));
+            ArenaMatch.Begin("d-shot", "", best: 3, isCreator: true, opponentName: "BraveBison427");
+            gm.StartCasual(41, RunMode.Softcore, ("d-shot", 0));
             level.RefreshGrid();
             // 3.01 s takes the level just past the countdown, so the token request fires before it
             // is finished.

@@ -94,7 +94,7 @@ namespace ArrowFlow.Tests
 
         async Task ShootRound(string name, bool recorded)
         {
-            var match = ArenaMatch.Begin("d-shot", "", best: 3, isCreator: true, opponent: Long);
+            var match = ArenaMatch.Begin("d-shot", "", best: 3, isCreator: true, opponentName: Long);
             match.ApplyServerState(ArenaDuels.ParseDuel(RoundJson(recorded)));
             // Round 0 is marked in progress, so the panel reports the round just played rather
             // than the next one.

@@ -9,7 +9,7 @@ namespace ArrowFlow.Tests;
 /// </summary>
 public partial class AutoFlowTest : Node
 {
-    private async Task<HomeScreen> OpenHome()
+    private async Task<HomeScreen> HomeAfterSending()
     {
         HomeScreen home = GD.Load<PackedScene>("res://src/Gameplay/HomeScreen.tscn").Instantiate<HomeScreen>();
         // Adding the screen as a child puts it in the scene tree, so it gets ready and process

@@ -16,7 +16,7 @@ public partial class AutoFlowTest : Node
     /// up the shared singletons, then restores them at the end, so a failing Check leaves the rest
     /// of the suite on the same state.
     /// </summary>
-    private async System.Threading.Tasks.Task TestHomeHeartsInRunCardInner()
+    private async System.Threading.Tasks.Task CheckHomeHeartsGroup()
     {
         Progress progress = Progress.Instance;
         UserSettings settings = UserSettings.Instance;
@@ -103,7 +103,7 @@ public partial class AutoFlowTest : Node
     /// hit rect and a centred title that clears it. On Feedback it also checks the palette colours,
     /// the cycling placeholder and the reported version.
     /// </summary>
-    private async System.Threading.Tasks.Task TestSupportScreensHeaderInner()
+    private async System.Threading.Tasks.Task CheckBackScreenHeaders()
     {
         // Feedback's back-arrow hit rect, at x 40 to 104. Every non-drawer screen's first Button
         // must match it.

@@ -13,7 +13,7 @@ namespace ArrowFlow.Tests
 		// Scroll behaviour of the profile avatar list: a touch drag that starts on a tile
 		// must scroll the list and select nothing, and a tap with no movement must still
 		// select the tile.
-		private async Task TestProfileScreenScroll()
+		private async Task CheckEditProfileScroll()
 		{
 			var settings = UserSettings.Instance;
 			var savedSettings = settings.SerializeForTest();

@@ -17,7 +17,7 @@ public partial class AutoFlowTest : Node
     /// shows, where it sits under Play, what a tap opens, when it hides, and
     /// that its text costs nothing per draw.
     /// </summary>
-    public async Task Run()
+    public async Task CheckFounderChip()
     {
         await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
 
@@ -35,7 +35,7 @@ public partial class AutoFlowTest : Node
         try
         {
             progress.ResetProgress();
-            progress.ReportCompletion(9, 3, RunMode.Casual);
+            progress.ReportCompletion(9, 3, RunMode.Softcore);
 
             // Any non-null hook counts as online here; the returned false is never looked at by
             // these checks.
@@ -128,10 +128,10 @@ public partial class AutoFlowTest : Node
 
             // Shop locked (level 4) → hidden.
             progress.ResetProgress();
-            progress.ReportCompletion(4, 3, RunMode.Casual);
+            progress.ReportCompletion(4, 3, RunMode.Softcore);
             // Level 4 finished leaves the Shop locked until level 5.
             Check(await ChipHidden(), "founder chip: hidden while the Shop is locked (level 5)");
-            progress.ReportCompletion(9, 3, RunMode.Casual);
+            progress.ReportCompletion(9, 3, RunMode.Softcore);
             // Progress changes do not redraw Home on their own; the redraw is what updates the
             // chip's visibility.
             home.QueueRedraw();

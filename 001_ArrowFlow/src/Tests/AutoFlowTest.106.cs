@@ -12,7 +12,7 @@ namespace ArrowFlow.Tests
 {
     public partial class AutoFlowTest : Node
     {
-        private async Task CheckLeagueAndHomeFrames(UserSettings settings)
+        private async Task CheckFrameOnLeagueAndHome(UserSettings settings)
         {
             Progress.Instance.ResetProgress();
             Cosmetics.Instance.ApplyServerOwned(System.Array.Empty<Cosmetics.ServerOwnedItem>());
@@ -91,7 +91,7 @@ namespace ArrowFlow.Tests
                     "league frames: the rows on screen were repainted with their frames (drawn " + (AvatarFrames.FramesDrawn - framesAfterDraw) + ")");
 
                 // Equipping a frame repaints the own row right away.
-                Progress.Instance.ReportCompletion(50, 3, RunMode.Daily);
+                Progress.Instance.ReportCompletion(50, 3, RunMode.Softcore);
                 // Frame 1 is set only after a completion, so it has been unlocked first.
                 settings.SetFrame(1);
                 framesAfterDraw = AvatarFrames.FramesDrawn;

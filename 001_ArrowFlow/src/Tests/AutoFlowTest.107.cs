@@ -15,7 +15,7 @@ public partial class AutoFlowTest
     /// Challenging from the lobby strip (Duel bead 5): the friend's level and
     /// status show in her drawer, and Challenge sends arena_challenge with the
     /// same picks the lobby shows underneath.
-    private async Task CheckFriendStrip()
+    private async Task CheckFriendsStrip()
     {
         // The status line under a face and the colour behind it.
         Check(FriendStatus.Line(true, false, 84) == "Online · Lvl 84"

@@ -13,7 +13,7 @@ public partial class AutoFlowTest : Node
     /// The "Add Friend" mechanic of a player card: the server's word is what gets remembered,
     /// and a failed send goes back to "+ Add Friend" with a toast.
     /// </summary>
-    private async Task TestFriendsToggle()
+    private async Task CheckFriendsToggle()
     {
         var host = new Control { Name = "FriendsToggleHost", Size = new Vector2(720, 1280) };
         AddChild(host);

@@ -10,7 +10,7 @@ namespace ArrowFlow.Tests
 {
     public partial class AutoFlowTest : Node
     {
-        private async Task RunShopGridFlowTest()
+        private async Task CheckGridTab()
         {
             // The using block disposes the fake economy when the test ends. 2000 coins are enough
             // for every buy, move and paid recycle below; one heart leaves spare heart slots for

@@ -447,4 +447,7 @@ public partial class AutoFlowTest : Node
         }
         finally { OS.RemoveLogger(catcher); MotionSettings.ReducedMotion = wasReduced; host.QueueFree(); }
     }
+
+    /// <summary>The game's design screen, 720x1280.</summary>
+    private static readonly Vector2 PhoneScreen = new(720f, 1280f);
 }

@@ -1,7 +1,6 @@
 using Godot;
 using ArrowFlow.Core;
 using ArrowFlow.Gameplay;
-using ArrowFlow.Resources;
 using ArrowFlow.UI;
 using System.Linq;
 using System.Threading.Tasks;
@@ -11,7 +10,7 @@ namespace ArrowFlow.Tests;
 public partial class AutoFlowTest : Node
 {
     // W-3b: the League halving chip replaces the orange ₿ button. Its 44px target sits fully inside the League screen, clear of the header, the stepper and Let's Play, and it opens The Halving sheet.
-    private async Task HalvingChip()
+    private async Task CheckHalving()
     {
         // Keep the test hook so the finally block can put it back; other checks may have installed
         // their own RPC stub.
@@ -67,7 +66,7 @@ public partial class AutoFlowTest : Node
     }
 
     // W-1-FOUR: notifications — the badge reads the unread count straight off InboxClient, wiggles <=3 times when it rises, pops, holds still under Reduced Motion, and draws without allocating.
-    private async Task AutoBadge()
+    private async Task CheckInboxBadge()
     {
         bool savedMotion = MotionSettings.ReducedMotion;
         // A fixed fake clock makes every wiggle and pop time below exact: offsets such as now +

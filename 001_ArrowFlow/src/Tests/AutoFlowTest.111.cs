@@ -17,7 +17,7 @@ namespace ArrowFlow.Tests;
 /// </summary>
 public partial class AutoFlowTest
 {
-    private async Task TestLeagueIntro()
+    private async Task CheckLeagueIntro()
     {
         var progress = Progress.Instance;
         var ui = new Control { Name = "LeagueIntroHost", Size = new Vector2(720f, 1280f) };

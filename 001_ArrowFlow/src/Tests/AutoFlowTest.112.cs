@@ -14,7 +14,7 @@ public partial class AutoFlowTest : Node
     /// Checks at 1x and 1.5x that the stepper, Halving card, live rows and sticky row share one
     /// height, then that the card, stepper and crest header don't overlap in either week view.
     /// </summary>
-    private async Task LayoutCheck(LeagueScreen screen)
+    private async Task CheckLeagueUniformHeights(LeagueScreen screen)
     {
         // Injects a bronze live league plus a last-week result, so both week views have data
         // before any frame is drawn.

@@ -16,7 +16,7 @@ public partial class AutoFlowTest
     /// pill is gone (the count lives in the profile popup), the streak sheet's
     /// Escape / Okay dismiss, the profile popup's layout, and that the Daily
     /// card starts a Softcore Daily with the toggle on Hardcore.</summary>
-    private async Task TestLeagueUnlockGlow()
+    private async Task CheckLeagueUnlockCelebration()
     {
         var p = Progress.Instance;
         var lp = LeagueProgress.Instance;
@@ -74,7 +74,7 @@ public partial class AutoFlowTest
                 SceneTransition.Instance.ShowFixedWordmark();
             else
                 SceneTransition.Instance.HideFixedWordmark();
-            StreakSheet escSheet = StreakSheet.Open(home2, newLength: 3, priorBest: 5, equippedShield: 0);
+            StreakSheet escSheet = StreakSheet.Open(home2, currentStreak: 3, bestStreak: 5);
             Check(!SceneTransition.Instance.FixedWordmarkVisible,
                   $"streak esc: the card hides the wordmark while open (was visible: {openerWordmark})");
             // Two presses in a row: the card must still close cleanly.
@@ -95,7 +95,7 @@ public partial class AutoFlowTest
         // Start with the wordmark shown so that restoring it after Okay can be told apart from
         // leaving it hidden.
         SceneTransition.Instance.ShowFixedWordmark();
-        StreakSheet sheet = StreakSheet.Open(home2, newLength: 3, priorBest: 5, equippedShield: 0);
+        StreakSheet sheet = StreakSheet.Open(home2, currentStreak: 3, bestStreak: 5);
         sheet.GetNode<Button>("OkayBtn").EmitSignal(BaseButton.SignalName.Pressed);
         await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
         // Restore the motion setting only after the frame has passed, so the close ran under

@@ -22,7 +22,7 @@ namespace ArrowFlow.Tests;
 /// </summary>
 public partial class AutoFlowTest : Node
 {
-    private async Task RunLinkFlowChecks()
+    private async Task CheckLinkDrawer()
     {
         var host = new Control { Name = "LinkDrawerHost", Size = new Vector2(720, 1280) };
         AddChild(host);
@@ -198,7 +198,7 @@ public partial class AutoFlowTest : Node
         }
     }
 
-    private async Task RunCarouselHintChecks()
+    private async Task CheckLookDrawerCarouselHints()
     {
         // Chevrons and dots on the looks drawer's two strips: Tap Sounds and Gold Looks. A carousel moves
         // one whole pill per tap, never a pixel at a time, and the lit dot follows where the strip stops.
@@ -213,7 +213,7 @@ public partial class AutoFlowTest : Node
                 foreach (var carousel in new[] { drawer.TapSounds, drawer.GoldLooksRow })
                 {
                     string name = carousel.Name;
-                    carousel.ScrollToShow(0, animated: true);
+                    carousel.ScrollToShow(0, instant: false);
                     // One chevron tap moves by a pill plus the gutter between pills, so pills of
                     // 300 px with a 20 px gap give a step of 320 px.
                     float step = carousel.PillWidth + DrawerGutterMinGap;
@@ -276,7 +276,7 @@ public partial class AutoFlowTest : Node
                 }
 
                 var hinted = drawer.TapSounds;
-                hinted.ScrollToShow(2, animated: true);
+                hinted.ScrollToShow(2, instant: false);
                 // One draw ahead of the measurement lets any first-draw setup allocate before
                 // counting starts.
                 hinted.Notification((int)CanvasItem.NotificationDraw);

@@ -15,12 +15,12 @@ public partial class AutoFlowTest : Node
     // the Arrow Grid (where trails are sold) and close the drawer. Closing that Shop must not
     // bring back the wordmark over the level's header.
     // --------------------------------------------------------------------------------------
-    private async System.Threading.Tasks.Task CheckNoTrailRowOpensShop()
+    private async System.Threading.Tasks.Task CheckLookDrawerShopPill()
     {
         Cosmetics.Instance.ResetAll();
         Cosmetics.Instance.ApplyServerOwned(System.Array.Empty<Cosmetics.ServerOwnedItem>());
         if (!Progress.Instance.ShopUnlocked)
-            Progress.Instance.ReportCompletion(9, 3, RunMode.Normal);
+            Progress.Instance.ReportCompletion(9, 3, RunMode.Softcore);
 
         var host = new Control { Size = new Vector2(720f, 1280f) };
         AddChild(host);

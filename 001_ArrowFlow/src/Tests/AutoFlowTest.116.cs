@@ -11,7 +11,7 @@ namespace ArrowFlow.Tests;
 
 public partial class AutoFlowTest : Node
 {
-    private async Task MinersPopoverChecks()
+    private async Task CheckMinersPopover()
     {
         // Wait one frame so the tree is settled before the shared static hooks below are captured
         // and swapped.

@@ -14,7 +14,7 @@ public partial class AutoFlowTest : Node
     /// track picks, scrolling, every way of closing it, and its pinned
     /// button into the Shop.
     /// </summary>
-    private async System.Threading.Tasks.Task HomeFinishesTheLap()
+    private async System.Threading.Tasks.Task CheckMusicDrawerOnHome()
     {
         var player = MusicPlayer.Instance;
 

@@ -11,7 +11,7 @@ namespace ArrowFlow.Tests
 {
     public partial class AutoFlowTest
     {
-        private async Task ParFreezeFlow()
+        private async Task CheckParFreeze()
         {
             var level = AuthoredLevels.GetLevel(12);
             // Par is read from a fresh GameState for the same level, so every clear time below is
@@ -105,7 +105,7 @@ namespace ArrowFlow.Tests
             }
         }
 
-        private async Task V2OnlineFlow(Control host)
+        private async Task CheckPlayerCardPolish(Control host)
         {
             var frame = AvatarFrames.FromKey("orbit");
             var look = AvatarArt.ToServerValue(7, frame, "ember", "whisper-trail");
@@ -230,5 +230,9 @@ namespace ArrowFlow.Tests
                 window.ContentScaleFactor = previousScale;
             }
         }
+
+        /// <summary>A three-heart Softcore run holding <paramref name="parFreezes"/> Par Freezes.</summary>
+        private static RunSetup HeldParFreezes(int parFreezes) =>
+            new(RunMode.Softcore, 3, 3, null, 0, null, 0, parFreezes, 0);
     }
 }

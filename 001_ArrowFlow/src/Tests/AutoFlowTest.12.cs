@@ -467,7 +467,7 @@ public partial class AutoFlowTest : Node
         ]);
         // Classic 6x6 level holding only the two-cell path.
         var level = new ArrowFlow.Core.Level(-25, 0, 6, 6,
-            ArrowFlow.Core.GameMode.Classic, [path]);
+            ArrowFlow.Core.GameMode.Casual, [path]);
         var levelScene = Godot.GD.Load<Godot.PackedScene>(
             "res://src/Gameplay/LevelScene.tscn").Instantiate<LevelScene>();
         AddChild(levelScene);
@@ -478,7 +478,7 @@ public partial class AutoFlowTest : Node
         // the baseline.
         grid._Process(5.0); // let any running tween settle
 
-        Vector2 cs = grid.CellSize;
+        Vector2 cs = Vector2.One * grid.CellSize;
 
         // Screen centre of a cell. Row 0 is the bottom, so rows are flipped against screen Y.
         Vector2 Cell(int c, int r) => new(

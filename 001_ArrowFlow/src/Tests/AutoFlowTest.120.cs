@@ -17,7 +17,7 @@ public partial class AutoFlowTest
     // once with no confirm since it loses nothing. Report opens the
     // three-reason sheet and sends player_report with the reason, the note
     // and context name.
-    private async Task CardV2FlowCheck(Control host)
+    private async Task CheckPlayerCardV2BlockReport(Control host)
     {
         // A friend's card: the ⋯ holds Report, Remove friend and Block.
         PlayerCardSheet card = await OpenV2(host, V2Json("Pounder", isFriend: true), "Pounder");
@@ -129,7 +129,7 @@ public partial class AutoFlowTest
 
     // The safe area the OS reports turns into top and bottom insets in canvas
     // units, which push the chrome down and the pinned drawer buttons up.
-    private async Task SafeAreaCheck()
+    private async Task CheckSafeArea()
     {
         var screen = new Vector2I(720, 1280);
         // 720x1280 with a rect from y=44 of height 1202 leaves 44 above and 1280-44-1202 = 34

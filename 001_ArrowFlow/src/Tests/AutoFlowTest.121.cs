@@ -12,7 +12,7 @@ namespace ArrowFlow.Tests;
 
 public partial class AutoFlowTest : Node
 {
-    private async Task AutoFlow()
+    private async Task CheckSeasonPassScreen()
     {
         // Season screen, driven with a stub server: it opens on season_get's
         // answer, draws all 40 tiers (claimed, ready, locked and

@@ -13,7 +13,7 @@ namespace ArrowFlow.Tests;
 /// hang and the Shift+? overlay that shares the same host.
 public partial class AutoFlowTest
 {
-    private async Task SettingsParent()
+    private async Task CheckSettingsSubScreenParent()
     {
         // A bare CanvasLayer stands in for a level's HUD layer: it hosts the panel but is not the
         // current scene.

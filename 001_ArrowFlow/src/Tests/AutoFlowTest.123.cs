@@ -15,7 +15,7 @@ namespace ArrowFlow.Tests {
         /// allocates nothing per frame. The finally block restores every test hook and setting it
         /// changes.
         /// </summary>
-        private async Task Test_ShopLock() {
+        private async Task CheckShopLock() {
             await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
             Progress p = Progress.Instance;
             UserSettings settings = UserSettings.Instance;
@@ -34,15 +34,15 @@ namespace ArrowFlow.Tests {
                 p.ResetProgress();
                 // ReportCompletion(4,...) leaves a level 5 save. Level index 9 is the first clear
                 // that reaches level 10.
-                p.ReportCompletion(4, 3, RunMode.OneStrike);
+                p.ReportCompletion(4, 3, RunMode.Hardcore);
                 Check(!p.ShopUnlocked, "shop lock: a level 5 save has the Shop locked");
-                p.ReportCompletion(8, 3, RunMode.OneStrike);
+                p.ReportCompletion(8, 3, RunMode.Hardcore);
                 Check(!p.ShopUnlocked, "shop lock: level 9 is still locked");
-                p.ReportCompletion(9, 3, RunMode.OneStrike);
+                p.ReportCompletion(9, 3, RunMode.Hardcore);
                 Check(p.ShopUnlocked, "shop lock: clearing level 9 (reaching 10) unlocks it");
 
                 p.ResetProgress();
-                p.ReportCompletion(4, 3, RunMode.OneStrike);
+                p.ReportCompletion(4, 3, RunMode.Hardcore);
                 // Clears any toast left by an earlier test, so the text check reads only this
                 // tap's toast.
                 InfoToast.ResetForTest();
@@ -103,7 +103,7 @@ namespace ArrowFlow.Tests {
                 AddChild(level);
                 try {
                     ArrowPath[] path = { new ArrowPath(0, new[] { new GridPos(2, 1), new GridPos(1, 1) }) };
-                    GameManager.Instance.StartLevel(new Level(-32, 0, 6, 7, GameMode.Normal, path));
+                    GameManager.Instance.StartLevel(new Level(-32, 0, 6, 7, GameMode.Casual, path));
                     level.RefreshGrid();
                     await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
                     level.GetNode<Button>("UI/TopBar/LeftIcon3").EmitSignal(Godot.BaseButton.SignalName.Pressed);
@@ -144,7 +144,7 @@ namespace ArrowFlow.Tests {
                 // Progress is still at level 5 after the ResetProgress at 38. Clearing level 9
                 // here raises it to 10 while home stays live, so the restored coin pill is checked
                 // without rebuilding the scene.
-                p.ReportCompletion(9, 3, RunMode.OneStrike);
+                p.ReportCompletion(9, 3, RunMode.Hardcore);
                 Check(!HomeScreen.CoinPillMuted && home.CoinIconForTest.Material == null
                       && home.CoinIconForTest.ProcessMode == Node.ProcessModeEnum.Inherit,
                     "shop lock: reaching level 10 restores the coin pill's colors at once");
@@ -155,7 +155,7 @@ namespace ArrowFlow.Tests {
                 await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
                 // Back to a level 5 save, so the allocation loop measures the muted fill.
                 p.ResetProgress();
-                p.ReportCompletion(4, 3, RunMode.OneStrike);
+                p.ReportCompletion(4, 3, RunMode.Hardcore);
 
                 // Muting is a shade, not an allocation: the per-frame look costs nothing.
                 Color warm = default;

@@ -12,7 +12,7 @@ public partial class AutoFlowTest : Node
     /// Builds a fresh shop panel and probes its layout, section order, Founder Badge row and card,
     /// and sell countdown, using only direct signal emits and static geometry helpers.
     /// </summary>
-    private async Task ShopFounderBadgeFlow()
+    private async Task CheckShopRowHitRects()
     {
         // Clears purchase state first so ownership from earlier flows cannot change which rows and
         // sections appear.

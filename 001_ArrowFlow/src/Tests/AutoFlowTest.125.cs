@@ -46,7 +46,7 @@ namespace ArrowFlow.Tests
 				}),
 				("Complete card", h =>
 				{
-					var stateB = new GameState(AuthoredLevels.GetLevel(21), new RunSetup(RunMode.Casual, 5, 5));
+					var stateB = new GameState(AuthoredLevels.GetLevel(21), new RunSetup(RunMode.Softcore, 5, 5));
 					// Tapping -1 moves the state on so the complete card has a finished run to
 					// show.
 					stateB.Tap(-1);

@@ -127,7 +127,7 @@ public partial class AutoFlowTest : Node
 			{
 				var featuredTall = refills.FeaturedRect.Size.Y;
 				Check(featuredTall == 196f && Enumerable.Range(0, ShopRefillsView.MorePacks.Length)
-					.All(i => refills.GridRect(i).Size.Y == 236f),
+					.All(i => refills.PackRect(i).Size.Y == 236f),
 					"coin packs alive: the featured 500 card and the grid cards keep their sizes (196 and 236 px tall)");
 				// Each pack icon is drawn at clock 0 and at 1 s; a zero entry counts as nothing
 				// drawn, so it fails the check instead of passing as a frame.
@@ -437,7 +437,7 @@ public partial class AutoFlowTest : Node
 				await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
 				// Out of Hearts shares it too: a short Refill opens the drawer instead of spending.
 				var modal = new OutOfHeartsModal
-					{ HardcoreBankEmpty = true, Mode = RunMode.Regular };
+					{ HardcoreBankEmpty = true, Mode = RunMode.Hardcore };
 				host.AddChild(modal);
 				var refilled = false;
 				modal.RefillPressed += () => { refilled = true; };
@@ -486,5 +486,22 @@ public partial class AutoFlowTest : Node
 			host.QueueFree();
 			await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
 		}
+	}
+
+	/// <summary>
+	/// Draws every coin pack once with the section clock pinned at <paramref name="t"/> and returns
+	/// each pack's traced frame hash, in pack order.
+	/// </summary>
+	private async Task<ulong[]> DrawPackIcons(ShopRefillsView refills, double t)
+	{
+		refills.SetClockForTest(t);
+		refills._Process(0);
+		refills.TraceForTest(true);
+		refills.RedrawPacksForTest();
+		// Two frames let the queued redraws run before the hashes are read.
+		await WaitFrames(2);
+		var frames = Enumerable.Range(0, IapProducts.CoinPacks.Length).Select(refills.PackFrameForTest).ToArray();
+		refills.TraceForTest(false);
+		return frames;
 	}
 }

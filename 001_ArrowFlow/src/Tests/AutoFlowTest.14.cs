@@ -100,30 +100,30 @@ public partial class AutoFlowTest : Node
 
         // The requested count of 2 is under the cap of 3, so the hint below can spend one and
         // leave 1.
-        var state = StateWith(RunMode.Casual, droplets: 3, shields: 1, guidancePlus: 2);
+        var state = StateWith(RunMode.Softcore, droplets: 3, shields: 1, guidancePlus: 2);
         // The hint still adds to Mistakes and GuidanceUses even though no heart or shield is lost.
-        Check(state.UseGuidance() == TapResult.HintSpentGuidancePlus
+        Check(state.UseGuidance() == TapResult.Guided
               && state.Droplets == 3 && state.ShieldsRemaining == 1
               && state.GuidancePlusRemaining == 1 && state.GuidancePlusUsed == 1
               && state.Mistakes == 1 && state.GuidanceUses == 1,
             "guidance+: a hint spends a Guidance+ before the shield and the hearts, and still counts as a hint");
         // The three replays drain the one Guidance+ left, then the shield, then a heart, in that
         // order. GuidancePlusUsed ends at 2: one from UseGuidance and one from the first replay.
-        Check(state.Apply(-1) == TapResult.HintSpentGuidancePlus
-              && state.Apply(-1) == TapResult.HintSpentShield
-              && state.Apply(-1) == TapResult.HintSpentHeart
+        Check(state.Apply(-1) == TapResult.Guided
+              && state.Apply(-1) == TapResult.Shielded
+              && state.Apply(-1) == TapResult.DropletLost
               && state.GuidancePlusUsed == 2,
             "guidance+: a replayed hint pays the same way: Guidance+, then shield, then heart");
 
         // A Hardcore run on its last heart can take a hint only while a Guidance+ is held. Once it
         // is spent, CanUseGuidance turns false.
         var last = StateWith(RunMode.Hardcore, droplets: 1, shields: 0, guidancePlus: 1);
-        Check(last.CanUseGuidance && last.UseGuidance() == TapResult.HintSpentGuidancePlus
+        Check(last.CanUseGuidance && last.UseGuidance() == TapResult.Guided
               && last.Droplets == 1 && !last.CanUseGuidance,
             "guidance+: works on the last heart; with none left the last-heart rule is back");
 
         // Asking for 9 is clamped to 3 when the run starts.
-        Check(StateWith(RunMode.Casual, 3, 0, guidancePlus: 9).GuidancePlusRemaining == 3,
+        Check(StateWith(RunMode.Softcore, 3, 0, guidancePlus: 9).GuidancePlusRemaining == 3,
             "guidance+: a run never holds more than the cap of 3");
         Check(Consumable.GuidancePlus.PriceCoins == 20 && Consumable.Find("guidance_plus") == Consumable.GuidancePlus
               && !Consumable.SoldInRun(Consumable.GuidancePlus),
@@ -205,8 +205,8 @@ public partial class AutoFlowTest : Node
                   && bar.LeftIcons[2].PipCount?.Invoke() == 2
                   && manager.CurrentRun.Taps.SequenceEqual(new[] { -1 }),
                 "guidance+ bulb: the hint keeps the heart, the badge counts down, the stream records a plain hint (-1)");
-            Check(LevelScene.HintNotice(StateWith(RunMode.Casual, 3, 1)) == "Hint uses a shield"
-                  && LevelScene.HintNotice(StateWith(RunMode.Casual, 3, 0)) == "Hint costs a heart",
+            Check(LevelScene.HintNotice(StateWith(RunMode.Softcore, 3, 1)) == "Hint uses a shield"
+                  && LevelScene.HintNotice(StateWith(RunMode.Softcore, 3, 0)) == "Hint costs a heart",
                 "guidance+ bulb: with none held the notice is the shield / heart one as before");
             screen.QueueFree();
             await WaitFrames(1);
@@ -254,7 +254,7 @@ public partial class AutoFlowTest : Node
     {
         var lvl = AuthoredLevels.GetLevel(12);
         // A plain Casual setup with no savers is used only to read the level's par time.
-        var par = new GameState(lvl, new RunSetup(RunMode.Casual, 3, 3, null, 0, null, 0, 0, 0)).ParSeconds;
+        var par = new GameState(lvl, new RunSetup(RunMode.Softcore, 3, 3, null, 0, null, 0, 0, 0)).ParSeconds;
 
         // Clearing 1 s under par with one slip gives 2 plain stars. A previous best of 0 lets the
         // eraser lift that to 3; a previous best of 3 stops it from being spent.
@@ -298,7 +298,7 @@ public partial class AutoFlowTest : Node
             shop.QueueFree();
 
             var manager = GameManager.Instance;
-            manager.StartCasual(lvl.Id, RunMode.Casual);
+            manager.StartCasual(lvl.Id, RunMode.Softcore);
             var run = manager.CurrentState;
             var solution = BoardSolver.Solve(lvl.CreateGrid());
             run.Tap(solution[0]);
@@ -312,7 +312,7 @@ public partial class AutoFlowTest : Node
 
             // A new run is started, so the one used above does not leave the manager in a finished
             // state for the win-card checks.
-            manager.StartCasual(1, RunMode.Casual);
+            manager.StartCasual(1, RunMode.Softcore);
             Check(CompletePanel.SaverNote(new StarSavers(false, true)) == "Mistake Eraser used"
                 && CompletePanel.SaverNote(new StarSavers(true, true)) == "Par Freeze used · Mistake Eraser used"
                 && CompletePanel.SaverNote(new StarSavers()) == "",
@@ -384,7 +384,7 @@ public partial class AutoFlowTest : Node
               && plan.GetProperty("par_freeze_grace_ms").GetInt32() == 5000,
             "heart-buy grace: the server's star clock takes off the same 3 s the client rewinds");
 
-        var st = new GameState(AuthoredLevels.GetLevel(1), new RunSetup(RunMode.Casual, 3, 3, null, 0, null, 0, 0, 0));
+        var st = new GameState(AuthoredLevels.GetLevel(1), new RunSetup(RunMode.Softcore, 3, 3, null, 0, null, 0, 0, 0));
         st.Tap(BoardSolver.Solve(AuthoredLevels.GetLevel(1).CreateGrid())[0]);
         // 10 s minus the 3 s rewind leaves 7 s. The first tap comes before the Tick so the clock
         // is running when the rewind is applied.
@@ -532,4 +532,13 @@ public partial class AutoFlowTest : Node
             CrashReport.ResetForTest(path, null);
         }
     }
+
+    /// <summary>A fresh run of level 1 in <paramref name="mode"/> holding the given hearts (of a cap
+    /// of 3), shields and Guidance+.</summary>
+    private static GameState StateWith(RunMode mode, int droplets, int shields, int guidancePlus = 0) =>
+        new(AuthoredLevels.GetLevel(1), new RunSetup(mode, droplets, 3, null, shields, null, guidancePlus));
+
+    /// <summary>A three-heart Softcore run holding the given Par Freezes and Mistake Erasers.</summary>
+    private static RunSetup SaverSetup(int parFreeze, int mistakeEraser) =>
+        new(RunMode.Softcore, 3, 3, null, 0, null, 0, parFreeze, mistakeEraser);
 }

@@ -422,5 +422,57 @@ namespace ArrowFlow.Tests
             if (!FileAccess.FileExists(path)) return (false, 0);
             return (true, FileAccess.GetModifiedTime(path));
         }
+
+        // What the crash spies below were asked to post: by the automatic send, and by the sheet.
+        private List<string> posted;
+        private List<string> sheetPosted;
+
+        private FeedbackPost.StartResult SendSpy(string body)
+        {
+            posted.Add(body);
+            return FeedbackPost.StartResult.Sent;
+        }
+
+        /// <summary>
+        /// Writes to a separate list from posted, so posts from the sheet and from elsewhere can be
+        /// checked on their own.
+        /// </summary>
+        private FeedbackPost.StartResult SendSheetSpy(string body)
+        {
+            sheetPosted.Add(body);
+            return FeedbackPost.StartResult.Sent;
+        }
+
+        /// <summary>
+        /// The body is recorded even when the post reports CouldNotStart, so a test can check what
+        /// the app tried to send while it handles the failure path.
+        /// </summary>
+        private FeedbackPost.StartResult SendRefusedSpy(string body)
+        {
+            posted.Add(body);
+            return FeedbackPost.StartResult.CouldNotStart;
+        }
+
+        private FeedbackPost.StartResult SendWhenOffSpy(string body)
+        {
+            posted.Add(body);
+            return FeedbackPost.StartResult.Sent;
+        }
+
+        /// <summary>
+        /// The daily modal is freed before its host, and the auto-shown flag is reset only after a
+        /// frame has passed. This ensures both nodes are gone before the next test opens a home
+        /// screen that would otherwise show the modal again.
+        /// </summary>
+        private async Task SettleHome(HomeScreen h)
+        {
+            h.GetChildren().OfType<DailyQuiverModal>().FirstOrDefault()?.QueueFree();
+            h.QueueFree();
+            await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
+            DailyQuiverModal.ResetAutoShownForTest();
+        }
+
+        /// <summary>The site's answer to a stored report: its board number.</summary>
+        private static byte[] BookReceipt(int num) => System.Text.Encoding.UTF8.GetBytes("{\"num\":" + num + "}");
     }
 }

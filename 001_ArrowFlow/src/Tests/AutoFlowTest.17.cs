@@ -1074,7 +1074,7 @@ public partial class AutoFlowTest : Godot.Node
         CheckQueueReplay();
         CheckIapFlow();
         await CheckSandboxStore();
-        CheckHomeHeartsGroup();
+        await CheckHomeHeartsGroup();
         CheckResumeCardHidesWordmark();
         await CheckResumeCardKeyboard();
         // Offline popover checks: theme header row and the shipped row order.

@@ -1,4 +1,3 @@
-using ArrowFlow.Api;
 using ArrowFlow.Core;
 using ArrowFlow.Gameplay;
 using ArrowFlow.UI;

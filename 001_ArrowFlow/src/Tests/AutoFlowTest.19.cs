@@ -44,9 +44,9 @@ public partial class AutoFlowTest : Node
             Level level = daily
                 ? LevelGenerator.GenerateLevel(levelId, (int)r["seed"], LevelGenerator.GeneratorVersion.V4)
                 : AuthoredLevels.GetLevel(levelId);
-            // The fixture's "hardcore" maps to RunMode.Normal, and every other mode string maps to
+            // The fixture's "hardcore" maps to RunMode.Hardcore, and every other mode string maps to
             // Softcore, so an unknown mode value is read as Softcore.
-            int[] got = LadderArrows.Select(level, mode == "hardcore" ? RunMode.Normal : RunMode.Softcore, daily);
+            int[] got = LadderArrows.Select(level, mode == "hardcore" ? RunMode.Hardcore : RunMode.Softcore, daily);
             // The arrow count is compared as well, so a board that changed shape fails here before
             // the gold picks are blamed.
             Check(level.Arrows.Count == (int)r["arrow_count"] && got.SequenceEqual(want),
@@ -84,10 +84,10 @@ public partial class AutoFlowTest : Node
             // maxLayer 2 it is max(2, 1) = 2.
             int threshold = System.Math.Max(2, (maxLayer + 1) / 2);
             int candidates = layer.Values.Count(l => l >= threshold);
-            int[] picks = LadderArrows.Select(level, RunMode.Normal, false);
+            int[] picks = LadderArrows.Select(level, RunMode.Hardcore, false);
             // The level is loaded a second time and picked again, so any hidden state or
             // randomness in Select shows up as a mismatch.
-            deterministic &= picks.SequenceEqual(LadderArrows.Select(AuthoredLevels.GetLevel(id), RunMode.Normal, false));
+            deterministic &= picks.SequenceEqual(LadderArrows.Select(AuthoredLevels.GetLevel(id), RunMode.Hardcore, false));
             // A board whose pieces all move in the first wave has maxLayer 0, so there is no layer
             // above 0 to pick from and layer-0 gold is allowed there.
             landsNeverLayerZero &= picks.All(g => layer[g] > 0 || maxLayer == 0);
@@ -110,7 +110,7 @@ public partial class AutoFlowTest : Node
 
         // The layering, pinned on one board: a stack of four arrows
         // facing up is four waves.
-        var stack = new Level(10, 0, 1, 8, GameMode.Normal,
+        var stack = new Level(10, 0, 1, 8, GameMode.Casual,
             Enumerable.Range(0, 4).Select(i => new ArrowPath(i,
                 new[] { new GridPos(0, 2 * i), new GridPos(0, 2 * i + 1) })));
         Dictionary<int, int> layers = LadderArrows.Layers(stack);
@@ -122,7 +122,7 @@ public partial class AutoFlowTest : Node
         for (int ring = 10; ring < 70; ring++)
         {
             int[] picks = LadderArrows.Select(
-                new Level(ring, 0, 1, 8, GameMode.Normal, stack.Arrows), RunMode.Normal, false);
+                new Level(ring, 0, 1, 8, GameMode.Casual, stack.Arrows), RunMode.Hardcore, false);
             // Every level id in 10-69 is run over the same four arrows to vary Select's per-level
             // choice. The only accepted answers are the three deepest, the two deepest, or any
             // single non-free arrow.
@@ -161,7 +161,7 @@ public partial class AutoFlowTest : Node
                 "gold tap: every sound the rotation names is a file that exists");
         }
         Check(LadderArrows.Select(AuthoredLevels.GetLevel(15), RunMode.Softcore, false).Length == 0
-              && LadderArrows.Select(AuthoredLevels.GetLevel(15), RunMode.Normal, true).Length == 0,
+              && LadderArrows.Select(AuthoredLevels.GetLevel(15), RunMode.Hardcore, true).Length == 0,
             "gold tap: Softcore and Daily boards carry no gold arrows, so the feedback cannot fire there");
 
         // The rim is counted against its own core, so its share of the

@@ -505,4 +505,8 @@ public partial class AutoFlowTest
         await WaitFrames(1);
     }
     #endregion
+
+    /// <summary>The quit prompt open on Home, or null when none is showing.</summary>
+    private static ConfirmModal OpenQuitPrompt(HomeScreen home) =>
+        home.GetChildren().OfType<ConfirmModal>().SingleOrDefault(m => !m.IsQueuedForDeletion() && m.Title == "Quit arrowVON?");
 }

@@ -161,7 +161,7 @@ public partial class AutoFlowTest : Node
         var lvl = AuthoredLevels.GetLevel(12);
         gm.StartLevel(lvl);
         var run = gm.CurrentRun;
-        Check(run != null && run.Taps.Count == 0 && run.LevelId == 12 && run.Mode == RunMode.Casual && !run.Daily && run.TokenStatus == RunTokenStatus.None,
+        Check(run != null && run.Taps.Count == 0 && run.LevelId == 12 && run.Mode == RunMode.Softcore && !run.Daily && run.TokenStatus == RunTokenStatus.None,
               "run: StartLevel creates an empty record; headless requests no token");
 
         var g = gm.CurrentState.Grid;
@@ -184,7 +184,7 @@ public partial class AutoFlowTest : Node
 
         // Replaying the recorded taps on a fresh grid finishes exactly like the live run.
         gm.StartLevel(lvl);
-        var solved = new GameState(lvl, new RunSetup(RunMode.Casual, int.MaxValue, int.MaxValue, null));
+        var solved = new GameState(lvl, new RunSetup(RunMode.Softcore, int.MaxValue, int.MaxValue, null));
         foreach (var id in BoardSolver.Solve(lvl.CreateGrid()))
             gm.Tap(id);
         foreach (var tap in gm.CurrentRun.Taps)
@@ -239,7 +239,7 @@ public partial class AutoFlowTest : Node
             resultFields = resultFields || submitBody.Contains("\"" + forbidden + "\"");
         Check(!resultFields, "payload: submit never contains a result, mode, seed, level or date field");
         Check(OnlineRunPayloads.BuildStart(7, RunMode.Hardcore, false) == "{\"level_id\":7,\"mode\":\"hardcore\"}"
-              && OnlineRunPayloads.BuildStart(40, RunMode.Casual, true) == "{\"mode\":\"softcore\",\"daily\":true}",
+              && OnlineRunPayloads.BuildStart(40, RunMode.Softcore, true) == "{\"mode\":\"softcore\",\"daily\":true}",
               "payload: start_level names level and mode only; Daily sends no level, seed or date");
         Check(OnlineRunPayloads.ParseRunToken("{\"run_token\":\"t1\",\"level_id\":7}") == "t1"
               && OnlineRunPayloads.ParseRunToken("{}") == null && OnlineRunPayloads.ParseRunToken("oops") == null,

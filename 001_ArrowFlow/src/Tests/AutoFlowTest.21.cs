@@ -14,8 +14,6 @@ namespace ArrowFlow.Tests;
 /// </summary>
 public partial class AutoFlowTest : Node
 {
-    const float DrawerGutterMinGap = 12f;
-
     void CheckProfilePopupThemeRow()
     {
         // The profile popup is a menu too: the palette button moved out of the
@@ -410,7 +408,7 @@ public partial class AutoFlowTest : Node
         var progress = Progress.Instance;
         progress.ResetProgress();
         for (int id = 1; id <= 24; id++)
-            progress.ReportCompletion(id, 1, RunMode.Soft);
+            progress.ReportCompletion(id, 1, RunMode.Softcore);
         var home = GD.Load<PackedScene>("res://src/Gameplay/HomeScreen.tscn").Instantiate<HomeScreen>();
         AddChild(home);
         var card = home.DailyCard;
@@ -466,7 +464,7 @@ public partial class AutoFlowTest : Node
         var gm = GameManager.Instance;
         progress.ResetProgress();
         for (int id = 1; id <= 24; id++)
-            progress.ReportCompletion(id, 1, RunMode.Soft);
+            progress.ReportCompletion(id, 1, RunMode.Softcore);
         var home = GD.Load<PackedScene>("res://src/Gameplay/HomeScreen.tscn").Instantiate<HomeScreen>();
         AddChild(home);
         var now = System.DateTime.UtcNow;
@@ -499,10 +497,10 @@ public partial class AutoFlowTest : Node
 
         // (2) Today's own Daily: date = Eastern today, marker = today — the clear
         // claims today, paid with today's provisional coins.
-        gm.StartDailyChallenge(RunMode.Soft);
+        gm.StartDailyChallenge(RunMode.Softcore);
         // RecordDailyClear returns the provisional coins; a positive value means today's claim was
         // made and paid.
-        Check(gm.DailyDate == today && LevelScene.RecordDailyClear(RunMode.Soft, now) > 0,
+        Check(gm.DailyDate == today && LevelScene.RecordDailyClear(RunMode.Softcore, now) > 0,
             "daily date: today's Daily claims today, with its provisional coins");
 
         // (3) A LATER clear of yesterday's Daily must not reopen today's claimed
@@ -517,7 +515,7 @@ public partial class AutoFlowTest : Node
         // server grant.
         progress.ResetProgress();
         for (int id = 1; id <= 24; id++)
-            progress.ReportCompletion(id, 1, RunMode.Soft);
+            progress.ReportCompletion(id, 1, RunMode.Softcore);
         // The server streak is set to 5, and the preview must use 5, the streak on the run's date,
         // not 6 for today, so it never exceeds the server grant.
         progress.ApplyServerStreak(5, 5, false);

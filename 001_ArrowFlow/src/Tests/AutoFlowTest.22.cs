@@ -331,7 +331,7 @@ public partial class AutoFlowTest : Node
             // Passing a duel-round tuple starts the run gated: the run waits for Go and no token
             // is requested while the level loads. The round index 1 is zero-based, which is why
             // the countdown names round 2 of 3.
-            gm.StartCasual(6, RunMode.Campaign, ("d-countdown", 1));
+            gm.StartCasual(6, RunMode.Softcore, ("d-countdown", 1));
             scene.RefreshGrid();
             RunRecord run1 = gm.CurrentRun;
             Check(run1.AwaitingGo && run1.TokenStatus == RunTokenStatus.NotRequested && requested == null,
@@ -397,7 +397,7 @@ public partial class AutoFlowTest : Node
             // And a casual level has no countdown at all.
             ArenaMatch.Cancel();
             OnlineRuns.TokenRequestForTest = null;
-            gm.StartCasual(6, RunMode.Campaign);
+            gm.StartCasual(6, RunMode.Softcore);
             scene.RefreshGrid();
             Check(scene.Countdown == null && !scene.IsInputHeld && !gm.CurrentRun.AwaitingGo,
                 "arena gate: a casual level starts at once, no countdown");
@@ -407,7 +407,7 @@ public partial class AutoFlowTest : Node
             OnlineRuns.TokenRequestForTest = null;
             // Leaves GameManager on an ordinary casual run, so later checks do not inherit a gated
             // duel run.
-            gm.StartCasual(6, RunMode.Campaign); // restore GameManager state
+            gm.StartCasual(6, RunMode.Softcore); // restore GameManager state
             // The scene is detached before freeing, so it no longer receives process calls before
             // the deferred free runs.
             RemoveChild(scene);

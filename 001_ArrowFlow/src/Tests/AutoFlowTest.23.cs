@@ -212,10 +212,10 @@ public partial class AutoFlowTest : Node
         InfoToast.ResetForTest();
 
         // Duration contract: unlock toasts stay 3× a routine toast, with tap-away.
-        Check(Mathf.IsEqualApprox(InfoToast.UnlockDurationSeconds,
-                  InfoToast.ToastDurationSeconds * 3f) &&
-              Mathf.IsEqualApprox(InfoToast.ToastDurationSeconds, 3f),
-            $"unlock toast: on screen 3× a routine toast ({InfoToast.UnlockDurationSeconds:0.0} s vs {InfoToast.ToastDurationSeconds:0.0} s)");
+        Check(Mathf.IsEqualApprox(InfoToast.UnlockSec,
+                  InfoToast.RoutineSec * 3f) &&
+              Mathf.IsEqualApprox(InfoToast.RoutineSec, 3f),
+            $"unlock toast: on screen 3× a routine toast ({InfoToast.UnlockSec:0.0} s vs {InfoToast.RoutineSec:0.0} s)");
 
         // Three announcements fire before the next frame. Routine copy is
         // never evicted, and the tap target stays off for routine messages.

@@ -1,15 +1,5 @@
-using ArrowFlow.Core.Data;
-using ArrowFlow.Core.Entities;
-using ArrowFlow.Core.Game;
-using ArrowFlow.Core.Net;
-using ArrowFlow.Core.Sim;
-using ArrowFlow.Core.UI;
 using ArrowFlow.Gameplay;
-using ArrowFlow.Gameplay.Mechanics;
-using ArrowFlow.Gameplay.Playback;
-using ArrowFlow.Presentation;
 using ArrowFlow.UI;
-using ArrowFlow.UI.Accessibility;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;

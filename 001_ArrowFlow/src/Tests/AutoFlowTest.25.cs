@@ -91,7 +91,7 @@ public partial class AutoFlowTest : Node
             routes.Add(new ArrowPath(4 + i, new[] { new GridPos(7, leftRows[i]), new GridPos(6, leftRows[i]) }));
         // A negative id keeps this board apart from numbered levels. The cap check below counts
         // -21 as an unnumbered board, with a cap of 2.
-        var threeAtOnce = new Level(-21, 0, 8, 8, GameMode.Normal, routes.ToArray());
+        var threeAtOnce = new Level(-21, 0, 8, 8, GameMode.Casual, routes.ToArray());
         gm.StartLevel(threeAtOnce);
         ls.RefreshGrid();
         // Waiting one frame lets the loaded board settle before the count is read.
@@ -181,7 +181,7 @@ public partial class AutoFlowTest : Node
         var twoFreedRoutes = new List<ArrowPath> { gate, upA, upB };
         for (int i = 1; i <= 7; i++)
             twoFreedRoutes.Add(new ArrowPath(2 + i, new[] { new GridPos(7, i), new GridPos(6, i) }));
-        var twoFreedBoard = new Level(-22, 0, 8, 8, GameMode.Normal, twoFreedRoutes.ToArray());
+        var twoFreedBoard = new Level(-22, 0, 8, 8, GameMode.Casual, twoFreedRoutes.ToArray());
         Check(!Call4(4) && Call4(5), "eagle eye: on a small board a tap freeing two fires after five clears, not after four (real taps)");
 
         // The bar: the freed count needed grows with the board, five plain clears come first, and a needle

@@ -224,7 +224,7 @@ public partial class AutoFlowTest : Node
         }
 
         // A Softcore Daily leaves on the second press with no confirm.
-        gmL.StartDailyChallenge(RunMode.Casual);
+        gmL.StartDailyChallenge(RunMode.Softcore);
         ls.RefreshGrid();
         InfoToast.ResetForTest();
         bool dailyLeft = false;

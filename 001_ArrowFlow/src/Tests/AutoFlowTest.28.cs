@@ -56,7 +56,7 @@ namespace ArrowFlow.Tests
 
             // The run's hearts ride the RunSetup from the start.
             var state = new GameState(
-                new Level(-4, 0, 5, 5, GameMode.Daily, paths),
+                new Level(-4, 0, 5, 5, GameMode.Casual, paths),
                 new RunSetup(RunMode.Softcore, 3, 3));
 
             // Arrow 1 starts at (4,4) and runs along row 4 with nothing ahead, so it clears. The
@@ -67,7 +67,7 @@ namespace ArrowFlow.Tests
 
             // (2,2) is the head of the route arrow, whose way along row 2 is blocked. The run
             // started with 3 droplets and one blocked tap leaves 2.
-            Check(TapAt(state, 2, 2) == TapResult.Blocked && state.Droplets == 2,
+            Check(TapAt(state, 2, 2) == TapResult.DropletLost && state.Droplets == 2,
                 "in-run: a blocked tap costs one ephemeral droplet");
             state.RefillToCap();
             Check(state.Droplets == 3, "in-run: RefillToCap tops the run pool back to cap");
@@ -437,5 +437,8 @@ namespace ArrowFlow.Tests
             // Leaves the manager in a plain Softcore casual run for whatever runs next.
             gm.StartCasual(1, RunMode.Softcore);
         }
+
+        /// <summary>Taps the arrow whose head is on cell (<paramref name="x"/>, <paramref name="y"/>).</summary>
+        private static TapResult TapAt(GameState state, int x, int y) => state.Tap(state.Grid.GetAt(x, y).Id);
     }
 }

@@ -27,7 +27,7 @@ public partial class AutoFlowTest : Node
         // Force Casual first so the switch to Hardcore below is a real change and has to raise
         // RunModeChanged.
         var liveSettings = UserSettings.Instance;
-        liveSettings.SetRunMode(RunMode.Casual);
+        liveSettings.SetRunMode(RunMode.Softcore);
 
         // Zero the counter before subscribing so the two counts below measure only this step's
         // switches.
@@ -56,26 +56,26 @@ public partial class AutoFlowTest : Node
         // Offline toggle: Hardcore → Casual works (persists, never changes the run already
         // in progress), but Casual → Hardcore is refused — no server, no authoritative bank.
         Check(
-            SettingsContent.ToggleHardcore() && (byte)liveSettings.SelectedRunMode == (byte)RunMode.Casual
+            SettingsContent.ToggleHardcore() && (byte)liveSettings.SelectedRunMode == (byte)RunMode.Softcore
                 && manager.CurrentMode == RunMode.Hardcore,
             "hardcore toggle: switching off works offline and never changes the run in progress");
         // The first toggle left the setting on Casual, so this call tries the Casual → Hardcore
         // direction and must return false.
         Check(
-            !SettingsContent.ToggleHardcore() && liveSettings.SelectedRunMode == RunMode.Casual,
+            !SettingsContent.ToggleHardcore() && liveSettings.SelectedRunMode == RunMode.Softcore,
             "hardcore toggle: disabled offline — turning Hardcore on is refused");
         // The two-argument overload is checked for its off, on and offline captions, so a wording
         // change breaks this check.
         Check(
-            SettingsContent.DifficultyCaption(RunMode.Casual, true) == "Hardcore needs a connection"
-                && SettingsContent.DifficultyCaption(RunMode.Casual, false) == "Softcore — relaxed, plays offline"
+            SettingsContent.DifficultyCaption(RunMode.Softcore, true) == "Hardcore needs a connection"
+                && SettingsContent.DifficultyCaption(RunMode.Softcore, false) == "Softcore — relaxed, plays offline"
                 && SettingsContent.DifficultyCaption(RunMode.Hardcore, false).StartsWith("Hardcore — climb the league"),
             "hardcore toggle: captions for off, on (competitive) and offline");
 
         // Unsubscribe the probe so later switches do not add to its counter. The step then leaves
         // the live profile on Casual.
         liveSettings.RunModeChanged -= probe.OnRunModeChanged;
-        liveSettings.SetRunMode(RunMode.Casual);
+        liveSettings.SetRunMode(RunMode.Softcore);
     }
 
     /// <summary>
@@ -181,7 +181,7 @@ public partial class AutoFlowTest : Node
 
         // A 3-path level on a 5x5 grid.
         ArrowPath BankPath(int id, params GridPos[] cells) => new(id, cells);
-        var bankLevel = new Level(-2, 0, 5, 5, GameMode.Countdown, new[]
+        var bankLevel = new Level(-2, 0, 5, 5, GameMode.Casual, new[]
         {
             BankPath(0, new GridPos(2, 2), new GridPos(3, 2), new GridPos(4, 2)),
             BankPath(1, new GridPos(4, 4), new GridPos(3, 4), new GridPos(2, 4), new GridPos(1, 4)),
@@ -190,14 +190,14 @@ public partial class AutoFlowTest : Node
 
         // Casual: a Softcore run gets a fixed 3-droplet pool, and its mistakes never
         // touch the bank (Feature_droplets_bank.md §7, Feature_hardcode_autosync.md §2.2/§4.3).
-        manager.StartLevel(bankLevel, RunMode.Casual);
+        manager.StartLevel(bankLevel, RunMode.Softcore);
         var casualState = manager.CurrentState!;
         Check(casualState.Droplets == 3 && casualState.DropletCap == 3, "bank: Softcore starts the fixed 3-droplet ephemeral pool");
         // This baseline is also used after the Hardcore death below. Neither mode may move the
         // bank.
         var heartsBefore = progress.BankDroplets;
         // Cell (2,2) is the head of path 0, which these checks treat as a mistake tap.
-        Check(TapAt(casualState, 2, 2) == TapResult.Tentative, "bank: an unshielded Softcore mistake costs its pool");
+        Check(TapAt(casualState, 2, 2) == TapResult.DropletLost, "bank: an unshielded Softcore mistake costs its pool");
         Check(casualState.Droplets == 2, "bank: ...exactly one droplet from the pool");
         Check(progress.BankDroplets == heartsBefore, "bank: Softcore mistakes never touch the persistent bank");
 
@@ -207,7 +207,7 @@ public partial class AutoFlowTest : Node
         var hardcoreState = manager.CurrentState!;
         // The Hardcore start used 1 as its extra argument, and the bank is read after the start.
         Check(manager.CanStartHardcore && progress.BankDroplets > 0, "bank: Hardcore startable with hearts in the bank");
-        Check(TapAt(hardcoreState, 2, 2) == TapResult.Failed, "bank: an unshielded Hardcore mistake still ends the run");
+        Check(TapAt(hardcoreState, 2, 2) == TapResult.GameOver, "bank: an unshielded Hardcore mistake still ends the run");
         Check(progress.BankDroplets == heartsBefore, "bank: a Hardcore death leaves the cached bank to the server");
         // Syncing an empty bank must make CanStartHardcore return false.
         progress.ApplyWallet(0, 0, 0, 1_200_000L, DateTime.UtcNow);
@@ -267,7 +267,7 @@ public partial class AutoFlowTest : Node
 
         // The 6-path level from the rehearsal test case.
         static ArrowPath HeartsPath(int id, params GridPos[] cells) => new(id, cells);
-        var heartsLevel = new Level(-5, 0, 5, 5, GameMode.Countdown, new[]
+        var heartsLevel = new Level(-5, 0, 5, 5, GameMode.Casual, new[]
         {
             HeartsPath(0, new GridPos(2, 2), new GridPos(3, 2), new GridPos(4, 2)),
             HeartsPath(1, new GridPos(4, 4), new GridPos(3, 4), new GridPos(2, 4), new GridPos(1, 4)),
@@ -281,7 +281,7 @@ public partial class AutoFlowTest : Node
         var fullState = new GameState(heartsLevel, new RunSetup(RunMode.Hardcore, 1, 3));
         Check(fullState.Droplets == 1 && fullState.DropletCap == 3, "hearts: Hardcore starts with one heart, stacking to three");
         // Cell (4,4) clears path 1. LastMove here is what starts the clock.
-        Check(TapAt(fullState, 4, 4) == TapResult.LastMove, "hearts: setup clear starts the clock");
+        Check(TapAt(fullState, 4, 4) == TapResult.Cleared, "hearts: setup clear starts the clock");
         fullState.Tick(20.1);
         // Together the two ticks come to about 620 s of idling. The heart count must still be 1.
         fullState.Tick(600.0);
@@ -289,14 +289,14 @@ public partial class AutoFlowTest : Node
         // AddDroplet returns false once the cap is reached, so this loop always ends at the cap.
         while (fullState.AddDroplet()) { }
         Check(fullState.Droplets == 3, "hearts: in-run buys stack to the cap and stop");
-        Check(TapAt(fullState, 2, 2) == TapResult.Tentative && fullState.Droplets == 2 && !fullState.IsFailed,
+        Check(TapAt(fullState, 2, 2) == TapResult.DropletLost && fullState.Droplets == 2 && !fullState.IsFailed,
             "hearts: a stacked mistake costs one heart, run survives");
         // A single frame tick after a loss shows the lost heart does not regrow toward the cap.
         fullState.Tick(0.016);
         Check(fullState.Droplets == 2, "hearts: no rubber-band refill after losing one at the cap");
         Check(progress.BankDroplets == heartsBefore, "hearts: non-fatal mistakes never touch the bank");
         // Cell (2,0) is the head of path 3. From 2 hearts, this mistake leaves 1.
-        Check(TapAt(fullState, 2, 0) == TapResult.Tentative && fullState.Droplets == 1,
+        Check(TapAt(fullState, 2, 0) == TapResult.DropletLost && fullState.Droplets == 1,
             "hearts: the second stacked mistake costs another heart");
         // The refill on-board buy: +1 heart below the cap, refused at the cap.
         Check(fullState.AddDroplet() && fullState.Droplets == 2, "hearts: a refill buy stacks +1 below the cap");
@@ -322,7 +322,7 @@ public partial class AutoFlowTest : Node
     private void CheckOutOfHeartsModal()
     {
         // Softcore variant: free Restart.
-        var casualScene = new OutOfHeartsModal { Mode = RunMode.Casual };
+        var casualScene = new OutOfHeartsModal { Mode = RunMode.Softcore };
         AddChild(casualScene);
         var casualSoftcoreRestartFired = false;
         casualScene.RestartPressed += () => casualSoftcoreRestartFired = true;
@@ -365,7 +365,7 @@ public partial class AutoFlowTest : Node
         Check(LevelScene.OffersBankRefill(RunMode.Hardcore, false, 0)
                 && !LevelScene.OffersBankRefill(RunMode.Hardcore, true, 0)
                 && !LevelScene.OffersBankRefill(RunMode.Hardcore, false, 1)
-                && !LevelScene.OffersBankRefill(RunMode.Casual, false, 0),
+                && !LevelScene.OffersBankRefill(RunMode.Softcore, false, 0),
             "modal: an empty bank offers Refill after a Hardcore level, plain Restart after a legacy Hardcore Daily");
         var offerModal = new OutOfHeartsModal { HardcoreBankEmpty = true, Mode = RunMode.Hardcore };
         AddChild(offerModal);

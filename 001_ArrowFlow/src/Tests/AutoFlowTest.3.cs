@@ -395,4 +395,8 @@ public partial class AutoFlowTest : Node
 		long3.TryAdd(Route(2, (5, 2), (4, 2), (3, 2), (2, 2), (1, 2)));
 		Check(BoardCursor.Nearest(long3, 1, Direction.Down) == 2, "cursor: a long arrow below is reachable from above its far end");
 	}
+
+	/// <summary>True when the action has an event of type T that matches.</summary>
+	private static bool Has<T>(string action, Func<T, bool> match) where T : InputEvent =>
+		InputMap.ActionGetEvents(action).OfType<T>().Any(match);
 }

@@ -22,7 +22,7 @@ public partial class AutoFlowTest : Node
         // Build a long-enough track that it actually scrolls, so the drag case is
         // distinguishable from a stationary tap.
         for (int id = 1; id <= 79; id++)
-            progress.ReportCompletion(id, stars: 3, mode: RunMode.Casual);
+            progress.ReportCompletion(id, stars: 3, mode: RunMode.Softcore);
 
         // Ids 1..79 are completed, which makes 80 the current node and 81 the first locked one;
         // the checks below depend on that split.
@@ -198,7 +198,7 @@ public partial class AutoFlowTest : Node
         var l = new ArrowPath(2, new[] { new GridPos(0, 2), new GridPos(0, 1), new GridPos(0, 0) });
         // Id -1 sets this synthetic board apart from campaign ids, so a restart can be checked as
         // keeping the same level.
-        var level = new Level(-1, 0, 5, 5, GameMode.Softcore, new[] { tapL, c, l });
+        var level = new Level(-1, 0, 5, 5, GameMode.Casual, new[] { tapL, c, l });
         // Route through StartLevel (the GM's single init path) and the level's own
         // Restart button rather than maintaining a parallel init/restart helper.
         var restartBtn = levelScene.GetNode<Button>("UI/TopBar/LeftIcon1");

@@ -479,7 +479,7 @@ public partial class AutoFlowTest : Node
     /// </summary>
     void CheckMisclickTolerance()
     {
-        var lvl = new Level(-24, 0, 6, 6, GameMode.Classic, new[]
+        var lvl = new Level(-24, 0, 6, 6, GameMode.Casual, new[]
         {
             // a single two-cell route at (3,3)-(3,4)
             new ArrowPath(0, new List<GridPos> { new(3, 3), new(3, 4) }),
@@ -519,7 +519,7 @@ public partial class AutoFlowTest : Node
         // A press held past the old 0.35s hold threshold but under the new 0.5s one
         // must still count as a tap.
         bool tapped = false;
-        void OnTapped(long _) => tapped = true;
+        void OnTapped(int _) => tapped = true;
         grid.ArrowTapped += OnTapped;
         var hitForHold = TapAtCell(3, 3);
         grid.BeginPressForTest(hitForHold);

@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using Godot;
 using ArrowFlow.Core;
-using ArrowFlow.DebugTools;
 using ArrowFlow.Gameplay;
 using ArrowFlow.UI;
 using Console = System.Console;
@@ -207,7 +206,7 @@ public partial class AutoFlowTest : Node
 		}
 
 		// On an 8x8 board every cell used here is within 0 to 7.
-		return new Level(levelId, 0, 8, 8, GameMode.TapArrows, arrows.ToArray());
+		return new Level(levelId, 0, 8, 8, GameMode.Casual, arrows.ToArray());
 	}
 
 	// The level-complete card dismisses a showing unlock toast; hiding the

@@ -186,9 +186,9 @@ namespace ArrowFlow.Tests
         private void CheckWinCardServerValues()
         {
             // A single arrow along row 4: tapping (4,4) clears it.
-            var level = new Level(5, 0, 5, 5, GameMode.Color,
+            var level = new Level(5, 0, 5, 5, GameMode.Casual,
                 new[] { new ArrowPath(0, new[] { new GridPos(4, 4), new GridPos(3, 4), new GridPos(2, 4), new GridPos(1, 4) }) });
-            var state = new GameState(level, new RunSetup(RunMode.Casual, 3, 3));
+            var state = new GameState(level, new RunSetup(RunMode.Softcore, 3, 3));
             // Tapping the head cell at (4,4) clears the only arrow, so the state is a win with no
             // mistakes and 3 local stars.
             TapAt(state, 4, 4);

@@ -256,7 +256,7 @@ public partial class AutoFlowTest : Node
 	async Task CheckCursorWinCardKeys()
 	{
 		var panel = new CompletePanel();
-		var state = new GameState(AuthoredLevels.GetLevel(1), new RunSetup(RunMode.Casual, 5, 5));
+		var state = new GameState(AuthoredLevels.GetLevel(1), new RunSetup(RunMode.Softcore, 5, 5));
 		panel.Configure(state, false, 0, CompletePanel.SyncState.Local, null);
 		int next = 0, menu = 0;
 		panel.NextPressed += () => next++;
@@ -375,7 +375,7 @@ public partial class AutoFlowTest : Node
 		Check(ArenaRoundResultPanel.FlagTexture(null) == null && ArenaRoundResultPanel.FlagTexture("") == null,
 			"arena flags: no country draws nothing");
 		Check(Godot.FileAccess.FileExists("res://assets/flags/LICENSE.txt"), "arena flags: the flag-icons MIT license ships with the flags");
-		Check(MenuScreen.StaticCreditsBbCode.Contains("flag-icons") && MenuScreen.StaticCreditsBbCode.Contains("Lipiridis"),
+		Check(CreditsScreen.BodyText.Contains("flag-icons") && CreditsScreen.BodyText.Contains("Lipiridis"),
 			"arena flags: Credits names flag-icons and its author");
 	}
 
@@ -387,5 +387,26 @@ public partial class AutoFlowTest : Node
 		match.ApplyServerState(ArenaDuels.ParseDuel(json));
 		match.SetRoundInProgress(0);
 		return match;
+	}
+
+	/// <summary>
+	/// A held-stick frame that leaves 0.175 s of the repeat delay still to run, so the 0.176 s frame
+	/// after it is the one that crosses the delay.
+	/// </summary>
+	private static double JustShortOfRepeatDelay() => BoardCursor.RepeatDelaySec - 0.175;
+
+	/// <summary>A blocked arrow and a movable arrow on the current board.</summary>
+	private static (int Blocked, int Free) Pair()
+	{
+		var grid = GameManager.Instance.CurrentState.Grid;
+		var movable = grid.MovableIds();
+		return (grid.Arrows.Keys.First(id => !movable.Contains(id)), movable.First());
+	}
+
+	/// <summary>What a tap or a fire changes on the current run: moves, mistakes, hearts and arrows left.</summary>
+	private static (int Moves, int Mistakes, int Droplets, int Arrows) Snap()
+	{
+		var state = GameManager.Instance.CurrentState;
+		return (state.Moves, state.Mistakes, state.Droplets, state.Grid.Arrows.Count);
 	}
 }

@@ -42,7 +42,7 @@ public partial class AutoFlowTest
 				for (int level = 1; level <= 5; level++)
 				{
 					var fx = new ExitTrailFx(effect.Trail, 11u, 64f, effect.Trail.FadeSec,
-						reduced: false, boardW: 400f, strengthNotch: level);
+						reducedMotion: false, emitSpanPx: 400f, strengthNotch: level);
 					Check(fx.LifeSec <= maxLifeByNotch[level - 1] + 0.001f,
 						$"exit trails: {id} at notch {level} lives at most "
 						+ $"{maxLifeByNotch[level - 1]} s ({fx.LifeSec:0.000})");
@@ -55,7 +55,7 @@ public partial class AutoFlowTest
 		List<string> shapesPerTrail = styles.Select(style =>
 		{
 			var fx = new ExitTrailFx(style, 11u, 64f, style.FadeSec,
-				reduced: false, boardW: 400f, strengthNotch: 1);
+				reducedMotion: false, emitSpanPx: 400f, strengthNotch: 1);
 			var shapes = new SortedSet<ExitTrailFx.Shape>();
 			fx.Splash(0f, 0f, -1f, 0f);
 			for (int step = 0; step < 40; step++)
@@ -407,7 +407,7 @@ public partial class AutoFlowTest
 	{
 		ArrowVisual visual = TrailPiece(effect);
 		AddChild(visual);
-		visual.BeginExit(haptic: false);
+		visual.BeginExit(clearWave: false);
 		sawTrail = false;
 		int frames = 0;
 		int peakLive = 0;

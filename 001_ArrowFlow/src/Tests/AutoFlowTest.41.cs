@@ -63,7 +63,7 @@ public partial class AutoFlowTest
         Cosmetics.Instance.EquipEffect(droplet.Id);
         ArrowVisual visual = TrailPiece(null);
         AddChild(visual);
-        visual.BeginExit(victory: false);
+        visual.BeginExit(clearWave: false);
         for (int i = 0; i < 20; i++)
             visual.Step(1f / 60f);
         Check(Cosmetics.Instance.EquippedEffectId == droplet.Id
@@ -123,7 +123,7 @@ public partial class AutoFlowTest
             // The calm one does not drift.
             ArrowVisual visual = TrailPiece(effect);
             AddChild(visual);
-            visual.BeginExit(victory: false);
+            visual.BeginExit(clearWave: false);
             for (int i = 0; i < 20; i++)
                 visual.Step(1f / 60f);
             ExitTrailFx fx = visual.TrailFxForTest!;
@@ -177,7 +177,7 @@ public partial class AutoFlowTest
             // Freeing mid-shed hands its slots back.
             ArrowVisual atFree = TrailPiece(effect);
             AddChild(atFree);
-            atFree.BeginExit(victory: false);
+            atFree.BeginExit(clearWave: false);
             for (int i = 0; i < 15; i++)
                 atFree.Step(1f / 60f);
             // The live count is read just before Free, so the check shows the freed piece really
@@ -204,7 +204,7 @@ public partial class AutoFlowTest
             {
                 ExitTrailStyle style = ArrowEffect.Find(id).Trail!;
                 ExitTrailFx fx = new ExitTrailFx(
-                    style, 7u, cellSize: 64f, style.FadeSec, false, 400f, notch);
+                    style, 7u, cellPx: 64f, style.FadeSec, false, 400f, notch);
 
                 // One warm-up step lets first-use allocations happen outside the measured window.
                 FrameWalk(fx, 0f, 0);  // warm

@@ -6,8 +6,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using ArrowFlow.Core;
 using ArrowFlow.UI;
-using Status = ArrowFlow.Core.StatusData.Status;
-using RunResult = ArrowFlow.Core.GameData.RunResult;
 using ArrowFlow.Gameplay;
 
 namespace ArrowFlow.Tests;

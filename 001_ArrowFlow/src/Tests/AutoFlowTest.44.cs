@@ -334,7 +334,7 @@ namespace ArrowFlow.Tests
 		// on a board, compared point for point against the Classic map.
 		var dropPath = new ArrowPath(0, new[] { new GridPos(3, 3), new GridPos(3, 4) });
 		var rimPath = new ArrowPath(1, new[] { new GridPos(1, 1), new GridPos(2, 1), new GridPos(2, 2) });
-		var level = new Level(-25, 0, 6, 6, GameMode.Standard, new[] { dropPath, rimPath });
+		var level = new Level(-25, 0, 6, 6, GameMode.Casual, new[] { dropPath, rimPath });
 		var node = new GridNode { CellSize = 64 };
 		AddChild(node);
 		// Each form needs owning before it can be worn.

@@ -187,7 +187,7 @@ public partial class AutoFlowTest : Node
                     var plain = new ArrowVisual(new ArrowPath(dir, cells), 64f, Vector2.Zero, 6, 3, palette: palette);
                     routes &= plain.CurrentColor == palette.ColorFor(dir, isDark);
                     var ladder = new ArrowVisual(new ArrowPath(dir, cells), 64f, Vector2.Zero, 6, 3,
-                        isGuidance: true, palette: palette);
+                        ladder: true, palette: palette);
                     ladders &= ladder.CurrentColor == LadderStyle.Gold;
                     // The plain piece is reused after its route color is read; marking it locked
                     // must replace the palette tone with the theme's locked red.

@@ -328,11 +328,11 @@ namespace ArrowFlow.Tests
                 "frames: None is always allowed and changes nothing when already none");
 
             // Clearing level 49 leaves the player one short of the level 50 threshold.
-            Progress.Instance.ReportCompletion(49, 3, RunMode.Regular);
+            Progress.Instance.ReportCompletion(49, 3, RunMode.Softcore);
             Check(!AvatarFrames.IsUnlocked(AvatarFrames.ArrowOrbit)
                 && !settings.SetFrame(AvatarFrames.ArrowOrbit),
                 "frames: level 49 cleared is one short of Arrow Orbit");
-            Progress.Instance.ReportCompletion(50, 3, RunMode.Regular);
+            Progress.Instance.ReportCompletion(50, 3, RunMode.Softcore);
             Check(AvatarFrames.IsUnlocked(AvatarFrames.ArrowOrbit)
                 && settings.SetFrame(AvatarFrames.ArrowOrbit) && settings.FrameId == AvatarFrames.ArrowOrbit
                 && AvatarFrames.Equipped == AvatarFrames.ArrowOrbit && settings.AvatarSyncPending,
@@ -348,7 +348,7 @@ namespace ArrowFlow.Tests
             Check(settings.FrameId == AvatarFrames.ArrowOrbit && AvatarFrames.Equipped == AvatarFrames.None,
                 "frames: a saved frame the player no longer has unlocked reloads as stored but is not worn");
             // Clearing level 50 again brings Arrow Orbit back with no new SetFrame call.
-            Progress.Instance.ReportCompletion(50, 3, RunMode.Regular);
+            Progress.Instance.ReportCompletion(50, 3, RunMode.Softcore);
             Check(AvatarFrames.Equipped == AvatarFrames.ArrowOrbit,
                 "frames: it is worn again the moment it is unlocked again");
 
@@ -399,7 +399,7 @@ namespace ArrowFlow.Tests
         {
             // Level 50 is cleared first so that Arrow Orbit can be equipped after the settings
             // reset.
-            Progress.Instance.ReportCompletion(50, 3, RunMode.Regular);
+            Progress.Instance.ReportCompletion(50, 3, RunMode.Softcore);
             settings.ApplySerializedForTest("{}");
             settings.SetAvatar(5);
             settings.SetFrame(AvatarFrames.ArrowOrbit);

@@ -16,7 +16,7 @@ namespace ArrowFlow.Tests
             Progress.Instance.ResetProgress();
             // Clears level 0x22 (34) only, which the locked caption for frame 1 reports as "you're
             // at 34".
-            Progress.Instance.ReportCompletion(0x22, 3, RunMode.Normal);
+            Progress.Instance.ReportCompletion(0x22, 3, RunMode.Softcore);
             // An empty owned list means no paid frame starts unlocked, so frame 3 is locked for
             // the caption checks.
             Cosmetics.Instance.ApplyServerOwned(new ServerOwnedItem[0]);
@@ -110,7 +110,7 @@ namespace ArrowFlow.Tests
             await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
 
             // ---- Arrow Orbit is unlocked now: tapping it is the choice, shown in the top card ----
-            Progress.Instance.ReportCompletion(0x32, 3, RunMode.Normal);   // clear level 50
+            Progress.Instance.ReportCompletion(0x32, 3, RunMode.Softcore);   // clear level 50
             // A new screen is built because unlock state is read when the screen opens; the closed
             // one would show stale data.
             screen = new EditProfileScreen();
@@ -186,7 +186,7 @@ namespace ArrowFlow.Tests
                   "frame toast: nothing unlocked, nothing announced, no dot");
 
             // ---- clearing level 50 announces Arrow Orbit, once, and lights the dot ----
-            Progress.Instance.ReportCompletion(0x32, 3, RunMode.Normal);
+            Progress.Instance.ReportCompletion(0x32, 3, RunMode.Softcore);
             AvatarFrames.AnnounceNewlyUnlocked();
             Check(InfoToast.UnlockShowing && InfoToast.CurrentText == "New frame unlocked: Arrow Orbit" && settings.FrameDotPending,
                   "frame toast: clearing level 50 shows \"New frame unlocked: Arrow Orbit\" and lights the dot (\"" + InfoToast.CurrentText + "\")");

@@ -51,7 +51,7 @@ namespace ArrowFlow.Tests
                     "arena ghost: the waiting card switches to \"Duel lost\" with no Next Round, and stops polling (got \"" + card.TitleForTest + "\")");
                 card.QueueFree();
                 ArenaMatch decided2 = GhostMatch(GhostActiveJson);
-                game.StartCasual(1, RunMode.Arcade);
+                game.StartCasual(1, RunMode.Softcore);
                 RunRecord setupRun = game.CurrentRun;
                 ArenaRoundResultPanel overlay = ls.ShowArenaOverlayForTest();
                 overlay.ConfigureProgress(decided2);
@@ -74,7 +74,7 @@ namespace ArrowFlow.Tests
                 })
                 {
                     decided2 = GhostMatch(GhostActiveJson);
-                    game.StartCasual(1, RunMode.Arcade);
+                    game.StartCasual(1, RunMode.Softcore);
                     setupRun = game.CurrentRun;
                     overlay = ls.ShowArenaOverlayForTest();
                     overlay.ConfigureProgress(decided2);
@@ -100,7 +100,7 @@ namespace ArrowFlow.Tests
                 };
                 // A refused submit reloads the duel; since the reload says the duel is decided,
                 // the duel result replaces any error toast.
-                ls.RejectArenaRunForTest(new RunRecord(1, RunMode.Arcade, false));
+                ls.RejectArenaRunForTest(new RunRecord(1, RunMode.Softcore, false));
                 Check(overlay.TitleForTest == "Duel lost" && InfoToast.CurrentText == "",
                     "arena ghost: a refused submit on a decided duel shows the duel result, no error (got \"" + overlay.TitleForTest + "\", toast \"" + InfoToast.CurrentText + "\")");
                 decided2 = GhostMatch(GhostActiveJson);
@@ -110,7 +110,7 @@ namespace ArrowFlow.Tests
                     done(new NakamaResponse(NakamaFailure.None, GhostActiveJson));
                     return true;
                 };
-                ls.RejectArenaRunForTest(new RunRecord(1, RunMode.Arcade, false));
+                ls.RejectArenaRunForTest(new RunRecord(1, RunMode.Softcore, false));
                 Check(overlay.TitleForTest == "Round not counted",
                     "arena ghost: a refused submit on a live duel still offers a retry");
             }
@@ -130,7 +130,7 @@ namespace ArrowFlow.Tests
                 {
                     ArenaMatch.Cancel();
                 }
-                game.StartCasual(1, RunMode.Arcade);
+                game.StartCasual(1, RunMode.Softcore);
                 ls.QueueFree();
             }
         }

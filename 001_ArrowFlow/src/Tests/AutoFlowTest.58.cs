@@ -246,7 +246,7 @@ public partial class AutoFlowTest : Node
 		for (int warm = 0; warm < 40; warm++)
 		{
 			nav._Process(0.016);
-			nav.Notification(CanvasItem.NotificationDraw);
+			nav.Notification((int)CanvasItem.NotificationDraw);
 		}
 		// GC.GetAllocatedBytesForCurrentThread counts only this thread's allocations. _Process and
 		// the draw notification are called directly, so all of their work is counted.
@@ -254,7 +254,7 @@ public partial class AutoFlowTest : Node
 		for (int i = 0; i < 2000; i++)
 		{
 			nav._Process(0.016);
-			nav.Notification(CanvasItem.NotificationDraw); // the draw tick a busy frame iterates with
+			nav.Notification((int)CanvasItem.NotificationDraw); // the draw tick a busy frame iterates with
 		}
 		var drawn = GC.GetAllocatedBytesForCurrentThread() - before;
 		Check(drawn == 0, $"key nav perf: {2000} idle frames of the brackets allocate 0 bytes ({drawn} B)");

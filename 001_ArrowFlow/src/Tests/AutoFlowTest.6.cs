@@ -76,7 +76,7 @@ public partial class AutoFlowTest : Node
 			OnlineRuns.TokenRequestForTest = run => requested = run;
 			// The ("d-rec", 0) pair ties this level 6 run to round 0 of the duel, which is the
 			// round holding the recorded opponent_run.
-			manager.StartCasual(6, RunMode.Classic, ("d-rec", 0));
+			manager.StartCasual(6, RunMode.Softcore, ("d-rec", 0));
 			level.RefreshGrid();
 			Check(level.OpponentBar.Visible && level.OpponentBar.Fraction == 0,
 				"arena run: the opponent's progress bar shows, empty, when their run is there");
@@ -135,7 +135,7 @@ public partial class AutoFlowTest : Node
 					.Replace("\"opponent_run\"", "\"x\"")));
 				return true;
 			};
-			manager.StartCasual(6, RunMode.Classic, ("d-rec", 0));
+			manager.StartCasual(6, RunMode.Softcore, ("d-rec", 0));
 			level.RefreshGrid();
 			Check(!level.OpponentBar.Visible, "arena run: no run, no progress bar (the opponent plays live)");
 		}
@@ -147,7 +147,7 @@ public partial class AutoFlowTest : Node
 			ArenaMatch.Cancel();
 			// Restarts without the duel pair so the shared manager is no longer bound to round 0
 			// of d-rec.
-			manager.StartCasual(6, RunMode.Classic);
+			manager.StartCasual(6, RunMode.Softcore);
 			RemoveChild(level);
 			level.QueueFree();
 		}

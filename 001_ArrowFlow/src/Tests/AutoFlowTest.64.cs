@@ -20,7 +20,7 @@ public partial class AutoFlowTest
         var scene = GD.Load<PackedScene>("res://src/Gameplay/LevelScene.tscn")
             .Instantiate<LevelScene>();
         AddChild(scene);
-        gm.StartCasual(1, RunMode.Casual);
+        gm.StartCasual(1, RunMode.Softcore);
         scene.RefreshGrid();
         await ToSignal(GetTree(), "process_frame");
         var gridNode = scene.GetNode<GridNode>("GridNode");
@@ -82,7 +82,7 @@ public partial class AutoFlowTest
                 var solved = GD.Load<PackedScene>("res://src/Gameplay/LevelScene.tscn")
                     .Instantiate<LevelScene>();
                 AddChild(solved);
-                gm.StartCasual(1, RunMode.Casual);
+                gm.StartCasual(1, RunMode.Softcore);
                 solved.RefreshGrid();
                 await ToSignal(GetTree(), "process_frame");
                 solved.DevSolveRealistic();
@@ -138,7 +138,7 @@ public partial class AutoFlowTest
 
         // RestoreFlags is declared above, but league and flagsWere are only assigned much further
         // down, before the gold-arrow part. The teardown calls it only after both are set.
-        gm.StartLevel(EagleEyeBoard(-26), RunMode.Casual, null, 0);
+        gm.StartLevel(EagleEyeBoard(-26), RunMode.Softcore, null, 0);
         scene.RefreshGrid();
         scene._Process(0);
         var clean = scene.MetaText;
@@ -223,7 +223,7 @@ public partial class AutoFlowTest
 
         // The last argument is 1 here against 0 for the first board, and the check below expects
         // ShieldsRemaining to drop to 0 after the tap on slot 1.
-        gm.StartLevel(EagleEyeBoard(-27), RunMode.Casual, null, 1);
+        gm.StartLevel(EagleEyeBoard(-27), RunMode.Softcore, null, 1);
         scene.RefreshGrid();
         scene._Process(0);
         InfoToast.ResetForTest();
@@ -301,7 +301,7 @@ public partial class AutoFlowTest
         TipsQueue.ResetForTest();
         InfoToast.ResetForTest();
         MotionSettings.ReducedMotion = before;
-        gm.StartCasual(1, RunMode.Casual);
+        gm.StartCasual(1, RunMode.Softcore);
         scene.QueueFree();
     }
 

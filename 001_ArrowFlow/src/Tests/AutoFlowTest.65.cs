@@ -122,8 +122,8 @@ namespace ArrowFlow.Tests
             try
             {
                 progress.ResetProgress();
-                progress.ReportCompletion(1, 1, RunMode.Classic);
-                progress.ReportCompletion(2, 2, RunMode.Classic);
+                progress.ReportCompletion(1, 1, RunMode.Softcore);
+                progress.ReportCompletion(2, 2, RunMode.Softcore);
                 using var script = new LinkScript();
                 // The confirm flag separates the preview from the real switch: only a confirmed
                 // redeem carries levels, so the preview can be checked to leave local progress
@@ -210,7 +210,7 @@ namespace ArrowFlow.Tests
 
                 // A refused switch changes nothing on this device.
                 progress.ResetProgress();
-                progress.ReportCompletion(4, 3, RunMode.Classic);
+                progress.ReportCompletion(4, 3, RunMode.Softcore);
                 // The preview succeeds and only the confirmed call is refused, so the sheet gets
                 // all the way to Switch before failing; both presses below are needed for that.
                 script.Redeem = confirm => confirm
@@ -269,7 +269,7 @@ namespace ArrowFlow.Tests
                 progress.ResetProgress();
                 foreach (var (id, stars) in savedStars)
                 {
-                    progress.ReportCompletion(id, stars, RunMode.Classic);
+                    progress.ReportCompletion(id, stars, RunMode.Softcore);
                 }
                 Check(
                     progress.HighestClearedLevel == savedHighest && progress.BestStars.Count == savedStars.Count,

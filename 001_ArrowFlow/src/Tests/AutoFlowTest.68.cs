@@ -511,7 +511,7 @@ public partial class AutoFlowTest : Node
             // music checks. This progress is not undone afterwards.
             if (!Progress.Instance.ShopUnlocked)
             {
-                Progress.Instance.ReportCompletion(9, 3, RunMode.Single);
+                Progress.Instance.ReportCompletion(9, 3, RunMode.Softcore);
             }
             CheckMusicPlayerApi();
             CheckMusicDescribe();

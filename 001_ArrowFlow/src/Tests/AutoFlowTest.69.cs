@@ -142,7 +142,7 @@ namespace ArrowFlow.Tests
                     MusicControls.AvailableOverrideForTest = touch;
                     // A level scene reads the current run when it is built, so a run is started
                     // before the scene is made.
-                    GameManager.Instance.StartCasual(1, RunMode.AtLevel, null);
+                    GameManager.Instance.StartCasual(1, RunMode.Softcore, null);
                     var ls = GD.Load<PackedScene>("res://src/Gameplay/LevelScene.tscn").Instantiate<LevelScene>();
                     AddChild(ls);
                     await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
@@ -202,7 +202,7 @@ namespace ArrowFlow.Tests
             {
                 // Each arrow is two cells long and they sit in rows 1, 3 and 5; a touch on one of
                 // them is counted as a move.
-                gm.StartLevel(new Level(-31, 0, 6, 7, GameMode.Normal, boardArrows), RunMode.AtLevel);
+                gm.StartLevel(new Level(-31, 0, 6, 7, GameMode.Casual, boardArrows), RunMode.Softcore);
                 ls.RefreshGrid();
                 await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
                 var grid = ls.GetNode<GridNode>("GridNode");

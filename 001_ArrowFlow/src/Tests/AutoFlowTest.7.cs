@@ -143,7 +143,7 @@ public partial class AutoFlowTest : Node
             OnlineRuns.TokenRequestForTest = run => minted = run;
 
             ArenaMatch.Begin("d-race", "0007", 3, true, null).SetRoundInProgress(1);
-            manager.StartCasual(6, RunMode.Solve, ("d-race", 1));
+            manager.StartCasual(6, RunMode.Softcore, ("d-race", 1));
             scene.RefreshGrid();
             RunRecord run = manager.CurrentRun!;
 
@@ -175,7 +175,7 @@ public partial class AutoFlowTest : Node
 
             // The limit in play: round 2's 8 s.
             ArenaMatch.Begin("d-race", "0007", 3, true, null).SetRoundInProgress(1);
-            manager.StartCasual(6, RunMode.Solve, ("d-race", 1));
+            manager.StartCasual(6, RunMode.Softcore, ("d-race", 1));
             scene.RefreshGrid();
             run = manager.CurrentRun!;
             // 3.05 s covers the countdown before Go, which is when the token is requested.

@@ -361,11 +361,11 @@ public partial class AutoFlowTest
         using (var imp = FileAccess.Open("res://assets/ui/crown-3d.png.import", FileAccess.ModeFlags.Read))
             Check(imp != null && imp.GetAsText().Contains("mipmaps/generate=true"),
                 "day 7: the crown imports with mipmaps");
-        Check(WinZenModal.Text.Contains("Fluent Emoji") && WinZenModal.Text.Contains("MIT"),
+        Check(CreditsScreen.BodyText.Contains("Fluent Emoji") && CreditsScreen.BodyText.Contains("MIT"),
             "day 7: Credits names the Fluent crown and its MIT license");
         // The alternate chess sets are named in the Credits text, and their
         // license texts ship.
-        Check(WinZenModal.Text.Contains("Font Awesome") && WinZenModal.Text.Contains("Cburnett")
+        Check(CreditsScreen.BodyText.Contains("Font Awesome") && CreditsScreen.BodyText.Contains("Cburnett")
             && FileAccess.FileExists("res://assets/licenses/font-awesome-free-CC-BY-4.0.txt")
             && FileAccess.FileExists("res://assets/licenses/cburnett-chess-pieces-BSD.txt"),
             "pieces: Credits names the alternate chess sets and their license texts ship");

@@ -6,10 +6,8 @@ using System.Threading.Tasks;
 using ArrowFlow.Billing;
 using ArrowFlow.Core;
 using ArrowFlow.Gameplay;
-using ArrowFlow.Rules;
 using ArrowFlow.UI;
 using Godot;
-using ArrowFlow.Tutorial;
 
 namespace ArrowFlow.Tests;
 

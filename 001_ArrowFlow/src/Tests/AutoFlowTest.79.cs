@@ -272,8 +272,8 @@ public partial class AutoFlowTest
 
             // ---- 4. The break: 0.45 s, link-free, reduced-safe ------
             // A hard ceiling on the break's length.
-            Check(HeartsBar.ShieldBreakSeconds <= 0.45f + 1e-6f,
-                $"shield crest break: lasts at most 0.45 s ({HeartsBar.ShieldBreakSeconds} s)");
+            Check(HeartsBar.AbsorbDurationSec <= 0.45f + 1e-6f,
+                $"shield crest break: lasts at most 0.45 s ({HeartsBar.AbsorbDurationSec} s)");
 
             // The phase's own geometry, before it ever plays: from the
             // heart at rest, up and away, fading out.
@@ -537,14 +537,14 @@ public partial class AutoFlowTest
         var packs = tickets["ticket_packs"].AsGodotDictionary();
         Check(packs.Count == ArenaTickets.Packs.Length
               && ArenaTickets.Packs.All(p =>
-                  (int)packs[p.Count.ToString()] == p.Coins),
+                  (int)packs[p.Tickets.ToString()] == p.Coins),
             "shop mirrors: the ticket packs match the server fixture");
         Check(ArenaTickets.Packs.SequenceEqual(new[]
                   { (5, 90), (12, 200) })
               && ArenaTickets.SavingPercent(5, 90) == 10
               && ArenaTickets.SavingPercent(12, 200) == 17
               && ArenaTickets.Packs.All(p =>
-                  p.Coins < ArenaTickets.TotalCoins(p.Count)),
+                  p.Coins < ArenaTickets.TotalCoins(p.Tickets)),
             "ticket packs: 1 for 20, 5 for 90 (−10%), 12 for 200 (−17%); a pack is never worse than singles");
 
         var grid = root["shop_grid"].AsGodotDictionary();

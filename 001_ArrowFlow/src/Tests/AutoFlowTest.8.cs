@@ -24,8 +24,8 @@ public partial class AutoFlowTest
         {
             // The player has not submitted, so the card shows the round-in-progress state whose
             // names and duel line are measured below.
-            var match = CardMatch(youSubmitted: false, opponent: opponent);
-            var panel = await CardPanel(host, match, opponentAway: false);
+            var match = CardMatch(recorded: false, opponent: opponent);
+            var panel = await CardPanel(host, match, recorded: false);
 
             foreach (var notch in new[] { 2, 3, 5 })
             {
@@ -73,7 +73,7 @@ public partial class AutoFlowTest
         foreach (var reduced in new[] { false, true })
         {
             MotionSettings.ReducedMotion = reduced;
-            var panel = await CardPanel(host, CardMatch(youSubmitted: false, opponent: CardLong), opponentAway: false);
+            var panel = await CardPanel(host, CardMatch(recorded: false, opponent: CardLong), recorded: false);
             var started = 0;
             panel.NextRoundPressed += () => started++;
 
@@ -97,14 +97,14 @@ public partial class AutoFlowTest
         // remaining seconds.
         MotionSettings.ReducedMotion = true;
         var skipped = 0;
-        var skip = await CardPanel(host, CardMatch(youSubmitted: false, opponent: CardLong), opponentAway: false);
+        var skip = await CardPanel(host, CardMatch(recorded: false, opponent: CardLong), recorded: false);
         skip.NextRoundPressed += () => skipped++;
         skip.OnReady();
         Check(skipped == 1, "round card (e): Ready starts the next round at once");
         skip.QueueFree();
 
         // Holding the mic keeps the countdown waiting, and letting go lets it finish.
-        var holdPanel = await CardPanel(host, CardMatch(youSubmitted: false, opponent: CardLong), opponentAway: false);
+        var holdPanel = await CardPanel(host, CardMatch(recorded: false, opponent: CardLong), recorded: false);
         var held = 0;
         holdPanel.NextRoundPressed += () => held++;
         var strip = holdPanel.VoiceStripForTest;
@@ -132,7 +132,7 @@ public partial class AutoFlowTest
         // Hidden, the countdown waits; shown again and polled, it runs on without
         // allocating.
         holdPanel.QueueFree();
-        var hidden = await CardPanel(host, CardMatch(youSubmitted: false, opponent: CardLong), opponentAway: false);
+        var hidden = await CardPanel(host, CardMatch(recorded: false, opponent: CardLong), recorded: false);
         var hiddenStarts = 0;
         hidden.NextRoundPressed += () => hiddenStarts++;
         hidden.Visible = false;

@@ -371,7 +371,7 @@ namespace ArrowFlow.Tests
                 await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
             }
             var row = drawer.TapSounds;
-            row.ScrollToShow(index, animated: true);
+            row.ScrollToShow(index, instant: false);
             Check(row.StateOf(index) == PillState.Buy,
                 $"tap sound buy: {target.Name} shows its price in the row");
             // The price CHIP is the button: a press on it reaches the buy path without

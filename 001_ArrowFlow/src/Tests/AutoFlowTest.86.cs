@@ -40,7 +40,7 @@ public partial class AutoFlowTest : Node
         foreach (var entry in (Godot.Collections.Array)fixture["daily_reward_grind"])
         {
             var row = (Godot.Collections.Dictionary)entry;
-            var mode = (string)row["mode"] == "hardcore" ? RunMode.Hardcore : RunMode.Classic;
+            var mode = (string)row["mode"] == "hardcore" ? RunMode.Hardcore : RunMode.Softcore;
             Check(DailyChallenge.RewardCoinsFor(mode, (bool)row["grind"]) == (int)row["coins"],
                 $"economy v2: Daily {row["mode"]} grind={row["grind"]} pays {row["coins"]}");
         }
@@ -69,8 +69,8 @@ public partial class AutoFlowTest : Node
                 && (int)tickets["win_coins"] == ArenaTickets.WinCoins(false)
                 && (int)tickets["win_coins_grind"] == ArenaTickets.WinCoins(true),
             "tickets v2: the ticket numbers (3 free a day, 20 coins flat, loss 1) match the fixture");
-        Check(ArenaTickets.WinCoins(false) == DailyChallenge.RewardCoinsFor(RunMode.Classic, false)
-                && ArenaTickets.WinCoins(true) == DailyChallenge.RewardCoinsFor(RunMode.Classic, true),
+        Check(ArenaTickets.WinCoins(false) == DailyChallenge.RewardCoinsFor(RunMode.Softcore, false)
+                && ArenaTickets.WinCoins(true) == DailyChallenge.RewardCoinsFor(RunMode.Softcore, true),
             "economy v2: an Arena win pays exactly the Daily Challenge reward, cut or not");
     }
 
@@ -84,26 +84,26 @@ public partial class AutoFlowTest : Node
             // Progress is cumulative, so these steps depend on their order. Level 19 must clear
             // before 20 to observe the full rate. The later replay of 19 only pays 0 because it
             // repeats the first clear's 3 stars.
-            Check(!c.InGrind && c.ReportCompletion(19, 3, RunMode.Classic) == 15,
+            Check(!c.InGrind && c.ReportCompletion(19, 3, RunMode.Softcore) == 15,
                 "economy v2: level 19 still pays the full 15");
-            Check(c.ReportCompletion(20, 3, RunMode.Classic) == 7 && c.InGrind,
+            Check(c.ReportCompletion(20, 3, RunMode.Softcore) == 7 && c.InGrind,
                 "economy v2: level 20's own clear is already cut (15 → 7)");
             // The player is already past level 20 here. This shows the cut applies to improvements
             // only: it turns 0 into 0, not up to the floor of 1.
-            Check(c.ReportCompletion(19, 3, RunMode.Classic) == 0,
+            Check(c.ReportCompletion(19, 3, RunMode.Softcore) == 0,
                 "economy v2: a replay that improves nothing stays 0 (the cut never invents coins)");
             // Each payment is cut, never below 1.
-            Check(c.ReportCompletion(21, 1, RunMode.Classic) == 2
+            Check(c.ReportCompletion(21, 1, RunMode.Softcore) == 2
                     && c.ReportCompletion(21, 3, RunMode.Hardcore) == 5,
                 "economy v2: 1 star 5 → 2, then the Hardcore 3-star improvement (20 − 10 = 10) pays 5: each payment is cut, never below 1");
 
             // The Daily's screen: 50 before, 25 from level 20 (the streak bonus stays whole), and the card text.
             int day = c.StreakCountedToday ? c.StreakCurrent : c.StreakCurrent + 1;
-            Check(LevelScene.ProvisionalDailyCoins(RunMode.Classic, false)
-                    == DailyChallenge.RewardCoinsFor(RunMode.Classic, true) + Rewards.StreakBonusCoins(day),
+            Check(LevelScene.ProvisionalDailyCoins(RunMode.Softcore, false)
+                    == DailyChallenge.RewardCoinsFor(RunMode.Softcore, true) + Rewards.StreakBonusCoins(day),
                 "economy v2: the Daily's provisional coins are the cut reward once past level 20 (the streak bonus stays whole)");
             var rules = InfoModal.DailyRules;
-            Check(rules[1].Contains($"{DailyChallenge.RewardCoinsFor(RunMode.Classic, true)} coins")
+            Check(rules[1].Contains($"{DailyChallenge.RewardCoinsFor(RunMode.Softcore, true)} coins")
                     && !rules[1].Contains("50 coins"),
                 "economy v2: the Daily info card names the cut reward (\"" + rules[1] + "\")");
 
@@ -191,7 +191,7 @@ public partial class AutoFlowTest : Node
         p.ResetProgress();
         // One-star clears of levels 1 to 4 unlock Arena, so the card reads Available rather than
         // locked.
-        for (int level = 1; level <= 4; level++) p.ReportCompletion(level, 1, RunMode.Classic);  // unlock Arena
+        for (int level = 1; level <= 4; level++) p.ReportCompletion(level, 1, RunMode.Softcore);  // unlock Arena
         OnlineEconomy.SetTickets(2);
         var home = GD.Load<PackedScene>("res://src/Gameplay/HomeScreen.tscn").Instantiate<HomeScreen>();
         AddChild(home);

@@ -289,7 +289,7 @@ public partial class AutoFlowTest : Node
             MotionSettings.ReducedMotion = true;
 
             // Past level 20 the grind cut takes the win line's numbers down.
-            Progress.Instance.ReportCompletion(20, 3, RunMode.Grand);
+            Progress.Instance.ReportCompletion(20, 3, RunMode.Softcore);
             screen.PressTicketChipForTest();
             var reduced = screen.TicketDrawerForTest;
             Check(!reduced.IsAnimating && reduced.Offset == 0f && reduced.CountText == "0"

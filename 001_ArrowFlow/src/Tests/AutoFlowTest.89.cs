@@ -295,7 +295,7 @@ public partial class AutoFlowTest : Node
         var panel = new CompletePanel();
         // The score screen is built for authored level 1 in three-strikes mode, with the sync
         // state set to local.
-        panel.Configure(new GameState(AuthoredLevels.GetLevel(1), new RunSetup(RunMode.ThreeStrikes, 3, 3)), false, 0, CompletePanel.SyncState.Local);
+        panel.Configure(new GameState(AuthoredLevels.GetLevel(1), new RunSetup(RunMode.Softcore, 3, 3)), false, 0, CompletePanel.SyncState.Local);
         AddChild(panel);
         await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
         var homeBtn = panel.GetNode<Button>("HomeBtn");

@@ -26,7 +26,7 @@ public partial class AutoFlowTest : Node
 			foreach (bool reduced in new[] { false, true })
 			{
 				ArrowFlow.UI.MotionSettings.ReducedMotion = reduced;
-				gm.StartCasual(6, RunMode.Casual, ("d-tie", 0));
+				gm.StartCasual(6, RunMode.Softcore, ("d-tie", 0));
 				level.RefreshGrid();
 				Check(level.IsCountingDown && level.BoardAlpha == 0f,
 					$"arena reveal: nothing of the board shows during 3-2-1 (alpha {level.BoardAlpha}, reduced {reduced})");
@@ -53,7 +53,7 @@ public partial class AutoFlowTest : Node
 			// request a token or start a countdown.
 			ArenaMatch.Cancel();
 			OnlineRuns.TokenRequestForTest = null;
-			gm.StartCasual(6, RunMode.Casual);
+			gm.StartCasual(6, RunMode.Softcore);
 			level.RefreshGrid();
 			Check(level.Countdown == null && level.BoardAlpha == 1f,
 				"arena reveal: a casual board shows at once");
@@ -64,7 +64,7 @@ public partial class AutoFlowTest : Node
 			// later tests start from the same settings.
 			ArrowFlow.UI.MotionSettings.ReducedMotion = reducedBefore;
 			OnlineRuns.TokenRequestForTest = null;
-			gm.StartCasual(6, RunMode.Casual);
+			gm.StartCasual(6, RunMode.Softcore);
 			RemoveChild(level);
 			level.QueueFree();
 		}
@@ -85,7 +85,7 @@ public partial class AutoFlowTest : Node
 			// The request is captured instead of answered, so the test decides when the token
 			// arrives.
 			OnlineRuns.TokenRequestForTest = run => requested = run;
-			gm.StartCasual(6, RunMode.Casual, ("d-tie", 0));
+			gm.StartCasual(6, RunMode.Softcore, ("d-tie", 0));
 			level.RefreshGrid();
 			const string playing = "{\"duel_id\":\"d-tie\",\"status\":\"active\",\"best_of\":3,"
 				+ "\"round_level_ids\":[7,8,9],\"rounds\":[{\"level_id\":7,\"opponent_submitted\":true},"
@@ -133,7 +133,7 @@ public partial class AutoFlowTest : Node
 		{
 			OnlineRuns.TokenRequestForTest = null;
 			ArenaMatch.Cancel();
-			gm.StartCasual(6, RunMode.Casual);
+			gm.StartCasual(6, RunMode.Softcore);
 			RemoveChild(level);
 			level.QueueFree();
 		}
@@ -382,5 +382,5 @@ public partial class AutoFlowTest : Node
 
 	private static ArrowVisual TrailPiece(ArrowEffect effectOverride) =>
 		new(new ArrowPath(0, new[] { new GridPos(2, 1), new GridPos(3, 1), new GridPos(3, 2) }),
-			cellSize: 64f, origin: new Vector2(160, 96), columns: 6, rows: 3, effectOverride: effectOverride);
+			cellSize: 64f, origin: new Vector2(160, 96), gridWidth: 6, gridHeight: 3, effect: effectOverride);
 }

@@ -97,7 +97,7 @@ public partial class AutoFlowTest
             ForgetWelcome();
             // A cleared level alone must suppress the welcome, so a save that predates the seen
             // flag does not greet returning players.
-            P.ReportCompletion(1, 3, RunMode.Standard);
+            P.ReportCompletion(1, 3, RunMode.Softcore);
             var veteran = await OpenHomeForWelcome();
             Check(!WelcomeSheet.Due && !veteran.GetChildren(false).OfType<WelcomeSheet>().Any(),
                 "welcome: a save with HighestClearedLevel > 0 and no flag never opens it");
@@ -267,7 +267,7 @@ public partial class AutoFlowTest
             $"whisper trail: a tap before level 15 sends nothing and shows \"Unlocks at level 15\" (got \"{InfoToast.CurrentText}\")");
 
         // The client may offer the claim, but the server decides from its own progress.
-        Progress.Instance.ReportCompletion(15, 3, RunMode.Standard);
+        Progress.Instance.ReportCompletion(15, 3, RunMode.Softcore);
         // The client has cleared 15 while the server reports 14, so a claim reaches the server but
         // must be refused.
         economy.ServerHighestCleared = 14;
@@ -340,7 +340,7 @@ public partial class AutoFlowTest
         Cosmetics.Instance.ResetAll();
         Progress.Instance.ResetProgress();
         Check(Cosmetics.Instance.TakeGiftToast() == null, "whisper trail: no gift toast before level 15");
-        Progress.Instance.ReportCompletion(15, 1, RunMode.Standard);
+        Progress.Instance.ReportCompletion(15, 1, RunMode.Softcore);
         Check(Cosmetics.Instance.TakeGiftToast() == "Gift unlocked in the Shop"
               && "Gift unlocked in the Shop".Split(' ').Length <= 6,
             "whisper trail: Home shows \"Gift unlocked in the Shop\" (max 6 words) the first time after level 15");

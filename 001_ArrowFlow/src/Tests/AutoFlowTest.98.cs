@@ -8,7 +8,7 @@ namespace ArrowFlow.Tests;
 public partial class AutoFlowTest : Node
 {
     /// <summary>SettingsPanel'i açar, Hotkeys/Tips satır butonlarının varlığını kontrol eder ve paneli kapatır.</summary>
-    private async System.Threading.Tasks.Task<(bool hotkeysOk, bool tipsOk)> _RunSettingsPanelTest()
+    private async System.Threading.Tasks.Task<(bool hotkeysOk, bool tipsOk)> ReadRowButtons()
     {
         var ui = new CanvasLayer { Name = "UI" };
         AddChild(ui);
@@ -31,7 +31,7 @@ public partial class AutoFlowTest : Node
     }
 
     /// <summary>FeedbackScreen'e Escape tuşu basışı gönderir.</summary>
-    private async System.Threading.Tasks.Task _SendEscape(FeedbackScreen s)
+    private async System.Threading.Tasks.Task EscapeClose(FeedbackScreen s)
     {
         s._UnhandledKeyInput(new InputEventKey { Keycode = Key.Escape, Pressed = true });
         PumpDrawer(s, 0.016);
@@ -39,7 +39,7 @@ public partial class AutoFlowTest : Node
     }
 
     /// <summary>Sheet'i üst kenarından tutup aşağı sürükler ve bırakır.</summary>
-    private async System.Threading.Tasks.Task _RunBaseSheetTest(FeedbackScreen s)
+    private async System.Threading.Tasks.Task SwipeDownClose(FeedbackScreen s)
     {
         float topY = s.SheetRect.Position.Y;
         s.PointerDown(new Vector2(360, topY + 20));
@@ -53,7 +53,7 @@ public partial class AutoFlowTest : Node
     }
 
     /// <summary>FeedbackScreen sheet'ini test için açığa çıkarır.</summary>
-    private async System.Threading.Tasks.Task _RunFeedbackTest(FeedbackScreen s)
+    private async System.Threading.Tasks.Task TapOutsideClose(FeedbackScreen s)
     {
         _RevealSheetForTest(s, new Vector2(360, 40));
         PumpDrawer(s, 0.016);
@@ -84,7 +84,7 @@ public partial class AutoFlowTest : Node
     }
 
     /// <summary>Verilen saniye kadar bekler (duraklatılmışken de işler).</summary>
-    private async System.Threading.Tasks.Task _AfSleep(double sec)
+    private async System.Threading.Tasks.Task AwaitSeconds(double sec)
     {
         // The second argument makes the timer keep counting while the scene tree is paused, so a
         // test that pauses the game still resumes here.

@@ -832,7 +832,7 @@ public partial class AutoFlowTest : Node
         /// </summary>
         internal Node OpenLevel(Control h)
         {
-            GameManager.Instance.StartCasual(3, RunMode.Normal);
+            GameManager.Instance.StartCasual(3, RunMode.Softcore);
             var level = GD.Load<PackedScene>("res://src/Gameplay/LevelScene.tscn")
                 .Instantiate<LevelScene>();
             h.AddChild(level);
@@ -846,7 +846,7 @@ public partial class AutoFlowTest : Node
         internal Node OpenComplete(Control h)
         {
             var state = new GameState(AuthoredLevels.GetLevel(21),
-                new RunSetup(RunMode.Normal, 5, 5, null, 0, null, 0, 0, 0));
+                new RunSetup(RunMode.Softcore, 5, 5, null, 0, null, 0, 0, 0));
             state.Tap(-1);
             var modal = new CompletePanel();
             h.AddChild(modal);

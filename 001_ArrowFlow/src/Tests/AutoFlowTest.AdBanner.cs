@@ -102,7 +102,7 @@ public partial class AutoFlowTest
             // The level must be reported after ApplyServerOwned([]) so the Dreadmarch drawer opens
             // with nothing earned; with no songs owned, the first unlock at level 10 makes the bar
             // read 5 of 10, a fraction of 0.5.
-            progress.ReportCompletion(5, 3, RunMode.Normal);
+            progress.ReportCompletion(5, 3, RunMode.Softcore);
             sheet = OpenPackSheet(MusicPack.Dreadmarch);
             Check(sheet.ActionTextNow == "Earn songs by clearing levels" && !sheet.ActionReadyNow && sheet.HasProgress
                 && MusicPackSheet.ProgressText(MusicPack.Dreadmarch, MusicPackSheet.Owns, 5) == "Level 5 · next song at level 10"
@@ -114,7 +114,7 @@ public partial class AutoFlowTest
             sheet.QueueFree();
 
             // Highest level 23: songs 1 and 2 owned, song 3 next at level 30.
-            progress.ReportCompletion(23, 3, RunMode.Normal);
+            progress.ReportCompletion(23, 3, RunMode.Softcore);
             // At highest level 23 only the level-10 and level-20 songs are earned, so two of the
             // seven are owned and the next milestone is 30.
             cosmetics.ApplyServerOwned([OwnedTrack(MusicTrack.Dreadmarch01.Id), OwnedTrack(MusicTrack.Dreadmarch02.Id)]);

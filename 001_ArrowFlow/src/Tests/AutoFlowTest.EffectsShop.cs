@@ -48,7 +48,7 @@ public partial class AutoFlowTest
 					RouteStyle.ApplyPalette(dark);
 					piece.piece = TrailPiece(effect);
 					AddChild(piece.piece);
-					piece.piece.BeginExit(gold: false);
+					piece.piece.BeginExit(clearWave: false);
 					// Counters are reset per effect; endShapes starts at -1 so an effect whose
 					// probe never reaches the end fails the == 0 check.
 					piece.maxShapes = 0; piece.frames = 0; piece.endShapes = -1; piece.bytes = 0; piece.visibleAtEnd = true;
@@ -88,7 +88,7 @@ public partial class AutoFlowTest
 		// Breadcrumbs shrink as they fall behind — and not under ReducedMotion.
 		var crumb = TrailPiece(effects[1]);
 		AddChild(crumb);
-		crumb.BeginExit(gold: false);
+		crumb.BeginExit(clearWave: false);
 		// Reduced Motion is set before each CrumbRadius call, which reads it at call time.
 		MotionSettings.ReducedMotion = false;
 		// A crumb at 0.2 must be under 60% of the radius of one at 1.
@@ -116,8 +116,8 @@ public partial class AutoFlowTest
 		var plainPiece = TrailPiece(effects[2]);
 		AddChild(goldPiece);
 		AddChild(plainPiece);
-		goldPiece.BeginExit(gold: false);
-		plainPiece.BeginExit(gold: false);
+		goldPiece.BeginExit(clearWave: false);
+		plainPiece.BeginExit(clearWave: false);
 		// Both are measured against the gold piece's own color, so closer means the gold look
 		// held.
 		Check(ColorDistance(goldPiece.PrismColorAt(64), goldPiece.CurrentColor) < ColorDistance(plainPiece.PrismColorAt(64), goldPiece.CurrentColor),

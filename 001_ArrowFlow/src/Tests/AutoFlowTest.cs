@@ -14,15 +14,16 @@ public partial class AutoFlowTest : Node
 {
     const float RoyalVoiceRestartSec = 0.06f;
     const int EmblemId = 3;
+    const int UkFlagId = 131;
     const string GhostActiveJson = "{\"status\":\"active\",\"best_of\":3,\"round_level_ids\":[1,2,3],\"creator_wins\":0,\"opponent_wins\":0,\"rounds\":[{\"level_id\":1,\"you_submitted\":true},{\"level_id\":2},{\"level_id\":3}]}";
     const string GhostDecidedJson = "{\"status\":\"complete\",\"best_of\":3,\"round_level_ids\":[1,2,3],\"creator_wins\":2,\"opponent_wins\":0,\"winner\":\"creator\",\"rounds\":[{\"level_id\":1,\"you_submitted\":true,\"winner\":\"creator\"},{\"level_id\":2,\"winner\":\"creator\"},{\"level_id\":3}]}";
     const string MatchSearchingJson = "{\"status\":\"searching\",\"best_of\":3,\"searching_s\":0}";
     const string MatchMatchedJson = "{\"status\":\"matched\",\"duel_id\":\"d-match\",\"best_of\":3,\"side\":\"opponent\",\"round_level_ids\":[41,17,88],\"expires_at\":1791234567,\"tickets\":1,\"opponent\":{\"name\":\"BraveBison427\",\"avatar_url\":\"avatar:07|frame:orbit\",\"country\":\"US\",\"tier\":\"silver\"}}";
-    const string CardLong = "NorthernCardinal6364";
     const string TieActiveJson = "{\"duel_id\":\"d-tie\",\"status\":\"active\",\"best_of\":3,\"round_level_ids\":[7,8,9,10],\"creator_wins\":1,\"opponent_wins\":0,\"rounds\":[{\"level_id\":7,\"you_submitted\":true,\"opponent_submitted\":true,\"your_elapsed_ms\":2000,\"opponent_elapsed_ms\":2200,\"winner\":\"tie\"},{\"level_id\":8,\"you_submitted\":true,\"opponent_submitted\":true,\"your_elapsed_ms\":2000,\"opponent_elapsed_ms\":3300,\"winner\":\"you\"},{\"level_id\":9},{\"level_id\":10}]}";
     const string DrawJson = "{\"duel_id\":\"d-tie\",\"status\":\"complete\",\"best_of\":3,\"round_level_ids\":[7,8,9],\"creator_wins\":1,\"opponent_wins\":1,\"winner\":\"draw\",\"rounds\":[{\"level_id\":7,\"you_submitted\":true,\"opponent_submitted\":true,\"your_elapsed_ms\":2000,\"opponent_elapsed_ms\":3000,\"winner\":\"you\"},{\"level_id\":8,\"you_submitted\":true,\"opponent_submitted\":true,\"your_elapsed_ms\":3000,\"opponent_elapsed_ms\":2000,\"winner\":\"opponent\"},{\"level_id\":9,\"you_submitted\":true,\"opponent_submitted\":true,\"your_elapsed_ms\":2000,\"opponent_elapsed_ms\":2100,\"winner\":\"tie\"}]}";
     const string RecordJson = "{\"record\":{\"wins\":12,\"losses\":5,\"draws\":1,\"current_win_streak\":3,\"best_win_streak\":5,\"duels_played\":18,\"updated_at\":1},\"your_turn\":1,\"open\":1,\"tickets\":2}";
     const string SampleException = "System.InvalidOperationException: boom in C:\\Users\\Bob\\Dropbox\\ArrowFlow\\src\\Foo.cs and /home/bob/x/y.cs\r\n   at ArrowFlow.Foo.Bar(Int32 n) in C:\\Users\\Bob\\Dropbox\\ArrowFlow\\src\\Foo.cs:line 42\r\n   at ArrowFlow.Foo.Baz() in /home/bob/x/Foo.cs:line 7\r\n   at Godot.Callable.<From>g__Trampoline|1_0(Object delegateObj) in /root/godot/modules/mono/Callable.cs:line 39\r\n   at A.B1() at A.B2()\r\n   at A.C()\r\n   at A.D()\r\n   at A.E()\r\n   at A.F()\r\n   at A.G()\r\n   at A.H()\r\n   at A.I()";
+    static readonly CrashReport.Snapshot SampleSnapshot = new("LevelScene", "42 · Hardcore", "720x1280", "1920x1080");
     int _failures;
     (bool Existed, ulong Size) _queueFileAtStart;
     (bool Existed, ulong Size) _hardcoreSaveAtStart;
@@ -30,23 +31,15 @@ public partial class AutoFlowTest : Node
     const string FeedbackContact = "gartaVan.example/feedback";
     const string TestDevPin = "93718264";
 
-    const float DrawerGutterMinGap = 12f;
-    const float InfoDrawerMaxOpenSec = 0.24f;
 
     const string DuelFriendUserId = "u-opp";
-    const string DuelEndWonJson = "{\"duel_id\":\"d-end\",\"status\":\"complete\",\"best_of\":3,\"round_level_ids\":[5,6,7],\"creator_wins\":2,\"opponent_wins\":0,\"winner\":\"creator\",\"min_arrows\":10,\"you_name\":\"Me\",\"opponent_name\":\"SunnyOtter\",\"opponent_here\":true,\"opponent_friend_id\":\"u-sunny\",\"rounds\":[{\"level_id\":5,\"you_submitted\":true,\"opponent_submitted\":true,\"your_elapsed_ms\":12400,\"opponent_elapsed_ms\":13100,\"winner\":\"you\"},{\"level_id\":6,\"you_submitted\":true,\"opponent_submitted\":true,\"your_elapsed_ms\":11000,\"opponent_elapsed_ms\":12300,\"winner\":\"you\"},{\"level_id\":7}]}";
-    const string DuelEndCloseLossJson = "{\"duel_id\":\"d-end\",\"status\":\"complete\",\"best_of\":3,\"round_level_ids\":[5,6,7],\"creator_wins\":1,\"opponent_wins\":2,\"winner\":\"opponent\",\"opponent_name\":\"SunnyOtter\",\"rounds\":[{\"level_id\":5,\"you_submitted\":true,\"opponent_submitted\":true,\"your_elapsed_ms\":12400,\"opponent_elapsed_ms\":13000,\"winner\":\"you\"},{\"level_id\":6,\"you_submitted\":true,\"opponent_submitted\":true,\"your_elapsed_ms\":14000,\"opponent_elapsed_ms\":11000,\"winner\":\"opponent\"},{\"level_id\":7,\"you_submitted\":true,\"opponent_submitted\":true,\"your_elapsed_ms\":12900,\"opponent_elapsed_ms\":12100,\"winner\":\"opponent\"}]}";
-    const string DuelEndDrawJson = "{\"duel_id\":\"d-end\",\"status\":\"complete\",\"best_of\":3,\"round_level_ids\":[5,6,7],\"creator_wins\":1,\"opponent_wins\":1,\"winner\":\"draw\",\"opponent_name\":\"SunnyOtter\",\"rounds\":[{\"level_id\":5,\"you_submitted\":true,\"opponent_submitted\":true,\"your_elapsed_ms\":12400,\"opponent_elapsed_ms\":13000,\"winner\":\"you\"},{\"level_id\":6,\"you_submitted\":true,\"opponent_submitted\":true,\"your_elapsed_ms\":14000,\"opponent_elapsed_ms\":11000,\"winner\":\"opponent\"}]}";
-    const string LiveRoundJson = "{\"duel_id\":\"d-live\",\"status\":\"active\",\"best_of\":3,\"round_level_ids\":[1,2,3],\"creator_wins\":1,\"opponent_wins\":0,\"opponent_name\":\"SunnyOtter\",\"rounds\":[{\"level_id\":1,\"you_submitted\":true,\"opponent_submitted\":true,\"your_elapsed_ms\":10000,\"opponent_elapsed_ms\":12000,\"winner\":\"you\"},{\"level_id\":2,\"you_submitted\":YOU,\"opponent_submitted\":THEM},{\"level_id\":3}]LIVE}";
     const string QrAlphanumeric = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZ $%*+-./:";
-    const float ExitStepSec = 0.004166667f;
     const string AnnId = "00000000-0000-4000-8000-000000000a11";
     const string ChallengeInboxJson = "{\"messages\":[{\"id\":\"c1\",\"title\":\"Sam challenged you\",\"body\":\"Best of 3\",\"created_ms\":1,\"expires_ms\":99999999999999,\"kind\":\"challenge\",\"sender_user_id\":\"u-sam\",\"sender_username\":\"Sam\",\"code\":\"4821\",\"best_of\":3},{\"id\":\"f1\",\"title\":\"From the future\",\"body\":\"A kind this build does not know\",\"created_ms\":0,\"kind\":\"gift_box\",\"code\":\"77\"}]}";
     const double AmbientFrame = 1.0 / 60.0;
     const string GiftSyncJson = "{\"messages\":[{\"id\":\"w\",\"title\":\"Welcome to gartaVan!\",\"body\":\"Have fun!\",\"created_ms\":1000,\"gift\":{\"coins\":10,\"claimed\":false}},{\"id\":\"p\",\"title\":\"Plain\",\"body\":\"x\",\"created_ms\":500}]}";
     const string ItemGiftSyncJson = "{\"messages\":[{\"id\":\"g\",\"title\":\"Neon Pink!\",\"body\":\"For the first 500.\",\"created_ms\":3000,\"gift\":{\"coins\":50,\"item\":{\"kind\":\"skin\",\"id\":\"neon-pink\"},\"claimed\":false}},{\"id\":\"o\",\"title\":\"Gold\",\"body\":\"x\",\"created_ms\":2000,\"gift\":{\"coins\":0,\"item\":{\"kind\":\"skin\",\"id\":\"gold\"},\"claimed\":false}},{\"id\":\"s\",\"title\":\"Rush\",\"body\":\"x\",\"created_ms\":1000,\"gift\":{\"coins\":0,\"item\":{\"kind\":\"skin\",\"id\":\"rose\"},\"claimed\":false,\"sold_out\":true}}]}";
     const string InboxFriendAddJson = "{\"id\":\"f1\",\"title\":\"Sam added you as a friend\",\"body\":\"Tap to see their card.\",\"kind\":\"friend_add\",\"sender_user_id\":\"00000000-0000-4000-8000-000000000a11\",\"sender_username\":\"Sam\",\"created_ms\":2000}";
-    const string UsersJson = "{\"users\":[{\"id\":\"u1\",\"username\":\"sunnyotter5034\",\"avatar_url\":\"avatar:03\"},{\"id\":\"u2\",\"username\":\"BRAVE-TURD\",\"avatar_url\":\"avatar:99\"},{\"id\":\"u3\",\"username\":\"Pounder\",\"avatar_url\":\"\"},{\"id\":\"u4\",\"username\":\"Zed\",\"avatar_url\":\"avatar:12\"}]}";
     const string LeagueIntroBoard = "{\"tier\":\"bronze\",\"cycle_end\":4102444800,\"records\":[{\"rank\":1,\"username\":\"ZedSecretOne\",\"score\":512,\"owner_id\":\"a\"},{\"rank\":2,\"username\":\"ZedSecretTwo\",\"score\":377,\"owner_id\":\"b\"},{\"rank\":3,\"username\":\"ZedSecretThree\",\"score\":251,\"owner_id\":\"c\"},{\"rank\":4,\"username\":\"ZedSecretFour\",\"score\":90,\"owner_id\":\"d\"},{\"rank\":5,\"username\":\"ZedSecretFive\",\"score\":40,\"owner_id\":\"e\"}]}";
     const string LinkTestDevice = "test-device-0123456789";
     const string LadderCycleEnd = "4102444800";
@@ -72,7 +65,6 @@ public partial class AutoFlowTest : Node
     const long SeasonNowMs = 1791000000000;
 
     const string SeasonWallet = "{\"coins\":1250,\"hearts\":3,\"shields\":0,\"heart_cap\":3,\"next_heart_in_ms\":0,\"tickets\":3}";
-    const string SelfCardJson = "{\"user_id\":\"00000000-0000-4000-8000-000000000b0b\",\"username\":\"Me\",\"avatar_url\":\"avatar:03|frame:orbit\",\"country\":\"DE\",\"level\":42,\"tier\":\"silver\",\"rank\":7,\"online\":true,\"is_friend\":false,\"is_self\":true,\"streak\":5,\"h2h\":{\"wins\":3,\"losses\":1}}";
     const float StreakSlideSlackSec = 0.05f;
     const string VoiceDuelId = "d-voice";
 

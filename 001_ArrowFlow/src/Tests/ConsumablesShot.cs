@@ -140,7 +140,7 @@ public partial class ConsumablesShot : Godot.Node
             // overPar: seconds past par before finishing
             GameState CardState(double overPar, bool slip)
             {
-                GameState state = new(board, new RunSetup(RunMode.Casual, 3, 3));
+                GameState state = new(board, new RunSetup(RunMode.Softcore, 3, 3));
                 state.Tap(solve[0]);
                 if (slip)
                     state.Tap(state.Grid.Arrows.Keys.First(id =>

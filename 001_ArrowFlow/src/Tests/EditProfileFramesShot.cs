@@ -41,7 +41,7 @@ public partial class EditProfileFramesShot : Node
         RouteStyle.ApplyPalette(dark);
         // Reports progress before the screen is built, so it opens with that state already
         // recorded.
-        Progress.Instance.ReportCompletion(50, 3, RunMode.Real);
+        Progress.Instance.ReportCompletion(50, 3, RunMode.Softcore);
         var screen = new EditProfileScreen();
         AddChild(screen);
         await Frames(30);

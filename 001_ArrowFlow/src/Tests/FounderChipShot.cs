@@ -40,7 +40,7 @@ namespace ArrowFlow.Tests
 				// State is reset and rebuilt for each theme so both shots start from the same
 				// progress, wallet and toast state.
 				Progress.Instance.ResetProgress();
-				Progress.Instance.ReportCompletion(11, 3, RunMode.Mystery);
+				Progress.Instance.ReportCompletion(11, 3, RunMode.Softcore);
 				Progress.Instance.ApplyWallet(240, 3, 0, 0L, System.DateTime.UtcNow);
 				// Pinned count shown on the chip; set after the wallet so it is in place before
 				// the home screen loads.

@@ -128,7 +128,7 @@ public partial class FramesShot : Node
             settings.SetAvatar(1);
             // Fifty completions is the play count this pass treats as enough to unlock the early
             // frames; shot 04 uses 34 to stay below it.
-            Progress.Instance.ReportCompletion(50, 3, RunMode.Animals);
+            Progress.Instance.ReportCompletion(50, 3, RunMode.Softcore);
             settings.SetFrame(1);
             // Marks frame 1 as announced so it does not raise a toast over the contact sheet.
             settings.TryMarkFrameAnnounced(1);
@@ -144,7 +144,7 @@ public partial class FramesShot : Node
             Progress.Instance.ResetProgress();
             settings.ApplySerializedForTest("{\"AvatarId\":1}");
             await Wait(0.1);
-            Progress.Instance.ReportCompletion(50, 3, RunMode.Animals);
+            Progress.Instance.ReportCompletion(50, 3, RunMode.Softcore);
             settings.SetAvatar(5);
             settings.SetFrame(1);
             var screen = new EditProfileScreen { StartTab = EditProfileScreen.Tab.Frame };
@@ -165,7 +165,7 @@ public partial class FramesShot : Node
             await Wait(0.1);
             Progress.Instance.ResetProgress();
             // Progress is reset before reporting 34 so the count is not stacked on the earlier 50.
-            Progress.Instance.ReportCompletion(34, 3, RunMode.Animals);
+            Progress.Instance.ReportCompletion(34, 3, RunMode.Softcore);
             settings.ApplySerializedForTest("{\"AvatarId\":5}");
             screen = new EditProfileScreen { StartTab = EditProfileScreen.Tab.Frame };
             AddChild(screen);
@@ -179,7 +179,7 @@ public partial class FramesShot : Node
             await Wait(0.1);
             // Adds to the 34 from shot 04 instead of resetting, so this step depends on the order
             // of shots.
-            Progress.Instance.ReportCompletion(50, 3, RunMode.Animals);
+            Progress.Instance.ReportCompletion(50, 3, RunMode.Softcore);
             Cosmetics.Instance.ApplyServerOwned(new[]
                 { new Cosmetics.ServerOwnedItem("skin", "neon-pink", 0, 0) });
             settings.SetTopMiner(true);

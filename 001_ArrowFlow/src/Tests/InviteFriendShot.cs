@@ -99,7 +99,7 @@ public partial class InviteFriendShot : Node
             // first-run state.
             for (int line = 1; line < 5; line++)
             {
-                Progress.Instance.ReportCompletion(line, 1, RunMode.Standard);
+                Progress.Instance.ReportCompletion(line, 1, RunMode.Softcore);
             }
 
             foreach (bool dark in new[] { false, true })

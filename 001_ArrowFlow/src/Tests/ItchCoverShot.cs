@@ -165,7 +165,7 @@ public partial class ItchCoverShot : Node
             .MaxBy(i => AuthoredLevels.GetLevel(i).Arrows.Count);
         Level level = AuthoredLevels.GetLevel(id);
         GD.Print($"cover board: level {id} {level.Width}x{level.Height}, {level.Arrows.Count} arrows");
-        GameState state = new(level, new RunSetup(RunMode.Normal, 5, 5));
+        GameState state = new(level, new RunSetup(RunMode.Softcore, 5, 5));
 
         const float sidePad = 45f;
         float regionH = H - WordmarkBand - TaglineBand;

@@ -31,7 +31,7 @@ public partial class LeagueIntroShot : Node
         {
             // Progress is reset first so the drawer always opens from the same known state.
             progress.ResetProgress();
-            progress.ReportCompletion(7, 3, RunMode.Practice);
+            progress.ReportCompletion(7, 3, RunMode.Softcore);
             // The second size is exactly 1.5x the first, so layout scaling between phone classes
             // can be compared side by side.
             foreach ((int w, int h, string tag) in new[] { (720, 1280, "720x1280"), (1080, 1920, "1080x1920") })

@@ -35,7 +35,7 @@ public partial class LevelLineShot : Node
             RouteStyle.ApplyPalette(dark);
             string theme = dark ? "dark" : "light";
             // Plain baseline line through the real level path (casual).
-            GameManager.Instance.StartCasual(20, RunMode.Normal);
+            GameManager.Instance.StartCasual(20, RunMode.Softcore);
             var level = GD.Load<PackedScene>("res://src/Gameplay/LevelScene.tscn")
                 .Instantiate<LevelScene>();
             AddChild(level);

@@ -49,7 +49,7 @@ public partial class LevelTopBarShot : Node
             await Wait(0.3);
 
             // Clear-result shot: a finished level pass behind the star-card result.
-            var passed = new GameState(AuthoredLevels.GetLevel(21), new RunSetup(RunMode.Classic, 5, 5));
+            var passed = new GameState(AuthoredLevels.GetLevel(21), new RunSetup(RunMode.Softcore, 5, 5));
             // Tap and Tick drive the state directly, with no scene, so the panel gets a finished
             // pass to configure.
             passed.Tap(-1);

@@ -46,7 +46,7 @@ public partial class LookDrawerShot : Node
 
 		// Reaching Floor 9's three-star clear sets shop_unlocked.
 		if (!Progress.Instance.ShopUnlocked)
-			Progress.Instance.ReportCompletion(9, 3, RunMode.Keypad);
+			Progress.Instance.ReportCompletion(9, 3, RunMode.Softcore);
 
 		foreach (bool dark in new[] { false, true })
 		{

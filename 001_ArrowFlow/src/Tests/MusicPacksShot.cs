@@ -52,7 +52,7 @@ public partial class MusicPacksShot : Node
 			// Each theme pass starts from the same state: progress reset, level 5 done, and only
 			// the ambient track owned.
 			Progress.Instance.ResetProgress();
-			Progress.Instance.ReportCompletion(5, 3, RunMode.Casual); // level 5 completed with 3 stars
+			Progress.Instance.ReportCompletion(5, 3, RunMode.Softcore); // level 5 completed with 3 stars
 			Cosmetics.Instance.ApplyServerOwned(new[]
 			    { new Cosmetics.ServerOwnedItem("track", "ambient", 1, 0) });
 

@@ -56,7 +56,7 @@ public partial class MusicShot : Node
 			await Wait(0.3);
 
 			// In-run + the drawer from the bottom-left control.
-			GameManager.Instance.StartCasual(3, RunMode.Casual);
+			GameManager.Instance.StartCasual(3, RunMode.Softcore);
 			var level = GD.Load<PackedScene>("res://src/Gameplay/LevelScene.tscn").Instantiate<LevelScene>();
 			AddChild(level);
 			await Wait(0.8);

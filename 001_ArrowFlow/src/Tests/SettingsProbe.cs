@@ -43,7 +43,7 @@ public partial class SettingsWorker : Node
         await ClickSettings("fresh-open");
 
         // Flow 2: start a casual L1, press the level menu button, then the gear.
-        GameManager.Instance.StartCasual(1, RunMode.Classic);
+        GameManager.Instance.StartCasual(1, RunMode.Softcore);
         GetTree().ChangeSceneToFile("res://src/Gameplay/LevelScene.tscn");
         await Delay(0.8);
         var gm = GameManager.Instance;

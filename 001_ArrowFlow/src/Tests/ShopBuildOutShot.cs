@@ -75,7 +75,7 @@ public partial class ShopBuildOutShot : Node
 			foreach (var (state, resets, owned) in new[] { ("locked", 0, false), ("claimable", 15, false), ("owned", 15, true) })
 			{
 				Progress.Instance.ResetProgress();
-				if (resets > 0) Progress.Instance.ReportCompletion(resets, 3, RunMode.Normal);
+				if (resets > 0) Progress.Instance.ReportCompletion(resets, 3, RunMode.Softcore);
 				Cosmetics.Instance.ApplyServerOwned(
 					owned ? [new Cosmetics.ServerOwnedItem("effect", "whisper-trail", 0, 0)] : []);
 				var giftShop = new ShopPanel();

@@ -44,7 +44,7 @@ public partial class ShopLockShot : Node
                 // Each level starts from a reset profile, so completing level - 1 (e.g. 4 for the
                 // level-5 pass) leaves the player exactly at that level.
                 Progress.Instance.ResetProgress();
-                Progress.Instance.ReportCompletion(level - 1, 3, RunMode.Classic);
+                Progress.Instance.ReportCompletion(level - 1, 3, RunMode.Softcore);
                 Progress.Instance.ApplyWallet(240, 3, 0, 0L, DateTime.UtcNow);
 
                 // The toast state is cleared per pass so the one-shot hint fires again for each

@@ -32,7 +32,7 @@ public partial class StartHeartsShot : Node
         // The finally restores the earlier run mode even when a load or a save throws.
         try
         {
-            settings.SetRunMode(ArrowFlow.Core.RunMode.Abstainers);
+            settings.SetRunMode(ArrowFlow.Core.RunMode.Hardcore);
             foreach (bool dark in new[] { false, true })
             {
                 ArrowFlow.UI.RouteStyle.ApplyPalette(dark);

@@ -46,7 +46,7 @@ public partial class StarterPackShot : Node
         UserSettings.Instance.ApplySerializedForTest("{\"AvatarId\":5}");
         Progress.Instance.ResetProgress();
         for (int c = 1; c <= 10; c++)
-            Progress.Instance.ReportCompletion(c, 3, RunMode.Normal);
+            Progress.Instance.ReportCompletion(c, 3, RunMode.Softcore);
 
         // The fake economy is disposed only when Run returns, so it outlives both theme passes.
         using var server = new FakeEconomy();

@@ -175,14 +175,14 @@ public partial class StoreShot : Node
 	//picture reads as accumulated, never as freshly bought.
 	static void Seed()
 	{
-		UserSettings.Instance.SetRunMode(RunMode.Casual);
+		UserSettings.Instance.SetRunMode(RunMode.Softcore);
 		UserSettings.Instance.SetAvatar(OwnAvatar);
 		Progress.Instance.ResetProgress();
 		// Levels up to WinLevelId are cleared, every fifth with two stars and the rest with three,
 		// so the map reads as played rather than perfect.
 		for (int id = 1; id <= WinLevelId; id++)
 		{
-			Progress.Instance.ReportCompletion(id, id % 5 == 0 ? 2 : 3, RunMode.Casual);
+			Progress.Instance.ReportCompletion(id, id % 5 == 0 ? 2 : 3, RunMode.Softcore);
 		}
 		Progress.Instance.ApplyWallet(1240, 5, 2, 0, DateTime.UtcNow, false);
 		Progress.Instance.ApplyServerStreak(12, 12, true);
@@ -366,7 +366,7 @@ public partial class StoreShot : Node
 	//same every run and leaves arrows standing on the final screen.
 	async Task StageLevel(SubViewport host)
 	{
-		GameManager.Instance.StartCasual(_levelId, RunMode.Casual);
+		GameManager.Instance.StartCasual(_levelId, RunMode.Softcore);
 		var level = GD.Load<PackedScene>("res://src/Gameplay/LevelScene.tscn").Instantiate<LevelScene>();
 		host.AddChild(level);
 		await Wait(2.0);
@@ -399,7 +399,7 @@ public partial class StoreShot : Node
 	async Task StageComplete(SubViewport host)
 	{
 		var state = new GameState(AuthoredLevels.GetLevel(WinLevelId),
-			new RunSetup(RunMode.Casual, 5, 5));
+			new RunSetup(RunMode.Softcore, 5, 5));
 		// The first tap, with -1, starts the run before any time passes.
 		state.Tap(-1);
 		// The clock advances to 90% of par before the clear, so the finish lands inside par.
@@ -576,7 +576,7 @@ public partial class StoreShot : Node
 			done(new NakamaResponse(NakamaFailure.None, AvatarUsersJson));
 			return true;
 		};
-		UserSettings.Instance.SetRunMode(RunMode.Ranked);
+		UserSettings.Instance.SetRunMode(RunMode.Hardcore);
 
 		var screen = new LeagueScreen();
 		host.AddChild(screen);
@@ -606,7 +606,7 @@ public partial class StoreShot : Node
 		_cut = ((int)Math.Round(screen.ChipRect().Position.Y * scale), stripPx);
 		// The League needed Ranked mode to render; the later shots expect the seeded Casual mode,
 		// so every override set above is put back here.
-		UserSettings.Instance.SetRunMode(RunMode.Casual);
+		UserSettings.Instance.SetRunMode(RunMode.Softcore);
 		NetworkService.GetUsersForTest = null;
 		OnlineEconomy.RpcForTest = originalRpc;
 		HalvingClient.ResetForTest();

@@ -66,8 +66,8 @@ public partial class TapSoundsShot : Node
             Save($"tap-sounds-start-{tag}");
             // Secondary exhibit: scrolled down, so both rows show
             // their bars as columns level with the rails.
-            drawer.TapSounds.ScrollToShow(drawer.TapSounds.Count - 1, immediate: true);
-            drawer.GoldLooksRow.ScrollToShow(2, immediate: true);
+            drawer.TapSounds.ScrollToShow(drawer.TapSounds.Count - 1, instant: true);
+            drawer.GoldLooksRow.ScrollToShow(2, instant: true);
             await Frames();
             Save($"tap-sounds-scrolled-{tag}");
             // Free the background, and the drawer opened on it, before the next theme; the two

@@ -200,7 +200,7 @@ public partial class TextSizeShot : Node
 
             // complete panel
             await Fresh();
-            var st = new GameState(AuthoredLevels.GetLevel(21), new RunSetup(RunMode.Casual, 5, 5));
+            var st = new GameState(AuthoredLevels.GetLevel(21), new RunSetup(RunMode.Softcore, 5, 5));
             st.Tap(-1);
             st.Tick(10.5);
             var complete = new CompletePanel();

@@ -121,7 +121,7 @@ public partial class TicketGlyphShot : Node
                     {
                         // Open the real active Arena route, then let the carousel snap that
                         // exact card into focus.
-                        for (var day = 1; day < 5; day++) Progress.Instance.ReportCompletion(day, 1, RunMode.AllServerDaily);
+                        for (var day = 1; day < 5; day++) Progress.Instance.ReportCompletion(day, 1, RunMode.Softcore);
                         var home = GD.Load<PackedScene>("res://src/Gameplay/HomeScreen.tscn")
                             .Instantiate<HomeScreen>();
                         sub.AddChild(home);

@@ -354,7 +354,7 @@ namespace ArrowFlow.Tests
                 await Frames(10);
 
                 // hearts refill in the shop, hardcore.
-                UserSettings.Instance.SetRunMode(RunMode.HardcoreLeague);
+                UserSettings.Instance.SetRunMode(RunMode.Hardcore);
                 Progress.Instance.ApplyWallet(120, 2, 0, 754_000, DateTime.UtcNow, false);
                 ShopPanel.Open(home, ShopPanel.ShopFocus.HeartRefill, true);
                 await Frames(30);
@@ -382,7 +382,7 @@ namespace ArrowFlow.Tests
                     await Frames(60);
                     Save("s9_08_home_hearts_hidden_softcore.png");
 
-                    UserSettings.Instance.SetRunMode(RunMode.HardcoreLeague);
+                    UserSettings.Instance.SetRunMode(RunMode.Hardcore);
                     await Frames(60);
 
                     // queued runs replayed → back-online toast
@@ -490,7 +490,7 @@ namespace ArrowFlow.Tests
             private async Task ShootL1()
             {
                 UserSettings.Instance.SetOnlineEnabled(false);
-                UserSettings.Instance.SetRunMode(RunMode.HardcoreLeague);
+                UserSettings.Instance.SetRunMode(RunMode.Hardcore);
                 bool motionWas = MotionSettings.ReducedMotion;
                 MotionSettings.ReducedMotion = true;
                 InfoToast.ResetForTest();
@@ -529,7 +529,7 @@ namespace ArrowFlow.Tests
 
                 // win card for level 10 with league points.
                 Level l10 = AuthoredLevels.GetLevel(10);
-                var world = new GameState(l10, new RunSetup(RunMode.HardcoreLeague, 5, 5));
+                var world = new GameState(l10, new RunSetup(RunMode.Hardcore, 5, 5));
                 // Taps every cell of the solver's answer, so the state is finished before the card
                 // is configured.
                 foreach (int c in BoardSolver.Solve(l10.CreateGrid())) world.Tap(c);
@@ -553,7 +553,7 @@ namespace ArrowFlow.Tests
             private async Task ShootL2()
             {
                 UserSettings.Instance.SetOnlineEnabled(false);
-                UserSettings.Instance.SetRunMode(RunMode.HardcoreLeague);
+                UserSettings.Instance.SetRunMode(RunMode.Hardcore);
                 if (!(GetTree().CurrentScene is HomeScreen))
                 {
                     GetTree().ChangeSceneToFile("res://src/Gameplay/HomeScreen.tscn");
@@ -647,7 +647,7 @@ namespace ArrowFlow.Tests
                 // The run is started before the level scene loads. The 90 frames cover the
                 // deferred scene swap and the board's first frames.
                 GameManager.Instance.StartLevel(AuthoredLevels.GetLevel(levelId),
-                    RunMode.HardcoreLeague, 5, 0);
+                    RunMode.Hardcore, 5, 0);
                 GetTree().ChangeSceneToFile("res://src/Gameplay/LevelScene.tscn");
                 await Frames(90);
             }
@@ -659,7 +659,7 @@ namespace ArrowFlow.Tests
             private async Task ShootS9FixD()
             {
                 UserSettings.Instance.SetOnlineEnabled(false);
-                UserSettings.Instance.SetRunMode(RunMode.HardcoreLeague);
+                UserSettings.Instance.SetRunMode(RunMode.Hardcore);
                 await Frames(10);
 
                 // Shields go 0, 1 and 3. Shots 05 and 04 are saved later, in that order.
@@ -670,7 +670,7 @@ namespace ArrowFlow.Tests
                 })
                 {
                     GameManager.Instance.StartLevel(AuthoredLevels.GetLevel(1),
-                        RunMode.HardcoreLeague, 5, shields);
+                        RunMode.Hardcore, 5, shields);
                     GetTree().ChangeSceneToFile("res://src/Gameplay/LevelScene.tscn");
                     await Frames(60);
                     Save(name);
@@ -736,7 +736,7 @@ namespace ArrowFlow.Tests
                 UserSettings.Instance.SetRunMode(RunMode.Softcore);
                 await Frames(30);
                 Save("s9fixb_01_home_topbar_softcore.png");
-                UserSettings.Instance.SetRunMode(RunMode.HardcoreLeague);
+                UserSettings.Instance.SetRunMode(RunMode.Hardcore);
                 await Frames(30);
                 Save("s9fixb_02_home_topbar_hardcore.png");
 

@@ -48,7 +48,7 @@ public partial class UiShot : Node
 		await Shot("11_shop_consumables_top.png");
 
 		// …then with one level played and an expiring surface owned and equipped, the list scrolled down.
-		Progress.Instance.ReportCompletion(1, 3, RunMode.Casual);
+		Progress.Instance.ReportCompletion(1, 3, RunMode.Softcore);
 		var serverNow = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 		Cosmetics.Instance.ApplyServerOwned(new[]
 			{ new Cosmetics.ServerOwnedItem("surface", "slate", serverNow, serverNow + 900_000) });

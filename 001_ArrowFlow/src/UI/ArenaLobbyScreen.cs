@@ -1121,7 +1121,7 @@ public partial class ArenaLobbyScreen : Control
         // ApplyServerState.
         var match = ArenaMatch.Begin(row.DuelId, row.Code, duel.BestOf, row.IsCreator, null);
         match.ApplyServerState(duel);
-        if (status == ArenaDuelStatus.Pending)
+        if (status == ArenaDuelStatus.WaitingForOpponent)
         {
             _pendingCode = row.Code;
             BuildCreateWaiting(false);
@@ -1503,7 +1503,7 @@ public partial class ArenaLobbyScreen : Control
         {
             BeginRound(match, 0);
         }
-        else if (match.Status != ArenaDuelStatus.Pending)
+        else if (match.Status != ArenaDuelStatus.WaitingForOpponent)
         {
             ArenaMatch.Cancel();
             InfoToast.Show(ExpiredToast, "");

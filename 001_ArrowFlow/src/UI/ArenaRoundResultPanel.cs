@@ -169,7 +169,7 @@ public partial class ArenaRoundResultPanel : Control
         RefreshLayout();
     }
 
-    public void ConfigureProgress(ArenaMatch match, double? yourElapsedSeconds, bool offline)
+    public void ConfigureProgress(ArenaMatch match, double? yourElapsedSeconds = null, bool isOffline = false)
     {
         _voiceMatch = match;
         _yourElapsedSeconds = yourElapsedSeconds;
@@ -196,7 +196,7 @@ public partial class ArenaRoundResultPanel : Control
         bool duelDecided = match.Status is ArenaDuelStatus.Complete or ArenaDuelStatus.Expired && match.IsDecided;
         bool roundDecided = thisRound?.IsDecided == true;
         bool forfeited = match.Status == ArenaDuelStatus.Expired;
-        string offlineNote = offline
+        string offlineNote = isOffline
             ? "Playing offline — this will count once you're back online. Nothing is lost." : null;
         if (duelDecided)
         {
@@ -450,7 +450,7 @@ public partial class ArenaRoundResultPanel : Control
         // The wallet is refreshed only for a Complete duel, since that is when payout happens. For
         // an Expired duel it is not.
         if (match.Status == ArenaDuelStatus.Complete) OnlineEconomy.RefreshWallet();
-        // This passes offline as false because a poll answer means the server was reached.
+        // This passes isOffline as false because a poll answer means the server was reached.
         // ConfigureProgress then sets _pollMatch to null when the duel is no longer Active, which
         // stops polling.
         ConfigureProgress(match, _yourElapsedSeconds, false);

@@ -64,7 +64,7 @@ internal sealed partial class ArenaRulesSheet : InfoModal
     /// <summary>The packs as one phrase, each as its count for its coins, joined by
     /// "or". Derived from one list, so a third pack updates this line too.</summary>
     private static string Packs => string.Join(" or ",
-        ArenaTickets.Packs.Select(p => Number(p.Count) + " for " + Number(p.Coins)));
+        ArenaTickets.Packs.Select(p => Number(p.Tickets) + " for " + Number(p.Coins)));
 
     /// <summary>
     /// Formatted with the invariant culture, so digits in the rules read the same under every
@@ -90,7 +90,7 @@ internal sealed partial class ArenaRulesSheet : InfoModal
 
     /// <summary>Godot builds a node from its type name through this constructor,
     /// never the one above.</summary>
-    public ArenaRulesSheet() : this(ArenaTickets.WinCoins(premium: false)) { }
+    public ArenaRulesSheet() : this(ArenaTickets.WinCoins(grind: false)) { }
 
     protected override string ActionLabel => GotItLabel;
 

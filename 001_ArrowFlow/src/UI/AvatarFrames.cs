@@ -77,9 +77,9 @@ public static partial class AvatarFrames
     public const float CrownBobSec = 3.5f;
 
     public const int None = 0;
-    public const int Orbit = 1;
-    public const int Halving = 2;
-    public const int Neon = 3;
+    public const int ArrowOrbit = 1;
+    public const int HalvingRing = 2;
+    public const int NeonPink = 3;
     public const int FirstPaid = 4;
     public const int Deco = 4;
     public const int Synthwave = 5;
@@ -218,7 +218,7 @@ public static partial class AvatarFrames
         if (MotionSettings.ReducedMotion || TierFor(size) != Tier.Full) return false;
         // Must stay in step with which Draw* methods read t on the Full tier. A frame that moves
         // but is left out here would not be repainted.
-        return frameId is Orbit or Neon || IsPaid(frameId);
+        return frameId is ArrowOrbit or NeonPink || IsPaid(frameId);
     }
 
     /// <summary>
@@ -270,9 +270,9 @@ public static partial class AvatarFrames
         // An id outside 0..Count-1 becomes None and matches no case, so nothing is drawn.
         switch (Sanitize(frameId))
         {
-            case Orbit: DrawOrbit(ci, c, s, tier, t, alpha, d); break;
-            case Halving: DrawHalving(ci, c, s, tier, alpha, d); break;
-            case Neon: DrawNeon(ci, c, s, tier, t, alpha, d); break;
+            case ArrowOrbit: DrawOrbit(ci, c, s, tier, t, alpha, d); break;
+            case HalvingRing: DrawHalving(ci, c, s, tier, alpha, d); break;
+            case NeonPink: DrawNeon(ci, c, s, tier, t, alpha, d); break;
             case Deco: DrawDeco(ci, c, s, tier, t, alpha, d); break;
             case Synthwave: DrawSynthwave(ci, c, s, tier, t, alpha, d); break;
             case Laurel: DrawLaurel(ci, c, s, tier, t, alpha, d); break;
@@ -500,6 +500,34 @@ public static partial class AvatarFrames
     private static void DrawStroke(CanvasItem ci, Vector2 center, float unit, float x0, float y0, float x1, float y1,
         Color color, float width)
         => ci.DrawLine(center + new Vector2(x0, y0) * unit, center + new Vector2(x1, y1) * unit, color, width, true);
+
+    /// <summary>The Halving Ring: a bitcoin-orange ring on its track with one tick per halving,
+    /// and the bitcoin badge at its foot. It never moves.</summary>
+    private static void DrawHalving(CanvasItem ci, Vector2 c, float s, Tier tier, float alpha, bool dark)
+    {
+        var radius = s * HalvingRadius;
+        if (tier == Tier.Tiny)
+        {
+            ci.DrawArc(c, s * 0.6f, 0f, 2f * Mathf.Pi, 40, Fade(BtcDeep, alpha), s * 0.13f, true);
+            return;
+        }
+
+        var full = tier == Tier.Full;
+        var stroke = Stroke(s, HalvingStroke);
+        ci.DrawArc(c, radius, 0f, 2f * Mathf.Pi, 64, Fade(dark ? BtcTrackDark : BtcTrackLight, alpha), stroke, true);
+        ci.DrawArc(c, radius, 0f, 2f * Mathf.Pi, 64, Fade(BtcDeep, alpha), stroke * 0.55f, true);
+        // The ticks start at the top and run clockwise, each across the whole track.
+        var tick = Fade(dark ? BtcLight : BtcDeep.Lerp(Colors.White, 0.35f), alpha);
+        for (var i = 0; i < HalvingTicks; i++)
+        {
+            var angle = -Mathf.Pi / 2 + i * 2 * Mathf.Pi / HalvingTicks;
+            var outward = new Vector2(MathF.Cos(angle), MathF.Sin(angle));
+            ci.DrawLine(c + outward * (radius - stroke / 2f), c + outward * (radius + stroke / 2f), tick,
+                Mathf.Max(1f, s * 0.012f), true);
+        }
+        // The glyph only goes in on the Full tier; smaller badges are the plain disc.
+        DrawBadge(ci, c + new Vector2(0f, radius), s * BadgeRadius, full, alpha);
+    }
 
     private static void DrawNeon(CanvasItem ci, Vector2 c, float s, Tier tier, double t, float alpha, bool dark)
     {
@@ -904,6 +932,41 @@ public static partial class AvatarFrames
         DrawCell(ci, c + new Vector2(-corner, corner), cell, Fade(violet, alpha));
     }
 
+    /// <summary>Chess King: a checkered ivory and ebony border between two gold lines, and a
+    /// jewelled crown on its top edge that bobs on the Full tier.</summary>
+    private static void DrawChess(CanvasItem ci, Vector2 c, float s, Tier tier, double t, float alpha, bool dark)
+    {
+        var gold = Fade(dark ? ChessGoldDark : ChessGoldLight, alpha);
+        var half = s * 0.66f;
+        if (tier == Tier.Tiny)
+        {
+            var edge = s * 0.6f;
+            ci.DrawRect(new Rect2(c.X - edge, c.Y - edge, 2 * edge, 2 * edge), gold, false, s * 0.13f);
+            return;
+        }
+
+        var full = tier == Tier.Full;
+        // The same cell counts as Pixel's border, with no gap between cells so they read as a
+        // board.
+        var n = full ? Shards : 10;
+        var pitch = 2 * half / n;
+        var ivory = Fade(dark ? IvoryDark : IvoryLight, alpha);
+        var ebony = Fade(dark ? EbonyDark : EbonyLight, alpha);
+        for (var k = 0; k < 4 * n; k++)
+            DrawCell(ci, CellCenter(c, half, pitch, n, k), pitch, k % 2 == 0 ? ivory : ebony);
+        var line = Mathf.Max(1f, s * 0.012f);
+        var outer = half + pitch / 2;
+        var inner = half - pitch / 2;
+        ci.DrawRect(new Rect2(c.X - outer, c.Y - outer, 2 * outer, 2 * outer), gold, false, line);
+        ci.DrawRect(new Rect2(c.X - inner, c.Y - inner, 2 * inner, 2 * inner), gold, false, line);
+
+        // The crown stands on the top edge; on the Full tier it bobs once every CrownBobSec.
+        var bob = full ? MathF.Sin((float)(Frac(t / CrownBobSec) * 2 * Mathf.Pi)) * s * 0.015f : 0f;
+        var baseAt = c + new Vector2(0f, -outer + bob);
+        DrawCrown(ci, baseAt, s, gold);
+        ci.DrawCircle(baseAt + new Vector2(0f, -0.02f * s), 0.022f * s, Fade(CrownJewel, alpha), true, -1f, true);
+    }
+
     /// <summary>Border cell k: clockwise from the top-left, n cells a side.</summary>
     private static Vector2 CellCenter(Vector2 c, float half, float pitch, int n, int k)
     {
@@ -978,9 +1041,9 @@ public static partial class AvatarFrames
         => Sanitize(id) switch
         {
             None => true,
-            Orbit => highestClearedLevel >= OrbitUnlockLevel,
-            Neon => ownsNeonSkin,
-            Halving => topMiner,
+            ArrowOrbit => highestClearedLevel >= OrbitUnlockLevel,
+            NeonPink => ownsNeonSkin,
+            HalvingRing => topMiner,
             _ => ownsPaid,
         };
 
@@ -1019,9 +1082,9 @@ public static partial class AvatarFrames
         if (unlocked) return Name(id) + " · unlocked";
         return sanitized switch
         {
-            Orbit => $"{Name(Orbit)} · clear level {OrbitUnlockLevel} · you're at {highestClearedLevel}",
-            Neon => Name(Neon) + " · redeem a Neon code at " + RedeemAddress,
-            Halving => Name(Halving) + " · be a Top miner in a Halving era",
+            ArrowOrbit => $"{Name(ArrowOrbit)} · clear level {OrbitUnlockLevel} · you're at {highestClearedLevel}",
+            NeonPink => Name(NeonPink) + " · redeem a Neon code at " + RedeemAddress,
+            HalvingRing => Name(HalvingRing) + " · be a Top miner in a Halving era",
             _ => IsPaid(id) ? $"{Name(id)} · {Paid(id).PriceCoins} coins, or all with the Frame Pack" : "",
         };
     }
@@ -1037,7 +1100,7 @@ public static partial class AvatarFrames
         if (settings == null) return;
         // Only earned frames, Orbit up to FirstPaid-1, are toasted here; paid frames have
         // BoughtToast.
-        for (var id = Orbit; id < FirstPaid; id++)
+        for (var id = ArrowOrbit; id < FirstPaid; id++)
         {
             // IsUnlocked is checked first so an announcement is marked only once the frame can be
             // shown. TryMarkFrameAnnounced then lets each frame toast once.

@@ -46,9 +46,9 @@ public partial class CoinIcon : Control
         DrawCoin(this, Size / 2f, 50f, _time);
     }
 
-    /// <summary>Sigil coin centered at <paramref name="center"/> with authored diameter <paramref name="size"/> at time <paramref name="time"/>. <paramref name="alpha"/> &lt; 1 modulates
+    /// <summary>Sigil coin centered at <paramref name="center"/> with authored diameter <paramref name="size"/> at time <paramref name="time"/> (0, a still coin, when not given). <paramref name="alpha"/> &lt; 1 modulates
     /// every colour, so no group alpha is needed behind a translucent backdrop.</summary>
-    public static void DrawCoin(CanvasItem ci, Vector2 center, float size, double time, float alpha = 1f)
+    public static void DrawCoin(CanvasItem ci, Vector2 center, float size, double time = 0, float alpha = 1f)
     {
         AlphaTint A;
         A.alpha = alpha;

@@ -58,7 +58,7 @@ internal sealed partial class CoinPackRow : Control {
 		// Dimming covers the coin and title at 0.55 alpha; the price uses its own 0.6.
 		float dim = Disabled ? 0.55f : 1f;
 		CoinIcon.DrawCoin(this, new Vector2(46f, y), 40f, CoinTime, dim);
-		DrawString(UiType.SemiBold, new Vector2(92f, y + (float) UiType.Heading / 2.8f), TitleText, size: UiType.Heading, modulate: new Color(RouteStyle.TextDark, dim));
+		DrawString(UiType.SemiBold, new Vector2(92f, y + (float) UiType.Heading / 2.8f), TitleText, fontSize: UiType.Heading, modulate: new Color(RouteStyle.TextDark, dim));
 		ShopPills.DrawMoneyPrice(this, card.Size.X, y, PriceText, new Color(RouteStyle.TitleWarm, Disabled ? 0.6f : 1f));
 	}
 }

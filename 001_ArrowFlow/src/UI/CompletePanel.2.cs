@@ -171,7 +171,7 @@ public partial class CompletePanel : Control
     private void DrawBackdrop()
     {
         var center = new Vector2(CenterX, BurstCenterY);
-        CanvasDrawing.DrawAuraBackdrop(this, center, _time);
+        CanvasDrawing.DrawAuraBackdrop(this, center, _time, !MotionSettings.ReducedMotion);
         DrawRays(center);
         if (_duel != null && !_duelWon)
         {
@@ -630,6 +630,48 @@ public partial class CompletePanel : Control
             Star.SeafoamHue => StarUnearnedMuteSeafoam, Star.GreenHue => StarUnearnedMuteGreen, Star.StrokeHue => StarUnearnedMuteStroke,
             _ => throw new System.Exception("unmapped star facet hue " + m.Value),
         });
+
+    // The unearned tone of each facet family: the family's hue pulled most of the way to the
+    // card's warm grey, so an unearned star reads as the same art, quieted.
+    internal const string StarUnearnedMuteGold = "#D9CFB8";
+    internal const string StarUnearnedMuteAmber = "#D6C9B4";
+    internal const string StarUnearnedMuteRust = "#CDBFB3";
+    internal const string StarUnearnedMuteRed = "#CFBDB8";
+    internal const string StarUnearnedMuteRose = "#D2BFC0";
+    internal const string StarUnearnedMutePink = "#D3C1C8";
+    internal const string StarUnearnedMutePurple = "#C8C0CF";
+    internal const string StarUnearnedMuteBlue = "#BDC3CF";
+    internal const string StarUnearnedMuteSky = "#BFC9D1";
+    internal const string StarUnearnedMuteCyan = "#BCCCCD";
+    internal const string StarUnearnedMuteSeafoam = "#BDCBC4";
+    internal const string StarUnearnedMuteGreen = "#C2CBBB";
+    internal const string StarUnearnedMuteStroke = "#9A9286";
+
+    /// <summary>
+    /// The facet family of a "#RRGGBB" colour: grey or dark ink is the outline stroke, anything
+    /// else is sorted by its hue angle.
+    /// </summary>
+    internal static Star HueOf(string hex)
+    {
+        var color = new Color(hex);
+        if (color.S < 0.2f || color.V < 0.3f) return Star.StrokeHue;
+        return (color.H * 360f) switch
+        {
+            < 12f => Star.RedHue,
+            < 28f => Star.RustHue,
+            < 40f => Star.AmberHue,
+            < 60f => Star.GoldHue,
+            < 140f => Star.GreenHue,
+            < 170f => Star.SeafoamHue,
+            < 190f => Star.CyanHue,
+            < 210f => Star.SkyHue,
+            < 255f => Star.BlueHue,
+            < 300f => Star.PurpleHue,
+            < 335f => Star.PinkHue,
+            < 350f => Star.RoseHue,
+            _ => Star.RedHue,
+        };
+    }
 
     /// <summary>
     /// The status line under the card, dimmed while the sync is checking or pending.

@@ -60,7 +60,7 @@ public partial class ConfirmModal : Control
         Button cancelBtn = MakeButton("CancelBtn", leaveFlat, OnCancel);
         Button confirmBtn = MakeButton("ConfirmBtn", stayFlat, OnConfirm);
         // Arrow keys move between the two buttons; cancel holds the initial focus.
-        AddChild(new KeyNav(includeEnter: false, cancelBtn, cancelBtn, confirmBtn));
+        AddChild(new KeyNav(vertical: false, cancelBtn, cancelBtn, confirmBtn));
     }
 
     private Button MakeButton(string name, Rect2 rect, Action onPressed)

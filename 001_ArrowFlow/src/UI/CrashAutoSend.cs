@@ -43,7 +43,7 @@ public partial class CrashAutoSend : Node
         FeedbackPost.StartResult start = SendForTest != null
             ? SendForTest(body)
             : FeedbackPost.Begin(_http, body);
-        if (start != FeedbackPost.StartResult.Started)
+        if (start != FeedbackPost.StartResult.Sent)
         {
             Quit($"could not start ({start})");
         }

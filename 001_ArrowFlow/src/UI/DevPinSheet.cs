@@ -53,7 +53,7 @@ public partial class DevPinSheet : BottomDrawer
             Secret = true,
             MaxLength = 16,
             Editable = false,
-            VirtualKeyboardType = LineEdit.VirtualKeyboardTypeEnum.NumberPad,
+            VirtualKeyboardType = LineEdit.VirtualKeyboardTypeEnum.Number,
         };
         _input.AddThemeFontOverride("font", UiType.Bold);
         _input.AddThemeFontSizeOverride("font_size", UiType.Display);

@@ -261,7 +261,7 @@ public partial class DuelFriendSheet : BottomDrawer
             OnJoined(string.IsNullOrWhiteSpace(match.OpponentName)
                 ? "Your friend" : match.OpponentName);
         }
-        else if (match.Status != ArenaDuelStatus.Pending)
+        else if (match.Status != ArenaDuelStatus.WaitingForOpponent)
         {
             // Declined or expired — same copy as declining in the mailbox
             // (§11.21 · net/duel.ts).

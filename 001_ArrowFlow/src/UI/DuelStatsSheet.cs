@@ -110,7 +110,7 @@ internal sealed partial class DuelStatsSheet : BottomDrawer
         {
             // An invisible button over each side's avatar + name — opens that player's card.
             var you = new PlayerCardSeed(null, _yourName, UserSettings.Instance?.AvatarId ?? 0,
-                AvatarFrames.Equipped, duel.YouCountry, LocalSelf: true);
+                AvatarFrames.Equipped, duel.YouCountry, Self: true);
             AddSideButton("YouSideBtn", YouX, you);
             if (_opponentSeed is { } theirs) AddSideButton("OpponentSideBtn", ThemX, theirs);
         }
@@ -215,7 +215,7 @@ internal sealed partial class DuelStatsSheet : BottomDrawer
     {
         // The panel wraps the whole players row — the score and best-of read as part of the
         // head-to-head, not against flat background.
-        ci.DrawRoundedFlatRect(new Rect2(0f, top, ContentWidth, PlayersHeight), RouteStyle.PanelInset, TablePad);
+        CanvasDrawing.DrawRoundedFlatRect(ci, new Rect2(0f, top, ContentWidth, PlayersHeight), RouteStyle.PanelInset, TablePad);
 
         var youX = YouX;
         var themX = ThemX;
@@ -240,7 +240,7 @@ internal sealed partial class DuelStatsSheet : BottomDrawer
     // An opponent with no portrait shows their name's initial on a cream ring.
     private static void DrawInitialDisk(Control ci, Rect2 disk, string name)
     {
-        ci.DrawRoundedFlatRect(disk, RouteStyle.PanelCream, disk.Size.X / 2f);
+        CanvasDrawing.DrawRoundedFlatRect(ci, disk, RouteStyle.PanelCream, disk.Size.X / 2f);
         // A null name, meaning the opponent's name was blank, shows "?" in muted ink. Otherwise
         // the first character of the trimmed name is upper-cased.
         var initial = name == null ? "?" : char.ToUpperInvariant(name[0]).ToString();
@@ -265,7 +265,7 @@ internal sealed partial class DuelStatsSheet : BottomDrawer
         {
             // Flags are drawn at 4:3, so a 22px height gives a width of about 29.3px.
             var width = FlagH * 4f / 3f;
-            ci.DrawRoundedTexturedRect(new Rect2(centerX - width / 2f, top + 132f, width, FlagH), flag, 4f);
+            CanvasDrawing.DrawRoundedTexturedRect(ci, new Rect2(centerX - width / 2f, top + 132f, width, FlagH), flag, 4f);
         }
     }
 
@@ -283,7 +283,7 @@ internal sealed partial class DuelStatsSheet : BottomDrawer
         // The 8px matches the bottom padding subtracted in the fit, so the panel ends just under
         // the last drawn row.
         var panelHeight = TableHeadH + fitRows * RoundRowH + 8f;
-        ci.DrawRoundedFlatRect(new Rect2(0f, top, ContentWidth, panelHeight), RouteStyle.PanelInset, TablePad);
+        CanvasDrawing.DrawRoundedFlatRect(ci, new Rect2(0f, top, ContentWidth, panelHeight), RouteStyle.PanelInset, TablePad);
 
         var headTextY = top + 20f + UiType.Caption * 0.36f;
         ci.DrawString(UiType.Medium, new Vector2(TablePad, headTextY), "Round",
@@ -332,7 +332,7 @@ internal sealed partial class DuelStatsSheet : BottomDrawer
         const float chipY = RoundRowH / 2f - ChipH / 2f;
         var (chip, ink) = MyDuelsSheet.ChipColors(
             tied ? MyDuelsSheet.ChipKind.Neutral :
-            won.GetValueOrDefault() ? MyDuelsSheet.ChipKind.Won : MyDuelsSheet.ChipKind.Lost);
+            won.GetValueOrDefault() ? MyDuelsSheet.ChipKind.Win : MyDuelsSheet.ChipKind.Loss);
         MyDuelsSheet.DrawPill(ci, new Rect2(ColWinRight - ChipW, rowTop + chipY, ChipW, ChipH),
             RoundWinnerText(index), UiType.Body, chip, ink);
     }

@@ -101,7 +101,7 @@ public partial class FeedbackScreen : BottomDrawer
         // Multi-line level context keeps its line breaks here for display. BuildContext flattens
         // the same text with " | " for the post.
         string levels = LevelContext.Length > 0 ? LevelContext + "\n" : "";
-        return $"Attached Info:\n{levels}• {CrashReport.Game} v{Version} · {platform}\n• Next level: {level} · Stars: {stars} · Coins: {coins}\n• Mode: {mode} · League: {league}\n• {Resolution}\n(Helps us reproduce issues. Your message appears on the public feedback board; your name and these details stay private.)";
+        return $"Attached Info:\n{levels}• {Brand.Name} v{Version} · {platform}\n• Next level: {level} · Stars: {stars} · Coins: {coins}\n• Mode: {mode} · League: {league}\n• {Resolution}\n(Helps us reproduce issues. Your message appears on the public feedback board; your name and these details stay private.)";
     }
 
     /// <summary>The placeholder colour: the warm title colour.</summary>
@@ -798,7 +798,7 @@ public partial class FeedbackScreen : BottomDrawer
 
     enum SendState { Ready, Sending, Sent }
 
-    sealed class HeadCanvas : Control
+    sealed partial class HeadCanvas : Control
     {
         public HeadCanvas()
         {

@@ -318,7 +318,7 @@ public static class FlagAvatarArt
         {
             return;
         }
-        _ci.DrawColoredPolygon((ReadOnlySpan<Vector2>)BufA[..n], color);
+        _ci.DrawColoredPolygon(BufA[..n], color);
     }
 
     ///<summary>Fill a polygon already in design units, through whatever transform is live.</summary>
@@ -353,7 +353,7 @@ public static class FlagAvatarArt
     ///<summary>Fills the whole rounded tile.</summary>
     private static void Background(Color color)
     {
-        _ci.DrawColoredPolygon((ReadOnlySpan<Vector2>)Tile, Fade(color));
+        _ci.DrawColoredPolygon(Tile, Fade(color));
     }
 
     ///<summary>A filled disc: Godot's own circle when it lies fully inside the tile, otherwise a clipped polygon.</summary>
@@ -425,7 +425,7 @@ public static class FlagAvatarArt
         {
             // The whole outline draws as one polygon only when it needs no clipping; a
             // self-overlapping outline would show seams if clipped as a whole.
-            _ci.DrawColoredPolygon((ReadOnlySpan<Vector2>)BufA[..outline.Length], Fade(color));
+            _ci.DrawColoredPolygon(BufA[..outline.Length], Fade(color));
             return;
         }
         // Past the tile edge, the stroke is rebuilt from convex pieces, a disc at each point and a
@@ -532,7 +532,7 @@ public static class FlagAvatarArt
             {
                 continue;
             }
-            _ci.DrawPolygon((ReadOnlySpan<Vector2>)BufA[..m], (ReadOnlySpan<Color>)ColA[..m]);
+            _ci.DrawPolygon(BufA[..m], ColA[..m]);
         }
     }
 
@@ -645,7 +645,7 @@ public static class FlagAvatarArt
             {
                 continue;
             }
-            _ci.DrawColoredPolygon((ReadOnlySpan<Vector2>)BufA[..m], Fade(FlagRed));
+            _ci.DrawColoredPolygon(BufA[..m], Fade(FlagRed));
         }
         Star(CantonW, 40f, 22f, With(Ivory, Breathe(t, 3.6)));
     }

@@ -20,6 +20,11 @@ internal sealed partial class FriendFacesView : Control
     internal long DrawAllocatedForTest;
     internal int Draws;
 
+    /// <summary>Raised as each face is drawn, with its 104 pt cell in view coordinates.</summary>
+    internal event System.Action<FriendFacesView, FriendFace, Rect2>? FaceMeasured;
+    /// <summary>Declared for the strip's empty-state action; this view draws no empty state.</summary>
+    internal event System.Action? EmptyActionMeasured;
+
     private FriendFace[] _faces = System.Array.Empty<FriendFace>();
     private string[] _names = System.Array.Empty<string>();
 
@@ -161,6 +166,7 @@ internal sealed partial class FriendFacesView : Control
             // anyway.
             if (cx < -104 || cx > Size.X + 104) continue;
             var face = _faces[i];
+            FaceMeasured?.Invoke(this, face, new Rect2(cx - 52, 0, 104, Size.Y));
             FriendStatus.DrawAvatar(this, face, new Vector2(cx, 45.8f), 28f,
                 RouteStyle.PanelInset);
             DrawCentered(_names[i], UiType.SemiBold, UiType.Body, cx, NameBaseline,

@@ -746,8 +746,9 @@ public partial class FriendsDrawer : BottomDrawer
             UiType.Ellipsize(UiType.Medium, sub, UiType.Body, r.Size.X - nameX - PillW - 40),
             HorizontalAlignment.Left, -1, UiType.Body, RouteStyle.TitleWarm);
         var pill = new Rect2(r.End.X - PillW - FootGap, center - PillH / 2f, PillW, PillH);
-        // Challenge and Chip draw as the orange primary pill, and every other action draws muted.
-        var primary = action is PlayerCardAction.Challenge or PlayerCardAction.Chip;
+        // Add and Add Back (the actions that can be taken) draw as the orange primary pill, and
+        // every other action draws muted.
+        var primary = action is PlayerCardAction.Add or PlayerCardAction.AddBack;
         Box(head, pill, primary ? RouteStyle.AccentOrange : RouteStyle.PanelInset, 28);
         DrawCentered(head, PlayerCardSheet.LabelFor(action), UiType.Bold, UiType.Body, pill.GetCenter().X,
             pill.GetCenter().Y + UiType.Body / 3f, primary ? RouteStyle.CtaTitle : RouteStyle.TextDark);

@@ -254,7 +254,7 @@ internal sealed partial class HalvingBody : Control
             if (draw)
             {
                 DrawString(UiType.Bold, new Vector2(0.0f, y + UiType.Body), label, HorizontalAlignment.Left, labelW, UiType.Body, RouteStyle.AccentOrange);
-                DrawMultilineString(UiType.Medium, new Vector2(valueLeft, y + UiType.Body), value, HorizontalAlignment.Left, valueW, UiType.Body, RouteStyle.TextDark);
+                DrawMultilineString(UiType.Medium, new Vector2(valueLeft, y + UiType.Body), value, HorizontalAlignment.Left, valueW, UiType.Body, modulate: RouteStyle.TextDark);
             }
 
             y += rowH + PartGap;
@@ -263,7 +263,7 @@ internal sealed partial class HalvingBody : Control
         _funTop = y;
         const string funText = "Just like Bitcoin, coins get rarer over time.";
         float funH = Italic.GetMultilineStringSize(funText, HorizontalAlignment.Center, ContentWidth, UiType.Body).Y;
-        if (draw) DrawMultilineString(Italic, new Vector2(0.0f, y + UiType.Body), funText, HorizontalAlignment.Center, ContentWidth, UiType.Body, RouteStyle.TitleWarm);
+        if (draw) DrawMultilineString(Italic, new Vector2(0.0f, y + UiType.Body), funText, HorizontalAlignment.Center, ContentWidth, UiType.Body, modulate: RouteStyle.TitleWarm);
         y += funH + SectionGap;
         _minersTop = y;
         if (draw)

@@ -124,7 +124,7 @@ public partial class HeartsBar : Control
     // drain" fix): t∈[0,1) → (rise_px, alpha). Seated until CrestHoldFrac (only the
     // timing shifted — HeldToFactFixTest pins the arc shape around the hold), then
     // rise² + fade to gone: accelerating away, never a linear drift.
-    internal static (float rise, float alpha) CrestBreak(float t)
+    internal static (float FlyY, float Alpha) CrestBreak(float t)
     {
         t = Mathf.Clamp(t, 0f, 1f);
         // Alpha stays 1 through the hold, then falls linearly to 0 at t=1; e.g. t=0.7 gives 1 -

@@ -95,10 +95,10 @@ internal partial class HomeModeCardVisual : Control
         // Legibility scrim: charcoal ramp from the bottom so the title and footer hold
         // their contrast over bright artwork (clipped to the card rounding).
         CanvasDrawing.DrawVerticalGradientScrim(this, rect, RouteStyle.CardScrimStops,
-            RouteStyle.Stroke, Radius, topToBottom: false, clipToCard: true);
+            RouteStyle.Stroke, Radius);
         // Info-block underlay: a black ramp behind the text block for extra contrast.
         CanvasDrawing.DrawVerticalGradientScrim(this, rect, RouteStyle.CardInfoBlockScrimStops,
-            Colors.Black, Radius, topToBottom: false, clipToCard: true);
+            Colors.Black, Radius);
         // Light wash in the background colour over the artwork, marking the card as not available.
         if (State != HomeModeCardState.Available)
         {

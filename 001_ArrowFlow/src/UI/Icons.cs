@@ -123,7 +123,7 @@ public static class Icons
     {
         // The textures carry mipmaps, so an unset filter becomes linear
         // with mipmaps.
-        if (ci.TextureFilter == CanvasItem.TextureFilterEnum.Parent)
+        if (ci.TextureFilter == CanvasItem.TextureFilterEnum.ParentNode)
             ci.TextureFilter = CanvasItem.TextureFilterEnum.LinearWithMipmaps;
         var pixel = _cacheScale;
         // Dividing by the cache scale, not the live one, keeps the size in step with the scale the

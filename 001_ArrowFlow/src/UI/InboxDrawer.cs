@@ -892,7 +892,7 @@ public partial class InboxDrawer : BottomDrawer {
 
     /// <summary>The title's height at the inbox's own font size and wrap width.</summary>
     internal static float TitleHeight(string title) => UiType.Bold.GetMultilineStringSize(title,
-        maxWidth: TextWidth, fontSize: UiType.Heading).Y;
+        width: TextWidth, fontSize: UiType.Heading).Y;
 
     internal static float BodyHeight(string body) => BodyLayoutFor(body).Height;
 
@@ -1037,7 +1037,7 @@ public partial class InboxDrawer : BottomDrawer {
         if (unread)
             list.DrawCircle(new Vector2(28, top + 32), DotRadius, RouteStyle.AccentOrange, true, -1f, true);
         if (m.GiftWaiting)
-            CoinIcon.DrawCoin(list, new Vector2(28, top + 70), RowCoinSize, modulate: 1);
+            CoinIcon.DrawCoin(list, new Vector2(28, top + 70), RowCoinSize, alpha: 1);
         float right = width - TrashHit;
         DrawTrash(list, new Vector2(width - 40, top + rowH / 2f), RouteStyle.TitleWarm);
         if (m.IsChallenge) {
@@ -1117,7 +1117,7 @@ public partial class InboxDrawer : BottomDrawer {
             if (!m.HasGiftItem) {
                 float labelW = UiType.Bold.GetStringSize(label, fontSize: CanvasDrawing.PrimaryButtonFontSize).X;
                 CoinIcon.DrawCoin(list,
-                    new Vector2(rect.GetCenter().X - labelW / 2f - 30, rect.GetCenter().Y), 40, modulate: _claiming ? 0.5f : 1);
+                    new Vector2(rect.GetCenter().X - labelW / 2f - 30, rect.GetCenter().Y), 40, alpha: _claiming ? 0.5f : 1);
             }
         }
         if (ClaimNote is { } note)
@@ -1141,7 +1141,7 @@ public partial class InboxDrawer : BottomDrawer {
         }
         string title = InboxClient.DisplayTitle(m);
         list.DrawMultilineString(UiType.Bold, new Vector2(TextX, y + UiType.Bold.GetAscent(UiType.Heading)),
-            title, maxWidth: TextWidth, fontSize: UiType.Heading, modulate: RouteStyle.TextDark);
+            title, width: TextWidth, fontSize: UiType.Heading, modulate: RouteStyle.TextDark);
         y += TitleHeight(title) + 4f;
         list.DrawString(UiType.Medium, new Vector2(TextX, y + UiType.Medium.GetAscent(UiType.Body) + 4),
             InboxClient.FullDate(m.CreatedMs), fontSize: UiType.Body, modulate: RouteStyle.TitleWarm);

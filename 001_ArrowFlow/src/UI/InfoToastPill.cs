@@ -57,14 +57,14 @@ internal sealed partial class InfoToastPill : Control
     private Vector2 TextSize()
     {
         var f = UiType.SemiBold;
-        var single = f.GetStringSize(Text, size: UiType.Heading);
+        var single = f.GetStringSize(Text, fontSize: UiType.Heading);
         // Single-line text that fits is measured as is, so the pill hugs short messages instead of
         // taking the full wrap width.
         if (single.X <= MaxTextWidth) return single;
         return f.GetMultilineStringSize(Text, HorizontalAlignment.Left, MaxTextWidth, UiType.Heading);
     }
 
-    private bool Wraps => UiType.SemiBold.GetStringSize(Text, size: UiType.Heading).X > MaxTextWidth;
+    private bool Wraps => UiType.SemiBold.GetStringSize(Text, fontSize: UiType.Heading).X > MaxTextWidth;
 
     private const float WrapPadY = 18;
 
@@ -111,7 +111,7 @@ internal sealed partial class InfoToastPill : Control
         {
             // The +12 lowers the baseline so the one-line text sits near the vertical centre.
             DrawString(UiType.SemiBold, new Vector2(x, cy + 12), Text,
-                size: UiType.Heading,
+                fontSize: UiType.Heading,
                 modulate: RouteStyle.TooltipInk);
         }
     }

@@ -125,14 +125,14 @@ public partial class KeyNav : Control
         var d = _vertical
             ? dir switch
             {
-                Direction.North => -1,
-                Direction.South => 1,
+                Direction.Up => -1,
+                Direction.Down => 1,
                 _ => 0,
             }
             : dir switch
             {
-                Direction.East => 1,
-                Direction.West => -1,
+                Direction.Right => 1,
+                Direction.Left => -1,
                 _ => 0,
             };
         // Clamped, not wrapped: stepping past either end does nothing. With no buttons the range

@@ -9,7 +9,7 @@ using Godot;
 /// "How leagues work" info sheet: the league lines for the player's tier,
 /// the points rules and the tier's chest reward.
 /// </summary>
-internal class LeagueInfoSheet : InfoModal
+internal partial class LeagueInfoSheet : InfoModal
 {
     internal const string NodeName = "LeagueInfoSheet";
     internal const string HowTitle = "How leagues work";

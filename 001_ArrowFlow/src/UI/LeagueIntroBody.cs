@@ -135,7 +135,7 @@ internal sealed partial class LeagueIntroBody : Control
 
     public override void _Draw()
     {
-        float y = BottomDrawer.DrawTitle(this, "Bronze League", 0, 0, Width, CrestSize);
+        Vector2 y = BottomDrawer.DrawTitle(this, "Bronze League", 0, 0, Width, CrestSize);
         LeagueArt.DrawCrest(this, y, CrestSize, LeagueTierInfo.AccentColor(LeagueTier.Bronze), 0);
         int subS = UiType.FitScaled(UiType.Medium, Subtitle, 20, Width);
         DrawMultilineString(UiType.Medium, new Vector2(0, SubtitleTop + UiType.Medium.GetAscent(subS)),

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using ArrowFlow.Core;
 using ArrowFlow.Gameplay;
+using Godot;
 
 namespace ArrowFlow.UI;
 
@@ -59,6 +60,28 @@ static class LeaguePrizes
             return 0;
         }
         return prizes.Coins[(int)rank - 1];
+    }
+
+    private const float ChipHeight = 28f, ChipPad = 10f, ChipCoin = 18f, ChipGap = 6f;
+    private const int ChipFontSize = 15;
+
+    private static string ChipText(long coins) => "+" + coins.ToString(CultureInfo.InvariantCulture);
+
+    /// <summary>A rank's coin-prize chip centred on (`cx`, `cy`): the coin, then "+N".</summary>
+    internal static Rect2 ChipRect(float cx, float cy, long coins)
+    {
+        float w = ChipPad * 2f + ChipCoin + ChipGap + LeagueArt.Width(UiType.Bold, ChipText(coins), ChipFontSize);
+        return new Rect2(cx - w / 2f, cy - ChipHeight / 2f, w, ChipHeight);
+    }
+
+    /// <summary>Paints the prize chip into `rect`: a gold-tinted pill, the coin and the amount.</summary>
+    internal static void DrawChip(CanvasItem ci, Rect2 rect, long coins)
+    {
+        CanvasDrawing.DrawRoundedFlatRect(ci, rect, new Color(RouteStyle.TextGold, 0.16f), rect.Size.Y / 2f);
+        float cy = rect.GetCenter().Y;
+        CoinIcon.DrawCoin(ci, new Vector2(rect.Position.X + ChipPad + ChipCoin / 2f, cy), ChipCoin, 0.0);
+        LeagueArt.Text(ci, UiType.Bold, ChipText(coins),
+            new Vector2(rect.Position.X + ChipPad + ChipCoin + ChipGap, cy), ChipFontSize, RouteStyle.TextGold);
     }
 
     internal static long PaidRanks(LiveLeaguePrizes prizes)

@@ -216,7 +216,7 @@ public partial class LeagueRewardModal : Control
         if (!_configured) return;
 
         // Drawn first so the card and badge paint over the burst.
-        CanvasDrawing.DrawAuraBackdrop(this, new Vector2(ViewWidth / 2f, BurstCenterY), _time, warm: true);
+        CanvasDrawing.DrawAuraBackdrop(this, new Vector2(ViewWidth / 2f, BurstCenterY), _time, animated: true);
 
         DrawCard();
         // Drawn after the card so the badge covers the card's top edge where it straddles it.

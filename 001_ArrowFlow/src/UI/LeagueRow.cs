@@ -312,7 +312,7 @@ internal partial class LeagueRow : Control
 
     /// <summary>The row's avatar chip with its frame. A row without an
     /// avatar shows a coloured dot with the name's first letter.</summary>
-    internal static void DrawAvatar(CanvasItem ci, LiveLeagueEntry entry, Rect2 tile, bool highlightPlayer, float k)
+    internal static void DrawAvatar(CanvasItem ci, LiveLeagueEntry entry, Rect2 tile, bool highlightPlayer, float k = 1f)
     {
         int faceId = AvatarFor(entry);
         // An avatar id of 0 after sanitizing means none, so the lettered dot is drawn instead.

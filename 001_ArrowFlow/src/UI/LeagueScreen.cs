@@ -285,7 +285,7 @@ namespace ArrowFlow.UI
             LiveLoad load = LiveLoad.NotRequested, bool hasRecords = false)
         {
             // Online turned off in settings wins over any network state.
-            if (!onlineEnabled || state == OnlineState.Off)
+            if (!onlineEnabled || state == OnlineState.Disabled)
                 return ViewState.TurnOnOnline;
             return state switch
             {
@@ -304,7 +304,7 @@ namespace ArrowFlow.UI
         /// <summary>A player outside Hardcore looking at a live table is nudged toward
         /// Hardcore, the mode the ladder counts.</summary>
         internal static bool ShowsHardcoreHint(ViewState view, RunMode mode)
-            => mode == RunMode.Easy && view is ViewState.LiveEmpty or ViewState.Live;
+            => mode == RunMode.Softcore && view is ViewState.LiveEmpty or ViewState.Live;
 
         /// <summary>Exact banner copy per state. Live says nothing — the table is the truth.</summary>
         internal const string SwitchToHardcoreText = "Switch to Hardcore to climb the ladder";
@@ -793,7 +793,7 @@ namespace ArrowFlow.UI
             if (!_poll.Tick(delta, PollAllowed))
                 return;
             if (!SendPoll())
-                _poll.Complete(tableChanged: false); // nothing went out — retry on the normal wall
+                _poll.Complete(ok: false); // nothing went out — retry on the normal wall
         }
 
         /// <summary>The one league reader: get_league, for both the poll and the pull.</summary>
@@ -951,7 +951,7 @@ namespace ArrowFlow.UI
                 return;
             if (!SendPoll())
             {
-                _poll.Complete(tableChanged: false);
+                _poll.Complete(ok: false);
                 _pull.FetchDone(FlipDigits.NowSec(), false);
             }
         }
@@ -1344,7 +1344,7 @@ namespace ArrowFlow.UI
 
         /// <summary>Test seam: the live table is unreachable in a scene test because
         /// LeagueProgress is a real autoload. Inject a record set and last week, and repaint.</summary>
-        internal void InjectForTest(LiveLeague live, LastWeek last)
+        internal void InjectForTest(LiveLeague live, LastWeek last = null)
         {
             _injected = true;
             // _live is cleared first, so a null injection leaves no earlier table behind.

@@ -109,7 +109,7 @@ internal partial class RowMotionLayer : Control
         Resized += Recompute;
     }
 
-    internal void Configure(LiveLeagueEntry entry, Rect2? area, float scale)
+    internal void Configure(LiveLeagueEntry entry, Rect2? area = null, float scale = 1f)
     {
         _entry = entry;
         _area = area;

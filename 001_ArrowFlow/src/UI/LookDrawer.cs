@@ -255,10 +255,10 @@ public partial class LookDrawer : BottomDrawer
         for (var i = 0; i < pills.Length; i++)
         {
             var sound = TapSound.All[i];
-            // The pill state is chosen in order Selected, Owned, Buy, Locked: a sound with a price
+            // The pill state is chosen in order InUse, Use, Buy, Locked: a sound with a price
             // becomes buyable before its level is reached, and one with no price stays locked.
-            var state = sound == chosen ? PillState.Selected
-                : sound.IsOwned(bestCleared, sound.Id != null && (isBought?.Invoke(sound.Id) ?? false)) ? PillState.Owned
+            var state = sound == chosen ? PillState.InUse
+                : sound.IsOwned(bestCleared, sound.Id != null && (isBought?.Invoke(sound.Id) ?? false)) ? PillState.Use
                 : sound.PriceCoins > 0 ? PillState.Buy : PillState.Locked;
             pills[i] = state switch
             {
@@ -288,7 +288,7 @@ public partial class LookDrawer : BottomDrawer
             var level = UserSettings.GoldEntranceUnlockLevel(GoldLooks[i]);
             // The selection comes from the resolved style, so a saved look that is still locked
             // shows the fallback ResolveGoldEntrance picks as selected.
-            var state = GoldLooks[i] == resolved ? PillState.Selected : bestCleared >= level ? PillState.Owned : PillState.Locked;
+            var state = GoldLooks[i] == resolved ? PillState.InUse : bestCleared >= level ? PillState.Use : PillState.Locked;
             pills[i] = new PillCarousel.Pill(GoldNames[i], state, state == PillState.Locked ? $"Level {level}" : "");
         }
 

@@ -1,7 +1,7 @@
 using System;
 using ArrowFlow.Core;
 using ArrowFlow.Gameplay;
-using ArrowFlow.Core.Consumable;
+using static ArrowFlow.Core.Consumable;
 using Godot;
 
 namespace ArrowFlow.UI;
@@ -272,7 +272,8 @@ public partial class OutOfHeartsModal : Control
         CanvasDrawing.DrawAuraBackdrop(
             this,
             new Vector2(CenterX, BurstCenterY),
-            _time);
+            _time,
+            !MotionSettings.ReducedMotion);
     }
 
     private void DrawCard()

@@ -259,7 +259,7 @@ internal sealed partial class PlayerCardTip : PlayerCardOverlay
             TipWidth - 2f * Pad,
             UiType.Body,
             -1,
-            RouteStyle.PanelInk);
+            RouteStyle.TextDark);
     }
 }
 
@@ -316,14 +316,14 @@ internal sealed partial class PlayerCardMenu : PlayerCardOverlay
                 HorizontalAlignment.Left,
                 MenuWidth - 56f,
                 UiType.Body,
-                RouteStyle.PanelInk);
+                RouteStyle.TextDark);
             // No divider under the last row.
             if (i < _labels.Count - 1)
             {
                 DrawLine(
                     new Vector2(_panel.Position.X + 16f, top + RowHeight),
                     new Vector2(_panel.End.X - 16f, top + RowHeight),
-                    RouteStyle.PanelDivider);
+                    new Color(RouteStyle.TitleWarm, 0.3f));
             }
         }
     }

@@ -758,7 +758,7 @@ internal sealed partial class PlayerCardBody : Control
 
         PlayerCardAction action = _sheet.RightAction;
         string label = PlayerCardSheet.LabelFor(action);
-        bool live = action is PlayerCardAction.AddFriend or PlayerCardAction.Accept;
+        bool live = action is PlayerCardAction.Add or PlayerCardAction.AddBack;
         // The button is only filled orange when the action can be taken and the sheet reports its
         // buttons are ready.
         if (live & ready)

@@ -128,8 +128,8 @@ public static class ProfileAvatar
             if (MotionSettings.ReducedMotion)
                 return false;
             var state = PresenceState();
-            // Stale counts as animating although DrawPresenceDot draws it as a static dot.
-            return state is OnlineState.Connecting or OnlineState.Stale;
+            // Offline counts as animating although DrawPresenceDot draws it as a static dot.
+            return state is OnlineState.Connecting or OnlineState.Offline;
         }
     }
 

@@ -1,6 +1,6 @@
 using System;
 using Godot;
-using ArrowFlow.Core.Model;
+using ArrowFlow.Core;
 
 namespace ArrowFlow.UI;
 

@@ -844,7 +844,7 @@ public partial class SeasonPassScreen : Control
                 break;
             case "flag":
                 FlagAvatar? avatar = FlagAvatar.Find(reward.Id);
-                if (avatar != null) FlagAvatarArt.Draw(ci, avatar, new Rect2(center - new Vector2(r, r) * 0.85f, new Vector2(r, r) * 1.7f));
+                if (avatar != null) FlagAvatarArt.Draw(ci, avatar, new Rect2(center - new Vector2(r, r) * 0.85f, new Vector2(r, r) * 1.7f), 0);
                 else Icons.Draw(ci, "star", center, size * 0.7f, RouteStyle.TextGold);
                 break;
             case "frame":
@@ -852,7 +852,7 @@ public partial class SeasonPassScreen : Control
                 {
                     var bounds = new Rect2(center - new Vector2(r, r) * 0.6f, new Vector2(r, r) * 1.2f);
                     ci.DrawCircle(center, r * 0.6f, RouteStyle.PanelInset);
-                    AvatarFrames.DrawAt(ci, id, bounds);
+                    AvatarFrames.DrawAt(ci, id, bounds, 0);
                 }
                 else Icons.Draw(ci, "star", center, size * 0.7f, RouteStyle.TextGold);
                 break;
@@ -878,7 +878,7 @@ public partial class SeasonPassScreen : Control
     // ==================================================================================================
 
     /// <summary>One row per tier: the number, then the free cell and the premium cell.</summary>
-    internal sealed class TierRow : Control
+    internal sealed partial class TierRow : Control
     {
         internal const float RowH = 88, TierW = 64;
         private const float Gap = 12;
@@ -955,7 +955,7 @@ public partial class SeasonPassScreen : Control
             float lineH = font.GetMultilineStringSize(label, HorizontalAlignment.Left, textWidth, size, 2, TextServer.LineBreakFlag.WordBound | TextServer.LineBreakFlag.Mandatory).Y;
             ci.DrawMultilineString(font, new Vector2(textLeft, rect.GetCenter().Y - lineH / 2 + font.GetAscent(size)),
                 label, HorizontalAlignment.Left, textWidth, size, 2,
-                new Color(RouteStyle.TextDark, alpha), lineBreak: TextServer.LineBreakFlag.WordBound | TextServer.LineBreakFlag.Mandatory);
+                new Color(RouteStyle.TextDark, alpha), brkFlags: TextServer.LineBreakFlag.WordBound | TextServer.LineBreakFlag.Mandatory);
 
             var stateCenter = new Vector2(rect.End.X - 22, rect.Position.Y + 22);
             switch (look)
@@ -974,7 +974,7 @@ public partial class SeasonPassScreen : Control
     // ==================================================================================================
 
     /// <summary>"Claim all Premium" — one row that claims every waiting premium reward.</summary>
-    internal sealed class ClaimAllRow : Control
+    internal sealed partial class ClaimAllRow : Control
     {
         private readonly SeasonPassScreen _screen;
         public ClaimAllRow() : this(null!) { }
@@ -1010,7 +1010,7 @@ public partial class SeasonPassScreen : Control
     // ==================================================================================================
 
     /// <summary>A section title on the left, an optional note such as the weekly reset on the right.</summary>
-    private sealed class SubHeader : Control
+    private sealed partial class SubHeader : Control
     {
         private readonly string _left;
         private string _right;
@@ -1028,7 +1028,7 @@ public partial class SeasonPassScreen : Control
     }
 
     /// <summary>One quest: title, XP, progress. A quest with a destination is tappable.</summary>
-    internal sealed class QuestRow : Control
+    internal sealed partial class QuestRow : Control
     {
         private readonly SeasonPassScreen _screen;
         internal SeasonQuestBody Quest { get; }
@@ -1079,7 +1079,7 @@ public partial class SeasonPassScreen : Control
     // ==================================================================================================
 
     /// <summary>A weekly chest: the gift, its contents, and its own claim.</summary>
-    internal sealed class ChestRow : Control
+    internal sealed partial class ChestRow : Control
     {
         private readonly SeasonPassScreen _screen;
         internal SeasonChestBody Chest { get; }
@@ -1137,7 +1137,7 @@ public partial class SeasonPassScreen : Control
     // ==================================================================================================
 
     /// <summary>The gift box, drawn — a wrapped present with a gold ribbon that wiggles while a chest is ready.</summary>
-    internal sealed class GiftBox : Control
+    internal sealed partial class GiftBox : Control
     {
         private const double Period = 3.4;
 

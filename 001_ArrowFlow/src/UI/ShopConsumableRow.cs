@@ -96,7 +96,7 @@ internal sealed partial class ShopConsumableRow : Control {
 		// The name shrinks to fit the room left of the price
 		int nameSize = ShopPills.NameSize(Consumable.Name, priceCoins);
 		Vector2 nameWidth = UiType.SemiBold.GetStringSize(Consumable.Name, HorizontalAlignment.Left, -1f, nameSize);
-		DrawString(UiType.SemiBold, new Vector2(92f, y + (float) nameSize / 2.8f), Consumable.Name, size: nameSize, modulate: RouteStyle.TextDark);
+		DrawString(UiType.SemiBold, new Vector2(92f, y + (float) nameSize / 2.8f), Consumable.Name, fontSize: nameSize, modulate: RouteStyle.TextDark);
 		int owned = OwnedCount(Consumable);
 		if (owned > 0) {
 			float ownedLeft = 92f + nameWidth.X + 16f;
@@ -109,7 +109,7 @@ internal sealed partial class ShopConsumableRow : Control {
 			// When the full text would run into the price, only the count is shown
 			if (!Maxed(Consumable) && ownedLeft + UiType.SemiBold.GetStringSize(ownedText, HorizontalAlignment.Left, -1f, ownedSize).X > ownedRight)
 				ownedText = $"\u00d7{owned}";
-			DrawString(UiType.SemiBold, new Vector2(ownedLeft, y + (float) ownedSize / 2.8f), ownedText, size: ownedSize, modulate: RouteStyle.DropletEmpty);
+			DrawString(UiType.SemiBold, new Vector2(ownedLeft, y + (float) ownedSize / 2.8f), ownedText, fontSize: ownedSize, modulate: RouteStyle.DropletEmpty);
 		}
 		var pillRect = ShopPills.EquipRect(card.Size.X, y);
 		// Only the droplet refill consults RefillBlocked; a null callback counts as not blocked.
@@ -124,7 +124,7 @@ internal sealed partial class ShopConsumableRow : Control {
 		Vector2 labelWidth = UiType.SemiBold.GetStringSize(label, HorizontalAlignment.Left, -1f, UiType.Body);
 		// Centres the label across a 108px pill, with its baseline 24px down plus about a third of
 		// the font size.
-		DrawString(UiType.SemiBold, pillRect.Position + new Vector2((108f - labelWidth.X) / 2f, 24f + (float) UiType.Body / 2.8f), label, size: UiType.Body, modulate: RouteStyle.PanelCream);
+		DrawString(UiType.SemiBold, pillRect.Position + new Vector2((108f - labelWidth.X) / 2f, 24f + (float) UiType.Body / 2.8f), label, fontSize: UiType.Body, modulate: RouteStyle.PanelCream);
 		if (Maxed(Consumable)) return; // the Max pill stands in for the price
 		var price = Consumable.PriceCoins.ToString();
 		var priceWidth = UiType.SemiBold.GetStringSize(price, HorizontalAlignment.Left, -1f, ShopPills.PriceFont);
@@ -134,7 +134,7 @@ internal sealed partial class ShopConsumableRow : Control {
 		// right-aligned and leave a gap instead of moving the coin.
 		float coinCenterX = priceRight - widestPrice - 8f - 25f;
 		CoinIcon.DrawCoin(this, new Vector2(coinCenterX, y), 40f, 0d, 1f);
-		DrawString(UiType.SemiBold, new Vector2(priceRight - priceWidth.X, y + ShopPills.PriceFont / 2.8f), price, size: ShopPills.PriceFont, modulate: RouteStyle.TitleWarm);
+		DrawString(UiType.SemiBold, new Vector2(priceRight - priceWidth.X, y + ShopPills.PriceFont / 2.8f), price, fontSize: ShopPills.PriceFont, modulate: RouteStyle.TitleWarm);
 	}
 }
 }

@@ -19,9 +19,9 @@ internal sealed class ShopGridAmbient
 
     /// <summary>
     /// The order of these kinds indexes Every and Lasts and is the bit position in TryStart's
-    /// busy-kind mask.
+    /// busy-kind mask. None, after the eleven kinds, is no effect (a tile at rest).
     /// </summary>
-    internal enum Fx : byte { Nudge, GemBob, GemSparkle, RareSweep, EpicBreath, LegendShimmer, LegendTwinkle, StripeDrift, GridWave, SaleWiggle, CoinGlint }
+    internal enum Fx : byte { Nudge, GemBob, GemSparkle, RareSweep, EpicBreath, LegendShimmer, LegendTwinkle, StripeDrift, GridWave, SaleWiggle, CoinGlint, None }
 
     /// <summary>Seconds between two runs of each effect, indexed by <see cref="Fx"/>.</summary>
     internal static readonly float[] Every = { 4f, 8f, 9f, 9f, 10f, 11f, 7f, 14f, 20f, 12f, 7f };

@@ -1,7 +1,7 @@
 using System.Globalization;
 using System.Linq;
 using ArrowFlow.Core;
-using ArrowFlow.Core.Consumable;
+using static ArrowFlow.Core.Consumable;
 using ArrowFlow.Gameplay;
 using Godot;
 
@@ -257,7 +257,7 @@ internal sealed partial class ShopGridHelpBody : Control
         y += heroSize;
 
         if (draw is not null)
-            BottomDrawer.DrawTitle(draw, ShopGridHelpSheet.SheetTitle, y - 6f, right: width);
+            BottomDrawer.DrawTitle(draw, ShopGridHelpSheet.SheetTitle, y - 6f, width: width);
         // A fixed 64 is reserved for the title drawn by BottomDrawer, since its height is not
         // measured here.
         y += 64f;

@@ -93,7 +93,7 @@ internal sealed partial class ShopGridTile : Control
         _glowMaterial.SetShaderParameter(UniK, k);
         _glowMaterial.SetShaderParameter(UniEdge,
             Spot is { IsItem: true }
-                ? ShopGridArt.RarityColors(Spot.Rarity).edge
+                ? ShopGridArt.RarityColors(Spot.Rarity).Face
                 : RouteStyle.TextGold);
         _glowMaterial.SetShaderParameter(UniLift, RouteStyle.IsDark ? 0.6f : 0f);
         _glowMaterial.SetShaderParameter(UniStripeColor,
@@ -483,7 +483,7 @@ internal sealed partial class ShopGridTile : Control
         if (border == 0 && Spot.IsItem && Spot.Rarity is "rare" or "epic" or "legendary")
         {
             border = 2;
-            _box.BorderColor = new Color(ShopGridArt.RarityColors(Spot.Rarity).edge, 0.35f);
+            _box.BorderColor = new Color(ShopGridArt.RarityColors(Spot.Rarity).Face, 0.35f);
         }
         _box.SetBorderWidthAll(border);
         DrawStyleBox(_box, rect);

@@ -575,7 +575,7 @@ public partial class ShopPanel : Control {
 				return;
 			}
 			Spend($"Claiming {effect.Name}",
-				done => OnlineEconomy.Purchase("effect", effect.Id, onSuccess: done),
+				done => OnlineEconomy.Purchase("effect", effect.Id, null, null, done),
 				() => Cosmetics.Instance.EquipEffect(effect.Id));
 		}
 	}
@@ -713,27 +713,27 @@ public partial class ShopPanel : Control {
 		}
 		if (consumable.Id == "droplet-refill") {
 			Spend("Buying a heart",
-				done => OnlineEconomy.Purchase("heart", onSuccess: done),
+				done => OnlineEconomy.Purchase("heart", null, null, null, done),
 				() => InfoToast.Show("+1 heart · −25 coins", ""));
 		} else if (consumable.Id == "name_change") {
 			Spend("Buying a name change",
-				done => OnlineEconomy.Purchase("name_change", onSuccess: done),
+				done => OnlineEconomy.Purchase("name_change", null, null, null, done),
 				() => InfoToast.Show("Name Change ready", ""));
 		} else if (consumable.Id == "guidance_plus") {
 			Spend("Buying a Guidance+",
-				done => OnlineEconomy.Purchase("guidance_plus", onSuccess: done),
+				done => OnlineEconomy.Purchase("guidance_plus", null, null, null, done),
 				() => InfoToast.Show("Guidance+ owned — your next hint costs no heart", ""));
 		} else if (consumable.Id == "par_freeze") {
 			Spend("Buying a Par Freeze",
-				done => OnlineEconomy.Purchase("par_freeze", onSuccess: done),
+				done => OnlineEconomy.Purchase("par_freeze", null, null, null, done),
 				() => InfoToast.Show("Par Freeze owned — saves a slow 3★", ""));
 		} else if (consumable.Id == "mistake_eraser") {
 			Spend("Buying a Mistake Eraser",
-				done => OnlineEconomy.Purchase("mistake_eraser", onSuccess: done),
+				done => OnlineEconomy.Purchase("mistake_eraser", null, null, null, done),
 				() => InfoToast.Show("Mistake Eraser owned — saves a 3★ from one slip", ""));
 		} else {
 			Spend("Buying a shield",
-				done => OnlineEconomy.Purchase("shield", onSuccess: done),
+				done => OnlineEconomy.Purchase("shield", null, null, null, done),
 				() => InfoToast.Show("Shield owned — absorbs your next mistake", ""));
 		}
 	}
@@ -757,7 +757,7 @@ public partial class ShopPanel : Control {
 		// owned tracks in the pack are never re-added.
 		var missing = pack.Tracks.Where(t => !Owned(t)).ToArray();
 		Spend($"Buying {pack.Name}",
-			done => OnlineEconomy.Purchase(MusicPackKind, pack.Id, onSuccess: done),
+			done => OnlineEconomy.Purchase(MusicPackKind, pack.Id, null, null, done),
 			() => {
 				// Owned is checked again after success, so only tracks the refreshed ownership now
 				// reports are added. A track the server did not grant stays out of the player's

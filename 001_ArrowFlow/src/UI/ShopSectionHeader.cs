@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ArrowFlow.Game;
+using ArrowFlow.Gameplay;
 using Godot;
 
 namespace ArrowFlow.UI;

@@ -372,7 +372,7 @@ public partial class SplashScreen : Control
         var master = (float)ContentAlpha();
 
         // Paper dominates: the boot white dawns into the home ground (2K3 §12).
-        DrawRect(new Rect2(0f, 0f, 1280f, 1200f), RouteStyle.ViewportBoot.Lerp(RouteStyle.Paper, dawn));
+        DrawRect(new Rect2(0f, 0f, 1280f, 1200f), BootInk.Lerp(RouteStyle.Background, dawn));
 
         var front = FrontLength(t);
         DrawTrailDots(front, master);
@@ -384,7 +384,7 @@ public partial class SplashScreen : Control
             var visible = VisiblePathPoints(front);
             for (var i = 1; i < visible.Length; i++)
             {
-                DrawLine(visible[i - 1], visible[i], new Color(RouteStyle.RouteCrimson, strokeAlpha), StrokeWidthPx, true);
+                DrawLine(visible[i - 1], visible[i], new Color(RouteStyle.LockedPiece, strokeAlpha), StrokeWidthPx, true);
             }
         }
 
@@ -465,7 +465,7 @@ public partial class SplashScreen : Control
 
             // Each letter falls 14 px into place and fades in with the same eased value.
             var rise = WordRisePx * (1f - e);
-            DrawString(UiType.ExtraBold, new Vector2(originX + _charX[i], Wordmark.TopBearingY + rise),
+            DrawString(UiType.ExtraBold, new Vector2(originX + _charX[i], Wordmark.BaselineY + rise),
                 Word[i].ToString(), HorizontalAlignment.Left, -1, WordSize, new Color(wordColor, e));
         }
     }

@@ -91,7 +91,7 @@ public partial class TipCard : BottomDrawer
         // on its way out by then.
         if (!GodotObject.IsInstanceValid(host) || host.IsQueuedForDeletion()) return;
         // A HomeScreen host hands its Start press to the intro.
-        LeagueIntroSheet.Open(host, (host as HomeScreen)?.OnStartPressed);
+        LeagueIntroSheet.Open(host, host is HomeScreen home ? home.OnStartPressed : null);
     }
 
     static bool IsOpenUnder(Node host) => host.GetChildren()

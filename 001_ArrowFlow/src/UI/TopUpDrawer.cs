@@ -308,6 +308,19 @@ namespace ArrowFlow.UI
 			_body.Size = new Vector2(ContentWidth, ContentHeight);
 		}
 
+		protected override void MoveContent(float top)
+		{
+			_body.Position = new Vector2(PadX, top + ContentTop);
+			// The starter button lies over the body's starter row.
+			_starter.Position = _body.Position + TopUpBody.StarterRect.Position;
+			_starter.Size = TopUpBody.StarterRect.Size;
+			// The shine follows the action button; "Earn coins by playing" sits under it.
+			_shine.Position = new Vector2(PadX, top + ActionTop);
+			_shine.Size = new Vector2(ContentWidth, ActionHeight);
+			_earn.Position = new Vector2(PadX, top + ActionTop + ActionHeight);
+			_earn.Size = new Vector2(ContentWidth, UnderAction);
+		}
+
 		protected override void OnAction()
 		{
 			if (ActionReady)

@@ -42,7 +42,7 @@ internal sealed partial class WelcomeBody : Control
     public override void _Draw()
     {
         var titleFont = UiType.Bold;
-        DrawTitle(this, WelcomeSheet.Title, 0, 0, Width);
+        BottomDrawer.DrawTitle(this, WelcomeSheet.Title, 0, 0, Width);
 
         DrawMultilineString(UiType.Medium, new Vector2(0, LeadTop + UiType.Medium.GetAscent(UiType.Body)),
             WelcomeSheet.Lead, HorizontalAlignment.Center, Width, UiType.Body,

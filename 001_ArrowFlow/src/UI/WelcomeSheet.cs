@@ -40,7 +40,7 @@ public partial class WelcomeSheet : BottomDrawer
 
     // At most one in the tree: a second open must not stack a sheet under
     // the one still animating away.
-    internal static WelcomeSheet? Open(Node host, Action? onPlay)
+    internal static WelcomeSheet? Open(Node host, Action? onPlay = null)
     {
         // A sheet already queued for deletion doesn't count, so a new one can open while the old
         // one frees. Returns null when a live sheet is present.

@@ -101,6 +101,32 @@ internal static class TicketGlyph {
     /// </summary>
     internal static float NudgePx(float size, double time) => Animates(size) ? Nudge(time) * size / ViewBox : 0f;
     /// <summary>
+    /// The ticket at <paramref name="center"/>, <paramref name="size"/> px square: the filled
+    /// ticket icon in purple with the gold V and S on it. From MotionMinPx up (and not under
+    /// Reduced Motion) the letters nudge together, in whole pixels, and spark at the clash.
+    /// <paramref name="dim"/> draws the whole glyph at DimAlpha, the no-tickets look.
+    /// </summary>
+    internal static void Draw(CanvasItem ci, Vector2 center, float size, bool dim = false, double time = 0) {
+        float alpha = dim ? DimAlpha : 1f;
+        Icons.Draw(ci, "ticket", center, size, new Color(RouteStyle.AccentPurple, alpha));
+        if (!Letters(size, out Texture2D v, out Texture2D s)) return;
+        // The V moves right and the S left, toward each other.
+        var nudge = new Vector2(Mathf.Round(NudgePx(size, time)), 0f);
+        var tint = new Color(1f, 1f, 1f, alpha);
+        Icons.DrawSharp(ci, v, center + nudge, tint);
+        Icons.DrawSharp(ci, s, center - nudge, tint);
+        float spark = SparkAt(size, time);
+        if (spark <= 0f) return;
+        // The spark sits between the letters, at SparkX on the view box's middle row.
+        float unit = size / ViewBox;
+        var at = center + new Vector2((SparkX - ViewBox / 2f) * unit, 0f);
+        float width = Mathf.Max(1f, SparkStroke * size);
+        for (int i = 0; i < SparkLines.Length; i += 2)
+            ci.DrawLine(at + SparkLines[i] * unit, at + SparkLines[i + 1] * unit,
+                new Color(SparkGold[i / 2 % 2], spark * alpha), width, true);
+    }
+
+    /// <summary>
     /// Returns false if either texture is missing; both out values are still assigned.
     /// </summary>
     internal static bool Letters(float size, out Texture2D v, out Texture2D s) {

@@ -1,0 +1,30 @@
+using Godot;
+
+namespace ArrowFlow.Gameplay;
+
+/// <summary>
+/// Fits the game window to the device once at startup, so the layout never jumps later on. This
+/// build has nothing to fit: its window keeps the size the project settings give it.
+/// </summary>
+internal static class WindowFit
+{
+    public static void ApplyOnce()
+    {
+    }
+
+    /// <summary>The largest 9:16 window that fits the screen's <paramref name="usable"/> rect,
+    /// centred in it: the height sets the size unless the width runs out first.</summary>
+    public static (Vector2I Size, Vector2I Position) Compute(Rect2I usable)
+    {
+        int height = usable.Size.Y;
+        int width = height * 9 / 16;
+        if (width > usable.Size.X)
+        {
+            width = usable.Size.X;
+            height = width * 16 / 9;
+        }
+        var size = new Vector2I(width, height);
+        return (size, usable.Position + (usable.Size - size) / 2);
+    }
+
+}

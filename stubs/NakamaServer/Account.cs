@@ -1,0 +1,107 @@
+// Part of the plain stand-in for the game's server: one player's stored state, in memory only.
+// Other areas add their own state in their own files: `internal sealed partial class Account { ... }`.
+using System.Text.Json.Nodes;
+
+namespace NakamaServer;
+
+/// <summary>
+/// An account: the Nakama user record (id, device, username, avatar, metadata) and the game's
+/// state the core RPCs keep for it (wallet, runs, best stars, streak).
+/// </summary>
+internal sealed partial class Account
+{
+    public const int HeartCap = 3;
+
+    /// <summary>How long one heart takes to come back; the game's server rule is not known
+    /// here, so this is a plain half hour.</summary>
+    public static readonly TimeSpan HeartRefill = TimeSpan.FromMinutes(30);
+
+    public Account(string id, string deviceId, string username, DateTime nowUtc)
+    {
+        Id = id;
+        DeviceId = deviceId;
+        Username = username;
+        CreatedUtc = nowUtc;
+        UpdatedUtc = nowUtc;
+        HeartClockUtc = nowUtc;
+    }
+
+    public string Id { get; }
+    public string DeviceId { get; }
+    public string Username { get; set; }
+    public string AvatarUrl { get; set; } = "";
+    /// <summary>Sent to the game as the user's metadata JSON string.</summary>
+    public JsonObject Metadata { get; } = new();
+    public DateTime CreatedUtc { get; }
+    public DateTime UpdatedUtc { get; set; }
+
+    // The wallet. A new account starts with full hearts and nothing else.
+    public long Coins { get; set; }
+    public long Hearts { get; set; } = HeartCap;
+    public long Shields { get; set; }
+    public long NameChanges { get; set; }
+    public long GuidancePlus { get; set; }
+    public long ParFreeze { get; set; }
+    public long MistakeEraser { get; set; }
+    /// <summary>Null until the account holds a ticket balance; the wallet leaves it out until
+    /// then.</summary>
+    public long? Tickets { get; set; }
+    /// <summary>When the current refill began counting; only meaningful below the cap.</summary>
+    public DateTime HeartClockUtc { get; set; }
+
+    /// <summary>Owned items as the wallet lists them: kind, item_id, purchased_at,
+    /// refundable_until.</summary>
+    public List<JsonObject> Owned { get; } = new();
+
+    /// <summary>Runs started and not yet submitted or left, by run token.</summary>
+    public Dictionary<string, Run> Runs { get; } = new();
+    /// <summary>Replies already given to submitted runs, so a resend gets the same answer.</summary>
+    public Dictionary<string, JsonObject> RunReceipts { get; } = new();
+    public string? ActiveHardcoreToken { get; set; }
+
+    public Dictionary<int, int> BestStars { get; } = new();
+    public int HighestCleared { get; set; }
+    /// <summary>The game day whose Daily Challenge reward was paid.</summary>
+    public DateTime? DailyPaidDay { get; set; }
+
+    // The daily streak: consecutive game days with a Daily Challenge clear.
+    public int StreakCurrent { get; set; }
+    public int StreakBest { get; set; }
+    public DateTime? StreakDay { get; set; }
+
+    /// <summary>Adds the hearts the refill clock has earned since it started.</summary>
+    public void SettleHearts(DateTime nowUtc)
+    {
+        if (Hearts >= HeartCap)
+        {
+            HeartClockUtc = nowUtc;
+            return;
+        }
+        var earned = (long)((nowUtc - HeartClockUtc) / HeartRefill);
+        if (earned <= 0)
+            return;
+        Hearts = Math.Min(HeartCap, Hearts + earned);
+        HeartClockUtc = Hearts >= HeartCap ? nowUtc : HeartClockUtc + HeartRefill * earned;
+    }
+
+    /// <summary>Milliseconds until the next heart; 0 at the cap.</summary>
+    public long NextHeartInMs(DateTime nowUtc) =>
+        Hearts >= HeartCap ? 0 : (long)Math.Max(0, (HeartClockUtc + HeartRefill - nowUtc).TotalMilliseconds);
+
+    /// <summary>Takes hearts out of the wallet; the refill starts counting when the wallet
+    /// leaves the cap.</summary>
+    public void TakeHearts(long count, DateTime nowUtc)
+    {
+        SettleHearts(nowUtc);
+        Hearts -= count;
+    }
+
+    /// <summary>Puts hearts back, never above the cap.</summary>
+    public void ReturnHearts(long count, DateTime nowUtc)
+    {
+        SettleHearts(nowUtc);
+        Hearts = Math.Min(HeartCap, Hearts + count);
+        if (Hearts >= HeartCap)
+            HeartClockUtc = nowUtc;
+    }
+}

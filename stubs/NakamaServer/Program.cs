@@ -1,0 +1,19 @@
+// A plain stand-in for the game's server: listens where OnlineConfig points the game by default
+// (http://127.0.0.1:7350/, server key "defaultkey"); ARROWFLOW_NAKAMA_HOST, ARROWFLOW_NAKAMA_PORT
+// and ARROWFLOW_NAKAMA_SERVER_KEY override them as they do for the game. Plain http only.
+using NakamaServer;
+
+static string Env(string name, string fallback) =>
+    Environment.GetEnvironmentVariable("ARROWFLOW_NAKAMA_" + name) is { Length: > 0 } value ? value.Trim() : fallback;
+
+var host = Env("HOST", "127.0.0.1");
+var port = int.TryParse(Env("PORT", "7350"), out var parsed) && parsed is >= 1 and <= 65535 ? parsed : 7350;
+var server = new Server(Env("SERVER_KEY", "defaultkey"));
+
+using var stop = new CancellationTokenSource();
+Console.CancelKeyPress += (_, e) =>
+{
+    e.Cancel = true;
+    stop.Cancel();
+};
+await server.RunAsync($"http://{host}:{port}/", stop.Token);
