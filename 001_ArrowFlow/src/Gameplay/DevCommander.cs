@@ -152,7 +152,6 @@ public partial class DevCommander : Node
     }
 
     /// <summary>The status line for a refused unlock: "wrong dev pin:N" carries the tries left,
-
     /// "too_many_tries:N" the minutes of the lockout; a server without the dev hooks has no such
     /// RPC.</summary>
     private static string RefusalFor(NakamaResponse response)

@@ -320,7 +320,6 @@ namespace ArrowFlow.Gameplay
 		/// <summary>Rows of the board on show (0 before a grid is set).</summary>
 		public int ActualRows => _grid?.Height ?? 0;
 
-
 		#region Input Handling
 
 		public override void _UnhandledInput(InputEvent @event)

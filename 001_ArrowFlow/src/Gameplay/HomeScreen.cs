@@ -333,7 +333,7 @@ public partial class HomeScreen : Control
     };
 
     /// <summary>Status-pill fill: the inset token, dimmed while muted.</summary>
-    internal static Color CoinPillFill(bool muted, float alpha)
+    internal static Color CoinPillFill(bool muted, float alpha = 1f)
         => new(RouteStyle.PanelInset, alpha * (muted ? 0.55f : 1f));
 
     /// <summary>The card row: a horizontal ScrollContainer holding a

@@ -26,5 +26,4 @@ internal static class WindowFit
         var size = new Vector2I(width, height);
         return (size, usable.Position + (usable.Size - size) / 2);
     }
-
 }

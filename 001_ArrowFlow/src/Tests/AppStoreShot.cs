@@ -132,7 +132,7 @@ namespace ArrowFlow.Tests
         }
 
 
-        (string number, string name, string caption, Func<SubViewport, System.Threading.Tasks.Task> stage)[] Shots() => new[]
+        (string number, string name, string caption, Func<SubViewport, System.Threading.Tasks.Task> stage)[] Shots() => new (string, string, string, Func<SubViewport, System.Threading.Tasks.Task>)[]
 
         {
 

@@ -16,6 +16,13 @@ public partial class AutoFlowTest : Node
     // Runs a piece's exit to the end inside a draw call, tracking the wake's shape count and allocations.
     private sealed partial class ExitWakeRun
     {
+        public ArrowVisual piece;
+        public int frames;
+        public int maxShapes;
+        public long bytes;
+        public int endShapes;
+        public bool visibleAtEnd;
+
         /// <summary>
         /// Runs the whole exit inside one draw call so every wake frame draws onto the same canvas
         /// item; the 600-frame cap (ten seconds at 60 fps) stops a wake that never finishes from
@@ -74,7 +81,7 @@ public partial class AutoFlowTest : Node
         }
     }
 
-    private sealed class SeasonServer
+    private sealed class SeasonConflictServer
     {
         public string season;
         public List<(string, string)> calls;

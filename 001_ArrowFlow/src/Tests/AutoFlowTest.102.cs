@@ -31,7 +31,7 @@ public partial class AutoFlowTest : Node
         // Hardcore stays gated.
         progress.ApplyWallet(0, 0, 0, 1_200_000, DateTime.UtcNow, false);
         settings.SetRunMode(RunMode.Hardcore);
-        OnlineEconomy.SetActiveHardcoreForTest(null, confirmed: true);
+        OnlineEconomy.SetActiveHardcoreForTest(null, walletKnown: true);
 
         HomeScreen home = GD.Load<PackedScene>("res://src/Gameplay/HomeScreen.tscn").Instantiate<HomeScreen>();
         AddChild(home);
@@ -56,7 +56,7 @@ public partial class AutoFlowTest : Node
         };
         // The home instance is not rebuilt here. The checks below only pass if Home picks up the
         // new run from OnlineEconomy by itself.
-        OnlineEconomy.SetActiveHardcoreForTest(run, confirmed: true);
+        OnlineEconomy.SetActiveHardcoreForTest(run, walletKnown: true);
 
         Check(HomeScreen.ActiveRun?.RunToken == "s9fixd-active" && HomeScreen.ActiveRun?.EscrowHearts == 3,
             "home in run: the server's escrowed run is what Home reads instead of the empty bank");
@@ -81,7 +81,7 @@ public partial class AutoFlowTest : Node
         // describes.
         note!.GetNode<Button>("OkayBtn").EmitSignal(BaseButton.SignalName.Pressed);
         await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
-        OnlineEconomy.SetActiveHardcoreForTest(null, confirmed: true);
+        OnlineEconomy.SetActiveHardcoreForTest(null, walletKnown: true);
         Check(HomeScreen.ActiveRun == null
                 && home.HeartsLabelText == HomeScreen.HeartsLabel(0)
                 && home.CtaSubtitleText != "Resume run",

@@ -150,5 +150,47 @@ namespace ArrowFlow.Tests
 			if (thrown != null)
 				ExceptionDispatchInfo.Capture(thrown).Throw();
 		}
+
+		/// <summary>Counts the drag events a list receives.</summary>
+		private sealed class ScrollProbe
+		{
+			public int drags;
+
+			internal void Count(InputEvent e)
+			{
+				if (e is InputEventScreenDrag || e is InputEventMouseMotion { ButtonMask: not 0 })
+					drags++;
+			}
+		}
+
+		/// <summary>The centre of a control in viewport coordinates.</summary>
+		private static Vector2 Middle(Control c) => c.GetGlobalRect().GetCenter();
+
+		/// <summary>
+		/// A finger put down at <paramref name="at"/>, moved by <paramref name="move"/> in eight steps
+		/// (none when it does not move) and lifted, each event a frame apart, through the viewport.
+		/// </summary>
+		private async Task Touch(Vector2 at, Vector2 move)
+		{
+			Viewport viewport = GetViewport();
+			viewport.PushInput(new InputEventScreenTouch { Index = 0, Pressed = true, Position = at }, true);
+			await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
+			if (move != Vector2.Zero)
+			{
+				const int steps = 8;
+				for (int i = 1; i <= steps; i++)
+				{
+					viewport.PushInput(new InputEventScreenDrag
+					{
+						Index = 0,
+						Position = at + move * i / steps,
+						Relative = move / steps,
+					}, true);
+					await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
+				}
+			}
+			viewport.PushInput(new InputEventScreenTouch { Index = 0, Pressed = false, Position = at + move }, true);
+			await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
+		}
 	}
 }

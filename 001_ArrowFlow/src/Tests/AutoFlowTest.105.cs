@@ -32,6 +32,13 @@ public partial class AutoFlowTest : Node
         // rather than mid-lift.
         ArrowFlow.UI.MotionSettings.ReducedMotion = true; // the chip's lift eases — snap it
         HomeScreen home = null;
+        // Redraws Home, which is what updates the chip, and reports whether the chip is hidden.
+        async Task<bool> ChipHidden()
+        {
+            home.QueueRedraw();
+            await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
+            return !home.FounderChipButton.Visible;
+        }
         try
         {
             progress.ResetProgress();
@@ -120,7 +127,7 @@ public partial class AutoFlowTest : Node
             OnlineEconomy.RpcForTest = (_, _, _) => false; // back "online"
 
             // A founder never sees it.
-            OnlineEconomy.ApplyGetWallet(FounderWalletJson(312, ownedFounder: true));
+            OnlineEconomy.ApplyGetWallet(FounderWalletJson(312, owned: true));
             Check(OnlineEconomy.FounderOwned && await ChipHidden()
                 && FounderBadgeRow.PillText == "Includes the World Flag Pack",
                 "founder chip: a founder never sees it");

@@ -44,7 +44,7 @@ public partial class AutoFlowTest
             await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
             TipsQueue.ResetForTest();
             TipsQueue.Enqueue("bronze-league");
-            var swallowed = TipCard.ShowQueued(ui, transient: false);
+            var swallowed = TipCard.ShowQueued(ui, restoreWordmarkOnClose: false);
             var sheet = ui.GetChildren().OfType<LeagueIntroSheet>().SingleOrDefault();
             // ShowQueued must return null here because the Bronze tip is taken by the sheet; a
             // non-null card would mean the tip fell through to the transient path.
@@ -58,7 +58,7 @@ public partial class AutoFlowTest
                 "league intro: the tip is marked seen once, when the drawer opens");
             // A second ShowQueued call, even transient, must neither reopen the sheet nor add a
             // card, because the tip was already taken off the queue when the sheet opened.
-            Check(TipCard.ShowQueued(ui, transient: true) == null &&
+            Check(TipCard.ShowQueued(ui, restoreWordmarkOnClose: true) == null &&
                 ui.GetChildren().OfType<LeagueIntroSheet>().Count() == 1,
                 "league intro: nothing opens twice");
 
@@ -237,7 +237,7 @@ public partial class AutoFlowTest
                 TipsQueue.ResetForTest();
                 TipsQueue.Enqueue("gold-arrows");
                 TipsQueue.Enqueue("bronze-league");
-                var first = TipCard.ShowQueued(ui, transient: false);
+                var first = TipCard.ShowQueued(ui, restoreWordmarkOnClose: false);
                 Check(first != null && first.PageCount == 1 &&
                     first.Current.Id == "gold-arrows" &&
                     !ui.GetChildren().OfType<LeagueIntroSheet>().Any(),
@@ -258,7 +258,7 @@ public partial class AutoFlowTest
 
                 // A tap on the toast (or a re-read from Settings) opens the
                 // drawer too.
-                var shown = TipCard.ShowOne(ui, "bronze-league", transient: false);
+                var shown = TipCard.ShowOne(ui, "bronze-league", restoreWordmarkOnClose: false);
                 var reread = ui.GetChildren().OfType<LeagueIntroSheet>().SingleOrDefault(s =>
                     !s.IsQueuedForDeletion());
                 Check(shown == null && reread != null,

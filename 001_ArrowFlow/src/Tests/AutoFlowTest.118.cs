@@ -50,7 +50,7 @@ public partial class AutoFlowTest
 		// Cannot be bought: pressing its row sends nothing, and a direct purchase is refused as not for sale.
 		row.GetChild<Button>(0).EmitSignal(BaseButton.SignalName.Pressed);
 		bool refused = false;
-		OnlineEconomy.Purchase("skin", "neon-pink", onResult: r => refused = r == SpendResult.NotForSale);
+		OnlineEconomy.Purchase("skin", "neon-pink", null, null, r => refused = r == SpendResult.NotForSale);
 		// Exactly one purchase call means the row press sent nothing and only the direct Purchase
 		// reached the fake; the coins staying at 5000 show nothing was charged.
 		Check(fake.CountCalls("purchase") == 1 && refused && !Cosmetics.Instance.IsOwned("neon-pink") &&
@@ -97,9 +97,9 @@ public partial class AutoFlowTest
 		// --- the glow: the wearer's halo under an arrow ---
 		var piece = NeonPiece();
 		Check(piece.GlowForTest == SkinGlow.Neon, "neon glow: an arrow wearing Neon Pink glows");
-		Check(NeonPiece(role: RoutePalette.Find("jade")).GlowForTest == null, "neon glow: a route palette replaces the glow");
-		Check(NeonPiece(preview: new Color("#3E7CB1")).GlowForTest == null, "neon glow: a preview color replaces the glow");
-		Check(NeonPiece(gold: true).GlowForTest == null, "neon glow: the gold ladder look has no glow");
+		Check(NeonPiece(palette: RoutePalette.Find("jade")).GlowForTest == null, "neon glow: a route palette replaces the glow");
+		Check(NeonPiece(colorOverride: new Color("#3E7CB1")).GlowForTest == null, "neon glow: a preview color replaces the glow");
+		Check(NeonPiece(ladder: true).GlowForTest == null, "neon glow: the gold ladder look has no glow");
 		// Another skin equipped: no glow.
 		Cosmetics.Instance.ApplyServerOwned(new[] { new Cosmetics.ServerOwnedItem("skin", "teal", 0, 0) });
 		Cosmetics.Instance.Equip("teal");
@@ -112,10 +112,10 @@ public partial class AutoFlowTest
 		bool inBand = true;
 		for (double t = 0; t < 8d; t += 0.05)
 		{
-			float b = glow.Breath(t, reduced: false);
+			float b = glow.Breath(t, reducedMotion: false);
 			// The 1e-4 slack absorbs float rounding at the ±0.1 peaks; every sample also checks
 			// the reduced-motion value is exactly 1.
-			inBand &= b >= 1f - 0.1f - 1e-4f && b <= 1f + 0.1f + 1e-4f && glow.Breath(t, reduced: true) == 1f;
+			inBand &= b >= 1f - 0.1f - 1e-4f && b <= 1f + 0.1f + 1e-4f && glow.Breath(t, reducedMotion: true) == 1f;
 		}
 
 		// A breath starting at 1.0 and peaking at 1.1 a quarter period in matches a sine curve.

@@ -234,5 +234,9 @@ namespace ArrowFlow.Tests
         /// <summary>A three-heart Softcore run holding <paramref name="parFreezes"/> Par Freezes.</summary>
         private static RunSetup HeldParFreezes(int parFreezes) =>
             new(RunMode.Softcore, 3, 3, null, 0, null, 0, parFreezes, 0);
+
+        /// <summary>The run just started; a start that left no run fails loudly here.</summary>
+        private static GameState RequireState(GameState state) =>
+            state ?? throw new InvalidOperationException("no run was started");
     }
 }

@@ -20,7 +20,7 @@ public partial class AutoFlowTest
     private async Task CheckPlayerCardV2BlockReport(Control host)
     {
         // A friend's card: the ⋯ holds Report, Remove friend and Block.
-        PlayerCardSheet card = await OpenV2(host, V2Json("Pounder", isFriend: true), "Pounder");
+        PlayerCardSheet card = await OpenV2(host, V2Json("Pounder", friend: true), "Pounder");
         card.MenuButton.EmitSignal(BaseButton.SignalName.Pressed);
         PlayerCardMenu menu = card.Overlay as PlayerCardMenu;
         Check(menu != null && menu.Labels.SequenceEqual(new[] { "Report", "Remove friend", "Block" }),
@@ -32,10 +32,10 @@ public partial class AutoFlowTest
         Check(card.Confirm != null && _friendCalls.Count == 0 && card.Overlay == null,
             "card v2 block: asks first (ConfirmModal), nothing sent yet");
         card.Confirm?.OnConfirm();
-        Check(_friendCalls.Count == 1 && _friendCalls[0].rpc == "player_block" &&
-            _friendCalls[0].body == Friends.BlockPayload(PounderId, true),
+        Check(_friendCalls.Count == 1 && _friendCalls[0].Rpc == "player_block" &&
+            _friendCalls[0].Payload == Friends.BlockPayload(PounderId, true),
             "card v2 block: Block sends player_block {block:true}");
-        _friendCalls[0].done(new NakamaResponse(NakamaFailure.None, "{\"blocked\":true}"));
+        _friendCalls[0].Done(new NakamaResponse(NakamaFailure.None, "{\"blocked\":true}"));
         // After the block reply, the friend must also be dropped from Friends, not only from the
         // card, and both Add and Duel are hidden.
         Check(card.Blocked && card.IsFriend == false && Friends.IsFriend(PounderId) == false &&
@@ -50,9 +50,9 @@ public partial class AutoFlowTest
         (card.Overlay as PlayerCardMenu)?.Item("Unblock")?.EmitSignal(BaseButton.SignalName.Pressed);
         // Unblock sends on the first press, with no confirm, so exactly one call is expected right
         // after the tap.
-        Check(_friendCalls.Count == 1 && _friendCalls[0].body == Friends.BlockPayload(PounderId, false),
+        Check(_friendCalls.Count == 1 && _friendCalls[0].Payload == Friends.BlockPayload(PounderId, false),
             "card v2 unblock: sends at once, no confirm");
-        _friendCalls[0].done(new NakamaResponse(NakamaFailure.None, "{\"blocked\":false}"));
+        _friendCalls[0].Done(new NakamaResponse(NakamaFailure.None, "{\"blocked\":false}"));
         Check(!card.Blocked && card.CtaLabel == "+ Add Friend" && card.DuelButton.Visible,
             "card v2 unblock: back to + Add Friend and Duel");
 
@@ -106,21 +106,21 @@ public partial class AutoFlowTest
             // Send is pressed twice on purpose. The check below expects exactly one player_report,
             // so a second press while Sending must not queue another call.
             cardReport.SendButton.EmitSignal(BaseButton.SignalName.Pressed);
-            Check(_friendCalls.Count == 1 && _friendCalls[0].rpc == "player_report" &&
-                _friendCalls[0].body == Friends.ReportPayload(PounderId, "Offensive or rude: rude word", "name") && cardReport.Sending,
-                $"card v2 report: one player_report with the reason, the note and context name ({(_friendCalls.Count > 0 ? _friendCalls[0].body : "none")})");
+            Check(_friendCalls.Count == 1 && _friendCalls[0].Rpc == "player_report" &&
+                _friendCalls[0].Payload == Friends.ReportPayload(PounderId, "Offensive or rude: rude word", "name") && cardReport.Sending,
+                $"card v2 report: one player_report with the reason, the note and context name ({(_friendCalls.Count > 0 ? _friendCalls[0].Payload : "none")})");
 
             // Drives the report callback with a server failure whose text is the daily-limit
             // message; the sheet must stay open, Sending must clear, and the toast must read
             // "Daily report limit reached" so the player can retry later.
-            _friendCalls[0].done(new NakamaResponse(NakamaFailure.Server, "too many reports today, try again tomorrow"));
+            _friendCalls[0].Done(new NakamaResponse(NakamaFailure.Server, "too many reports today, try again tomorrow"));
             Check(card.Overlay == cardReport && !cardReport.Sending && InfoToast.CurrentText == "Daily report limit reached",
                 "card v2 report: the daily limit says so and keeps the sheet");
 
             _friendCalls.Clear();
             cardReport.SendButton.EmitSignal(BaseButton.SignalName.Pressed);
             // On a plain success the sheet closes and the thanks toast shows.
-            _friendCalls[0].done(new NakamaResponse(NakamaFailure.None, "{\"ok\":true}"));
+            _friendCalls[0].Done(new NakamaResponse(NakamaFailure.None, "{\"ok\":true}"));
             Check(card.Overlay == null && InfoToast.CurrentText == "Thanks, we'll take a look",
                 "card v2 report: sent → \"Thanks, we'll take a look\" and it closes");
         }

@@ -35,7 +35,14 @@ public partial class AutoFlowTest : Node
             foreach (string csFile in SourceFiles(sub)) yield return csFile;
     }
 
-    private async Task RunAsync(Control host)
+    /// <summary>Has the voice poll ask for the clip list and answers it with <paramref name="json"/>.</summary>
+    private void AnswerClipList(string json)
+    {
+        VoiceClips.PollNow();
+        _voiceCalls.Last(c => c.Rpc == "voice_list").Done(new NakamaResponse(NakamaFailure.None, json));
+    }
+
+    private async Task CheckVoiceGaps(Control host)
     {
         // ---- voice clips -------------------------------------------------------------------
         // The new-clip toast stays on screen about 3.5 s.
@@ -133,7 +140,7 @@ public partial class AutoFlowTest : Node
         // Single throws unless exactly one request went to the voices path, so a second fetch for
         // the same clip would fail the test here. Its callback is then fed a successful fetch
         // response by hand.
-        _voiceCalls.Single(c => c.Item1 == GameManager.VoicesPath).Item3(
+        _voiceCalls.Single(c => c.Item1 == "voice_fetch").Item3(
             new NakamaResponse(NakamaFailure.None, FetchJson(1600)));
         this.Check(VoiceClips.ReplayCount == 1, "voice gaps: a played clip keeps its one replay copy");
 

@@ -79,12 +79,12 @@ public partial class AutoFlowTest : Node
         // The route's own body lies at columns 4 and 5, behind the head, so with the blocker gone
         // nothing is left in front of it.
         Check(grid.IsMovable(route), "core: own cells behind head never block the route");
-        var everyCell = route.AllCells().All(c => grid.GetAt(c.Col, c.Row)?.Id == 0);
+        var everyCell = route.AllCells().All(c => grid.GetAt(c.X, c.Y)?.Id == 0);
         Check(everyCell, "core: every occupied cell maps to the same route id");
 
         // The id passed here is the route's id, 0, as used in the cell lookup above.
         grid.Remove(0);
-        var cellsClear = route.AllCells().All(c => grid.GetAt(c.Col, c.Row) == null);
+        var cellsClear = route.AllCells().All(c => grid.GetAt(c.X, c.Y) == null);
         Check(cellsClear, "core: removing a route clears all of its cells");
 
         // Bent route (elbow corner): the head leaves away from its next cell, so ExitDir is Left.
@@ -203,19 +203,19 @@ public partial class AutoFlowTest : Node
     private void CheckSiteUrlSingleSource()
     {
         // Every arrowvon.com reference in the codebase must be built from the
-        // single PortalClient.BaseSiteUrl origin; src/Core/StoreLinks.cs states
+        // single StoreLinks.SiteUrl origin; src/Core/StoreLinks.cs states
         // the URLs in full, so a hard-coded domain elsewhere is a regression to
         // catch.
-        Check(PortalClient.BaseSiteUrl.StartsWith("https://", StringComparison.Ordinal)
-            && !PortalClient.BaseSiteUrl.EndsWith('/'), "site url: BaseSiteUrl is an https origin without a trailing slash");
+        Check(StoreLinks.SiteUrl.StartsWith("https://", StringComparison.Ordinal)
+            && !StoreLinks.SiteUrl.EndsWith('/'), "site url: BaseSiteUrl is an https origin without a trailing slash");
         // Exact string equality also catches a doubled slash, since BaseSiteUrl was just required
         // to have no trailing slash.
-        Check(PortalClient.FeedbackUrl == $"{PortalClient.BaseSiteUrl}/feedback",
+        Check(PortalClient.FeedbackUrl == $"{StoreLinks.SiteUrl}/feedback",
             "site url: the feedback board URL is built from BaseSiteUrl");
-        Check(Changelog.PageUrl == $"{PortalClient.BaseSiteUrl}/changelog"
-            && BetaHubPanel.RatingPageUrl == $"{PortalClient.BaseSiteUrl}/reviews",
+        Check(Changelog.PageUrl == $"{StoreLinks.SiteUrl}/changelog"
+            && BetaHubPanel.RatingPageUrl == $"{StoreLinks.SiteUrl}/reviews",
             "site url: changelog and desktop rate links are built from BaseSiteUrl (/changelog, /reviews)");
-        Check(!new[] { PortalClient.BaseSiteUrl, PortalClient.FeedbackUrl, Changelog.PageUrl, BetaHubPanel.RatingPageUrl }
+        Check(!new[] { StoreLinks.SiteUrl, PortalClient.FeedbackUrl, Changelog.PageUrl, BetaHubPanel.RatingPageUrl }
             .Any(u => u.Contains("TODO", StringComparison.Ordinal)),
             "site url: no desktop link still contains a TODO placeholder");
         // In-app rate deep links carry no placeholder either.
@@ -297,12 +297,32 @@ public partial class AutoFlowTest : Node
             var def = LevelGenerator.GenerateLevel(level, 0, v);
             // A piece counts as bent if it has one corner or more; how many corners it has does
             // not change the count.
-            var bentCount = def.Arrows.Count(a => CountBends(a) > 0);
+            var bentCount = def.Arrows.Count(a => BoardDifficulty.CountTurns(a) > 0);
             // Floating-point division keeps the share exact: at level 8 there are 11 pieces, so
             // two bent pieces give about 18.2%, while integer division would round it down.
             var bentPercent = 100.0 * bentCount / def.Arrows.Count;
             Check(bentPercent >= minInteriorBentPercent,
                 $"generator L{level}: at least {minInteriorBentPercent}% of pieces are bent (got {bentCount}/{def.Arrows.Count}, {bentPercent:0.#}%)");
         }
+    }
+
+    /// <summary>True when every occupied cell of the grid reaches every other through
+    /// side-by-side occupied cells (one island, no gaps between pieces).</summary>
+    private static bool IsSingleCluster(Grid grid)
+    {
+        var occupied = new HashSet<(int X, int Y)>();
+        for (int x = 0; x < grid.Width; x++)
+            for (int y = 0; y < grid.Height; y++)
+                if (grid.GetAt(x, y) != null) occupied.Add((x, y));
+        if (occupied.Count == 0) return true;
+        var seen = new HashSet<(int X, int Y)> { occupied.First() };
+        var queue = new Queue<(int X, int Y)>(seen);
+        while (queue.Count > 0)
+        {
+            var (x, y) = queue.Dequeue();
+            foreach (var next in new[] { (x + 1, y), (x - 1, y), (x, y + 1), (x, y - 1) })
+                if (occupied.Contains(next) && seen.Add(next)) queue.Enqueue(next);
+        }
+        return seen.Count == occupied.Count;
     }
 }

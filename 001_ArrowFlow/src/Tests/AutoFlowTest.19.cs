@@ -5,7 +5,7 @@ using System.Linq;
 using Godot;
 using ArrowFlow.Core;
 using ArrowFlow.Gameplay;
-using ArrowFlow.Tools;
+using ParityDump = ArrowFlow.Tools.ParityDump;
 using ArrowFlow.UI;
 
 namespace ArrowFlow.Tests;
@@ -360,7 +360,7 @@ public partial class AutoFlowTest : Node
             Check(ParityDump.BoardFingerprint.CanonicalText("v2:" + id, level) != ParityDump.BoardFingerprint.CanonicalText("v2:" + id + ":s1", otherSeed),
                 $"generator v2 L{id}: a different seed does not reproduce the same board");
         }
-        double turns = LevelGenerator.GenerateLevel(20, 0, LevelGenerator.GeneratorVersion.V2).Arrows.Average(CountBends);
+        double turns = LevelGenerator.GenerateLevel(20, 0, LevelGenerator.GeneratorVersion.V2).Arrows.Average(BoardDifficulty.CountTurns);
         Check(turns >= 1d, $"generator v2 L20: average turns/arrow beats V1's own number (got {turns:0.00}, V1 measured 0.87)");
     }
 
@@ -440,7 +440,7 @@ public partial class AutoFlowTest : Node
             // rectangle boards, L10 and below. Each list is averaged only over its own range.
             if (id >= 30)
             {
-                turns.Add(level.Arrows.Average(CountBends));
+                turns.Add(level.Arrows.Average(BoardDifficulty.CountTurns));
             }
             if (id <= 10)
             {

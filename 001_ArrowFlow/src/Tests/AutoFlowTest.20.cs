@@ -70,7 +70,7 @@ public partial class AutoFlowTest : Node
             (string Id, NetworkService.DeviceIdResult Result) lockedLoad;
             // The exclusive lock lasts only for this one call. The using block releases it before
             // the retry below, which must then read the same contents.
-            using (new FileStream(locked, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            using (new FileStream(locked, FileMode.Open, System.IO.FileAccess.ReadWrite, FileShare.None))
                 lockedLoad = NetworkService.LoadOrCreateDeviceIdAt(locked);
             // Unreadable is a separate result from Invalid: a locked file may still hold a good
             // id, so it must never be overwritten with a new one.
@@ -205,7 +205,7 @@ public partial class AutoFlowTest : Node
               "run: a new start resets the record");
 
         // Hardcore start attaches its token and the server-authoritative heart state.
-        gm.StartHardcoreRun(lvl.Id, daily: false, token: "tok", heartsRemaining: 3);
+        gm.StartHardcoreRun(lvl.Id, daily: false, token: "tok", hearts: 3);
         Check(gm.CurrentRun.Token == "tok" && gm.CurrentRun.TokenStatus == RunTokenStatus.Ready
               && gm.CurrentState.Droplets == 3,
               "run: a Hardcore run starts with its token and the escrowed hearts");

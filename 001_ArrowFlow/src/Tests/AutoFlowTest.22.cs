@@ -334,7 +334,7 @@ public partial class AutoFlowTest : Node
             gm.StartCasual(6, RunMode.Softcore, ("d-countdown", 1));
             scene.RefreshGrid();
             RunRecord run1 = gm.CurrentRun;
-            Check(run1.AwaitingGo && run1.TokenStatus == RunTokenStatus.NotRequested && requested == null,
+            Check(run1.AwaitingGo && run1.TokenStatus == RunTokenStatus.None && requested == null,
                 "arena gate: a duel round asks for no run token as it loads");
             Check(scene.IsCountingDown && scene.Countdown is { Number: 3, RoundNumber: 2, BestOf: 3 } &&
                   grid.Visible, "arena gate: the countdown is up over a visible board, for round 2 of 3");
@@ -473,12 +473,12 @@ public partial class AutoFlowTest : Node
 
             // (4) Round won / lost.
             match.ApplyServerState(MakeDuelBody("active", creatorWins: 1, opponentWins: 0, winner: null,
-                MakeRound(1, true, true, creatorMs: 40000, opponentMs: 45000, roundWinner: "you"),
+                MakeRound(1, true, true, yourMs: 40000, oppMs: 45000, winner: "you"),
                 MakeRound(2, false, false), MakeRound(3, false, false)));
             panel.ConfigureProgress(match, null, false);
             Check(panel.TitleForTest == "Round won!", $"arena panel: a round you won says so (got \"{panel.TitleForTest}\")");
             match.ApplyServerState(MakeDuelBody("active", creatorWins: 0, opponentWins: 1, winner: null,
-                MakeRound(1, true, true, creatorMs: 50000, opponentMs: 45000, roundWinner: "opponent"),
+                MakeRound(1, true, true, yourMs: 50000, oppMs: 45000, winner: "opponent"),
                 MakeRound(2, false, false), MakeRound(3, false, false)));
             panel.ConfigureProgress(match, null, false);
             Check(panel.TitleForTest == "Round lost", $"arena panel: a round you lost says so (got \"{panel.TitleForTest}\")");
@@ -486,9 +486,9 @@ public partial class AutoFlowTest : Node
             // (5) A decided duel.
             match.SetRoundInProgress(2);
             match.ApplyServerState(MakeDuelBody("complete", creatorWins: 2, opponentWins: 1, winner: "creator",
-                MakeRound(1, true, true, creatorMs: 40000, opponentMs: 45000, roundWinner: "you"),
-                MakeRound(2, true, true, creatorMs: 50000, opponentMs: 45000, roundWinner: "opponent"),
-                MakeRound(3, true, true, creatorMs: 39000, opponentMs: 44000, roundWinner: "you")));
+                MakeRound(1, true, true, yourMs: 40000, oppMs: 45000, winner: "you"),
+                MakeRound(2, true, true, yourMs: 50000, oppMs: 45000, winner: "opponent"),
+                MakeRound(3, true, true, yourMs: 39000, oppMs: 44000, winner: "you")));
             panel.ConfigureProgress(match, null, false);
             Check(panel.TitleForTest == "You won the duel!" && !panel.PrimaryVisibleForTest,
                 $"arena panel: a decided duel shows the win and offers no next round (got \"{panel.TitleForTest}\")");

@@ -183,7 +183,7 @@ public partial class AutoFlowTest : Node
     }
 
     private static ArenaRoundBody MakeRound(int levelId, bool youSubmitted,
-        bool oppSubmitted, long? yourMs, long? oppMs, string? winner) => new()
+        bool oppSubmitted, long? yourMs = null, long? oppMs = null, string? winner = null) => new()
         {
             LevelId = levelId,
             YouSubmitted = youSubmitted,
@@ -198,7 +198,7 @@ public partial class AutoFlowTest : Node
     /// array is not aliased.
     /// </summary>
     private static ArenaDuelBody MakeDuelBody(string status, int creatorWins, int opponentWins,
-        string? winner, ArenaRoundBody[] rounds) => new()
+        string? winner, params ArenaRoundBody[] rounds) => new()
         {
             Status = status,
             CreatorWins = creatorWins,
@@ -547,4 +547,16 @@ public partial class AutoFlowTest : Node
                   .AsInt32() == 0,
               "ios preset: targeted device family is iPhone only (0), no iPad build for v1");
     }
+
+    /// <summary>
+    /// True when the iOS preset declares the data type collected, linked to the user, for app
+    /// functionality (collection purpose 2).
+    /// </summary>
+    private static bool HasCollectedType(ConfigFile presets, string iosOptions, string type) =>
+        presets.GetValue(iosOptions, $"privacy/collected_data/{type}/collected").AsBool()
+        && presets.GetValue(iosOptions, $"privacy/collected_data/{type}/linked_to_user").AsBool()
+        && presets.GetValue(iosOptions, $"privacy/collected_data/{type}/collection_purposes").AsInt32() == 2;
+
+    /// <summary>True when a preset's plugins/godot-iap option turns the plugin on.</summary>
+    private static bool HasIosIapPlugin(string option) => bool.TryParse(option, out bool on) && on;
 }

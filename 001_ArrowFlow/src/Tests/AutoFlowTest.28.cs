@@ -168,7 +168,7 @@ namespace ArrowFlow.Tests
             ClearLitHint(ls);
             // ClearLitHint runs before and after the restart. The lit state on the scene and the
             // new run's state must both be empty before the press checks begin.
-            gm.StartLevel(level, RunMode.Hardcore, hearts: 3, shields: 0);
+            gm.StartLevel(level, RunMode.Hardcore, hardcoreHearts: 3, shields: 0);
             ClearLitHint(ls);
 
             // Press down shows the price and commits nothing.
@@ -312,7 +312,7 @@ namespace ArrowFlow.Tests
                 "hint lit: a restart starts with no hint lit and no cooldown running");
 
             // The bulb holds while an in-run heart buy waits for the server.
-            gm.StartLevel(level, RunMode.Hardcore, hearts: 2, shields: 0);
+            gm.StartLevel(level, RunMode.Hardcore, hardcoreHearts: 2, shields: 0);
             // A token is attached first, presumably so the heart refill below goes to the stubbed
             // RPC rather than stopping before it.
             gm.CurrentRun.AttachToken(new string('b', 64));
@@ -350,7 +350,7 @@ namespace ArrowFlow.Tests
             // Hardcore: the bulb stays enabled above the last heart and a
             // hint is never fatal at the last heart.
             ClearLitHint(ls);
-            gm.StartLevel(level, RunMode.Hardcore, hearts: 2, shields: 0);
+            gm.StartLevel(level, RunMode.Hardcore, hardcoreHearts: 2, shields: 0);
             topBar._Process(0);
             Check(!hintBtn.Disabled, "hint gate: the Hardcore toolbar keeps the bulb enabled (D3)");
             hintBtn.EmitSignal(Button.SignalName.Pressed);
@@ -384,7 +384,7 @@ namespace ArrowFlow.Tests
                 "hint gate: a resumed Hardcore run charges its recorded hint again");
 
             // A shield keeps the bulb live at the last heart and pays for the hint.
-            gm.StartLevel(level, RunMode.Hardcore, hearts: 1, shields: 1);
+            gm.StartLevel(level, RunMode.Hardcore, hardcoreHearts: 1, shields: 1);
             topBar._Process(0);
             Check(!hintBtn.Disabled, "hint gate: a shield keeps the bulb live at the last heart (D5)");
             InfoToast.ResetForTest();
@@ -440,5 +440,8 @@ namespace ArrowFlow.Tests
 
         /// <summary>Taps the arrow whose head is on cell (<paramref name="x"/>, <paramref name="y"/>).</summary>
         private static TapResult TapAt(GameState state, int x, int y) => state.Tap(state.Grid.GetAt(x, y).Id);
+
+        /// <summary>A left mouse press, the start of a click.</summary>
+        private static InputEventMouseButton Click() => new() { ButtonIndex = MouseButton.Left, Pressed = true };
     }
 }

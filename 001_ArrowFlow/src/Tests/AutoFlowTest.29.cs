@@ -460,4 +460,12 @@ public partial class AutoFlowTest : Node
         // Free the row so it does not stay in the tree for later steps.
         track.QueueFree();
     }
+
+    /// <summary>Counts the RunModeChanged events it hears.</summary>
+    private sealed class ModeChangeProbe
+    {
+        public int changeEvents;
+
+        internal void OnRunModeChanged() => changeEvents++;
+    }
 }

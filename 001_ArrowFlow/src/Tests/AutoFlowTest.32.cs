@@ -495,6 +495,8 @@ public partial class AutoFlowTest : Node
         // Tap a point just past the edge of cell (3,3) on its row — no route is
         // physically there, but it is close enough that the misclick radius grabs it.
         float cs = grid.CellSize;
+        // The centre of cell (x, y) in the grid's own coordinates.
+        Vector2 TapAtCell(int x, int y) => new((x + 0.5f) * cs, (y + 0.5f) * cs);
         // The cell at column 3 spans from 3 to 4 cells across, so 4 * cs is its right edge. The
         // extra slack fraction of a cell moves the tap just outside the cell but still within the
         // misclick radius.
@@ -564,5 +566,18 @@ public partial class AutoFlowTest : Node
         Check(grid.ArrowAtForTest(newly)?.Id == 1,
             "misclick: once the exit is over, the vacated cell snaps to its neighbor again");
         grid.QueueFree();
+    }
+
+    private static DateOnly D(int year, int month, int day) => new(year, month, day);
+
+    /// <summary>The id of the quiver season that owns <paramref name="date"/>.</summary>
+    private static string SeasonIdAt(DateOnly date) => UI.QuiverSeasons.For(date).Id;
+
+    /// <summary>The season's window for the start's year is exactly start..end, and both ends resolve to it.</summary>
+    private void CheckWindow(string id, DateOnly start, DateOnly end)
+    {
+        var window = UI.QuiverSeasons.ById(id)?.Window?.Invoke(start.Year);
+        Check(window == (start, end) && SeasonIdAt(start) == id && SeasonIdAt(end) == id,
+            $"quiver season: {id} runs {start:yyyy-MM-dd} to {end:yyyy-MM-dd} (got {window})");
     }
 }

@@ -81,9 +81,9 @@ public partial class AutoFlowTest : Node
 		// The fake wallet starts with exactly the pack's price for the tracks not yet owned or in
 		// rotation. The later Coins == 0 check then shows the whole balance was spent, no more and
 		// no less.
-		var economy = new FakeEconomy { Coins = MusicPack.Price(ambient.MissingCoins(t => !cosmetics.IsOwned(t) && !progress.IsInRotation(t))) };
+		var economy = new FakeEconomy { Coins = MusicPack.Price(ambient.MissingCoins(t => !cosmetics.IsTrackOwned(t.Id) && !MusicPlayer.Instance.Playlist.Contains(t.Path))) };
 		OnlineEconomy.RefreshWallet();
-		Check(ambient.Tracks.All(t => !cosmetics.IsOwned(t) && !progress.IsInRotation(t)),
+		Check(ambient.Tracks.All(t => !cosmetics.IsTrackOwned(t.Id) && !MusicPlayer.Instance.Playlist.Contains(t.Path)),
 			"bought pack: no Ambient song owned or in the rotation before the tap");
 
 		// The real Buy Music screen, with the real row in it: a user taps the
@@ -111,9 +111,9 @@ public partial class AutoFlowTest : Node
 			}
 			// Owning the tracks shows the server purchase landed. A zero balance shows it was paid
 			// for once at the pack price.
-			Check(ambient.Tracks.All(t => cosmetics.IsOwned(t)) && economy.Coins == 0,
+			Check(ambient.Tracks.All(t => cosmetics.IsTrackOwned(t.Id)) && economy.Coins == 0,
 				"bought pack: the drawer's button buys it on the server");
-			Check(ambient.Tracks.All(t => progress.IsInRotation(t)),
+			Check(ambient.Tracks.All(t => MusicPlayer.Instance.Playlist.Contains(t.Path)),
 				"bought pack: every song joins the live rotation immediately, not on next boot");
 			Check(InfoToast.CurrentText == $"{ambient.Name} is in your music", $"bought pack: the toast says it is in your music ({InfoToast.CurrentText})");
 			if (sheet != null)
@@ -252,11 +252,16 @@ public partial class AutoFlowTest : Node
 		progress.ResetProgress();
 	}
 
+	/// <summary>The same colour, whatever the alpha.</summary>
+	private static bool SameColor(Color a, Color b) =>
+		Mathf.IsEqualApprox(a.R, b.R) && Mathf.IsEqualApprox(a.G, b.G) && Mathf.IsEqualApprox(a.B, b.B);
+
 	// The focus cursor: four corner brackets around the focused arrowhead,
 	// painted in the board's text color with only the alpha breathing, never
 	// in an arrow's palette color. The geometry and timing are checked
 	// numerically, then real frames run and the draw path must allocate nothing.
 	private async Task CheckCursorLift()
+
 	{
 		var reducedBefore = MotionSettings.ReducedMotion;
 		bool darkBefore = RouteStyle.IsDark;
@@ -487,4 +492,8 @@ public partial class AutoFlowTest : Node
 		reloadedLight.Free();
 		reloadedDark.Free();
 	}
+
+	/// <summary>Same red, green and blue, whatever the alpha.</summary>
+	private static bool SameColor(Color a, Color b) =>
+		Mathf.IsEqualApprox(a.R, b.R) && Mathf.IsEqualApprox(a.G, b.G) && Mathf.IsEqualApprox(a.B, b.B);
 }

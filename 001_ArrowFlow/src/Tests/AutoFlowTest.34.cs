@@ -219,6 +219,9 @@ namespace ArrowFlow.Tests
 
         // --- bottom-drawer consistency -------------------------------------------
 
+        /// <summary>The drawer types the shared drawer style check leaves out, by name: none.</summary>
+        static readonly HashSet<string> DrawerStyleExempt = new();
+
         static IEnumerable<Type> DrawerTypes() => typeof(BottomDrawer).Assembly.GetTypes()
             .Where(t => t.IsSubclassOf(typeof(BottomDrawer)) && !t.IsAbstract)
             .OrderBy(t => t.Name);

@@ -741,5 +741,19 @@ namespace ArrowFlow.Tests
             // 340 coins or the Hardcore run.
             ResetEconomyCaches();
         }
+
+        /// <summary>Plays level <paramref name="levelId"/> once at the given pace, with its own seeded
+        /// taps, and adds what the eagle-eye rule granted to <paramref name="results"/>.</summary>
+        private static void AccumulateEye(int levelId, double secondsPerTap,
+            ref List<(int Id, int Claims, bool FirstSix)> results)
+        {
+            var (moments, firstSix) = SimulateEagleEye(AuthoredLevels.GetLevel(levelId), new Random(levelId), secondsPerTap);
+            results.Add((levelId, moments, firstSix));
+        }
+
+        /// <summary>The average eagle-eye moments a board over the plays that match.</summary>
+        private static double EagleShare(Func<(int Id, int Claims, bool FirstSix), bool> match,
+            ref List<(int Id, int Claims, bool FirstSix)> results) =>
+            results.Where(match).Average(r => r.Claims);
     }
 }

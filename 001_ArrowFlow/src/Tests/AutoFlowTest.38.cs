@@ -66,7 +66,7 @@ public partial class AutoFlowTest
         string message = "";
         // The cap is checked before any request, so the result callback fires with the refusal
         // message and both the local cache and the fake keep 200 coins and 1 shield.
-        OnlineEconomy.Purchase("shield", result: r => message = r.Message);
+        OnlineEconomy.Purchase("shield", null, null, null, r => message = r.Message);
         Check(message == "Max 1 shield" && p.Coins == 200 && p.ShieldCount == 1
                 && fake.Coins == 200 && fake.Shields == 1,
             $"shield cap: a shield buy at the cap is refused with a clear message and charges nothing (got \"{message}\", coins {p.Coins}/{fake.Coins}, shields {p.ShieldCount}/{fake.Shields})");
@@ -103,7 +103,7 @@ public partial class AutoFlowTest
         Check(!Cosmetics.Instance.IsOwned("ember")
                 && NetworkService.RequestsStarted == started && !OnlineEconomy.SpendInFlight,
             "shop offline: tapping a buy sends nothing (the row reads disabled, the toast names the connection)");
-        Check(!OnlineEconomy.Purchase("shield", result: _ => { }),
+        Check(!OnlineEconomy.Purchase("shield", null, null, null, _ => { }),
             "spend offline: the spend API refuses without a connection");
         shop.QueueFree();
 
@@ -117,7 +117,7 @@ public partial class AutoFlowTest
         // recorded purchase calls with identical payloads show the retry rebuilt nothing, key
         // included.
         bool ok = false;
-        OnlineEconomy.Purchase("shield", result: r => ok = r.Ok);
+        OnlineEconomy.Purchase("shield", null, null, null, r => ok = r.Ok);
         var purchases = fake.Calls.Where(c => c.Rpc == "purchase").ToList();
         Check(ok && purchases.Count == 2 && purchases[0].Payload == purchases[1].Payload
                 && purchases[0].Payload.Contains("\"idempotency_key\":\""),
@@ -125,7 +125,7 @@ public partial class AutoFlowTest
         Check(Progress.Instance.Coins == 150 && Progress.Instance.ShieldCount == 1,
             "idempotency: the retried action applied once");
         // A new player action gets a new key.
-        OnlineEconomy.Purchase("shield", result: _ => { });
+        OnlineEconomy.Purchase("shield", null, null, null, _ => { });
         purchases = fake.Calls.Where(c => c.Rpc == "purchase").ToList();
         // Comparing parsed keys rather than whole payloads avoids depending on any other field
         // that might match between two buys.
@@ -136,13 +136,13 @@ public partial class AutoFlowTest
         // and the UI keeps the last server-provided values.
         for (int i = 0; i <= 2; i++) fake.FailNext.Enqueue(NakamaFailure.Server);
         string message = "";
-        OnlineEconomy.Purchase("shield", result: r => message = r.Message);
+        OnlineEconomy.Purchase("shield", null, null, null, r => message = r.Message);
         Check(message.StartsWith("Couldn't reach") && !OnlineEconomy.SpendInFlight
                 && Progress.Instance.ShieldCount == 1,
             "idempotency: retries stop after the limit; the UI keeps the last server values");
         // The key and run details travel with the action (in-run bodies).
-        OnlineEconomy.Purchase("heart", result: _ => { },
-            runToken: new string('b', 64), tapIndex: 7);
+        OnlineEconomy.Purchase("heart", null, runToken: new string('b', 64), tapIndex: 7,
+            onDone: _ => { });
         Check(fake.Calls[^1].Payload.Contains("\"run_token\":\"" + new string('b', 64) + "\"")
                 && fake.Calls[^1].Payload.Contains("\"tap_index\":7"),
             "in-run buy: the purchase carries run_token and tap_index (taps so far)");
@@ -162,7 +162,7 @@ public partial class AutoFlowTest
         // Three network failures exhaust the retries with no response, which the economy treats as
         // an unknown outcome; the spend guard must still be held when the wallet read is sent.
         for (int i = 0; i <= 2; i++) fake.FailNext.Enqueue(NakamaFailure.Network);
-        OnlineEconomy.Purchase("shield", result: _ => { });
+        OnlineEconomy.Purchase("shield", null, null, null, _ => { });
         Check(wasInFlightDuringRead,
             "ambiguous spend: simulated timeout -> next purchase blocked until a wallet read applies");
         // The hook is restored immediately so later checks see the unwrapped RPC.
@@ -263,34 +263,34 @@ public partial class AutoFlowTest
             RunToken = save.RunToken, LevelId = 6, Hearts = 3,
             ExpiresAt = DateTimeOffset.UtcNow.AddHours(22).ToUnixTimeMilliseconds(), // ~2 h in
         };
-        Check(HardcoreRuns.ResumeCandidate(save, active, serverActive: true, noCleared, now) == save,
+        Check(HardcoreRuns.ResumeCandidate(save, active, walletKnown: true, noCleared, now) == save,
             "resume offer: the server's active run matching the save resumes the save (same token)");
         var other = new ActiveHardcoreBody
         {
             RunToken = new string('d', 64), LevelId = 9, Hearts = 2, ExpiresAt = active.ExpiresAt,
         };
-        var cold = HardcoreRuns.ResumeCandidate(save, other, serverActive: true, noCleared, now);
+        var cold = HardcoreRuns.ResumeCandidate(save, other, walletKnown: true, noCleared, now);
         // A cold resume is built from the server body alone: empty taps, the server's hearts as
         // escrow and its token, not the local save's level 6.
         Check(cold is not null && cold.LevelId == 9 && cold.Taps?.Length == 0
                 && cold.EscrowHearts == 2 && cold.RunToken == other.RunToken,
             "resume offer: a server-active run with no local save resumes from its start");
-        Check(HardcoreRuns.ResumeCandidate(save, null, serverActive: true, noCleared, now) is null,
+        Check(HardcoreRuns.ResumeCandidate(save, null, walletKnown: true, noCleared, now) is null,
             "resume offer: no active run on the server → nothing to resume");
-        Check(HardcoreRuns.ResumeCandidate(save, null, serverActive: false, noCleared, now) == save,
+        Check(HardcoreRuns.ResumeCandidate(save, null, walletKnown: false, noCleared, now) == save,
             "resume offer: offline, a local save within 24 h is offered");
         // Twenty-five hours back is outside the 24-hour local window, so the offline fallback
         // returns nothing.
         save.StartedAtUtc = now.AddHours(-25).ToString("O");
-        Check(HardcoreRuns.ResumeCandidate(save, null, serverActive: false, noCleared, now) is null,
+        Check(HardcoreRuns.ResumeCandidate(save, null, walletKnown: false, noCleared, now) is null,
             "resume offer: past 24 h nothing is offered");
-        Check(HardcoreRuns.ResumeCandidate(save, active, serverActive: true,
+        Check(HardcoreRuns.ResumeCandidate(save, active, walletKnown: true,
                 new HashSet<string> { save.RunToken }, now) is null,
             "resume offer: a cleared run waiting in the queue is never offered");
         // Left is set last because it changes the save used by every later call; a pending leave
         // suppresses the offer even with a matching active run.
         save.Left = true;
-        Check(HardcoreRuns.ResumeCandidate(save, active, serverActive: true, noCleared, now) is null,
+        Check(HardcoreRuns.ResumeCandidate(save, active, walletKnown: true, noCleared, now) is null,
             "resume offer: a run left offline is not offered while its leave is on its way");
 
         // Restoring the save reproduces the run's position, and it is the same
@@ -372,7 +372,7 @@ public partial class AutoFlowTest
         string startedToken = gm.CurrentRun.Token;
         // Leave is called with online false, yet the last recorded call must still be leave_run
         // with this token, and both the local save and the cached active run are cleared.
-        HardcoreRuns.Leave(startedToken, online: false);
+        HardcoreRuns.Leave(startedToken, grace: false);
         Check(fake.Calls[^1].Rpc == "leave_run" && fake.Calls[^1].Payload.Contains(startedToken)
                 && HardcoreRuns.Saved is null && OnlineEconomy.ActiveHardcore is null,
             "leave: the confirmed leave routes to leave_run with the run's token and clears the save");

@@ -89,7 +89,7 @@ namespace ArrowFlow.Tests
             AtElapsed(3);
             // Picks an arrow with at least two cells so the tap on it is scored as a mistake
             // rather than a clear; the test expects exactly one mistake.
-            int tapped = gm.CurrentState!.Grid.Arrows.Values.First(p2 => p2.Path.Count >= 2).Id;
+            int tapped = gm.CurrentState!.Grid.Arrows.Values.First(p2 => p2.Cells.Count >= 2).Id;
             gm.Tap(tapped);
             scene.OnHomePressed();
             // One lost heart ends the grace even at 3 s: leaving now would lose the rest, so it

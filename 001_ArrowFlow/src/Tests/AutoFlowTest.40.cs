@@ -433,4 +433,14 @@ public partial class AutoFlowTest
 		visual.Free();
 		return (peakLive, frames, survivors, firstSignature);
 	}
+
+	/// <summary>The exit trails sold for coins, in shop order (the grid-only crown is not one of them).</summary>
+	private static readonly string[] ExitTrailIds =
+	{
+		ArrowEffect.DropletId, ArrowEffect.ChampagneId, ArrowEffect.EmberId, "fireworks", "coin-shower", "cash-trail",
+		"blue-comet", "pixel-dust", "confetti-pop", "bubbles", "rose-petals", "frost",
+	};
+
+	/// <summary>An exit trail's coin price: 500, and 750 for the Cash Trail.</summary>
+	private static int ExitTrailPrice(string id) => id == "cash-trail" ? 750 : 500;
 }

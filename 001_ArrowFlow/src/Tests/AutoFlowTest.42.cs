@@ -284,6 +284,44 @@ public partial class AutoFlowTest
         }
     }
 
+    // ---- feedback drawer helpers ----
+
+    /// <summary>Records what Send would post and reports the request as started.</summary>
+    private static FeedbackPost.StartResult RecordPost(List<string> posted, string body)
+    {
+        posted.Add(body);
+        return FeedbackPost.StartResult.Sent;
+    }
+
+    /// <summary>The recorder for the sends after a retry: the same record, the same start.</summary>
+    private static FeedbackPost.StartResult RecordRetryPost(List<string> posted, string body) => RecordPost(posted, body);
+
+    /// <summary>The first button under <paramref name="root"/> that reads <paramref name="text"/>.</summary>
+    private static Button ButtonByText(Node root, string text) =>
+        root.FindChildren("*", "Button", true, false).OfType<Button>().FirstOrDefault(b => b.Text == text);
+
+    private static LineEdit NameEdit(FeedbackScreen sheet) =>
+        sheet.FindChildren("*", "LineEdit", true, false).OfType<LineEdit>().Single();
+
+    private static TextEdit MessageEdit(FeedbackScreen sheet) =>
+        sheet.FindChildren("*", "TextEdit", true, false).OfType<TextEdit>().Single();
+
+    /// <summary>The feedback drawers open on <paramref name="host"/>.</summary>
+    private static FeedbackScreen[] FeedbackDrawers(Node host) =>
+        host.GetChildren().OfType<FeedbackScreen>().Where(d => !d.IsQueuedForDeletion()).ToArray();
+
+    /// <summary>Opens the form again on <paramref name="home"/> and lets it settle.</summary>
+    private static FeedbackScreen ReopenFeedback(Node home)
+    {
+        var sheet = FeedbackScreen.Open(home);
+        if (sheet != null) PumpDrawer(sheet, 0.016);
+        return sheet;
+    }
+
+    /// <summary>An F5 key press; <paramref name="echo"/> makes it the repeat of a held key.</summary>
+    private static InputEventKey F5Press(bool echo) =>
+        new() { Keycode = Key.F5, PhysicalKeycode = Key.F5, Pressed = true, Echo = echo };
+
     private async Task CheckFeedbackHotkey(Node home)
     {
         ClearOtherDrawers(home);

@@ -296,4 +296,7 @@ public partial class AutoFlowTest
 			Cosmetics.Instance.ApplyServerOwned(Array.Empty<ServerOwnedItem>());
 		}
 	}
+
+	/// <summary>The art numbers of the owner's 24 flag picks (17 + wave 2).</summary>
+	private static readonly int[] PickedFlagNumbers = { 24, 2, 3, 4, 8, 9, 10, 12, 13, 16, 22, 23, 27, 31, 33, 35, 37, 38, 39, 40, 41, 42, 43, 44 };
 }

@@ -152,7 +152,7 @@ namespace ArrowFlow.Tests
 
         /// <summary>A player wallet the way the server builds it: the founder badge
         /// owned or not, and how many founder slots remain.</summary>
-        private static string FounderWalletJson(int? remaining, bool owned)
+        private static string FounderWalletJson(int? remaining, bool owned = false)
         {
             var p = Progress.Instance;
             string badge = owned

@@ -78,7 +78,7 @@ public partial class AutoFlowTest : Node
 			Check(cosmetics.OwnsEveryFrame && PaidFrameIds.All(cosmetics.IsFrameOwned) && cosmetics.IsFrameOwned("future-frame") && Enumerable.Range(4, PaidFrame.Catalog.Count).All(AvatarFrames.IsUnlocked),
 				$"frames wave 2: {packId} owns all 8 paid frames and a frame added later");
 		}
-		Check(PaidFrame.IsOwned(frame: true, ownsPack: false) && PaidFrame.IsOwned(frame: false, ownsPack: true) && !PaidFrame.IsOwned(frame: false, ownsPack: false),
+		Check(PaidFrame.IsOwned(bought: true, ownsEveryFrame: false) && PaidFrame.IsOwned(bought: false, ownsEveryFrame: true) && !PaidFrame.IsOwned(bought: false, ownsEveryFrame: false),
 			"frames wave 2: ownership rules on plain values");
 
 		// Owning every paid frame never rains "New frame unlocked" toasts.
@@ -135,7 +135,7 @@ public partial class AutoFlowTest : Node
 
 			// Buying charges 420 coins across the wire and shows the frame.
 			screen.GetNode<Button>("SaveBtn").EmitSignal(BaseButton.SignalName.Pressed);
-			(string Op, string Body) lastPurchase = server.Calls.LastOrDefault(c => c.Op == "purchase");
+			(string Op, string Body) lastPurchase = server.Calls.LastOrDefault(c => c.Rpc == "purchase");
 			// 1000 - 420 = 580; the body has to carry kind "frame" and item_id "deco", which is
 			// how the server tells a frame from other purchases.
 			Check(server.CountCalls("purchase") == 1 && lastPurchase.Body != null && lastPurchase.Body.Contains("\"kind\":\"frame\"") && lastPurchase.Body.Contains("\"item_id\":\"deco\"") && Progress.Instance.Coins == 580
@@ -293,4 +293,7 @@ public partial class AutoFlowTest : Node
 		panel.QueueFree();
 		await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
 	}
+
+	/// <summary>The paid frames' ids, in the order the client frame ids are given out.</summary>
+	private static readonly string[] PaidFrameIds = { "deco", "synthwave", "laurel", "aurora", "ember-ring", "frost", "pixel", "chess" };
 }

@@ -273,5 +273,33 @@ namespace ArrowFlow.Tests
                 await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
             }
         }
+
+        /// <summary>Every hotkey row, label and keys, in the order the drawer lists them.</summary>
+        private static readonly (string Label, string Keys)[] ExpectedHotkeyRows =
+        {
+            ("Move the cursor", "Arrows  ·  WASD  ·  D-pad"),
+            ("Fire an arrow", "Enter  ·  Space  ·  A"),
+            ("Hint", "H  ·  Y"),
+            ("Back", "Esc  ·  B"),
+            ("Next track", "Media Next  ·  Shift+N"),
+            ("Previous track", "Media Previous  ·  Shift+P"),
+            ("Music on / off", "Media Play  ·  Ctrl+M"),
+            ("Music off", "Media Stop"),
+            ("SFX on / off", "Ctrl+S"),
+            ("Send feedback", "F5"),
+            ("This panel", "Shift+?"),
+        };
+
+        /// <summary>The Hotkeys (or Tips) drawer open under <paramref name="host"/>, or null.</summary>
+        private static ListSheet FindInfoDrawer(Node host, bool hotkeys) => hotkeys
+            ? host.GetChildren(false).OfType<HotkeysSheet>().FirstOrDefault(s => !s.IsQueuedForDeletion())
+            : host.GetChildren(false).OfType<TipsSheet>().FirstOrDefault(s => !s.IsQueuedForDeletion());
+
+        /// <summary>Opens the Hotkeys (or Tips) drawer under <paramref name="host"/>; null when it does not open.</summary>
+        private ListSheet OpenInfoDrawer(Node host, bool hotkeys) =>
+            hotkeys ? HotkeysSheet.Show(GetTree(), host) : TipsSheet.Show(host);
+
+        /// <summary>Opens the other of the two info drawers under <paramref name="host"/>.</summary>
+        private ListSheet OpenOtherInfoDrawer(Node host, bool hotkeys) => OpenInfoDrawer(host, !hotkeys);
     }
 }

@@ -101,7 +101,7 @@ public partial class AutoFlowTest : Node
             int finish = store.Log.IndexOf("finish:t2");
             // The payload must carry "h.t2.coins500" from this transaction, which proves the
             // finish belongs to the resent t2 and not to another receipt.
-            Check(fake.Calls.Last(c => c.Method == "iap_validate_apple").Payload.Contains("h.t2.coins500") && finish == store.Log.Count - 1,
+            Check(fake.Calls.Last(c => c.Rpc == "iap_validate_apple").Payload.Contains("h.t2.coins500") && finish == store.Log.Count - 1,
                 "iap: finish follows the server's confirmation of that same transaction");
             // The same transaction delivered again (queue replay) is judged again and finished again, never double-credited
             store.Complete(FakeStore.Transaction("com.melvalor.arrowflow.coins500", "t2"));

@@ -173,5 +173,9 @@ public partial class AutoFlowTest : Node
 			}
 		};
 
-	private int InviteCallCount(string rpc) => _inviteCalls.Count(c => c.rpc == rpc);
+	private int InviteCallCount(string rpc) => _inviteCalls.Count(c => c.Rpc == rpc);
+
+	// What the invite server below was asked, and the status its arena_get_duel reports.
+	private readonly List<(string Rpc, string Payload)> _inviteCalls = new();
+	private string _inviteDuelStatus = "waiting_for_opponent";
 }

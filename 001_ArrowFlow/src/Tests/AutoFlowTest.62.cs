@@ -34,7 +34,7 @@ namespace ArrowFlow.Tests
             Check(claim == ("Bronze chest opened", "You finished #2 · +100 coins · Silver next week", "CLAIMED")
                 && lw.ResultPill == "You moved up", $"last week: a paid, promoted week reads as an opened chest (got {lw.ResultStrip()})");
 
-            var stayed = LastWeek.Parse(LastWeekJson(youJson: "{\"rank\":4,\"moved\":\"stay\",\"coins\":0,\"next_tier\":\"bronze\"}"));
+            var stayed = LastWeek.Parse(LastWeekJson(you: "{\"rank\":4,\"moved\":\"stay\",\"coins\":0,\"next_tier\":\"bronze\"}"));
             claim = stayed.ResultStrip();
             Check(claim == ("Stayed in Bronze", "You finished #4", "")
                 && stayed.ResultTier == LeagueTier.Bronze && stayed.ResultPill == "You stayed",
@@ -42,7 +42,7 @@ namespace ArrowFlow.Tests
 
             // A null "you" still parses as a week, but it gets an "is over" strip, an empty pill,
             // and the board's own tier.
-            var afk = LastWeek.Parse(LastWeekJson(youJson: "null"));
+            var afk = LastWeek.Parse(LastWeekJson(you: "null"));
             Check(afk.ResultStrip().Item1 == "Bronze week is over"
                     && afk.ResultPill == "" && afk.ResultTier == LeagueTier.Bronze,
                 "last week: a player who sat it out gets no result claims");
@@ -121,7 +121,7 @@ namespace ArrowFlow.Tests
             Check(screen.ShowsHalvingChip && screen.HalvingChipText.StartsWith("Halving · "), "halving chip: shown on This week");
 
             // A player outside the shipped list: own row in the sticky bar, chest strip has no +coins line.
-            screen.InjectForTest(LiveLeague.Parse(LeagueLiveJson(inTenth: false)), null);
+            screen.InjectForTest(LiveLeague.Parse(LeagueLiveJson(ownInRecords: false)), null);
             await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
             await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
 

@@ -434,4 +434,7 @@ public partial class AutoFlowTest
             for (int x = 0; x < image.GetWidth(); x++) ink += image.GetPixel(x, y).A;
         return ink;
     }
+
+    /// <summary>The three new preview effects, in the catalog order they follow Whisper Trail in.</summary>
+    private static readonly string[] NewEffectIds = { "lantern-tiles", "breadcrumbs", "prism-thread" };
 }

@@ -448,4 +448,20 @@ public partial class AutoFlowTest
     /// literal.
     /// </summary>
     internal static string B(bool b) => b ? "true" : "false";
+
+    /// <summary>The darkest and the brightest value among a piece image's opaque pixels (its body
+    /// and rim; the soft shadow is partly transparent and left out).</summary>
+    private static (float Low, float High) BodyRim(Image img)
+    {
+        float low = 1f, high = 0f;
+        for (int y = 0; y < img.GetHeight(); y++)
+            for (int x = 0; x < img.GetWidth(); x++)
+            {
+                Color c = img.GetPixel(x, y);
+                if (c.A < 0.9f) continue;
+                low = Mathf.Min(low, c.V);
+                high = Mathf.Max(high, c.V);
+            }
+        return (low, high);
+    }
 }

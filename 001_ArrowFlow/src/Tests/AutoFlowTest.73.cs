@@ -82,8 +82,8 @@ namespace ArrowFlow.Tests
 			await WaitFrames(1); // one idle frame lands the card request
 			// Only the first captured call is answered, and only when it is the card read. A null
 			// json leaves the read unanswered, so the sheet keeps whatever the seed gave it.
-			if (json != null && _friendCalls.Count > 0 && _friendCalls[0].rpc == "player_card")
-				_friendCalls[0].done(new NakamaResponse(NakamaFailure.None, json));
+			if (json != null && _friendCalls.Count > 0 && _friendCalls[0].Rpc == "player_card")
+				_friendCalls[0].Done(new NakamaResponse(NakamaFailure.None, json));
 			// Clearing here means index 0 in each test is the first send caused by that test's own
 			// tap, never the open's card read.
 			_friendCalls.Clear(); // the test drives every send itself
@@ -177,13 +177,13 @@ namespace ArrowFlow.Tests
 			// Pressing the button flips the label at once, before the send is answered. The label
 			// and hint checks below rely on that.
 			stranger.FriendButton.EmitSignal(Button.SignalName.Pressed);
-			Check(_friendCalls.Count == 1 && _friendCalls[0].rpc == "friend_add"
+			Check(_friendCalls.Count == 1 && _friendCalls[0].Rpc == "friend_add"
 				&& stranger.CtaLabel == "✓ Added" && stranger.ShowsHint && stranger.Body.HintShown == PlayerCardSheet.AddBackHint("Pounder")
 				&& !stranger.ShowsRemind,
 				"card v2 stranger: + Add Friend → \"✓ Added\" with the add-back line (no Remind before 24 h)");
 			// The captured send is answered so the sheet does not hold a pending callback when it
 			// is freed.
-			_friendCalls[0].done(new NakamaResponse(NakamaFailure.None, "{\"is_friend\":true,\"count\":1}"));
+			_friendCalls[0].Done(new NakamaResponse(NakamaFailure.None, "{\"is_friend\":true,\"count\":1}"));
 			stranger.QueueRedraw();
 			await WaitFrames(1);
 			await CloseV2(stranger);
@@ -215,10 +215,10 @@ namespace ArrowFlow.Tests
 				"card v2: they added me first → \"+ Add Back\"");
 			_friendCalls.Clear();
 			requester.FriendButton.EmitSignal(Button.SignalName.Pressed);
-			Check(_friendCalls.Count == 1 && _friendCalls[0].rpc == "friend_add"
+			Check(_friendCalls.Count == 1 && _friendCalls[0].Rpc == "friend_add"
 				&& requester.CtaLabel == "✓ Friends" && requester.Body.FriendsChip,
 				"card v2: + Add Back makes it mutual at once");
-			_friendCalls[0].done(new NakamaResponse(NakamaFailure.None, "{\"is_friend\":true,\"count\":1}"));
+			_friendCalls[0].Done(new NakamaResponse(NakamaFailure.None, "{\"is_friend\":true,\"count\":1}"));
 			await CloseV2(requester);
 
 			// a self-card: no Add, no Duel, no "···" – and Edit profile stays
@@ -266,11 +266,11 @@ namespace ArrowFlow.Tests
 			waiting.RemindButton.EmitSignal(Button.SignalName.Pressed);
 			// The button hides right after one tap while ShowsRemind stays true, so the "Reminder
 			// sent" text replaces it and there is no way to send a second bump.
-			Check(_friendCalls.Count == 1 && _friendCalls[0].rpc == "friend_bump"
-				&& _friendCalls[0].payload == Friends.UserIdPayload(PounderId) && waiting.BumpSent && waiting.ShowsRemind && !waiting.RemindButton.Visible,
+			Check(_friendCalls.Count == 1 && _friendCalls[0].Rpc == "friend_bump"
+				&& _friendCalls[0].Payload == Friends.UserIdPayload(PounderId) && waiting.BumpSent && waiting.ShowsRemind && !waiting.RemindButton.Visible,
 				"card v2 remind: one tap sends friend_bump and reads \"Reminder sent\" (no second tap)");
 			// the server's answer changes nothing visible
-			_friendCalls[0].done(new NakamaResponse(NakamaFailure.None, "{\"ok\":true,\"bumped\":true}"));
+			_friendCalls[0].Done(new NakamaResponse(NakamaFailure.None, "{\"ok\":true,\"bumped\":true}"));
 			Check(waiting.BumpSent, "card v2 remind: stays \"Reminder sent\"");
 			await CloseV2(waiting);
 
@@ -279,7 +279,7 @@ namespace ArrowFlow.Tests
 			offline.RemindButton.EmitSignal(Button.SignalName.Pressed);
 			// A network failure must undo the sent state and show the retry toast with this exact
 			// text.
-			_friendCalls[0].done(new NakamaResponse(NakamaFailure.Network, "offline"));
+			_friendCalls[0].Done(new NakamaResponse(NakamaFailure.Network, "offline"));
 			Check(!offline.BumpSent && offline.RemindButton.Visible && InfoToast.CurrentText == "Couldn't reach the server. Try again.",
 				"card v2 remind: a failed send puts \"Remind them\" back with a quiet toast");
 			await CloseV2(offline);

@@ -257,7 +257,7 @@ public partial class AutoFlowTest : Node
         // Settings shows one tile per look, tapping one switches.
         CanvasLayer layer = new() { Name = "UI" };
         AddChild(layer);
-        SettingsPanel.Toggle(layer, animated: false);
+        SettingsPanel.Toggle(layer, restoreWordmarkOnClose: false);
         SettingsPanel panel = layer.GetChildren(false).OfType<SettingsPanel>().Single();
         // One frame lets the panel lay out; before that, button sizes are still zero.
         await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
@@ -332,7 +332,7 @@ public partial class AutoFlowTest : Node
         // Match my theme appears while a look is chosen, hides when one is reverted, and works from Settings.
         CanvasLayer layer2 = new() { Name = "UI" };
         AddChild(layer2);
-        SettingsPanel.Toggle(layer2, animated: false);
+        SettingsPanel.Toggle(layer2, restoreWordmarkOnClose: false);
         SettingsPanel panel2 = layer2.GetChildren(false).OfType<SettingsPanel>().Single();
         await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
         Button matchBtn = panel2.FindChild("AppIconMatchTheme", true, false) as Button;
@@ -424,7 +424,7 @@ public partial class AutoFlowTest : Node
         // Tapping the row flips the setting and applies it at once.
         CanvasLayer layer = new() { Name = "UI" };
         AddChild(layer);
-        SettingsPanel.Toggle(layer, animated: false);
+        SettingsPanel.Toggle(layer, restoreWordmarkOnClose: false);
         SettingsPanel panel = layer.GetChildren(false).OfType<SettingsPanel>().Single();
         await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
         Button row = panel.FindChild("ReduceMotionRowBtn", true, false) as Button;

@@ -34,7 +34,7 @@ public partial class AutoFlowTest : Node {
         Check(screen.State == SeasonPassScreen.ViewState.Offline, "season offline: a server error keeps the Retry line, no throw");
 
         // Back online, tapping Retry shows the map: the same call, nothing more.
-        string season = SeasonFixture(6, claimBpFree: false, claimBpPaid: false, cta: "full", paid: true);
+        string season = SeasonFixture(6, premium: false, founder: false, priceTier: "full", active: true);
         // Calls are recorded so later steps can count what the screen asked for.
         OnlineEconomy.RpcForTest = SeasonServer(() => season, calls);
         screen.GetNode<Button>("RetryBtn").EmitSignal(BaseButton.SignalName.Pressed);
@@ -48,7 +48,7 @@ public partial class AutoFlowTest : Node {
     // Scenario: the Home card polls the Season Pass, turns live with the season, and opens the screen.
     private async Task CheckSeasonPassHomeCard() {
         List<(string Rpc, string Payload)> calls = new();
-        string season = SeasonFixture(6, claimBpFree: false, claimBpPaid: false, cta: "full", paid: true);
+        string season = SeasonFixture(6, premium: false, founder: false, priceTier: "full", active: true);
         SeasonPassScreen.Remember(null);
         OnlineEconomy.RpcForTest = SeasonServer(() => season, calls);
         HomeScreen home = GD.Load<PackedScene>("res://src/Gameplay/HomeScreen.tscn").Instantiate<HomeScreen>();
@@ -70,7 +70,7 @@ public partial class AutoFlowTest : Node {
         Check(home.GetChildren(false).OfType<SeasonPassScreen>().Count() == 1, "season home: tapping the card opens the Season Pass screen");
 
         // Before Season 1 the card says when it opens.
-        season = SeasonFixture(6, claimBpFree: false, claimBpPaid: false, cta: "full", paid: false);
+        season = SeasonFixture(6, premium: false, founder: false, priceTier: "full", active: false);
         // Here the clock is moved to before the season; it is restored on the next line, because
         // later scenarios read SeasonNowMs.
         SeasonPassScreen.NowMsForTest = 1790222401000;
@@ -86,7 +86,7 @@ public partial class AutoFlowTest : Node {
         // Founder accounts skip this check.
         if (!OnlineEconomy.FounderOwned) {
             // A different account must never show the last one's season before its own answer lands.
-            SeasonPassScreen.Remember(OnlineEconomy.Parse(SeasonFixture(6, false, false, "full", paid: true), EconomyJsonContext.Default.SeasonBody));
+            SeasonPassScreen.Remember(OnlineEconomy.Parse(SeasonFixture(6, false, false, "full", active: true), EconomyJsonContext.Default.SeasonBody));
             OnlineEconomy.ForgetAccount();
             Check(SeasonPassScreen.Last == null, "season home: an account change forgets the last account's season");
         }
@@ -109,12 +109,12 @@ public partial class AutoFlowTest : Node {
         Check(SeasonPassScreen.Countdown(1_793_866_329_000, SeasonNowMs) == "33d 04h 12m 09s" && SeasonPassScreen.Countdown(1_791_015_129_000, SeasonNowMs) == "4h 12m 09s" && SeasonPassScreen.Countdown(1_791_000_729_000, SeasonNowMs) == "12m 09s" && SeasonPassScreen.Countdown(1_791_000_009_000, SeasonNowMs) == "9s" && SeasonPassScreen.Countdown(1_790_999_999_995, SeasonNowMs) == "0s",
             $"season polish: the countdown reads 33d 04h 12m 09s and drops leading zero units (\"{SeasonPassScreen.Countdown(1_793_866_329_000, SeasonNowMs)}\")");
         List<(string Rpc, string Payload)> calls = new();
-        string season = SeasonFixture(6, claimBpFree: false, claimBpPaid: false, cta: "full", paid: true);
+        string season = SeasonFixture(6, premium: false, founder: false, priceTier: "full", active: true);
         // The fake server answers season_claim with a tier claim and any other claim with the
         // chest, each returning an updated season.
         OnlineEconomy.RpcForTest = SeasonServer(() => season, calls, (rpc, payload) => rpc == "season_claim"
-            ? SeasonClaimAnswer("{\"kind\":\"coins\",\"amount\":50}", SeasonFixture(6, claimBpFree: false, claimBpPaid: false, cta: "full", paid: true, claim: t => t <= 6 ? "claimed" : "locked"))
-            : SeasonClaimAnswer("{\"kind\":\"coins\",\"amount\":300}", SeasonFixture(6, claimBpFree: false, claimBpPaid: false, cta: "full", paid: true, chest: "claimed")));
+            ? SeasonClaimAnswer("{\"kind\":\"coins\",\"amount\":50}", SeasonFixture(6, premium: false, founder: false, priceTier: "full", active: true, freeState: t => t <= 6 ? "claimed" : "locked"))
+            : SeasonClaimAnswer("{\"kind\":\"coins\",\"amount\":300}", SeasonFixture(6, premium: false, founder: false, priceTier: "full", active: true, week2Chest: "claimed")));
         SeasonPassScreen.Remember(null);
         SeasonPassScreen.NowMsForTest = SeasonNowMs;
         SeasonPassScreen screen = new();

@@ -210,7 +210,7 @@ namespace ArrowFlow.Tests
             NetworkService.DeviceIdPathForTest = Path.Combine(Path.GetTempPath(), "arrowflow-no-device-id-" + Guid.NewGuid().ToString("N"));
             // The stub counts every delete request and answers with a connection error instead of
             // calling the server; returning true reports the request as started.
-            NetworkService.DeleteAccountForTest = cb => { requestsSent++; cb(new NakamaResponse("/v2/account/authenticate/device") { Error = "Failed to connect to http://127.0.0.1:65530" }); return true; };
+            NetworkService.DeleteAccountForTest = cb => { requestsSent++; cb(new NakamaResponse(NakamaFailure.Network, "Failed to connect to http://127.0.0.1:65530")); return true; };
             InfoToast.ResetForTest();
             // The try body is not indented further; the finally clears the stubs even if a check
             // throws.

@@ -256,6 +256,7 @@ public partial class AutoFlowTest
             bar.SetCap(3);
             bar.Set(3);
             await WaitFrames(2);
+            System.Threading.Tasks.Task<int> CrestDrawsAfterPaint() => new CrestProbe { owner = this, bar = bar }.CountCrestDraws();
             // With no shield this baseline must be zero, or later counts would prove nothing.
             int plain = await CrestDrawsAfterPaint();
             Check(plain == 0, "shield crest HUD: no shield, no crest");
@@ -620,4 +621,13 @@ public partial class AutoFlowTest
     }
 
     #endregion
+
+    /// <summary>The three dichromacies as full-severity colour-vision simulation matrices (Machado,
+    /// Oliveira and Fernandes 2009), row-major 3×3.</summary>
+    private static readonly (string Name, float[] Matrix)[] Dichromats =
+    {
+        ("protanope", new[] { 0.152286f, 1.052583f, -0.204868f, 0.114503f, 0.786281f, 0.099216f, -0.003882f, -0.048116f, 1.051998f }),
+        ("deuteranope", new[] { 0.367322f, 0.860646f, -0.227968f, 0.280085f, 0.672501f, 0.047413f, -0.011820f, 0.042940f, 0.968881f }),
+        ("tritanope", new[] { 1.255528f, -0.076749f, -0.178779f, -0.078411f, 0.930809f, 0.147602f, 0.004733f, 0.691367f, 0.303900f }),
+    };
 }

@@ -22,7 +22,7 @@ public partial class AutoFlowTest : Node
         OnlineEconomy.RefreshWallet();
         var host = new Control { Size = GetViewport().GetVisibleRect().Size };
         AddChild(host);
-        ShopPanel.Toggle(host, opened: true);
+        ShopPanel.Toggle(host, restoreWordmarkOnClose: true);
         // One frame lets the panel enter the tree before its grid visibility is read.
         await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
         var panel = host.GetChildren().OfType<ShopPanel>().Single();

@@ -435,5 +435,33 @@ namespace ArrowFlow.Tests
             ClearOtherDrawers(parent);
             return StreakSheet.Open(parent, current, best, 0);
         }
+
+        /// <summary>Opens the Shop on <paramref name="host"/> at an item, as an "open on" link does, and
+        /// returns the one panel once it is laid out.</summary>
+        private async Task<ShopPanel> OpenShopOn(Control host, string kind, string id)
+        {
+            ShopPanel.OpenAt(host, kind, id);
+            // Three frames let the panel be added and laid out; Single throws if none or more than
+            // one panel is open.
+            await WaitFrames(3);
+            return host.GetChildren().OfType<ShopPanel>().Single();
+        }
+
+        private async Task CloseShop(ShopPanel panel)
+        {
+            panel.QueueFree();
+            await WaitFrames(2);
+        }
+
+        /// <summary>
+        /// Runs the slider's frames for <paramref name="sec"/> seconds. The loop advances by
+        /// ExitStepSec while each call processes 1/240 s, so the simulated time equals sec only while
+        /// those two are equal.
+        /// </summary>
+        private static void PumpSlider(ArrowSpeedControl c, float sec)
+        {
+            for (float t = 0f; t < sec; t += ExitStepSec)
+                c._Process(1f / 240f);
+        }
     }
 }

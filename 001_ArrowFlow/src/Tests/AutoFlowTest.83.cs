@@ -371,6 +371,12 @@ namespace ArrowFlow.Tests
                 await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
             }
             var row = drawer.TapSounds;
+            // A press and a release at the same point of the tap sounds row: a tap.
+            void PressTapSoundAt(Vector2 at)
+            {
+                row.Press(at);
+                row.Release(at);
+            }
             row.ScrollToShow(index, instant: false);
             Check(row.StateOf(index) == PillState.Buy,
                 $"tap sound buy: {target.Name} shows its price in the row");
@@ -433,10 +439,10 @@ namespace ArrowFlow.Tests
             drawer.BuyConfirm?.OnConfirm();
             // LookDrawer.LastOrDefault yields a default entry when no purchase was sent, so Body
             // is null-checked before use.
-            var call = server.Calls.LastOrDefault(c => c.Action == "purchase");
-            Check(call.Body != null && call.Body.Contains("\"kind\":\"tapsound\"")
-                  && call.Body.Contains("\"item_id\":\"" + target.Id + "\""),
-                $"tap sound buy: Buy sends one purchase of kind tapsound ({call.Body})");
+            var call = server.Calls.LastOrDefault(c => c.Rpc == "purchase");
+            Check(call.Payload != null && call.Payload.Contains("\"kind\":\"tapsound\"")
+                  && call.Payload.Contains("\"item_id\":\"" + target.Id + "\""),
+                $"tap sound buy: Buy sends one purchase of kind tapsound ({call.Payload})");
             // The balance must drop by exactly the price: 1000 minus 250 for Paper flick gives
             // 750.
             Check(TapSound.IsBought(target.Id) && Progress.Instance.Coins == 1000 - target.PriceCoins

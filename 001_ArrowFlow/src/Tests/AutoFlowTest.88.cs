@@ -303,4 +303,7 @@ public partial class AutoFlowTest : Node
         Check(ToastRule.WordCount(CompletePanel.LeaguePointsLine(20, false, bronze, 2)) <= 6,
             "win card line: the subtle line is 6 words or fewer");
     }
+
+    /// <summary>A toast call with a literal message: group 1 is the literal's text, placeholders included.</summary>
+    private static readonly Regex ToastLiteral = new(@"InfoToast\.Show\w*\(\s*\$?""((?:[^""\\]|\\.)*)""");
 }

@@ -134,7 +134,7 @@ public partial class AutoFlowTest : Node
         // The capture hook is live only across the two frames after the forced redraw and is
         // cleared straight after. Draws from later frames never land in this list.
         TopBar.RowDrawsForTest = draws;
-        var own = screen.FindChildren("*", "CanvasItem", true, false).OfType<CanvasItem>().Append(screen).ToList();
+        var own = screen.FindChildren("*", "CanvasItem", true, false).OfType<CanvasItem>().Append((CanvasItem)screen).ToList();
         // Every canvas item, including the screen root, is asked to redraw so the top row draws
         // inside the capture window even if nothing else changed.
         foreach (var c in own) c.QueueRedraw();
@@ -238,7 +238,7 @@ public partial class AutoFlowTest : Node
                     "top bar mobile: the score screen's top row uses Home's colours (" + (dark ? "dark" : "light") + ")");
                 bar.Free();
             }
-            Check(CompletePanel.TopIconState(false, false).Alpha == 1f, "top bar mobile: the score screen's icons rest at full opacity, like Home's");
+            Check(CompletePanel.TopIconState(false, false).Fade == 1f, "top bar mobile: the score screen's icons rest at full opacity, like Home's");
         }
         finally
         {

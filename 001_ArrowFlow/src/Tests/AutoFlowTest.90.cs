@@ -12,6 +12,9 @@ namespace ArrowFlow.Tests
 {
     public partial class AutoFlowTest : Node
     {
+        // The voice rpcs are recorded here, so the test can answer them like the server would.
+        private readonly List<(string Rpc, string Payload, Action<NakamaResponse> Done)> _voiceCalls = new();
+
         /// <summary>10. The voice clips, spoken and tested: mu-law both ways, the record
         /// and play round trip, the voice card control over a fake mic, and the hard 5 s cut.</summary>
         private async Task CheckVoiceClips()
@@ -171,8 +174,8 @@ namespace ArrowFlow.Tests
             VoiceClips.ResetForTest();
             _voiceCalls.Clear();
             Check(!VoiceClips.Enabled, "voice switch: off by default");
-            string mutualCard = V2Json("Pounder", friend: true, theyFriend: true, neighbor: false, vetted: false,
-                clubMine: false, bestScore: 0, bestLevel: 0, returning: true, trophies: 0, country: "US", streakDays: 14);
+            string mutualCard = V2Json("Pounder", friend: true, theyAdded: true, self: false, blocked: false,
+                canBump: false, wins: 0, losses: 0, founder: true, founderNo: 0, country: "US", streak: 14);
             PlayerCardSheet card = await OpenV2(host, mutualCard, "Pounder");
             Check(!card.ShowsVoice && !card.MicButton.Visible && card.FriendButton.Visible && card.CtaLabel == "✓ Friends",
                 "voice switch off: a mutual card keeps the quiet \"✓ Friends\", no mic button");
@@ -192,12 +195,12 @@ namespace ArrowFlow.Tests
             // Not mutual: the same mic button must not show, in any of the three cases.
             string[] notMutual =
             {
-                V2Json("Pounder", friend: true, theyFriend: false, neighbor: false, vetted: false,
-                    clubMine: false, bestScore: 0, bestLevel: 0, returning: true, trophies: 0, country: "US", streakDays: 14),
-                V2Json("Pounder", friend: false, theyFriend: true, neighbor: false, vetted: false,
-                    clubMine: false, bestScore: 0, bestLevel: 0, returning: true, trophies: 0, country: "US", streakDays: 14),
-                V2Json("Pounder", friend: false, theyFriend: false, neighbor: false, vetted: false,
-                    clubMine: false, bestScore: 0, bestLevel: 0, returning: true, trophies: 0, country: "US", streakDays: 14),
+                V2Json("Pounder", friend: true, theyAdded: false, self: false, blocked: false,
+                    canBump: false, wins: 0, losses: 0, founder: true, founderNo: 0, country: "US", streak: 14),
+                V2Json("Pounder", friend: false, theyAdded: true, self: false, blocked: false,
+                    canBump: false, wins: 0, losses: 0, founder: true, founderNo: 0, country: "US", streak: 14),
+                V2Json("Pounder", friend: false, theyAdded: false, self: false, blocked: false,
+                    canBump: false, wins: 0, losses: 0, founder: true, founderNo: 0, country: "US", streak: 14),
             };
             string[] notMutualWhat = { "added, not back", "they added me", "stranger" };
             for (int i = 0; i < notMutual.Length; i++)
@@ -235,8 +238,8 @@ namespace ArrowFlow.Tests
         {
             // Voice is forced on so the mutual card shows the mic without a pref round trip.
             VoiceClips.SetEnabledForTest(true);
-            string mutualCard = V2Json("Pounder", friend: true, theyFriend: true, neighbor: false, vetted: false,
-                clubMine: false, bestScore: 0, bestLevel: 0, returning: true, trophies: 0, country: "US", streakDays: 14);
+            string mutualCard = V2Json("Pounder", friend: true, theyAdded: true, self: false, blocked: false,
+                canBump: false, wins: 0, losses: 0, founder: true, founderNo: 0, country: "US", streak: 14);
             var card = await OpenV2(host, mutualCard, "Pounder");
             // Two frames let the card lay out so button sizes and positions are real.
             await WaitFrames(2);

@@ -86,7 +86,7 @@ public partial class AutoFlowTest : Node
         Check(ask.Rpc != null && ask.Payload.Contains("Pounder"), "voice arena: the opponent's account id is asked by name (player_card)");
         // Answers the player_card lookup as a friend call. Only after this does OpponentId return
         // PounderId, and voice_send needs that id as its target.
-        ask.Call?.Invoke(new NakamaResponse(NakamaFailure.None, V2Json("Pounder", false, false, false, false, false, 0, 0, true, 0, "US", 14)));
+        ask.Done?.Invoke(new NakamaResponse(NakamaFailure.None, V2Json("Pounder", false, false, false, false, false, 0, 0, true, 0, "US", 14)));
         Check(VoiceClips.OpponentId(VoiceDuelId) == PounderId, "voice arena: the opponent's id is known");
 
         // The duel screen polls for clips, and only while it is on show, about every 3 s.

@@ -150,31 +150,31 @@ public partial class AutoFlowTest : Node
         _voiceCalls.Clear();
         ToastRule.ResetForTest();
         // The first list sets the baseline, so an empty one must stay silent.
-        bry("{\"clips\":[]}");
+        AnswerClipList("{\"clips\":[]}");
         Check(InfoToast.CurrentText == "", "voice toast: an empty first list says nothing");
-        bry(ClipsJson(("c1", "friend", 3000)));
+        AnswerClipList(ClipsJson(("c1", "friend", 3000)));
         Check(InfoToast.CurrentText == "Pounder sent you a voice clip", $"voice toast: a new clip is one toast \"{InfoToast.CurrentText}\"");
         InfoToast.ResetForTest();
-        bry(ClipsJson(("c1", "friend", 3000)));
+        AnswerClipList(ClipsJson(("c1", "friend", 3000)));
         Check(InfoToast.CurrentText == "", "voice toast: the same clip on the next poll makes no toast");
         // c1 is already known, so only c2 and c3 are new here, giving a count of 2.
-        bry(ClipsJson(("c1", "friend", 3000), ("c2", "friend", 2000), ("c3", "arena:x", 2000)));
+        AnswerClipList(ClipsJson(("c1", "friend", 3000), ("c2", "friend", 2000), ("c3", "arena:x", 2000)));
         Check(InfoToast.CurrentText == "Pounder sent you 2 voice clips", $"voice toast: several at once are one toast \"{InfoToast.CurrentText}\"");
         InfoToast.ResetForTest();
         // c1 drops out of this list and returns in the next; having been seen once, it must not
         // toast again.
-        bry(ClipsJson(("c2", "friend", 2000)));
-        bry(ClipsJson(("c1", "friend", 3000), ("c2", "friend", 2000)));
+        AnswerClipList(ClipsJson(("c2", "friend", 2000)));
+        AnswerClipList(ClipsJson(("c1", "friend", 3000), ("c2", "friend", 2000)));
         Check(InfoToast.CurrentText == "", "voice toast: a clip that came and went is never announced twice");
 
         // The clips already waiting when the app opens: one summary toast, once.
         VoiceClips.ResetForTest();
         VoiceClips.SetEnabledForTest(true);
         InfoToast.ResetForTest();
-        bry(ClipsJson(("d1", "friend", 3000), ("d2", "friend", 2000)));
+        AnswerClipList(ClipsJson(("d1", "friend", 3000), ("d2", "friend", 2000)));
         Check(InfoToast.CurrentText == "2 voice clips waiting", $"voice toast: clips already waiting at launch are one summary \"{InfoToast.CurrentText}\"");
         InfoToast.ResetForTest();
-        bry(ClipsJson(("d1", "friend", 3000), ("d2", "friend", 2000)));
+        AnswerClipList(ClipsJson(("d1", "friend", 3000), ("d2", "friend", 2000)));
         Check(InfoToast.CurrentText == "" && ToastRule.Reported.Count == 0, "voice toast: the summary is not repeated, and every line is within 6 words");
 
         // --- Polling: switch off, nothing is polled; switch on, every 15 s on any

@@ -11,6 +11,14 @@ namespace ArrowFlow.Tests
 {
     public partial class AutoFlowTest : Node
     {
+        /// <summary>A real left-button press or release at <paramref name="at"/>, pushed through the
+        /// viewport so it goes through hit testing.</summary>
+        void SendMouse(Vector2 at, bool down)
+        {
+            var ev = new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = down, Position = at, GlobalPosition = at };
+            GetViewport().PushInput(ev, true);
+        }
+
         async Task CheckVoiceInbox(Control host)
         {
             VoiceClips.ResetForTest();
@@ -28,10 +36,10 @@ namespace ArrowFlow.Tests
             Check(VoiceCallCount("voice_list") == 1, "voice inbox: the open Inbox polls voice_list");
             // The Arena clip is in the same reply so that the row count proves it gets filtered
             // out, not merely absent.
-            _voiceCalls.Last(c => c.rpc == "voice_list").done(new NakamaResponse(NakamaFailure.None,
+            _voiceCalls.Last(c => c.Rpc == "voice_list").Done(new NakamaResponse(NakamaFailure.None,
                 ClipsJson(("f1", "friend", 4000), ("a9", "arena:other", 2000))));
             var rows = drawer.VoiceRows;
-            Check(rows.Count == 1 && rows.Items[0].Info.ClipId == "f1"
+            Check(rows.Count == 1 && rows.Items[0].Clip.ClipId == "f1"
                 && rows.Items[0].Played == null && rows.PlayButton(0) != null
                 && rows.Size.Y > 0, "voice inbox: a friend's clip is a voice row with ▶ (an Arena clip is not)");
             await WaitFrames(3);
@@ -59,11 +67,11 @@ namespace ArrowFlow.Tests
             SendMouse(namePoint, false);
             await WaitFrames(1);
             Check(VoiceCallCount("voice_fetch") == 1, "voice inbox: a real tap on the sender's name plays the clip (voice_fetch), no need to hit the ▶");
-            var fetch1 = _voiceCalls.Single(c => c.rpc == "voice_fetch");
-            Check(fetch1.payload == "{\"clip_id\":\"f1\"}", "voice inbox: the row tap calls voice_fetch for that clip");
+            var fetch1 = _voiceCalls.Single(c => c.Rpc == "voice_fetch");
+            Check(fetch1.Payload == "{\"clip_id\":\"f1\"}", "voice inbox: the row tap calls voice_fetch for that clip");
             // The first fetch answer is what turns the row into its played state; before it,
             // Played stays null.
-            fetch1.done(new NakamaResponse(NakamaFailure.None, FetchJson(1600)));
+            fetch1.Done(new NakamaResponse(NakamaFailure.None, FetchJson(1600)));
             Check(played.Count == 1 && rows.Count == 1
                 && rows.Items[0].Played != null
                 && rows.PlayButton(0) != null && rows.DotsButton(0) != null, "voice inbox: it plays, then the row reads \"Play again · 1 left\" and can still be reported");
@@ -72,7 +80,7 @@ namespace ArrowFlow.Tests
             VoiceClips.PollNow();
             // An empty list must not drop a row already played once, or the replay and report
             // would be lost.
-            _voiceCalls.Last(c => c.rpc == "voice_list").done(new NakamaResponse(NakamaFailure.None, "{\"clips\":[]}"));
+            _voiceCalls.Last(c => c.Rpc == "voice_list").Done(new NakamaResponse(NakamaFailure.None, "{\"clips\":[]}"));
             Check(rows.Count == 1 && rows.Items[0].Played != null
                 && !VoiceClips.IsDeleted("f1"), "voice inbox: after the first play the row stays (it can still be replayed and reported)");
             // 300000 ms is 5 minutes, still inside the 10-minute report window measured from the
@@ -89,15 +97,15 @@ namespace ArrowFlow.Tests
             Check(VoiceCallCount("voice_fetch") == 0,
                 "voice report: a tap on \"···\" does not also play the clip");
             report.GetNode<Button>("ReportBlockBtn").EmitSignal(BaseButton.SignalName.Pressed);
-            var reportCall = _voiceCalls.SingleOrDefault(c => c.rpc == "voice_report");
-            Check(reportCall.payload == "{\"clip_id\":\"f1\",\"reason\":\"Offensive or rude\"}" && report.IsQueuedForDeletion(),
+            var reportCall = _voiceCalls.SingleOrDefault(c => c.Rpc == "voice_report");
+            Check(reportCall.Payload == "{\"clip_id\":\"f1\",\"reason\":\"Offensive or rude\"}" && report.IsQueuedForDeletion(),
                 "voice report: Report & block sends voice_report for that clip and the drawer closes");
             // Conditional invoke: if no voice_report call was recorded, the earlier check has
             // already failed and this line must not throw.
-            reportCall.done?.Invoke(new NakamaResponse(NakamaFailure.None, "{\"ok\":true}"));
+            reportCall.Done?.Invoke(new NakamaResponse(NakamaFailure.None, "{\"ok\":true}"));
             // Reporting also blocks the sender through the friend RPC; the toast and row removal
             // wait for both answers.
-            _friendCalls.Single(c => c.rpc == "player_block").done(new NakamaResponse(NakamaFailure.None, "{\"blocked\":true}"));
+            _friendCalls.Single(c => c.Rpc == "player_block").Done(new NakamaResponse(NakamaFailure.None, "{\"blocked\":true}"));
             Check(InfoToast.CurrentText == "Reported and blocked" && rows.Count == 0,
                 "voice report: thanks, and the reported clip leaves the list");
             await WaitFrames(2);
@@ -111,12 +119,12 @@ namespace ArrowFlow.Tests
             VoiceClips.NoteSec = 0.3;                       // don't wait 3 seconds in the test
             _voiceCalls.Clear();
             VoiceClips.PollNow();
-            _voiceCalls.Last(c => c.rpc == "voice_list").done(new NakamaResponse(NakamaFailure.None,
+            _voiceCalls.Last(c => c.Rpc == "voice_list").Done(new NakamaResponse(NakamaFailure.None,
                 ClipsJson(("f4", "friend", 3000))));
             // f4 is a new clip in row 0, since the reported f1 already left the list.
             var play3 = rows.PlayButton(0);                  // on the FIRST play the row keeps Play again · 1 left
             play3.EmitSignal(BaseButton.SignalName.Pressed); // first play → not yet deleted
-            _voiceCalls.Single(c => c.rpc == "voice_fetch").done(new NakamaResponse(NakamaFailure.None, FetchJson(1600)));
+            _voiceCalls.Single(c => c.Rpc == "voice_fetch").Done(new NakamaResponse(NakamaFailure.None, FetchJson(1600)));
             var playedN = played.Count;
             Check(rows.Count == 1 && rows.Items[0].Played != null && rows.PlayButton(0) != null
                 && rows.DotsButton(0) != null
@@ -132,7 +140,7 @@ namespace ArrowFlow.Tests
             // The same clip arriving again while its note shows must not reopen it or queue it as
             // waiting.
             VoiceClips.PollNow();
-            _voiceCalls.Last(c => c.rpc == "voice_list").done(new NakamaResponse(NakamaFailure.None,
+            _voiceCalls.Last(c => c.Rpc == "voice_list").Done(new NakamaResponse(NakamaFailure.None,
                 ClipsJson(("f4", "friend", 3000))));
             Check(rows.Count == 1 && VoiceClips.ShowsNote("f4") && VoiceClips.Waiting.Count == 0,
                 "voice delete: a late voice_list cannot bring the clip back");
@@ -143,13 +151,13 @@ namespace ArrowFlow.Tests
             // later list.
             now += 600001;
             VoiceClips.PollNow();
-            _voiceCalls.Last(c => c.rpc == "voice_list").done(new NakamaResponse(NakamaFailure.None,
+            _voiceCalls.Last(c => c.Rpc == "voice_list").Done(new NakamaResponse(NakamaFailure.None,
                 ClipsJson(("f4", "friend", 3000))));
             Check(rows.Count == 0 && VoiceClips.Waiting.Count == 0,
                 "voice delete: a deleted clip stays hidden after later lists");
             _voiceCalls.Clear();
             VoiceClips.PollNow();
-            _voiceCalls.Last(c => c.rpc == "voice_list").done(new NakamaResponse(NakamaFailure.None,
+            _voiceCalls.Last(c => c.Rpc == "voice_list").Done(new NakamaResponse(NakamaFailure.None,
                 ClipsJson(("f3", "friend", 2000))));
             // Row 0 is f3, whose sender is asserted below to be PounderId; that rests on the
             // sender ClipsJson gives "friend" clips.
@@ -279,7 +287,7 @@ namespace ArrowFlow.Tests
             var written = new ConfigFile();
             written.Load(OverridePath);
             Check(asks == 2 && VoiceClips.Enabled && VoiceCallCount("voice_pref") == 1
-                   && _voiceCalls[0].payload == "{\"enabled\":true}"
+                   && _voiceCalls[0].Payload == "{\"enabled\":true}"
                    && written.GetValue("audio", "driver/enable_input", false).AsBool()
                    && written.GetValue("display", "window/size/mode", 0).AsInt32() == (int)DisplayServer.WindowMode.Maximized,
                 "voice mic prompt: allowed -> the switch turns on (voice_pref true) and user://override.cfg gets enable_input=true, other lines kept");
@@ -288,16 +296,16 @@ namespace ArrowFlow.Tests
             Check(VoiceClips.MicRestartPending && VoiceClips.MicDeclined && VoiceClips.MicExplained
                    && VoiceClips.MicNote == "Restart arrowVON to use the mic" && VoiceClips.MicOffLabel == "Restart arrowVON to use the mic" && mics == 0,
                 "voice mic prompt: until the restart the mic buttons and the row say \"Restart arrowVON to use the mic\"");
-            _voiceCalls[0].done(new NakamaResponse(NakamaFailure.None, "{\"enabled\":true}"));
+            _voiceCalls[0].Done(new NakamaResponse(NakamaFailure.None, "{\"enabled\":true}"));
             _voiceCalls.Clear();
 
             // ── turning it off asks nothing and keeps the override ─────────
             toggle.EmitSignal(BaseButton.SignalName.Pressed);
             // Turning off only sends voice_pref false; the override stays so a later on needs no
             // restart.
-            _voiceCalls[0].done(new NakamaResponse(NakamaFailure.None, "{\"enabled\":false}"));
+            _voiceCalls[0].Done(new NakamaResponse(NakamaFailure.None, "{\"enabled\":false}"));
             written.Load(OverridePath);
-            Check(asks == 2 && !VoiceClips.Enabled && _voiceCalls[0].payload == "{\"enabled\":false}"
+            Check(asks == 2 && !VoiceClips.Enabled && _voiceCalls[0].Payload == "{\"enabled\":false}"
                    && written.GetValue("audio", "driver/enable_input", false).AsBool(),
                 "voice mic prompt: turning it off asks nothing and keeps the override");
             popup.Close();

@@ -16,7 +16,7 @@ public partial class AutoFlowTest : Node
         AudioStreamPlayer player = ArrowFlow.UI.VoiceClips.NewPlayer();
         // +0.8 dB is 10^(0.8/20) ≈ 1.096 in amplitude, which is where "about 10% louder" comes
         // from.
-        Check(Mathf.IsEqualApprox(player.VolumeDb, ArrowFlow.UI.VoiceClips.PlaybackDb) && Mathf.IsEqualApprox(ArrowFlow.UI.VoiceClips.PlaybackDb, 0.8f), $"voice loudness: clips play at +0.8 dB, about 10% louder (" +
+        Check(Mathf.IsEqualApprox(player.VolumeDb, ArrowFlow.UI.VoiceClips.PlaybackBoostDb) && Mathf.IsEqualApprox(ArrowFlow.UI.VoiceClips.PlaybackBoostDb, 0.8f), $"voice loudness: clips play at +0.8 dB, about 10% louder (" +
               $"{player.VolumeDb} dB)");
         player.Free();
 
@@ -94,6 +94,16 @@ public partial class AutoFlowTest : Node
         // thread.
         for (int run = 0; run < 5; run++) ArrowFlow.UI.VoiceRecorder.Normalize(gcAlloc.AsSpan(), 48000);
         Check(GC.GetAllocatedBytesForCurrentThread() - bytes == 0, "voice normalize: allocates nothing beyond the clip's own buffer");
+    }
+
+    /// <summary>A steady 220 Hz tone at 48 kHz, <paramref name="samples"/> long, peaking at
+    /// <paramref name="amplitude"/>.</summary>
+    private static float[] Tone(float amplitude, int samples)
+    {
+        var tone = new float[samples];
+        for (int i = 0; i < samples; i++)
+            tone[i] = amplitude * MathF.Sin(2f * MathF.PI * 220f * i / 48000f);
+        return tone;
     }
 
     /// <summary>the mic button glows with the voice while held, smoothly and without allocations</summary>

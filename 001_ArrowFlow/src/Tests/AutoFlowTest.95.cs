@@ -320,5 +320,20 @@ namespace ArrowFlow.Tests
             await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
             return home;
         }
+
+        /// <summary>The centre of Sound bar <paramref name="step"/> on the zone's middle line, in the zone's space.</summary>
+        private Vector2 BarPoint(int step) => new Vector2(sfx.BarCenterX(step), y);
+
+        private void CountUiOpenPlay(string name)
+        {
+            if (name == "ui_open")
+                uiOpenPlays++;
+        }
+
+        private void CountHapticTick(int _) => ticks++;
+
+        /// <summary>The same bar centre in window coordinates, where PushInput delivers.</summary>
+        private Vector2 BarWindowPoint(int step) =>
+            window.GetFinalTransform() * (sfx.GetGlobalTransformWithCanvas() * BarPoint(step));
     }
 }

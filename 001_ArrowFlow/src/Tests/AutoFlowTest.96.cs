@@ -62,10 +62,10 @@ public partial class AutoFlowTest
                     "welcome: ReducedMotion opens it at once, no slide");
                 Check(sheet.GetNodeOrNull<Godot.Button>("LetsPlayBtn") != null,
                     "welcome: the #10 title, lead line and the orange Let's play button");
-                Check(WelcomeSheet.Rows.Select(r => r.Story).SequenceEqual(
+                Check(WelcomeSheet.Rows.Select(r => r.head).SequenceEqual(
                           new[] { "Tap a clear arrow", "Blocked costs a heart", "Clear them all" })
-                      && WelcomeSheet.Rows[1].Detail.Contains("You start with 3")
-                      && WelcomeSheet.Rows[0].Detail.Contains("path off the board"),
+                      && WelcomeSheet.Rows[1].body.Contains("You start with 3")
+                      && WelcomeSheet.Rows[0].body.Contains("path off the board"),
                     "welcome: the three rows teach the clear path, the heart cost (3 to start) and clearing the board");
                 Godot.Rect2 scrollRect = sheet.ScrollRect;
                 // The body must fit inside the scroll area, which itself sits inside the sheet, so
@@ -386,5 +386,31 @@ public partial class AutoFlowTest
         Progress.Instance.ResetProgress();
         InfoToast.ResetForTest();
         ResetEconomyCaches();
+    }
+
+    /// <summary>The Shop's row for effect <paramref name="id"/> in its list.</summary>
+    private static ShopEffectRow EffectRowIn(Godot.VBoxContainer vbox, string id) =>
+        vbox.GetChildren().OfType<ShopEffectRow>().First(r => r.Effect.Id == id);
+
+    /// <summary>
+    /// Runs one piece wearing <paramref name="effect"/> through its exit and returns how many
+    /// frames that took; <paramref name="sawWake"/> records whether the wake showed on any frame.
+    /// </summary>
+    private int WakeLifetime(ArrowEffect effect, out bool sawWake)
+    {
+        ArrowVisual piece = TrailPiece(effect);
+        AddChild(piece);
+        piece.BeginExit(false);
+        sawWake = false;
+        int frames = 0;
+        // The 600-frame cap stops a wake that never finishes from hanging the test.
+        while (!piece.ExitFinished && frames < 600)
+        {
+            piece.Step(1f / 60f);
+            frames++;
+            sawWake |= piece.WakeVisible;
+        }
+        piece.QueueFree();
+        return frames;
     }
 }

@@ -50,16 +50,27 @@ public partial class AutoFlowTest : Node
             // after it closes.
             var surfaces = new (string Name, Func<Control> Open)[]
             {
-                ("Hotkeys (Shift+?)", () => HotkeysSheet.Toggle(tree)),
-                ("Feedback", () => FeedbackSheet.Open(
-                    tree, HttpCheckEvidence(),
-                    _ => { }, _ => { }, _ => { }, noTokenTitle: "x", noTokenBody: "y",
-                    placeholder: "Describe the issue", feedbackKind: "bug")),
-                ("Privacy & Terms", () => NoticesSheet.Open(tree)),
-                ("Tips", () => TipCard.Show(tree, DateTime.Now.Date, force: true)),
-                ("Tip card", () => Tips.Count > 0
-                    ? TipCard.Show(tree, DateTime.Now.Date, 0, false, true, force: true)
-                    : null),
+                // Toggle can remove the sheet as well as open it, so this reads null when the
+                // call closed it.
+                ("Hotkeys (Shift+?)", () =>
+                {
+                    HotkeysSheet.Toggle(tree);
+                    return ui.GetChildren().OfType<HotkeysSheet>().SingleOrDefault();
+                }),
+                ("Feedback", () =>
+                {
+                    var screen = new FeedbackScreen();
+                    ui.AddChild(screen);
+                    return screen;
+                }),
+                ("Privacy & Terms", () =>
+                {
+                    var screen = new PrivacyTermsScreen();
+                    ui.AddChild(screen);
+                    return screen;
+                }),
+                ("Tips", () => TipsSheet.Show(ui)),
+                ("Tip card", () => TipCard.ShowOne(ui, Tips.All.First().Id, true)),
             };
             foreach (var (name, open) in surfaces)
             {
@@ -97,9 +108,9 @@ public partial class AutoFlowTest : Node
 
             // Settings is a full overlay panel, not a drawer: open and close it over
             // the level.
-            SettingsPanel.Toggle(ui, secure: true);
+            SettingsPanel.Toggle(ui, restoreWordmarkOnClose: true);
             await ToSignal(tree, SceneTree.SignalName.ProcessFrame);
-            SettingsPanel.Toggle(ui, secure: true);
+            SettingsPanel.Toggle(ui, restoreWordmarkOnClose: true);
             await ToSignal(tree, SceneTree.SignalName.ProcessFrame);
             Check(!SceneTransition.Instance.FixedWordmarkVisible,
                 "wordmark leak: opening and closing Settings on a level keeps the "
@@ -254,17 +265,28 @@ public partial class AutoFlowTest : Node
             var overlays = new (string Name, Func<Control> Open, Action<Control> Close)[]
             {
                 ("a ConfirmModal",
-                    () => ConfirmModal.Open(tree.Root, "Leave the journey?", "Body text.",
-                        "Leave", _ => { }),
+                    () =>
+                    {
+                        var modal = new ConfirmModal();
+                        // Cancel frees the modal, so a closing check only needs to press cancel.
+                        modal.CancelPressed += modal.QueueFree;
+                        home.AddChild(modal);
+                        return modal;
+                    },
                     s => ((ConfirmModal)s).OnCancel()),
                 ("a BottomDrawer (Inbox)",
-                    () => HomeScreen.OpenInbox(home),
+                    () => InboxDrawer.Open(home),
                     s => DismissInbox((InboxDrawer)s)),
                 // Settings covers the whole screen, not just the Home instance: the
                 // wordmark must not flash back over it either.
                 ("Settings",
-                    () => SettingsPanel.Toggle(home.GetNode<CanvasLayer>("UI"), true),
-                    s => ((SettingsPanel)s).CloseExternally())
+                    () =>
+                    {
+                        SettingsPanel.Toggle(home, true);
+                        return home.GetChildren().OfType<SettingsPanel>().SingleOrDefault();
+                    },
+                    // The same toggle as opening, so the second call closes the panel again.
+                    _ => SettingsPanel.Toggle(home, true))
             };
             foreach (var (name, open, close) in overlays)
             {
@@ -300,4 +322,13 @@ public partial class AutoFlowTest : Node
             await ToSignal(tree, SceneTree.SignalName.ProcessFrame);
         }
     }
+
+    /// <summary>Two process frames, time for an opened or closed overlay to settle; the label names the moment.</summary>
+    private async Task Settled(string label = null)
+    {
+        await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
+        await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
+    }
+
+    private static bool WordmarkVisible() => SceneTransition.Instance.FixedWordmarkVisible;
 }

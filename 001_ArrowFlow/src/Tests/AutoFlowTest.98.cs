@@ -52,6 +52,10 @@ public partial class AutoFlowTest : Node
         await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame); // Tepki vermesi için bir frame bekle
     }
 
+    /// <summary>A left press at <paramref name="at"/>, beside the sheet: the tap outside.</summary>
+    private static void _RevealSheetForTest(BottomDrawer s, Vector2 at) =>
+        s._GuiInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = at });
+
     /// <summary>FeedbackScreen sheet'ini test için açığa çıkarır.</summary>
     private async System.Threading.Tasks.Task TapOutsideClose(FeedbackScreen s)
     {
@@ -98,7 +102,7 @@ public partial class AutoFlowTest : Node
     }
 
     /// <summary>720x1280 boyutunda bir taşıyıcı Control ekler ve bir frame sonra döndürür.</summary>
-    private async System.Threading.Tasks.Task<Control> _SpawnHostControl()
+    private async System.Threading.Tasks.Task<Control> BuildFitHost()
     {
         // 720x1280 matches the x of 360 used by the sheet tests, the horizontal centre of this
         // size.
@@ -109,7 +113,7 @@ public partial class AutoFlowTest : Node
     }
 
     /// <summary>Dört frame bekler.</summary>
-    private async System.Threading.Tasks.Task _WaitFrames()
+    private async System.Threading.Tasks.Task WaitForLayout()
     {
         for (int i = 0; i < 4; i++)
         {

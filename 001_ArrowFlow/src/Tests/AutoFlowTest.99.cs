@@ -641,9 +641,9 @@ public partial class AutoFlowTest : Node
         internal bool IsWakeOnlyEffect(ArrowEffect e)
         {
 	        // Picks out an effect sold for 400 coins with no gift flag, no unlock level and no
-	        // trail, which only changes the wake, and whose wake kind is not None. The null check
+	        // trail, which only changes the wake, and whose wake kind is not Line. The null check
 	        // comes first, so an id not found yields false instead of an exception.
-	        return e != null && e.PriceCoins == 400 && !e.IsGift && e.UnlockLevel == 0 && e.Trail == null && e.Wake != null && e.Wake.Kind != WakeKind.None;
+	        return e != null && e.PriceCoins == 400 && !e.IsGift && e.UnlockLevel == 0 && e.Trail == null && e.Wake != null && e.Wake.Kind != WakeKind.Line;
         }
 
         internal WakeKind WakeKindOf(ArrowEffect e)

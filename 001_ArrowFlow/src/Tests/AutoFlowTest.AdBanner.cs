@@ -329,4 +329,8 @@ public partial class AutoFlowTest
             "duel stats: a duel still in play keeps today's behaviour (the drawer closes and the duel resumes), no card");
         lobby.PressBackForTest();
     }
+
+    /// <summary>Presses the My Duels row of duel <paramref name="duelId"/>, as a tap on it does.</summary>
+    private static void TapDuelRow(MyDuelsSheet sheet, string duelId) =>
+        (sheet.FindChild("Duel" + duelId, true, false) as Button)?.EmitSignal(BaseButton.SignalName.Pressed);
 }

@@ -47,6 +47,8 @@ public partial class AutoFlowTest : Node
     const string StatsRounds = ",\"rounds\":[{\"level_id\":12,\"you_submitted\":true,\"opponent_submitted\":true,\"your_elapsed_ms\":41200,\"opponent_elapsed_ms\":55000,\"winner\":\"you\"},{\"level_id\":18,\"you_submitted\":false,\"opponent_submitted\":true,\"opponent_elapsed_ms\":30000,\"you_forfeit\":true,\"winner\":\"opponent\"},{\"level_id\":25,\"you_submitted\":true,\"opponent_submitted\":true,\"your_elapsed_ms\":61500,\"opponent_elapsed_ms\":70000,\"winner\":\"you\"},{\"level_id\":31}]";
     const string MissingFieldRound = ",\"rounds\":[{\"you_submitted\":true,\"winner\":\"you\"}]";
     const string PounderId = "00000000-0000-4000-8000-0000000000b2";
+    // A player card's join time, in unix seconds: 2026-09-14 12:00 UTC.
+    const long SepJoined = 1789387200;
     const string SeasonDocExample = """
 {
   "season": {"id": 1, "name": "Arrow Rush", "active": true,
@@ -63,6 +65,8 @@ public partial class AutoFlowTest : Node
 }
 """;
     const long SeasonNowMs = 1791000000000;
+    // The inbox checks' frozen clock: 2026-09-21 14:13:20 UTC.
+    const long InboxNowMs = 1790000000000;
 
     const string SeasonWallet = "{\"coins\":1250,\"hearts\":3,\"shields\":0,\"heart_cap\":3,\"next_heart_in_ms\":0,\"tickets\":3}";
     const float StreakSlideSlackSec = 0.05f;

@@ -113,7 +113,7 @@ public partial class AutoFlowTest
             Check(_friendCalls.Count == 1, "friends level: the card asks the server");
             // The answer carries 77, not the 42 in CardJson, so the tile is seen to show the
             // server value and nothing cached.
-            _friendCalls[0].done(new NakamaResponse(NakamaFailure.None, CardJson(AnnId, "Ann", friend: false).Replace("\"level\":42", "\"level\":77")));
+            _friendCalls[0].Done(new NakamaResponse(NakamaFailure.None, CardJson(AnnId, "Ann", friend: false).Replace("\"level\":42", "\"level\":77")));
             Check(!sheet.Loading && sheet.Card?.Level == 77 && sheet.Body.LevelText == "77",
                 $"friends level: the Level tile shows the validated level 77 ({sheet.Body.LevelText})");
         }
@@ -162,15 +162,15 @@ public partial class AutoFlowTest
             // not from the server.
             Check(sheet is not null && sheet.Seed.Name == "Ann" && sheet.Seed.Online && sheet.Seed.Rank == 1 && sheet.Seed.Tier == LeagueTier.Bronze,
                 "friends league: a tap on Ann's row opens her card with what the row knows");
-            Check(_friendCalls.Count == 1 && _friendCalls[0].rpc == "player_card" && _friendCalls[0].payload.Contains("\"Ann\""),
-                $"friends league: the card asks player_card for Ann ({string.Join(" | ", _friendCalls.Select(c => c.rpc + " " + c.payload))})");
+            Check(_friendCalls.Count == 1 && _friendCalls[0].Rpc == "player_card" && _friendCalls[0].Payload.Contains("\"Ann\""),
+                $"friends league: the card asks player_card for Ann ({string.Join(" | ", _friendCalls.Select(c => c.Rpc + " " + c.Payload))})");
             Check(pollBefore && !screen.PollAllowed, "friends league: the ladder stops polling while the card covers it");
             // Loading: the row's name shown, the button already the add action.
             Check(sheet is not null && sheet.Loading && sheet.CtaLabel == "+ Add Friend" && sheet.Body.PlayerName == "Ann",
                 "friends league: while loading the card shows the row's name and \"+ Add Friend\"");
             // Nothing updates until this callback runs, so the loading checks above see only the
             // seed.
-            _friendCalls[0].done(new NakamaResponse(NakamaFailure.None, CardJson(AnnId, "Ann", friend: false)));
+            _friendCalls[0].Done(new NakamaResponse(NakamaFailure.None, CardJson(AnnId, "Ann", friend: false)));
             Check(sheet is not null && sheet.UserId == AnnId && !sheet.Loading
                   && sheet.Body.LevelText == "42" && sheet.Body.TierText == "Silver" && sheet.Body.RankText == "#7"
                   && sheet.AvatarLayer.AvatarId == 3 && sheet.AvatarLayer.FrameId == AvatarFrames.FromKey("orbit"),

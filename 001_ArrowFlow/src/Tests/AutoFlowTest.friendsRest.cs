@@ -108,7 +108,7 @@ public partial class AutoFlowTest
             // A null user id means the card must look the opponent up by username.
             Check(sheet is not null && sheet.Seed.Name == "Bo" && sheet.Seed.Country == "JP" && sheet.Seed.UserId == null,
                 "friends arena: a tap on the opponent opens their card with their name and flag");
-            Check(_friendCalls.Count == 1 && _friendCalls[0].payload == Friends.UsernamePayload("Bo"),
+            Check(_friendCalls.Count == 1 && _friendCalls[0].Payload == Friends.UsernamePayload("Bo"),
                 "friends arena: ...asking player_card by username");
             sheet?.QueueFree();
             // No name yet (waiting for the joiner): no chip.

@@ -59,8 +59,8 @@ public partial class CoinPacksShot : Node
                 for (double probe = 2.5; probe < 9.0; probe += 0.02)
                 {
                     float intensity = AmbientMotion.Glint(
-                        probe, descendingIndex: 5,
-                        out _, extent: 1f, cycleSeconds: 6, glintSeconds: 6);
+                        probe, seed: 5,
+                        out _, amount: 1f, minPeriod: 6, maxPeriod: 6);
                     if (intensity > strongest)
                     {
                         strongest = intensity;

@@ -41,7 +41,7 @@ public partial class HeartsCaptionShot : Node
         try
         {
             settings.SetRunMode(RunMode.Hardcore);
-            OnlineEconomy.SetActiveHardcoreForTest(null, knownThisSession: true);
+            OnlineEconomy.SetActiveHardcoreForTest(null, walletKnown: true);
 
         // The palette is not restored afterwards, so the last theme applied (dark) stays in effect
         // until quit.
@@ -55,7 +55,7 @@ public partial class HeartsCaptionShot : Node
                 // with 2 hearts regen is zero.
                 long regenMs = hearts == 1 ? 60L * 60 * 1000 : 0; // 1 heart → 3600 s until the next refill
                 Progress.Instance.ApplyWallet(0, hearts, 0, regenMs,
-                    System.DateTime.UtcNow, shed: false);
+                    System.DateTime.UtcNow, spend: false);
                 // A fresh home screen per frame, so it reads the wallet just applied rather than a
                 // cached value.
                 var home = GD.Load<PackedScene>("res://src/Gameplay/HomeScreen.tscn").Instantiate<HomeScreen>();

@@ -49,7 +49,7 @@ public partial class IosStoreShot : Node
         // A fixed clock and a canned season snapshot, so the pass renders without a server.
         SeasonPassScreen.NowMsForTest = 1_791_000_000_000;
         string season = AutoFlowTest.SeasonFixture(6, false, false, "full", true,
-                                                   ready: "ready");
+                                                   week2Chest: "ready");
         // Only season_get is answered; returning false for any other RPC lets that call proceed on
         // its normal path.
         OnlineEconomy.RpcForTest = (rpc, _, done) =>

@@ -29,6 +29,9 @@ internal static partial class StoreShotFrame
 {
     internal static readonly Color BrandOrange = new("#CF4520");
 
+    /// <summary>The dark panel the band and the card sit on: the game's dark page.</summary>
+    internal static readonly Color Backdrop = RouteStyleDark.Background;
+
     /// <summary>
     /// Every surface scales from the canvas WIDTH and nothing reads the height, so a
     /// 1080x1920 and an 1800x3200 frame differ ONLY by resolution — same layout,

@@ -44,7 +44,7 @@ namespace ArrowFlow.Tests
 						// Clear tips left by earlier shots so each image starts from an empty
 						// queue.
 						TipsQueue.ResetForTest();
-						TipCard.ShowOne(home, "hint-price", final: false);
+						TipCard.ShowOne(home, "hint-price", restoreWordmarkOnClose: false);
 					});
 					await Shoot(outDir, "tips3_" + tag, scale, home =>
 					{
@@ -52,7 +52,7 @@ namespace ArrowFlow.Tests
 						TipsQueue.Enqueue("hint-price");
 						TipsQueue.Enqueue("gold-arrows");
 						TipsQueue.Enqueue("eagle-eye");
-						TipCard.ShowQueued(home, final: false);
+						TipCard.ShowQueued(home, restoreWordmarkOnClose: false);
 					});
 					await Shoot(outDir, "report_" + tag, scale, home =>
 					{

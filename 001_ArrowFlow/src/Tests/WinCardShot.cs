@@ -51,7 +51,7 @@ public partial class WinCardShot : Node
         bool league = false, bool pending = false)
     {
         var state = new GameState(AuthoredLevels.GetLevel(levelId),
-            new RunSetup(RunMode.Softcore, lives: 5, heartRewardCap: 5));
+            new RunSetup(RunMode.Softcore, StartingDroplets: 5, DropletCap: 5));
         // A tap and a tick of the given seconds set the clear time the card shows.
         state.Tap(-1);
         state.Tick(seconds);

@@ -230,31 +230,13 @@ public partial class ArrowSpeedControl : Control
         if (@event is InputEventMouseButton mouse && mouse.ButtonIndex == MouseButton.Left)
         {
             if (mouse.Pressed)
-            {
-                _knobX = KnobDrawX;
-                // _knobX is seeded first so a drag that begins mid-glide starts from the drawn
-                // position rather than a stale one.
-                SetNotch(NotchAtX(mouse.Position.X));
-                _dragging = true;
-                QueueRedraw();
-            }
-            else if (_dragging)
-            {
-                _dragging = false;
-                // Releasing between pips glides from the pointer position to the pip, e.g. from
-                // x=150 back to a pip at 117.
-                StartGlide(_knobX); // settle into the nearest pip, same clock as keyboard and tap
-            }
+                FingerPress(mouse.Position.X);
+            else
+                FingerLift(mouse.Position.X);
         }
         else if (@event is InputEventMouseMotion motion && _dragging)
         {
-            // A live drag follows the pointer directly.
-            _gliding = false;
-            // The knob is placed before SetNotch so the fill and knob track the raw pointer. The
-            // notch only changes when a different pip becomes nearest.
-            _knobX = Mathf.Clamp(motion.Position.X, TrackLeft, TrackRight);
-            SetNotch(NotchAtX(motion.Position.X)); // live preview per pip crossed, never a glide
-            QueueRedraw();
+            FingerMove(motion.Position.X);
         }
         else if (@event.IsActionPressed("ui_left"))
         {
@@ -268,6 +250,37 @@ public partial class ArrowSpeedControl : Control
             SetNotch(Current + 1);
             AcceptEvent();
         }
+    }
+
+    internal void FingerPress(float x)
+    {
+        _knobX = KnobDrawX;
+        // _knobX is seeded first so a drag that begins mid-glide starts from the drawn
+        // position rather than a stale one.
+        SetNotch(NotchAtX(x));
+        _dragging = true;
+        QueueRedraw();
+    }
+
+    internal void FingerMove(float x)
+    {
+        if (!_dragging) return;
+        // A live drag follows the pointer directly.
+        _gliding = false;
+        // The knob is placed before SetNotch so the fill and knob track the raw pointer. The
+        // notch only changes when a different pip becomes nearest.
+        _knobX = Mathf.Clamp(x, TrackLeft, TrackRight);
+        SetNotch(NotchAtX(x)); // live preview per pip crossed, never a glide
+        QueueRedraw();
+    }
+
+    internal void FingerLift(float x)
+    {
+        if (!_dragging) return;
+        _dragging = false;
+        // Releasing between pips glides from the pointer position to the pip, e.g. from
+        // x=150 back to a pip at 117.
+        StartGlide(_knobX); // settle into the nearest pip, same clock as keyboard and tap
     }
 
     public override void _Notification(int what)

@@ -1036,7 +1036,7 @@ public static partial class AvatarFrames
     /// Any id that is not None, Orbit, Neon or Halving, including the paid ones, is gated only by
     /// ownsPaid. An out-of-range id sanitizes to None and counts as unlocked.
     /// </summary>
-    public static bool IsUnlocked(int id, int highestClearedLevel, bool ownsNeonSkin, bool topMiner,
+    public static bool IsUnlocked(int id, int highestClearedLevel, bool ownsNeonSkin = false, bool topMiner = false,
         bool ownsPaid = false)
         => Sanitize(id) switch
         {

@@ -41,6 +41,16 @@ public partial class ConfirmModal : Control
     private const float CardHeight = 284f;   // title+body+buttons one scale; card owns its density
     private ulong _openedAt;
 
+    /// <summary>The confirm card in the tree, if one is.</summary>
+    internal static ConfirmModal? Open { get; private set; }
+
+    public override void _EnterTree() => Open = this;
+
+    public override void _ExitTree()
+    {
+        if (Open == this) Open = null;
+    }
+
     public override void _Ready()
     {
         // Reference time ModalKeys uses for the debounce, taken once when the sheet enters the

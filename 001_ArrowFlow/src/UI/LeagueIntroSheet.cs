@@ -66,7 +66,7 @@ public partial class LeagueIntroSheet : BottomDrawer
     /// Opens the sheet on <paramref name="host"/> unless a live one is already
     /// there, in which case it returns null.
     /// </summary>
-    internal static LeagueIntroSheet? Open(Node host, Action onPlay)
+    internal static LeagueIntroSheet? Open(Node host, Action onPlay = null)
     {
         // A sheet already queued for deletion does not block a new one, so the sheet can be
         // reopened while the old one is still being freed.

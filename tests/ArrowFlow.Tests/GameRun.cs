@@ -1,0 +1,120 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using Godot;
+using GodotHost;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ArrowFlow.Tests;
+
+/// <summary>The game started as the host starts it (autoloads, then a scene), in a user folder of its own.</summary>
+public sealed class GameRun : IDisposable
+{
+    public string UserDir { get; }
+    public SceneTree Tree { get; private set; }
+    public StringWriter Log { get; } = new();
+
+    public GameRun(string? scene = null, string? userDir = null)
+    {
+        UserDir = userDir ?? Directory.CreateTempSubdirectory("arrowflow-user-").FullName;
+        Tree = Open(scene);
+    }
+
+    private SceneTree Open(string? scene)
+    {
+        Environment.SetEnvironmentVariable("GODOT_USER_DIR", UserDir);
+        return Host.Start(autoloads: true, scene, Log);
+    }
+
+    /// <summary>Quits and starts the game again on the same user folder, as a person closing the app would.</summary>
+    public void Restart(string? scene = null)
+    {
+        Tree.Quit();
+        Host.Frames(Tree, 1);
+        Tree = Open(scene);
+    }
+
+    public void Frames(int count) => Host.Frames(Tree, count);
+
+    /// <summary>Runs frames until the condition holds; false when it never did.</summary>
+    public bool FramesUntil(Func<bool> done, int max = 600)
+    {
+        for (int i = 0; i < max; i++)
+        {
+            if (done()) return true;
+            Host.Frames(Tree, 1);
+        }
+        return done();
+    }
+
+    /// <summary>One host command (press, click, key, type…), with what it printed.</summary>
+    public string Do(string command)
+    {
+        var output = new StringWriter();
+        Host.Command(Tree, command, output);
+        return output.ToString();
+    }
+
+    public string Dump() => Host.Dump(Tree);
+
+    public T? Find<T>() where T : Node => Find<T>(Tree.Root);
+
+    private static T? Find<T>(Node node) where T : Node
+    {
+        if (node is T found) return found;
+        foreach (Node child in node.GetChildren())
+            if (Find<T>(child) is { } inner) return inner;
+        return null;
+    }
+
+    public void Dispose()
+    {
+        Tree.Quit();
+        Host.Frames(Tree, 1);
+    }
+}
+
+/// <summary>The game's server stand-in (stubs/NakamaServer) as its own process on a free loopback port,
+/// with the game pointed at it through ARROWFLOW_NAKAMA_PORT.</summary>
+public sealed class ServerStandIn : IDisposable
+{
+    private readonly Process _process;
+    public int Port { get; }
+
+    public ServerStandIn()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        var start = new ProcessStartInfo("dotnet", $"\"{ServerDll()}\"") { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.Environment["ARROWFLOW_NAKAMA_PORT"] = Port.ToString();
+        _process = Process.Start(start)!;
+        _process.OutputDataReceived += (_, _) => { };
+        _process.ErrorDataReceived += (_, _) => { };
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
+        Environment.SetEnvironmentVariable("ARROWFLOW_NAKAMA_PORT", Port.ToString());
+        for (int i = 0; i < 100; i++)
+        {
+            try { using var client = new TcpClient("127.0.0.1", Port); return; }
+            catch (SocketException) { Thread.Sleep(100); }
+        }
+        throw new InvalidOperationException("the server stand-in did not start");
+    }
+
+    private static string ServerDll([System.Runtime.CompilerServices.CallerFilePath] string here = "")
+    {
+        string root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "../../stubs/NakamaServer/bin"));
+        return Directory.GetFiles(root, "NakamaServer.dll", SearchOption.AllDirectories).OrderByDescending(File.GetLastWriteTimeUtc).First();
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("ARROWFLOW_NAKAMA_PORT", null);
+        try { _process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
+        _process.Dispose();
+    }
+}
