@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using Godot;
 
@@ -183,7 +184,8 @@ public static class Host
     }
 
     /// <summary>The visible tree: one line a node, indented by depth, with the type, the name, the
-    /// global rect of a Control and the text of a Label, Button, LineEdit or RichTextLabel.</summary>
+    /// global rect of a Control or the global position of a Node2D, and the text of a Label, Button,
+    /// LineEdit or RichTextLabel (of another control, the text it draws or its tooltip).</summary>
     public static string Dump(SceneTree tree)
     {
         var text = new StringBuilder();
@@ -200,6 +202,11 @@ public static class Host
                 text.Append(string.Create(CultureInfo.InvariantCulture,
                     $" [{rect.Position.X:0.#},{rect.Position.Y:0.#} {rect.Size.X:0.#}x{rect.Size.Y:0.#}]"));
             }
+            else if (node is Node2D node2D)
+            {
+                var at = node2D.GlobalPosition;
+                text.Append(string.Create(CultureInfo.InvariantCulture, $" ({at.X:0.#},{at.Y:0.#})"));
+            }
 
             var shown = node switch
             {
@@ -207,6 +214,9 @@ public static class Host
                 Button b => b.Text,
                 LineEdit e => e.Text,
                 RichTextLabel r => r.Text,
+                // A control that draws its own text: its Text (a toast), else its tooltip (a home card).
+                Control c => c.GetType().GetProperty("Text", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                    ?.GetValue(c) as string is { Length: > 0 } drawn ? drawn : c.TooltipText,
                 _ => null,
             };
             if (!string.IsNullOrEmpty(shown))

@@ -35,7 +35,7 @@ internal sealed partial class Account
     public DateTime CreatedUtc { get; }
     public DateTime UpdatedUtc { get; set; }
 
-    // The wallet. A new account starts with full hearts and nothing else.
+    // The wallet. A new account starts with full hearts, the server's start coins and nothing else.
     public long Coins { get; set; }
     public long Hearts { get; set; } = HeartCap;
     public long Shields { get; set; }

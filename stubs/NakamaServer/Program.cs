@@ -1,6 +1,8 @@
 // A plain stand-in for the game's server: listens where OnlineConfig points the game by default
 // (http://127.0.0.1:7350/, server key "defaultkey"); ARROWFLOW_NAKAMA_HOST, ARROWFLOW_NAKAMA_PORT
 // and ARROWFLOW_NAKAMA_SERVER_KEY override them as they do for the game. Plain http only.
+// ARROWFLOW_NAKAMA_START_COINS gives every new account that many coins (none unless set), so the
+// shop's spends can be tried without first earning the coins.
 using NakamaServer;
 
 static string Env(string name, string fallback) =>
@@ -8,7 +10,10 @@ static string Env(string name, string fallback) =>
 
 var host = Env("HOST", "127.0.0.1");
 var port = int.TryParse(Env("PORT", "7350"), out var parsed) && parsed is >= 1 and <= 65535 ? parsed : 7350;
-var server = new Server(Env("SERVER_KEY", "defaultkey"));
+var server = new Server(Env("SERVER_KEY", "defaultkey"))
+{
+    StartCoins = long.TryParse(Env("START_COINS", "0"), out var coins) && coins > 0 ? coins : 0,
+};
 
 using var stop = new CancellationTokenSource();
 Console.CancelKeyPress += (_, e) =>

@@ -16,6 +16,9 @@ internal sealed partial class Server
     /// one.</summary>
     private readonly TokenSigner _refreshTokens = new();
 
+    /// <summary>The coins a new account starts with (ARROWFLOW_NAKAMA_START_COINS).</summary>
+    internal long StartCoins { get; init; }
+
     [Setup]
     private void CoreRoutes()
     {
@@ -44,7 +47,7 @@ internal sealed partial class Server
             var username = request.Query["username"] is { Length: > 0 } asked ? asked : NewUsername();
             if (FindByUsername(username) is not null)
                 throw new RpcError(RpcError.AlreadyExists, "Username is already in use.");
-            account = new Account(Guid.NewGuid().ToString(), deviceId, username, Now);
+            account = new Account(Guid.NewGuid().ToString(), deviceId, username, Now) { Coins = StartCoins };
             Accounts.Add(account.Id, account);
         }
         return Reply.Json(SessionJson(account, created));

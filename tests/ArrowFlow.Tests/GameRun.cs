@@ -107,6 +107,9 @@ public sealed class ServerStandIn : IDisposable
 
     private static string ServerDll([System.Runtime.CompilerServices.CallerFilePath] string here = "")
     {
+        // Built with --artifacts-path, the server sits beside the tests' own output folder.
+        string beside = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../NakamaServer/debug/NakamaServer.dll"));
+        if (File.Exists(beside)) return beside;
         string root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "../../stubs/NakamaServer/bin"));
         return Directory.GetFiles(root, "NakamaServer.dll", SearchOption.AllDirectories).OrderByDescending(File.GetLastWriteTimeUtc).First();
     }

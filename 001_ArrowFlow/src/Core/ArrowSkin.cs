@@ -122,7 +122,7 @@ public sealed record SkinGlow(
     /// to BreathDepth around its resting 1.0 on a BreathPeriodSec cycle, held
     /// steady at 1.0 when reducedMotion is on.
     /// </summary>
-    public float Breath(double timeSec, bool reducedMotion)
+    public float Breath(double timeSec, bool reducedMotion = false)
     {
         if (reducedMotion)
             return 1f;

@@ -756,8 +756,10 @@ public partial class NetworkService : Node
         _sessionReceivedUtc = DateTime.UtcNow;
         OnlineEconomy.SignedInAs(session.UserId);
         _retryDelaySec = FirstRetrySec;
-        SetState(OnlineState.Online);
+        // Scheduled before the state changes: the listeners of that change send calls at once,
+        // and each call checks the refresh due time first.
         ScheduleRefresh(session);
+        SetState(OnlineState.Online);
         // Only a fresh device sign-in loads the inbox and the account; a refresh keeps the
         // username and look already held.
         if (kind != "auth_device")

@@ -15,7 +15,7 @@ public partial class AutoFlowTest
 	/// Runs in one fixed order against a fake wallet of 5000 coins, and leaves nothing owned and
 	/// the default skin equipped for the runs that follow.
 	/// </summary>
-	private async Task NeonPink()
+	private async Task CheckNeonPink()
 	{
 		// --- the skin: exclusive, priced at nothing, with a glow ---
 		var skin = ArrowSkin.Find("neon-pink");

@@ -492,8 +492,4 @@ public partial class AutoFlowTest : Node
 		reloadedLight.Free();
 		reloadedDark.Free();
 	}
-
-	/// <summary>Same red, green and blue, whatever the alpha.</summary>
-	private static bool SameColor(Color a, Color b) =>
-		Mathf.IsEqualApprox(a.R, b.R) && Mathf.IsEqualApprox(a.G, b.G) && Mathf.IsEqualApprox(a.B, b.B);
 }

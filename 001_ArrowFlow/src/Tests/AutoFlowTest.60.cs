@@ -260,7 +260,7 @@ public partial class AutoFlowTest : Node
             var done = sent[^1];
             // Failure replies carry status 0 and an empty body; success carries 200 and a fresh
             // ladder with Bob's score set to score.
-            done(new NakamaResponse(ok, ok ? 200 : 0, ok ? LadderJson("Me", PullRows(score)) : "", ""));
+            done(new NakamaResponse(ok ? 200 : 0, ok ? LadderJson("Me", PullRows(score)) : ""));
             await WaitFrames(2);
         }
     }
@@ -444,7 +444,7 @@ public partial class AutoFlowTest : Node
         {
             Check(sent.Count > 0, "league poll: a fetch was handed to the sender");
             var done = sent[^1];
-            done(new NakamaResponse(true, 200, LadderJson("Me", PullRows(120)), ""));
+            done(new NakamaResponse(200, LadderJson("Me", PullRows(120))));
             await WaitFrames(2);
         }
     }

@@ -156,7 +156,7 @@ namespace ArrowFlow.Tests
                 // The handler is a named local function so the same delegate can be removed after
                 // the two presses; a lambda could not be unsubscribed.
                 int stateChanges = 0;
-                void CountStateChange(bool online) => stateChanges++;
+                void CountStateChange() => stateChanges++;
                 NetworkService.Instance.OnlineStateChanged += CountStateChange;
                 Press(LinkButton(modal, "PrimaryBtn"));
                 Check(modal.Current == LinkDeviceSheet.Stage.Warning, "link switch: Continue again shows the warning again");

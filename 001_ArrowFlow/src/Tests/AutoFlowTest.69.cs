@@ -208,7 +208,7 @@ namespace ArrowFlow.Tests
                 var grid = ls.GetNode<GridNode>("GridNode");
                 var ui = ls.GetNode<CanvasLayer>("UI");
                 var note = ls.GetNode<Button>("UI/TopBar/LeftIcon3");
-                Vector2 Center(ArrowPath p) => grid.GridToWorldCenter(p.Head);
+                Vector2 Center(ArrowPath p) => grid.GridToWorldCenter(p.Cells[0]);
 
                 // Closed: a touch on an arrow makes a move, as always.
                 await GetTree().Root.ClickAt(Center(boardArrows[0]), this);

@@ -17,7 +17,7 @@ public partial class AutoFlowTest
 	/// Breadcrumbs shrink as they fall behind, but not under Reduced Motion; Prism Thread drifts, holds still under Reduced
 	/// Motion, and is paler on a dark board, deeper on a light one — and keeps the gold look on a gold ladder route.
 	/// </summary>
-	private async Task NewEffectWakes()
+	private async Task CheckNewEffects()
 	{
 		// Both globals are saved here and restored at the end; the loops below change them.
 		bool savedMotion = MotionSettings.ReducedMotion;
@@ -130,5 +130,17 @@ public partial class AutoFlowTest
 
 		MotionSettings.ReducedMotion = savedMotion;
 		RouteStyle.ApplyPalette(savedDark);
+	}
+
+	/// <summary>Straight-line distance between two colours in RGB.</summary>
+	private static float ColorDistance(Color a, Color b) =>
+		Mathf.Sqrt((a.R - b.R) * (a.R - b.R) + (a.G - b.G) * (a.G - b.G) + (a.B - b.B) * (a.B - b.B));
+
+	/// <summary>True when the readings climb from the first to a peak inside the run, then fall
+	/// from it to the last.</summary>
+	private static bool RisesThenFalls(List<float> values)
+	{
+		int peak = values.IndexOf(values.Max());
+		return peak > 0 && peak < values.Count - 1;
 	}
 }

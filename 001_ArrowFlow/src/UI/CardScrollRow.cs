@@ -44,9 +44,9 @@ public partial class CardScrollRow : ScrollContainer
 			// delta≈0.0167 gives a≈0.125, so about 12.5% of the remaining distance per frame.
 			float a = 1f - Mathf.Exp(-8f * (float)delta);
 			float cur = Mathf.Lerp(ScrollHorizontal, target, a);
-			// ScrollHorizontal is an int, so the glide snaps once it is within half a pixel
-			// instead of approaching the target forever.
-			if (Mathf.Abs(target - cur) < 0.5f) { cur = target; _scrollAnimTarget = null; _autoResumeCooldown = 2f; }
+			// ScrollHorizontal is an int, so the glide snaps once it is within half a pixel or the
+			// step no longer moves a whole pixel, instead of stalling just short of the target.
+			if (Mathf.Abs(target - cur) < 0.5f || (int)cur == ScrollHorizontal) { cur = target; _scrollAnimTarget = null; _autoResumeCooldown = 2f; }
 			_autoScrollPos = cur; ScrollHorizontal = (int)cur; return;
 		}
 		if (HomeModeCard.AnyHovered) { _autoResumeCooldown = 2f; _autoScrollPos = ScrollHorizontal; return; }

@@ -163,6 +163,7 @@ public partial class SceneTree : MainLoop
         if (SynchronizationContext.Current != _syncContext) SynchronizationContext.SetSynchronizationContext(_syncContext);
         LastDelta = delta;
         Frames++;
+        Time.BeginFrame(delta);
         Input.BeginFrame();
 
         // physics step

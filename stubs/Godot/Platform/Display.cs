@@ -1,5 +1,5 @@
-// Plain stand-in for the Godot engine (GodotSharp 4.6), written from the game's callers: DisplayServer (a headless
-// display: the screen and window are the root window's size, the clipboard is kept in memory, the virtual keyboard
+// Plain stand-in for the Godot engine (GodotSharp 4.6), written from the game's callers: DisplayServer (a windowed
+// desktop display, as a player's run has: the screen and window are the root window's size, the clipboard is kept in memory, the virtual keyboard
 // is accepted), RenderingServer, ClassDB.
 using System;
 using System.Linq;
@@ -95,7 +95,7 @@ public static partial class DisplayServer
         (int)ProjectSettings.GetSetting("display/window/size/viewport_width", 720).AsInt64(),
         (int)ProjectSettings.GetSetting("display/window/size/viewport_height", 1280).AsInt64());
 
-    public static string GetName() => "headless";
+    public static string GetName() => "X11";
     public static bool HasFeature(Feature feature) => feature == Feature.Clipboard;
     public static void ClipboardSet(string clipboard) => _clipboard = clipboard ?? "";
     public static string ClipboardGet() => _clipboard;

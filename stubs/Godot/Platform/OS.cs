@@ -190,9 +190,22 @@ public static partial class Time
     public enum Weekday : long { Sunday = 0, Monday = 1, Tuesday = 2, Wednesday = 3, Thursday = 4, Friday = 5, Saturday = 6 }
 
     private static readonly Stopwatch Clock = Stopwatch.StartNew();
+    private static long _aheadTicks;
+    private static long _frameStartTicks;
 
-    public static ulong GetTicksMsec() => (ulong)Clock.ElapsedMilliseconds;
-    public static ulong GetTicksUsec() => (ulong)(Clock.ElapsedTicks * 1_000_000 / Stopwatch.Frequency);
+    private static long Ticks => Clock.ElapsedTicks + _aheadTicks;
+
+    public static ulong GetTicksMsec() => (ulong)(Ticks * 1000 / Stopwatch.Frequency);
+    public static ulong GetTicksUsec() => (ulong)(Ticks * 1_000_000 / Stopwatch.Frequency);
+
+    /// <summary>The engine waits between frames to hold its frame rate; the stand-in runs them at once, so a
+    /// frame of <paramref name="delta"/> seconds starts no sooner on this clock than the last one plus delta.</summary>
+    internal static void BeginFrame(double delta)
+    {
+        long due = _frameStartTicks + (long)(delta * Stopwatch.Frequency);
+        if (Ticks < due) _aheadTicks += due - Ticks;
+        _frameStartTicks = Ticks;
+    }
     public static double GetUnixTimeFromSystem() => (DateTimeOffset.UtcNow - DateTimeOffset.UnixEpoch).TotalSeconds;
 
     private static DateTime Now(bool utc) => utc ? DateTime.UtcNow : DateTime.Now;
