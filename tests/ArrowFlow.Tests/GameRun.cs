@@ -16,6 +16,13 @@ public sealed class GameRun : IDisposable
     public SceneTree Tree { get; private set; }
     public StringWriter Log { get; } = new();
 
+    /// <summary>res:// is the game's folder, wherever the tests were built to.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void PointAtTheGame() => Environment.SetEnvironmentVariable("GODOT_RES_DIR", ResDir());
+
+    private static string ResDir([System.Runtime.CompilerServices.CallerFilePath] string here = "") =>
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "../../001_ArrowFlow"));
+
     public GameRun(string? scene = null, string? userDir = null)
     {
         UserDir = userDir ?? Directory.CreateTempSubdirectory("arrowflow-user-").FullName;
@@ -83,7 +90,8 @@ public sealed class ServerStandIn : IDisposable
     private readonly Process _process;
     public int Port { get; }
 
-    public ServerStandIn()
+    /// <param name="startCoins">The coins every new account starts with (ARROWFLOW_NAKAMA_START_COINS).</param>
+    public ServerStandIn(long startCoins = 0)
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -91,6 +99,7 @@ public sealed class ServerStandIn : IDisposable
         probe.Stop();
         var start = new ProcessStartInfo("dotnet", $"\"{ServerDll()}\"") { RedirectStandardOutput = true, RedirectStandardError = true };
         start.Environment["ARROWFLOW_NAKAMA_PORT"] = Port.ToString();
+        start.Environment["ARROWFLOW_NAKAMA_START_COINS"] = startCoins.ToString();
         _process = Process.Start(start)!;
         _process.OutputDataReceived += (_, _) => { };
         _process.ErrorDataReceived += (_, _) => { };
@@ -114,10 +123,17 @@ public sealed class ServerStandIn : IDisposable
         return Directory.GetFiles(root, "NakamaServer.dll", SearchOption.AllDirectories).OrderByDescending(File.GetLastWriteTimeUtc).First();
     }
 
+    /// <summary>Stops the server; the game stays pointed at its port, where nothing answers now.</summary>
+    public void Stop()
+    {
+        try { _process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
+        _process.WaitForExit();
+    }
+
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("ARROWFLOW_NAKAMA_PORT", null);
-        try { _process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
+        Stop();
         _process.Dispose();
     }
 }
