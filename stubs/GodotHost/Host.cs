@@ -36,10 +36,19 @@ public static class Host
             if (FindClass(ClassName(mainScene)) == null)
                 log.WriteLine($"main scene {mainScene}: class {ClassName(mainScene)} not in the build yet");
             else
-                Guard(log, () => tree.ChangeSceneToFile(mainScene));
+                Guard(log, () => AddMainScene(tree, mainScene));
         }
 
         return tree;
+    }
+
+    /// <summary>As the engine starts a game: the scene is the current one and in the tree, its _Ready
+    /// run, before the first frame (a scene change instead swaps at the end of a frame).</summary>
+    private static void AddMainScene(SceneTree tree, string path)
+    {
+        var scene = ResourceLoader.Load<PackedScene>(path).Instantiate();
+        tree.CurrentScene = scene;
+        tree.Root.AddChild(scene);
     }
 
     /// <summary>The project's <c>application/run/main_scene</c>.</summary>
@@ -122,6 +131,8 @@ public static class Host
     {
         for (var i = 0; i < count && tree.ExitCode == null; i++)
             tree.Step(FrameSec);
+        if (tree.ExitCode != null)
+            tree.Finish();
     }
 
     /// <summary>Reads commands, one a line, until <c>quit</c>, the game quits, or the input ends.</summary>
@@ -138,6 +149,7 @@ public static class Host
 
         if (tree.ExitCode == null)
             tree.Quit();
+        tree.Finish();
     }
 
     /// <summary>Carries out one command; false on <c>quit</c>.</summary>
@@ -153,6 +165,9 @@ public static class Host
             case "dump":
                 output.Write(Dump(tree));
                 return true;
+            case "inspect" when arg.Length > 0:
+                output.Write(Inspect(tree, arg));
+                return true;
             case "press":
                 Guard(output, () => Press(tree, arg, output));
                 break;
@@ -160,6 +175,19 @@ public static class Host
                 && float.TryParse(xs, NumberStyles.Float, CultureInfo.InvariantCulture, out var x)
                 && float.TryParse(ys, NumberStyles.Float, CultureInfo.InvariantCulture, out var y):
                 Guard(output, () => Click(tree, new Vector2(x, y)));
+                break;
+            // The two halves of a click, for a press held over frames (a hold-to-act row).
+            case "down" or "up" when arg.Split(' ', StringSplitOptions.RemoveEmptyEntries) is [var xs, var ys]
+                && float.TryParse(xs, NumberStyles.Float, CultureInfo.InvariantCulture, out var x)
+                && float.TryParse(ys, NumberStyles.Float, CultureInfo.InvariantCulture, out var y):
+                Guard(output, () => MouseButton(tree, new Vector2(x, y), parts[0] == "down"));
+                break;
+            // Mouse-wheel steps at a point: down for a positive count, up for a negative one.
+            case "wheel" when arg.Split(' ', StringSplitOptions.RemoveEmptyEntries) is [var xs, var ys, var ns]
+                && float.TryParse(xs, NumberStyles.Float, CultureInfo.InvariantCulture, out var x)
+                && float.TryParse(ys, NumberStyles.Float, CultureInfo.InvariantCulture, out var y)
+                && int.TryParse(ns, out var steps):
+                Guard(output, () => Wheel(tree, new Vector2(x, y), steps));
                 break;
             case "key" when Enum.TryParse<Key>(arg, true, out var key):
                 Guard(output, () => KeyPress(tree, key, '\0'));
@@ -175,7 +203,7 @@ public static class Host
                 tree.Quit();
                 return false;
             default:
-                output.WriteLine($"not a command: \"{line.Trim()}\" (frames N | dump | press TEXT|NAME | click X Y | key NAME | type TEXT | quit)");
+                output.WriteLine($"not a command: \"{line.Trim()}\" (frames N | dump | press TEXT|NAME | click X Y | down X Y | up X Y | wheel X Y N | inspect NAME | key NAME | type TEXT | quit)");
                 return true;
         }
 
@@ -185,13 +213,15 @@ public static class Host
 
     /// <summary>The visible tree: one line a node, indented by depth, with the type, the name, the
     /// global rect of a Control or the global position of a Node2D, and the text of a Label, Button,
-    /// LineEdit or RichTextLabel (of another control, the text it draws or its tooltip).</summary>
+    /// LineEdit or RichTextLabel (of another control, the text it draws or its tooltip); {focus} marks
+    /// the control with the keyboard focus.</summary>
     public static string Dump(SceneTree tree)
     {
         var text = new StringBuilder();
         void Walk(Node node, int depth)
         {
-            if (node is CanvasItem item && !item.IsVisibleInTree())
+            // Hidden, or faded out to nothing (a toast keeps its node once it has faded).
+            if (node is CanvasItem item && (!item.IsVisibleInTree() || item.Modulate.A <= 0f))
                 return;
             text.Append(' ', depth * 2).Append(node.GetType().Name).Append(' ').Append(node.Name);
             if (node is Window window)
@@ -219,8 +249,10 @@ public static class Host
                     ?.GetValue(c) as string is { Length: > 0 } drawn ? drawn : c.TooltipText,
                 _ => null,
             };
+            if (node is Control && node == tree.Root.GuiGetFocusOwner())
+                text.Append(" {focus}");
             if (!string.IsNullOrEmpty(shown))
-                text.Append(" \"").Append(shown.Replace("\n", "\\n")).Append('"');
+                text.Append(" \"").Append(shown.Replace("\r", "").Replace("\n", "\\n")).Append('"');
             text.AppendLine();
             foreach (var child in node.GetChildren())
                 Walk(child, depth + 1);
@@ -229,6 +261,36 @@ public static class Host
         Walk(tree.Root, 0);
         return text.ToString();
     }
+
+    /// <summary>What a drawn node holds, as Godot's remote inspector shows a script's members: the
+    /// fields the game's own classes declare on the node named (the last in tree order), one a
+    /// line, a collection as its items.</summary>
+    public static string Inspect(SceneTree tree, string name)
+    {
+        var node = Descendants(tree.Root).LastOrDefault(n => n.Name == name);
+        if (node == null)
+            return $"no node \"{name}\"\n";
+        var text = new StringBuilder().Append(node.GetType().Name).Append(' ').Append(node.Name).AppendLine();
+        for (var type = node.GetType(); type != null && type.Assembly != typeof(Node).Assembly; type = type.BaseType)
+        {
+            foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+            {
+                var label = field.Name.StartsWith('<') ? field.Name[1..field.Name.IndexOf('>')] : field.Name;
+                text.Append("  ").Append(label).Append(" = ").Append(Shown(field.GetValue(node))).AppendLine();
+            }
+        }
+
+        return text.ToString();
+    }
+
+    private static string Shown(object? value) => value switch
+    {
+        null => "null",
+        string s => "\"" + s + "\"",
+        IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
+        System.Collections.IEnumerable items => "[" + string.Join(", ", items.Cast<object?>().Take(50).Select(Shown)) + "]",
+        _ => value.ToString() ?? "",
+    };
 
     /// <summary>A tap on the visible button whose text or name is given (the last one in tree
     /// order, which draws on top): button down, pressed, button up, as a click gives them.</summary>
@@ -256,15 +318,28 @@ public static class Host
     /// <summary>A left mouse press and release at that point, through the window's input.</summary>
     public static void Click(SceneTree tree, Vector2 at)
     {
-        foreach (var pressed in new[] { true, false })
+        MouseButton(tree, at, true);
+        MouseButton(tree, at, false);
+    }
+
+    /// <summary>A left mouse press or release at that point, through the window's input.</summary>
+    public static void MouseButton(SceneTree tree, Vector2 at, bool pressed)
+        => tree.Root.PushInput(new InputEventMouseButton
         {
-            tree.Root.PushInput(new InputEventMouseButton
-            {
-                ButtonIndex = MouseButton.Left,
-                Pressed = pressed,
-                Position = at,
-                GlobalPosition = at,
-            });
+            ButtonIndex = Godot.MouseButton.Left,
+            Pressed = pressed,
+            Position = at,
+            GlobalPosition = at,
+        });
+
+    /// <summary>Mouse-wheel steps at that point (down when positive), each a press and a release.</summary>
+    public static void Wheel(SceneTree tree, Vector2 at, int steps)
+    {
+        var button = steps > 0 ? Godot.MouseButton.WheelDown : Godot.MouseButton.WheelUp;
+        for (var i = 0; i < Math.Abs(steps); i++)
+        {
+            foreach (var pressed in new[] { true, false })
+                tree.Root.PushInput(new InputEventMouseButton { ButtonIndex = button, Pressed = pressed, Position = at, GlobalPosition = at });
         }
     }
 

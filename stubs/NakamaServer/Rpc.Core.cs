@@ -177,7 +177,7 @@ internal sealed partial class Server
         int previousBest = run.Daily ? 0 : account.BestStars.GetValueOrDefault(run.LevelId);
         var outcome = state.ComputeStars(previousBest);
         bool grind = Rewards.InGrind(account.HighestCleared);
-        int coins;
+        int coins = 0;
         int streakBonus = 0;
         if (run.DailyDay is { } dailyDay)
         {
@@ -192,8 +192,9 @@ internal sealed partial class Server
                 streakBonus = Rewards.StreakBonusCoins(account.StreakCurrent);
             }
         }
-        else
+        else if (run.DuelRound is null)
         {
+            // A level clear; a duel round counts on the duel (Rpc.Arena.cs), never on the level track.
             coins = Rewards.GrindCutIf(Rewards.CoinsForClear(outcome.Stars, previousBest, run.Mode), grind);
             account.BestStars[run.LevelId] = Math.Max(previousBest, outcome.Stars);
             account.HighestCleared = Math.Max(account.HighestCleared, run.LevelId);

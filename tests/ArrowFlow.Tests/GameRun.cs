@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using ArrowFlow.Gameplay;
 using Godot;
 using GodotHost;
 using Xunit;
@@ -32,8 +33,21 @@ public sealed class GameRun : IDisposable
     private SceneTree Open(string? scene)
     {
         Environment.SetEnvironmentVariable("GODOT_USER_DIR", UserDir);
-        return Host.Start(autoloads: true, scene, Log);
+        _requestsBefore = NetworkService.RequestsStarted;
+        _requestsAnswered = 0;
+        var tree = Host.Start(autoloads: true, scene, Log);
+        if (NetworkService.Instance is { } network)
+            network.RequestCompleted += (_, _, _) => _requestsAnswered++;
+        return tree;
     }
+
+    private int _requestsBefore;
+    private int _requestsAnswered;
+
+    /// <summary>Runs frames until the server calls on their way have landed, so none of them is left waiting in the
+    /// game's static state when a next run starts in the same process (a real restart is a new process). The end of a
+    /// run does it; a test that restarts calls it first where the restart should not cut a call off.</summary>
+    public void Settle() => WaitUntil(() => _requestsAnswered >= NetworkService.RequestsStarted - _requestsBefore, 5);
 
     /// <summary>Quits and starts the game again on the same user folder, as a person closing the app would.</summary>
     public void Restart(string? scene = null)
@@ -54,6 +68,20 @@ public sealed class GameRun : IDisposable
             Host.Frames(Tree, 1);
         }
         return done();
+    }
+
+    /// <summary>Runs frames until the condition holds, giving real time to what happens outside the frames (the
+    /// server's answers); false when it never did within <paramref name="seconds"/>.</summary>
+    public bool WaitUntil(Func<bool> done, double seconds = 10)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!done())
+        {
+            if (clock.Elapsed.TotalSeconds > seconds) return false;
+            Host.Frames(Tree, 1);
+            Thread.Sleep(2);
+        }
+        return true;
     }
 
     /// <summary>One host command (press, click, key, type…), with what it printed.</summary>
@@ -78,6 +106,7 @@ public sealed class GameRun : IDisposable
 
     public void Dispose()
     {
+        Settle();
         Tree.Quit();
         Host.Frames(Tree, 1);
     }
@@ -117,7 +146,7 @@ public sealed class ServerStandIn : IDisposable
     private static string ServerDll([System.Runtime.CompilerServices.CallerFilePath] string here = "")
     {
         // Built with --artifacts-path, the server sits beside the tests' own output folder.
-        string beside = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../NakamaServer/debug/NakamaServer.dll"));
+        string beside = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../NakamaServer/debug/NakamaServer.dll"));
         if (File.Exists(beside)) return beside;
         string root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "../../stubs/NakamaServer/bin"));
         return Directory.GetFiles(root, "NakamaServer.dll", SearchOption.AllDirectories).OrderByDescending(File.GetLastWriteTimeUtc).First();

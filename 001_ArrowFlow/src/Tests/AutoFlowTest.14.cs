@@ -318,8 +318,8 @@ public partial class AutoFlowTest : Node
                 && CompletePanel.SaverNote(new StarSavers()) == "",
                 "eraser win card: the note names each saver spent");
             var panel = new CompletePanel();
-            panel.Configure(slip, endless: false, award: 5, CompletePanel.SyncState.Local,
-                savedAttempts: slip.ComputeStars(0));
+            panel.Configure(slip, prototypeDone: false, coinsAwarded: 5, CompletePanel.SyncState.Local,
+                stars: slip.ComputeStars(0));
             AddChild(panel);
             await WaitFrames(1);
             Check(panel.StatusLine == "Mistake Eraser used",

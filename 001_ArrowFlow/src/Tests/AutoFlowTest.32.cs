@@ -399,6 +399,23 @@ public partial class AutoFlowTest : Node
             await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
             kingModal.QueueFree();
             await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
+
+            // The daily-quiver claim server: the state read and the claim both report claimTotalDays,
+            // and a claim marks today claimed. Any other rpc is left unanswered.
+            bool StubServer(string rpc, string payload, Action<NakamaResponse> done)
+            {
+                if (rpc == "claim_daily_quiver")
+                {
+                    claimed = true;
+                    done(new NakamaResponse(NakamaFailure.None,
+                        $"{{\"claimed\":true,\"day_in_cycle\":{(claimTotalDays - 1) % 7 + 1},\"total_days\":{claimTotalDays},\"coins\":20,\"milestone_bonus\":0,\"next_claim_at\":{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 86_400_000}}}"));
+                    return true;
+                }
+                if (rpc != "get_daily_quiver") return false;
+                done(new NakamaResponse(NakamaFailure.None,
+                    $"{{\"total_days\":{claimTotalDays},\"claimed_today\":{(claimed ? "true" : "false")},\"day_in_cycle\":{(claimTotalDays - 1) % 7 + 1},\"next_claim_at\":0}}"));
+                return true;
+            }
         }
         finally
         {

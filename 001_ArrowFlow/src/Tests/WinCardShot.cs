@@ -61,7 +61,7 @@ public partial class WinCardShot : Node
         Progress.Instance.RecordClearTime(levelId, priorBest);
         var panel = new CompletePanel();
         AddChild(panel);
-        panel.Configure(state, advanceRun: false, coins, CompletePanel.SyncState.Local);
+        panel.Configure(state, prototypeDone: false, coins, CompletePanel.SyncState.Local);
         if (pending) panel.ShowPending();
         await ToSignal(GetTree().CreateTimer(3.0), SceneTreeTimer.SignalName.Timeout); // past the coin pop + stat stagger
         if (league)                                // the league points settling in over a beat

@@ -152,6 +152,17 @@ public partial class SceneTree : MainLoop
 
     public void Quit(int exitCode = 0) => ExitCode = exitCode;
 
+    /// <summary>What the engine does once the main loop has ended after <see cref="Quit"/> (SceneTree::finalize): the
+    /// delete queue is flushed, then the root leaves the tree and is freed with every node under it, so each node gets
+    /// its _ExitTree and is no longer a valid instance. Only once.</summary>
+    public void Finish()
+    {
+        if (!IsInstanceValid(Root)) return;
+        FlushDeleteQueue();
+        Root.PropagateExitTree();
+        Root.Free();
+    }
+
     public int GetFrame() => (int)Frames;
     public int GetNodeCount() => _nodeCount;
 
@@ -351,8 +362,9 @@ public partial class SceneTree : MainLoop
         if (old != null) old.Free();
         _currentScene = null;
         if (next == null || !IsInstanceValid(next)) return;
-        Root.AddChild(next);
+        // Current before it enters, so its own _Ready already finds itself the current scene.
         _currentScene = next;
+        Root.AddChild(next);
         Emit(SignalName.SceneChanged);
     }
 
