@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using ArrowFlow.Gameplay;
 using Godot;
 using GodotHost;
 using Xunit;
@@ -33,21 +32,8 @@ public sealed class GameRun : IDisposable
     private SceneTree Open(string? scene)
     {
         Environment.SetEnvironmentVariable("GODOT_USER_DIR", UserDir);
-        _requestsBefore = NetworkService.RequestsStarted;
-        _requestsAnswered = 0;
-        var tree = Host.Start(autoloads: true, scene, Log);
-        if (NetworkService.Instance is { } network)
-            network.RequestCompleted += (_, _, _) => _requestsAnswered++;
-        return tree;
+        return Host.Start(autoloads: true, scene, Log);
     }
-
-    private int _requestsBefore;
-    private int _requestsAnswered;
-
-    /// <summary>Runs frames until the server calls on their way have landed, so none of them is left waiting in the
-    /// game's static state when a next run starts in the same process (a real restart is a new process). The end of a
-    /// run does it; a test that restarts calls it first where the restart should not cut a call off.</summary>
-    public void Settle() => WaitUntil(() => _requestsAnswered >= NetworkService.RequestsStarted - _requestsBefore, 5);
 
     /// <summary>Quits and starts the game again on the same user folder, as a person closing the app would.</summary>
     public void Restart(string? scene = null)
@@ -106,7 +92,6 @@ public sealed class GameRun : IDisposable
 
     public void Dispose()
     {
-        Settle();
         Tree.Quit();
         Host.Frames(Tree, 1);
     }

@@ -263,16 +263,17 @@ public class StartTests
         game.Do("press SettingsBtn");
         game.Frames(2);
         game.Do("wheel 360 700 20");
-        var at = game.Find<SettingsContent>()!.GetNode<Button>("DeleteAccountRowBtn").GetGlobalRect().GetCenter();
+        var content = game.Find<SettingsContent>()!;
+        var at = content.GetNode<Button>("DeleteAccountRowBtn").GetGlobalRect().GetCenter();
         string down = string.Create(CultureInfo.InvariantCulture, $"down {at.X} {at.Y}");
         string up = string.Create(CultureInfo.InvariantCulture, $"up {at.X} {at.Y}");
 
-        // Let go at 2 s: nothing happens.
+        // Let go at 2 s: the hold is dropped.
         game.Do(down);
         game.Frames(120);
+        Assert.Equal(SettingsContent.HoldTarget.Delete, content.Holding);
         game.Do(up);
-        game.Frames(180);
-        Assert.NotEqual(SettingsContent.DeleteNeedsConnection, InfoToast.CurrentText);
+        Assert.Equal(SettingsContent.HoldTarget.None, content.Holding);
 
         // Held the full 4 s while offline: it says why, and no confirmation card opens.
         game.Do(down);

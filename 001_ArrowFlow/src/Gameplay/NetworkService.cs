@@ -214,7 +214,9 @@ public partial class NetworkService : Node
     {
         if (UserSettings.Instance is not null)
             UserSettings.Instance.OnlineEnabledChanged -= OnOnlineEnabledChanged;
-        _cts.Cancel();
+        // Their results can no longer be delivered once the node is gone, so the waiting callbacks
+        // get their cancelled answer here.
+        StopAll();
     }
 
     /// <summary>Builds the REST transport from OnlineConfig; a missing or
