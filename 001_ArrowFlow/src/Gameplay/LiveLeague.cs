@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Text.Json;
 using ArrowFlow.Core;
+using ArrowFlow.UI;
 
 namespace ArrowFlow.Gameplay;
 
@@ -43,8 +43,8 @@ internal sealed class LiveLeague
 
             return new LiveLeague
             {
-                Tier = ParseTier(ReadString(root, "tier")),
-                CycleEndUtc = ReadTime(root, "cycle_end"),
+                Tier = ParseTier(LastWeek.ReadString(root, "tier")),
+                CycleEndUtc = LastWeek.ReadTime(root, "cycle_end"),
                 Records = records,
                 Own = own,
                 Prizes = ReadPrizes(root),
@@ -106,13 +106,13 @@ internal sealed class LiveLeague
 
     private static LiveLeagueEntry ReadEntry(JsonElement row)
     {
-        string name = ReadString(row, "username");
+        string name = LastWeek.ReadString(row, "username");
         // A blank name reads "Player"; ranks and scores that are not plain non-negative integers
         // read 0.
         return new LiveLeagueEntry(
-            Math.Max(0L, ReadLong(row, "rank")),
+            Math.Max(0L, LastWeek.ReadLong(row, "rank")),
             string.IsNullOrWhiteSpace(name) ? "Player" : name,
-            Math.Max(0L, ReadLong(row, "score")),
+            Math.Max(0L, LastWeek.ReadLong(row, "score")),
             isSelf: ReadTrue(row, "is_self"),
             online: ReadTrue(row, "online"));
     }
@@ -124,42 +124,18 @@ internal sealed class LiveLeague
         if (p.TryGetProperty("coins", out JsonElement arr) && arr.ValueKind == JsonValueKind.Array)
             foreach (JsonElement c in arr.EnumerateArray())
                 coins.Add(c.ValueKind == JsonValueKind.Number && c.TryGetInt64(out long n) ? Math.Max(0L, n) : 0L);
-        return new LiveLeaguePrizes(Math.Max(0L, ReadLong(p, "min_ranked")), Math.Max(0L, ReadLong(p, "ranked")), coins);
+        return new LiveLeaguePrizes(Math.Max(0L, LastWeek.ReadLong(p, "min_ranked")), Math.Max(0L, LastWeek.ReadLong(p, "ranked")), coins);
     }
 
     /// <summary>A reward of 0 coins (or none at all) is nothing to celebrate: null.</summary>
     private static LiveLeagueReward? ReadReward(JsonElement root)
     {
         if (!root.TryGetProperty("last_reward", out JsonElement r) || r.ValueKind != JsonValueKind.Object) return null;
-        long coins = ReadLong(r, "coins");
+        long coins = LastWeek.ReadLong(r, "coins");
         if (coins <= 0) return null;
-        return new LiveLeagueReward(ReadLong(r, "cycle"), ParseTier(ReadString(r, "tier")), ReadLong(r, "rank"), coins);
+        return new LiveLeagueReward(LastWeek.ReadLong(r, "cycle"), ParseTier(LastWeek.ReadString(r, "tier")), LastWeek.ReadLong(r, "rank"), coins);
     }
 
     private static bool ReadTrue(JsonElement row, string name)
         => row.TryGetProperty(name, out JsonElement v) && v.ValueKind == JsonValueKind.True;
-
-    private static string ReadString(JsonElement row, string name)
-        => row.TryGetProperty(name, out JsonElement v) && v.ValueKind == JsonValueKind.String
-            ? v.GetString() ?? "" : "";
-
-    private static DateTime ReadTime(JsonElement row, string name)
-    {
-        long secs = ReadLong(row, name);
-        // 0 or beyond the representable range counts as unknown.
-        return secs is <= 0 or >= 253402300800L ? DateTime.MinValue
-            : DateTimeOffset.FromUnixTimeSeconds(secs).UtcDateTime;
-    }
-
-    private static long ReadLong(JsonElement row, string name)
-    {
-        if (!row.TryGetProperty(name, out JsonElement v)) return 0;
-        // 64-bit numbers arrive as JSON strings; plain digits only, anything else is 0.
-        return v.ValueKind switch
-        {
-            JsonValueKind.String when long.TryParse(v.GetString(), NumberStyles.None, CultureInfo.InvariantCulture, out long p) => p,
-            JsonValueKind.Number when v.TryGetInt64(out long n) => n,
-            _ => 0,
-        };
-    }
 }

@@ -174,11 +174,11 @@ internal sealed class LastWeek
         Up => Up, Down => Down, _ => Stay,
     };
 
-    private static string ReadString(JsonElement row, string name)
+    internal static string ReadString(JsonElement row, string name)
         => row.TryGetProperty(name, out JsonElement v) && v.ValueKind == JsonValueKind.String
             ? v.GetString() ?? "" : "";
 
-    private static DateTime ReadTime(JsonElement row, string name)
+    internal static DateTime ReadTime(JsonElement row, string name)
     {
         long secs = ReadLong(row, name);
         // 0 or beyond the representable range counts as unknown.
@@ -186,7 +186,7 @@ internal sealed class LastWeek
             : DateTimeOffset.FromUnixTimeSeconds(secs).UtcDateTime;
     }
 
-    private static long ReadLong(JsonElement row, string name)
+    internal static long ReadLong(JsonElement row, string name)
     {
         if (!row.TryGetProperty(name, out JsonElement v)) return 0;
         // Numbers may arrive as JSON strings; NumberStyles.None accepts plain digits only, so
