@@ -115,17 +115,17 @@ public sealed class ServerStandIn : IDisposable
         start.Environment["ARROWFLOW_NAKAMA_PORT"] = Port.ToString();
         start.Environment["ARROWFLOW_NAKAMA_START_COINS"] = startCoins.ToString();
         _process = Process.Start(start)!;
-        _process.OutputDataReceived += (_, _) => { };
+        // The server says when it listens. A connection made while its HttpListener is still
+        // starting can crash it (.NET's listener accepts before it has finished setting up), so
+        // nothing connects before that line.
+        var listening = new ManualResetEventSlim();
+        _process.OutputDataReceived += (_, e) => { if (e.Data?.Contains(" listening on ") == true) listening.Set(); };
         _process.ErrorDataReceived += (_, _) => { };
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
         Environment.SetEnvironmentVariable("ARROWFLOW_NAKAMA_PORT", Port.ToString());
-        for (int i = 0; i < 100; i++)
-        {
-            try { using var client = new TcpClient("127.0.0.1", Port); return; }
-            catch (SocketException) { Thread.Sleep(100); }
-        }
-        throw new InvalidOperationException("the server stand-in did not start");
+        if (!listening.Wait(TimeSpan.FromSeconds(10)))
+            throw new InvalidOperationException("the server stand-in did not start");
     }
 
     private static string ServerDll([System.Runtime.CompilerServices.CallerFilePath] string here = "")
