@@ -361,7 +361,19 @@ public partial class Viewport : Node
             foreach (var c in n.ChildList)
             {
                 if (c is Viewport) continue;
-                if (c is CanvasItem) roots.Add((layer, order++, c));
+                if (c is CanvasItem) { roots.Add((layer, order++, c)); CollectBelow(c, layer); }
+                else if (c is CanvasLayer cl) { if (cl.Visible) Collect(cl, cl.Layer); }
+                else Collect(c, layer);
+            }
+        }
+        // Under a canvas item, a CanvasLayer still draws on its own layer (a scene's UI layer), and
+        // a canvas item under a plain node is a top-level item: both are roots of their own.
+        void CollectBelow(Node n, int layer)
+        {
+            foreach (var c in n.ChildList)
+            {
+                if (c is Viewport) continue;
+                if (c is CanvasItem) CollectBelow(c, layer);
                 else if (c is CanvasLayer cl) { if (cl.Visible) Collect(cl, cl.Layer); }
                 else Collect(c, layer);
             }
