@@ -233,8 +233,13 @@ public class ArenaTests : IDisposable
             var arrow = state.Grid.GetArrow(state.Grid.MovableIds()[0]);
             var at = game.Find<GridNode>()!.GridToWorldCenter(arrow.Cells[0]);
             int left = state.Grid.Count;
-            game.Do(string.Create(CultureInfo.InvariantCulture, $"click {at.X} {at.Y}"));
-            Assert.Equal(left - 1, state.Grid.Count);
+            // A tap that lands before the round's run token has come back is dropped, as on a phone:
+            // the player taps again.
+            Assert.True(game.WaitUntil(() =>
+            {
+                game.Do(string.Create(CultureInfo.InvariantCulture, $"click {at.X} {at.Y}"));
+                return state.Grid.Count == left - 1;
+            }, 5));
         }
         var scene = game.Find<LevelScene>()!;
         Assert.True(game.WaitUntil(() => scene.ArenaOverlay is { ScoreVisibleForTest: true }));
