@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using ArrowFlow.Core;
+using ArrowFlow.Gameplay;
 using Godot;
 using GodotHost;
 using Xunit;
@@ -88,6 +90,33 @@ public sealed class GameRun : IDisposable
         foreach (Node child in node.GetChildren())
             if (Find<T>(child) is { } inner) return inner;
         return null;
+    }
+
+    /// <summary>The home screen of a device (a new one unless a user folder is given), signed in,
+    /// with its account's wallet read.</summary>
+    public static GameRun OnHome(string? userDir = null)
+    {
+        var game = new GameRun("res://src/Gameplay/HomeScreen.tscn", userDir);
+        Assert.True(game.WaitUntil(() => NetworkService.Instance.State == OnlineState.Online
+            && NetworkService.Instance.Username.Length > 0));
+        ServerCoins(game);
+        return game;
+    }
+
+    /// <summary>The coins of the account's wallet on the server, read as the game reads it.</summary>
+    public static long ServerCoins(GameRun game)
+    {
+        bool read = false, asking = false;
+        Assert.True(game.WaitUntil(() =>
+        {
+            if (!read && !asking)
+            {
+                asking = true;
+                OnlineEconomy.RefreshWallet(ok => (read, asking) = (ok, false));
+            }
+            return read;
+        }));
+        return Progress.Instance.Coins;
     }
 
     public void Dispose()

@@ -16,14 +16,14 @@ public class LeagueTests
     public void SeasonRewardIsClaimedOnceAndTheWalletGrowsOnce()
     {
         using var server = new ServerStandIn();
-        using var game = OnHome();
+        using var game = GameRun.OnHome();
         // Two validated clears earn 100 season XP: tier 1, whose free reward is 25 coins.
         game.Do("press CtaButton");
         ClearBoard(game, 1);
         game.Do("press PrimaryBtn");
         ClearBoard(game, 2);
         var home = BackHome(game);
-        long coins = ServerCoins(game);
+        long coins = GameRun.ServerCoins(game);
 
         home.OpenSeasonPass();
         var pass = game.Find<SeasonPassScreen>()!;
@@ -47,14 +47,14 @@ public class LeagueTests
         Assert.Equal(coins + 25, Progress.Instance.Coins);
 
         // The server's wallet holds the one claim.
-        Assert.Equal(coins + 25, ServerCoins(game));
+        Assert.Equal(coins + 25, GameRun.ServerCoins(game));
     }
 
     [Fact]
     public void LeagueListsThePlayerWithThePointsOfAHardcoreClear()
     {
         using var server = new ServerStandIn();
-        using var game = OnHome();
+        using var game = GameRun.OnHome();
         game.Do("press CtaButton");
         for (int level = 1; level <= 9; level++)
         {
@@ -86,7 +86,7 @@ public class LeagueTests
     public void HalvingSheetOpensWithTheServersCount()
     {
         using var server = new ServerStandIn();
-        using var game = OnHome();
+        using var game = GameRun.OnHome();
         game.Do("press CtaButton");
         ClearBoard(game, 1);
         BackHome(game);
@@ -159,32 +159,6 @@ public class LeagueTests
         => Assert.Equal(said, OnlineEconomy.SeasonClaimMessage(new NakamaResponse(status, body)));
 
     // ---- helpers ----
-
-    /// <summary>The home screen of a new device, signed in, with its account's wallet read.</summary>
-    private static GameRun OnHome()
-    {
-        var game = new GameRun(HomeScene);
-        Assert.True(game.WaitUntil(() => NetworkService.Instance.State == OnlineState.Online
-            && NetworkService.Instance.Username.Length > 0));
-        ServerCoins(game);
-        return game;
-    }
-
-    /// <summary>The coins of the account's wallet on the server, read as the game reads it.</summary>
-    private static long ServerCoins(GameRun game)
-    {
-        bool read = false, asking = false;
-        Assert.True(game.WaitUntil(() =>
-        {
-            if (!read && !asking)
-            {
-                asking = true;
-                OnlineEconomy.RefreshWallet(ok => (read, asking) = (ok, false));
-            }
-            return read;
-        }));
-        return Progress.Instance.Coins;
-    }
 
     /// <summary>The board of that level cleared as a player clears it: a tap on an arrow whose way out is
     /// free until the board is empty; then the complete panel once the server validated the run.</summary>

@@ -16,13 +16,13 @@ public class SocialTests
     {
         using var server = new ServerStandIn();
         string otherDir = Directory.CreateTempSubdirectory("arrowflow-user-").FullName;
-        using (var other = OnHome(otherDir))
+        using (var other = GameRun.OnHome(otherDir))
         {
             Assert.True(NetworkService.Instance.TrySetUsername("Robin Arrow"));
             Assert.True(other.WaitUntil(() => NetworkService.Instance.Username == "Robin Arrow"));
         }
 
-        using var game = OnHome();
+        using var game = GameRun.OnHome();
         game.Do("press ProfileBtn");
         game.Do("press FriendsBtn");
         var drawer = game.Find<FriendsDrawer>()!;
@@ -45,7 +45,7 @@ public class SocialTests
     public void AnInboxGiftIsClaimedOnce()
     {
         using var server = new ServerStandIn();
-        using var game = OnHome();
+        using var game = GameRun.OnHome();
         long coins = Progress.Instance.Coins;
         game.Do("press ProfileBtn");
         game.Do("press InboxBtn");
@@ -65,7 +65,7 @@ public class SocialTests
         Assert.True(game.WaitUntil(() => answered));
         Assert.True(again?.AlreadyClaimed);
         Assert.Equal(0, again?.Coins);
-        Assert.Equal(coins + welcome.GiftCoins, ServerCoins(game));
+        Assert.Equal(coins + welcome.GiftCoins, GameRun.ServerCoins(game));
     }
 
     [Fact]
@@ -73,7 +73,7 @@ public class SocialTests
     {
         using var server = new ServerStandIn();
         string code, owner;
-        using (var first = OnHome())
+        using (var first = GameRun.OnHome())
         {
             owner = NetworkService.Instance.Username;
             var sheet = OpenSaveProgress(first);
@@ -82,7 +82,7 @@ public class SocialTests
             code = sheet.Code;
         }
 
-        using var second = OnHome();
+        using var second = GameRun.OnHome();
         Assert.NotEqual(owner, NetworkService.Instance.Username);
         var entry = OpenSaveProgress(second);
         second.Do("press EnterRowBtn");
@@ -108,7 +108,7 @@ public class SocialTests
     public void FeedbackWithoutAMessageIsRefusedAndAWrittenOneIsPosted()
     {
         using var server = new ServerStandIn();
-        using var game = OnHome();
+        using var game = GameRun.OnHome();
         game.Do("press SettingsBtn");
         game.Do("press FeedbackRowBtn");
         var screen = game.Find<FeedbackScreen>()!;
@@ -128,7 +128,7 @@ public class SocialTests
     public void TheDailyQuiverPaysOnceADay()
     {
         using var server = new ServerStandIn();
-        using var game = OnHome();
+        using var game = GameRun.OnHome();
         long coins = Progress.Instance.Coins;
         game.Find<HomeScreen>()!.OpenDailyQuiver();
         Assert.True(game.WaitUntil(() => DailyQuiverClient.StateKnown && !DailyQuiverClient.ClaimedToday
@@ -147,7 +147,7 @@ public class SocialTests
         Assert.True(again!.Value.Ok);
         Assert.False(again.Value.Claimed);
         Assert.Equal(1, DailyQuiverClient.TotalDays);
-        Assert.Equal(coins + paid, ServerCoins(game));
+        Assert.Equal(coins + paid, GameRun.ServerCoins(game));
     }
 
     [Fact]
@@ -266,33 +266,6 @@ public class SocialTests
     }
 
     // ---- helpers ----
-
-    /// <summary>The home screen of a device (a new one unless a user folder is given), signed in,
-    /// with its account's wallet read.</summary>
-    private static GameRun OnHome(string? userDir = null)
-    {
-        var game = new GameRun(HomeScene, userDir);
-        Assert.True(game.WaitUntil(() => NetworkService.Instance.State == OnlineState.Online
-            && NetworkService.Instance.Username.Length > 0));
-        ServerCoins(game);
-        return game;
-    }
-
-    /// <summary>The coins of the account's wallet on the server, read as the game reads it.</summary>
-    private static long ServerCoins(GameRun game)
-    {
-        bool read = false, asking = false;
-        Assert.True(game.WaitUntil(() =>
-        {
-            if (!read && !asking)
-            {
-                asking = true;
-                OnlineEconomy.RefreshWallet(ok => (read, asking) = (ok, false));
-            }
-            return read;
-        }));
-        return Progress.Instance.Coins;
-    }
 
     /// <summary>The arena lobby of a device signed in, no duel in hand (as a new process has none).</summary>
     private static GameRun InTheLobby(string? userDir = null)
