@@ -67,8 +67,8 @@ public partial class AddFriendShot : Node
                 if (state != "empty")
                     FriendsDrawer.SetKnown(new[]
                     {
-                        new FriendFace("a", "BRAVE-TURD", 0, 0, false, 18),
-                        new FriendFace("b", "Olga", 0, 0, true, 12),
+                        new FriendFace("a", "BRAVE-TURD", 0, 0, false, 18, false),
+                        new FriendFace("b", "Olga", 0, 0, true, 12, false),
                     });
                 else
                     FriendsDrawer.SetKnown(Array.Empty<FriendFace>());

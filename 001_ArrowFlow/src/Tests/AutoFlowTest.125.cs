@@ -52,7 +52,7 @@ namespace ArrowFlow.Tests
 					stateB.Tap(-1);
 					var panelB = new CompletePanel();
 					h.AddChild(panelB);
-					panelB.Configure(stateB, false, progressTotal: 1234, sync: CompletePanel.SyncState.Local);
+					panelB.Configure(stateB, false, coinsAwarded: 1234, sync: CompletePanel.SyncState.Local);
 					return panelB;
 				}),
 				("Inbox", h => { var panelB = GD.Load<PackedScene>("res://src/Gameplay/HomeScreen.tscn").Instantiate<HomeScreen>(); h.AddChild(panelB); InboxDrawer.Open(panelB); return panelB; }),

@@ -56,7 +56,7 @@ namespace ArrowFlow.Tests
                 var sheet = host.GetChildren(false).OfType<LinkDeviceSheet>().SingleOrDefault();
                 // The sheet must start on its choices with no "link_create_code" request sent; a
                 // code is asked for only after "Show my code" is pressed.
-                Check(sheet != null && sheet.Kind == LinkMode.Choose && sheet.Current == LinkDeviceSheet.Stage.Pick && script.Count("link_create_code") == 0,
+                Check(sheet != null && sheet.Kind == LinkMode.Choose && sheet.Current == LinkDeviceSheet.Stage.Choose && script.Count("link_create_code") == 0,
                     "settings link: the row opens the sheet on its choices, asking for no code yet");
                 Check(script.Count("link_status") == 1 && LinkDeviceClient.KnownDevices == 1 && !LinkButton(sheet, "SignOutBtn").Visible,
                     "settings link: the sheet asks for the device count; one device shows \"Devices: 1\" and no Sign out pill");

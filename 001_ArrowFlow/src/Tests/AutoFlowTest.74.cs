@@ -32,7 +32,7 @@ public partial class AutoFlowTest : Node
         InboxClient.SetForTest(
         [
             new InboxMessage("f1", "Ann added you as a friend", "Tap to see their card.", InboxNowMs,
-                kind: "friend_add", senderUserId: AnnId, senderUsername: "Ann"),
+                Kind: "friend_add", SenderUserId: AnnId, SenderUsername: "Ann"),
             new InboxMessage("t1", "Welcome to arrowVON!", "Have fun.", InboxNowMs - 60000),
         ]);
         var inbox = InboxDrawer.Open(host);
@@ -306,7 +306,7 @@ public partial class AutoFlowTest : Node
         await NextFrame();
         Check(arena.IsChooseForTest, "profile nav: (setup) the Arena lobby is on its chooser");
 
-        ProfilePopup.Toggle(arena);
+        ProfilePopup.Toggle(arena, 600f);
         PressLeagueRow();
         await NextFrame();
         // A second frame is needed because the League screen is added to Home one frame after the
@@ -336,7 +336,7 @@ public partial class AutoFlowTest : Node
             return;
         }
 
-        ProfilePopup.Toggle(settings);
+        ProfilePopup.Toggle(settings, 600f);
         PressLeagueRow();
         await NextFrame();
         await NextFrame();
@@ -358,7 +358,7 @@ public partial class AutoFlowTest : Node
         home.OpenLeague();
         await NextFrame();
         var league = home.GetChildren().OfType<LeagueScreen>().Single();
-        ProfilePopup.Toggle(league);
+        ProfilePopup.Toggle(league, 600f);
         PressLeagueRow();
         await NextFrame();
         await NextFrame();
@@ -376,7 +376,7 @@ public partial class AutoFlowTest : Node
     private async Task CheckProfileNavFromHome()
     {
         var home = await ProfileNavHome();
-        ProfilePopup.Toggle(home);
+        ProfilePopup.Toggle(home, 600f);
         PressLeagueRow();
         await NextFrame();
         Check(ProfilePopup.Open == null && home.GetChildren().OfType<LeagueScreen>().Count() == 1,
@@ -405,7 +405,7 @@ public partial class AutoFlowTest : Node
         arena.PressCreateDuelForTest();
         Check(arena.IsCreateWaitForTest && ArenaMatch.Active != null, "profile nav: (setup) a created duel is waiting");
 
-        ProfilePopup.Toggle(arena);
+        ProfilePopup.Toggle(arena, 600f);
         PressLeagueRow();
         await NextFrame();
         var modal = arena.GetChildren().OfType<ConfirmModal>().FirstOrDefault();
@@ -423,7 +423,7 @@ public partial class AutoFlowTest : Node
               home.GetChildren().OfType<LeagueScreen>().Count() == 0,
             "profile nav: Stay keeps the Arena and the waiting duel");
 
-        ProfilePopup.Toggle(arena);
+        ProfilePopup.Toggle(arena, 600f);
         PressLeagueRow();
         await NextFrame();
         // The modal is looked up again because the first one was dismissed; the second League tap
@@ -452,7 +452,7 @@ public partial class AutoFlowTest : Node
         // The host is given a phone-sized area so the popup has room to lay out even with no Home
         // to size against.
         host.Size = new Vector2(720f, 1280f);
-        ProfilePopup.Toggle(host);
+        ProfilePopup.Toggle(host, 600f);
         PressLeagueRow();
         await NextFrame();
         Check(ProfilePopup.Open == null &&
@@ -463,7 +463,7 @@ public partial class AutoFlowTest : Node
         var arena = new ArenaLobbyScreen();
         host.AddChild(arena);
         await NextFrame();
-        ProfilePopup.Toggle(arena);
+        ProfilePopup.Toggle(arena, 600f);
         PressLeagueRow();
         await NextFrame();
         Check(ProfilePopup.Open == null && GodotObject.IsInstanceValid(arena) &&
@@ -507,7 +507,7 @@ public partial class AutoFlowTest : Node
                  { ("Home", home), ("Arena", arena), ("Settings", settings), ("League", league) })
         {
             // Streak row -> the popup closes and the streak sheet opens on the screen.
-            ProfilePopup.Toggle(host);
+            ProfilePopup.Toggle(host, 600f);
             ProfilePopup.Open.GetNode<Button>("StreakBtn").EmitSignal(BaseButton.SignalName.Pressed);
             await NextFrame();
             var sheet = host.GetChildren().OfType<StreakSheet>().FirstOrDefault();
@@ -519,7 +519,7 @@ public partial class AutoFlowTest : Node
             await NextFrame();
 
             // Inbox row -> the popup closes and the drawer opens on the screen.
-            ProfilePopup.Toggle(host);
+            ProfilePopup.Toggle(host, 600f);
             ProfilePopup.Open.GetNode<Button>("InboxBtn").EmitSignal(BaseButton.SignalName.Pressed);
             await NextFrame();
             var drawer = InboxDrawer.Current;

@@ -23,7 +23,7 @@ public partial class AutoFlowTest : Node
             // The row order is checked with and without a pending run, because a pending run adds
             // a Sync row that could shift the rows around it.
             Check(OnlineRuns.PendingRunCount == 0, "profile popup: (setup) no pending runs yet");
-            ProfilePopup.Toggle(home);
+            ProfilePopup.Toggle(home, 600f);
             ProfilePopup popup = ProfilePopup.Open;
             Button inbox = popup.GetNode<Button>("InboxBtn");
             Button league = popup.GetNode<Button>("LeagueBtn");
@@ -40,7 +40,7 @@ public partial class AutoFlowTest : Node
             // need to be valid.
             OnlineRuns.Queue.Enqueue(new QueuedRun { LevelId = 1, Taps = [1], ProvisionalCoins = 5 });
             Check(OnlineRuns.PendingRunCount > 0, "profile popup: (setup) now there is a pending run");
-            ProfilePopup.Toggle(home);
+            ProfilePopup.Toggle(home, 600f);
             popup = ProfilePopup.Open;
             // The buttons are looked up again because the popup is a new instance after Close and
             // Toggle.

@@ -76,7 +76,7 @@ public partial class GridHelpSpacingShot : Node
                 // The id picks the cosmetic kind: oak is a surface, fireworks an effect, anything
                 // else a skin.
                 var item = FakeEconomy.Item(cp == "oak" ? "surface" : cp == "fireworks" ? "effect" : "skin", cp, id, 400);
-                var reveal = ShopGridReveal.Open(host, item, fresh ? [new GridGemBody { Gem = "coins", Amount = 25 }] : null);
+                var reveal = ShopGridReveal.Open(host, item, fresh ? [new GridGemBody { Gem = "coins", Amount = 25 }] : null, true);
                 // The reveal gets longer than the other sheets to finish its entrance animation
                 // before the capture.
                 await Wait(1.4);
