@@ -42,7 +42,7 @@ public class ArenaTests : IDisposable
             joiner.Find<ArenaLobbyScreen>()!.PressJoinDuelForTest();
             joiner.Frames(1);
             joiner.Do("type " + code);
-            var panel = PlayRound(joiner);
+            var panel = GameRun.PlayRound(joiner);
             Assert.False(ArenaMatch.Active!.IsCreator);
             Assert.Equal(ArenaTickets.FreePerDay - 1, OnlineEconomy.Tickets);
             Assert.Equal("Waiting on opponent", panel.TitleForTest);
@@ -55,7 +55,7 @@ public class ArenaTests : IDisposable
             creator.Find<ArenaLobbyScreen>()!.PressMyDuelsForTest();
             // A row taps through once it has its duel from the server.
             Assert.True(creator.WaitUntil(() => Press(creator, "Duel" + duelId) && ArenaMatch.Active?.DuelId == duelId));
-            var panel = PlayRound(creator);
+            var panel = GameRun.PlayRound(creator);
             var match = ArenaMatch.Active!;
             var round = match.RoundAt(0)!;
             Assert.True(match.IsCreator);
@@ -219,31 +219,6 @@ public class ArenaTests : IDisposable
         Assert.True(game.WaitUntil(() => OnlineEconomy.IsOnline && OnlineEconomy.Tickets != null
             && game.Find<ArenaLobbyScreen>() is { IsChooseForTest: true }));
         return game;
-    }
-
-    /// <summary>A duel round played as a player plays it: the 3-2-1, then a tap on an arrow whose
-    /// way out is free until the board is empty; the round card once the server has the time.</summary>
-    private static ArenaRoundResultPanel PlayRound(GameRun game)
-    {
-        Assert.True(game.WaitUntil(() => game.Find<LevelScene>() is { IsInputHeld: false }
-            && GameManager.Instance.CurrentState is { IsComplete: false }, 15));
-        var state = GameManager.Instance.CurrentState!;
-        while (!state.IsComplete)
-        {
-            var arrow = state.Grid.GetArrow(state.Grid.MovableIds()[0]);
-            var at = game.Find<GridNode>()!.GridToWorldCenter(arrow.Cells[0]);
-            int left = state.Grid.Count;
-            // A tap that lands before the round's run token has come back is dropped, as on a phone:
-            // the player taps again.
-            Assert.True(game.WaitUntil(() =>
-            {
-                game.Do(string.Create(CultureInfo.InvariantCulture, $"click {at.X} {at.Y}"));
-                return state.Grid.Count == left - 1;
-            }, 5));
-        }
-        var scene = game.Find<LevelScene>()!;
-        Assert.True(game.WaitUntil(() => scene.ArenaOverlay is { ScoreVisibleForTest: true }));
-        return scene.ArenaOverlay!;
     }
 
     /// <summary>A tap on a visible button; false while there is none.</summary>

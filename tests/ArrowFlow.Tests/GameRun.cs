@@ -1,8 +1,10 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using ArrowFlow.Core;
 using ArrowFlow.Gameplay;
+using ArrowFlow.UI;
 using Godot;
 using GodotHost;
 using Xunit;
@@ -117,6 +119,31 @@ public sealed class GameRun : IDisposable
             return read;
         }));
         return Progress.Instance.Coins;
+    }
+
+    /// <summary>A duel round played as a player plays it: the 3-2-1, then a tap on an arrow whose
+    /// way out is free until the board is empty; the round card once the server has the time.</summary>
+    public static ArenaRoundResultPanel PlayRound(GameRun game)
+    {
+        Assert.True(game.WaitUntil(() => game.Find<LevelScene>() is { IsInputHeld: false }
+            && GameManager.Instance.CurrentState is { IsComplete: false }, 15));
+        var state = GameManager.Instance.CurrentState!;
+        while (!state.IsComplete)
+        {
+            var arrow = state.Grid.GetArrow(state.Grid.MovableIds()[0]);
+            var at = game.Find<GridNode>()!.GridToWorldCenter(arrow.Cells[0]);
+            int left = state.Grid.Count;
+            // A tap that lands before the round's run token has come back is dropped, as on a phone:
+            // the player taps again.
+            Assert.True(game.WaitUntil(() =>
+            {
+                game.Do(string.Create(CultureInfo.InvariantCulture, $"click {at.X} {at.Y}"));
+                return state.Grid.Count == left - 1;
+            }, 5));
+        }
+        var scene = game.Find<LevelScene>()!;
+        Assert.True(game.WaitUntil(() => scene.ArenaOverlay is { ScoreVisibleForTest: true }));
+        return scene.ArenaOverlay!;
     }
 
     public void Dispose()

@@ -177,7 +177,7 @@ public class SocialTests
                 joiner.Find<ArenaLobbyScreen>()!.PressJoinDuelForTest();
                 joiner.Frames(1);
                 joiner.Do("type " + code);
-                var panel = PlayRound(joiner);
+                var panel = GameRun.PlayRound(joiner);
                 duelId = ArenaMatch.Active!.DuelId;
                 sender = NetworkService.Instance.Username;
                 var strip = panel.VoiceStripForTest;
@@ -275,23 +275,6 @@ public class SocialTests
         Assert.True(game.WaitUntil(() => NetworkService.Instance.State == OnlineState.Online
             && game.Find<ArenaLobbyScreen>() is { IsChooseForTest: true }));
         return game;
-    }
-
-    /// <summary>A duel round played as a player plays it: after the 3-2-1, a tap on an arrow whose
-    /// way out is free until the board is empty; the round card once the server has the time.</summary>
-    private static ArenaRoundResultPanel PlayRound(GameRun game)
-    {
-        Assert.True(game.WaitUntil(() => game.Find<LevelScene>() is { IsInputHeld: false }
-            && GameManager.Instance.CurrentState is { IsComplete: false }, 15));
-        var state = GameManager.Instance.CurrentState!;
-        while (!state.IsComplete)
-        {
-            var arrow = state.Grid.GetArrow(state.Grid.MovableIds()[0]);
-            Click(game, game.Find<GridNode>()!.GridToWorldCenter(arrow.Cells[0]));
-        }
-        var scene = game.Find<LevelScene>()!;
-        Assert.True(game.WaitUntil(() => scene.ArenaOverlay is { ScoreVisibleForTest: true }));
-        return scene.ArenaOverlay!;
     }
 
     /// <summary>The microphone of these devices: a steady tone (the engine's stand-in microphone

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Text.Json;
+using ArrowFlow.UI;
 
 namespace ArrowFlow.Gameplay;
 
@@ -33,12 +33,12 @@ internal sealed class HalvingState
             JsonElement root = doc.RootElement;
             if (root.ValueKind != JsonValueKind.Object) return null;
 
-            int era = (int)Math.Clamp(ReadLong(root, "era"), 0, int.MaxValue);
-            long interval = Math.Max(0L, ReadLong(root, "interval"));
+            int era = (int)Math.Clamp(LastWeek.ReadLong(root, "era"), 0, int.MaxValue);
+            long interval = Math.Max(0L, LastWeek.ReadLong(root, "interval"));
             // An answer without clears_into_era gives the month's clears past the earlier eras.
             long into = root.TryGetProperty("clears_into_era", out _)
-                ? ReadLong(root, "clears_into_era")
-                : ReadLong(root, "clears") - era * interval;
+                ? LastWeek.ReadLong(root, "clears_into_era")
+                : LastWeek.ReadLong(root, "clears") - era * interval;
 
             var miners = new List<HalvingMiner>();
             if (root.TryGetProperty("miners", out JsonElement arr) && arr.ValueKind == JsonValueKind.Array)
@@ -46,7 +46,7 @@ internal sealed class HalvingState
                     if (m.ValueKind == JsonValueKind.Object)
                         miners.Add(ReadMiner(m));
 
-            long reset = ReadLong(root, "next_reset");
+            long reset = LastWeek.ReadLong(root, "next_reset");
             return new HalvingState
             {
                 Era = era,
@@ -66,31 +66,17 @@ internal sealed class HalvingState
 
     private static HalvingMiner ReadMiner(JsonElement m)
     {
-        string name = ReadString(m, "username");
-        string flag = ReadString(m, "flag");
+        string name = LastWeek.ReadString(m, "username");
+        string flag = LastWeek.ReadString(m, "flag");
         return new HalvingMiner(
-            Math.Max(0L, ReadLong(m, "rank")),
+            Math.Max(0L, LastWeek.ReadLong(m, "rank")),
             string.IsNullOrWhiteSpace(name) ? "Player" : name,
             flag.Length == 2 ? flag.ToUpperInvariant() : "",
-            Math.Max(0L, ReadLong(m, "clears")),
+            Math.Max(0L, LastWeek.ReadLong(m, "clears")),
             ReadTrue(m, "is_self"));
     }
 
     private static bool ReadTrue(JsonElement row, string name)
         => row.TryGetProperty(name, out JsonElement v) && v.ValueKind == JsonValueKind.True;
 
-    private static string ReadString(JsonElement row, string name)
-        => row.TryGetProperty(name, out JsonElement v) && v.ValueKind == JsonValueKind.String
-            ? v.GetString() ?? "" : "";
-
-    private static long ReadLong(JsonElement row, string name)
-    {
-        if (!row.TryGetProperty(name, out JsonElement v)) return 0;
-        return v.ValueKind switch
-        {
-            JsonValueKind.String when long.TryParse(v.GetString(), NumberStyles.None, CultureInfo.InvariantCulture, out long p) => p,
-            JsonValueKind.Number when v.TryGetInt64(out long n) => n,
-            _ => 0,
-        };
-    }
 }
