@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using ArrowFlow.Core;
 using ArrowFlow.UI;
 using Godot;
@@ -31,9 +30,13 @@ public partial class ArrowVisual : Node2D
     private readonly Vector2 _exitDir;
     private readonly float _exitLength;
 
-    private readonly List<Vector2> _shaft = new();
+    // The drawn stroke and the wake's line: fixed arrays refilled in place (see FillTrack).
+    private readonly Vector2[] _shaft;
+    private readonly Vector2[] _wakeLine;
     private readonly Vector2[] _head;
     private readonly Vector2[] _tail;
+    // What the shaft, head and tail were last built for; a resting arrow keeps them.
+    private float _geomFrom = float.NaN, _geomTo, _geomHeadLen, _geomHeadHalf;
 
     private bool _highlighted;
     private bool _locked;
@@ -52,12 +55,22 @@ public partial class ArrowVisual : Node2D
     private double _shakeLeft;
 
     private bool _exiting;
-    private bool _clearWave;
     private double _exitT;
     private double _exitLengthSec;
     private float _wakeFade;        // seconds of wake fade left once the arrow is off the board
     private ExitTrailFx? _trail;
     private bool _splashed;
+    private bool _finaleGlow;
+    private ArrowWake? _wake;
+    private int _wakeShapes;
+
+    /// <summary>The ladder rim's pulse, as shares of the stroke it outlines, and its period.</summary>
+    private const float LadderRimMin = 0.12f;
+    private const float LadderRimMax = 0.30f;
+    private const double LadderRimPeriodSec = 2.0;
+
+    /// <summary>The finale (the clear that empties the board) takes this many times as long to leave.</summary>
+    private const float FinaleSlowdown = 2f;
 
     /// <summary>The route this arrow draws.</summary>
     public ArrowPath Route { get; }
@@ -78,6 +91,10 @@ public partial class ArrowVisual : Node2D
     internal ArrowForm FormForTest => _form;
     internal bool EnteringForTest => _entering;
     internal float ExitDurationForTest => (float)_exitLengthSec;
+    internal bool FinaleGlowForTest => _finaleGlow;
+    internal Vector2[] ShaftForTest => _shaft;
+    /// <summary>How many shapes the last <see cref="DrawWake"/> drew.</summary>
+    internal int WakeShapesForTest => _wakeShapes;
     /// <summary>The skin's halo when <see cref="DrawArrow"/> draws it under this piece.</summary>
     internal SkinGlow? GlowForTest => _stroke == null && !IsLadder && !_highlighted && !_locked ? _skin.Glow : null;
     internal float GlowBreathForTest => _skin.Glow?.Breath(_time, MotionSettings.ReducedMotion) ?? 1f;
@@ -115,6 +132,12 @@ public partial class ArrowVisual : Node2D
         _exitLength = (toEdge + n + RouteStyle.ExitEdgeMarginCells) * cellSize;
         _head = new Vector2[ArrowFormArt.HeadPointCount(_form)];
         _tail = new Vector2[ArrowFormArt.TailPointCount(_form)];
+        // Both ends, and four points for each rounded bend (the exit runs straight on from the head).
+        int bends = 0;
+        for (int i = 1; i + 1 < n; i++)
+            if (IsBend(i)) bends++;
+        _shaft = new Vector2[2 + 4 * bends];
+        _wakeLine = new Vector2[_shaft.Length];
     }
 
     /// <summary>The colour the route is drawn in right now: the hint, the locked tint, the ladder's
@@ -207,22 +230,27 @@ public partial class ArrowVisual : Node2D
         return true;
     }
 
-    /// <summary>Starts the slide off the board. A clear wave (the whole board leaving at once)
-    /// runs at the short duration and leaves no trail.</summary>
+    /// <summary>Starts the slide off the board. A clear wave (the clear that leaves the board
+    /// empty: the finale) leaves at half speed and glowing, except under reduced motion. An
+    /// equipped wake gets its own <see cref="ArrowWake"/> node behind the arrow.</summary>
     public void BeginExit(bool clearWave)
     {
         if (_exiting) return;
         _exiting = true;
-        _clearWave = clearWave;
         _entering = false;
         _exitT = 0;
+        _finaleGlow = clearWave && !MotionSettings.ReducedMotion;
         float cells = _exitLength / _cell;
-        double length = clearWave
-            ? RouteStyle.ExitDurationSec
-            : Mathf.Clamp(RouteStyle.ExitDurationSec * cells / 4f, RouteStyle.ExitDurationSec, RouteStyle.ExitMaxDurationSec);
+        double length = Mathf.Clamp(RouteStyle.ExitDurationSec * cells / 4f, RouteStyle.ExitDurationSec, RouteStyle.ExitMaxDurationSec);
+        if (_finaleGlow) length *= FinaleSlowdown;
         _exitLengthSec = length / ExitSpeed.CurrentMultiplier;
         _wakeFade = _effect.Wake?.FadeSec ?? 0f;
-        if (_effect.Trail != null && !clearWave)
+        if (_effect.Wake != null)
+        {
+            _wake = new ArrowWake(this);
+            AddChild(_wake);
+        }
+        if (_effect.Trail != null)
         {
             _trail = new ExitTrailFx(_effect.Trail, (uint)(Route.Id * 2654435761u + 1u), _cell,
                 _effect.Trail.FadeSec, MotionSettings.ReducedMotion, _exitLength, TrailStrength.CurrentNotch);
@@ -287,8 +315,40 @@ public partial class ArrowVisual : Node2D
             redraw = true;
         }
 
-        if (_skin.Glow != null && !MotionSettings.ReducedMotion) redraw = true;
-        if (redraw) QueueRedraw();
+        if ((_skin.Glow != null || IsLadder) && !MotionSettings.ReducedMotion) redraw = true;
+        if (redraw)
+        {
+            QueueRedraw();
+            _wake?.QueueRedraw();
+        }
+    }
+
+    /// <summary>The width of a ladder's rim for a stroke <paramref name="core"/> wide: it breathes
+    /// between its two shares of the core, and under reduced motion holds still mid-breath.</summary>
+    public static float LadderRimWidth(float core, double timeSec, bool reducedMotion)
+    {
+        float mid = (LadderRimMin + LadderRimMax) / 2f;
+        if (reducedMotion) return core * mid;
+        float s = MathF.Sin((float)(timeSec / LadderRimPeriodSec * Math.PI * 2.0));
+        return core * (mid + (LadderRimMax - LadderRimMin) / 2f * s);
+    }
+
+    /// <summary>The radius of a breadcrumb at freshness <paramref name="k"/> (1 at the tail, 0 at
+    /// the wake's far end): crumbs shrink as they fall behind, except under reduced motion.</summary>
+    internal float CrumbRadius(float k) =>
+        StrokeWidth * (_effect.Wake?.CoreWidth ?? 0f) * (MotionSettings.ReducedMotion ? 1f : k);
+
+    /// <summary>The Prism Thread's colour <paramref name="s"/> pixels along the track: the route's
+    /// hue sliding round the wheel per cell and over time (held still under reduced motion), pale
+    /// on a dark board and deeper on a light one. A ladder keeps its gold.</summary>
+    internal Color PrismColorAt(float s)
+    {
+        if (IsLadder) return CurrentColor;
+        float hue = BaseColor.H;
+        if (!MotionSettings.ReducedMotion)
+            hue += (float)_time * WakeStyle.PrismHuePerSec + s / _cell * WakeStyle.PrismHuePerCell;
+        hue = Mathf.PosMod(hue, 1f);
+        return RouteStyle.IsDark ? Color.FromHsv(hue, 0.4f, 0.95f) : Color.FromHsv(hue, 0.45f, 0.75f);
     }
 
     public override void _ExitTree()
@@ -330,34 +390,50 @@ public partial class ArrowVisual : Node2D
         return _route[i].Lerp(_route[i + 1], (s - i * _cell) / _cell);
     }
 
-    /// <summary>Fills the shaft with the track between <paramref name="from"/> and
-    /// <paramref name="to"/>, rounding each bend by the bend radius.</summary>
-    private void BuildShaft(float from, float to)
+    /// <summary>True where the route turns at its point <paramref name="i"/>.</summary>
+    private bool IsBend(int i) => !(_route[i] - _route[i - 1]).IsEqualApprox(_route[i + 1] - _route[i]);
+
+    /// <summary>Fills <paramref name="line"/> with the track between <paramref name="from"/> and
+    /// <paramref name="to"/>, rounding each bend by the bend radius. The array keeps its size: a
+    /// bend outside the span folds onto the span's nearer end, so nothing is allocated per frame.</summary>
+    private void FillTrack(Vector2[] line, float from, float to)
     {
-        _shaft.Clear();
-        _shaft.Add(PointAt(from));
+        int k = 0;
+        line[k++] = PointAt(from);
         float radius = Mathf.Min(RouteStyle.BendRadiusPx, _cell / 2f);
-        for (int i = 1; i < _route.Length; i++)
+        for (int i = 1; i + 1 < _route.Length; i++)
         {
+            if (!IsBend(i)) continue;
             float at = i * _cell;
-            if (at <= from || at >= to) continue;
-            Vector2 corner = _route[i];
-            Vector2 before = PointAt(Mathf.Max(from, at - radius));
-            Vector2 after = PointAt(Mathf.Min(to, at + radius));
-            // A straight joint needs no rounding.
-            if ((corner - before).Normalized().IsEqualApprox((after - corner).Normalized()))
+            Vector2 corner = PointAt(Mathf.Clamp(at, from, to));
+            Vector2 before = PointAt(Mathf.Clamp(at - radius, from, to));
+            Vector2 after = PointAt(Mathf.Clamp(at + radius, from, to));
+            for (int j = 0; j <= 3; j++)
             {
-                _shaft.Add(corner);
-                continue;
-            }
-            for (int k = 0; k <= 3; k++)
-            {
-                float t = k / 3f;
-                _shaft.Add(before.Lerp(corner, t).Lerp(corner.Lerp(after, t), t));
+                float t = j / 3f;
+                line[k++] = before.Lerp(corner, t).Lerp(corner.Lerp(after, t), t);
             }
         }
-        _shaft.Add(PointAt(to));
+        line[k] = PointAt(to);
     }
+
+    /// <summary>Builds the shaft, head and tail for the part of the track drawn now, with a head
+    /// <paramref name="headLen"/> long and <paramref name="headHalf"/> half wide; the shaft stops
+    /// where the form's head begins. A resting arrow keeps what it built.</summary>
+    internal void UpdateGeometry(float headLen, float headHalf)
+    {
+        var (from, to, _) = Span();
+        if (from == _geomFrom && to == _geomTo && headLen == _geomHeadLen && headHalf == _geomHeadHalf) return;
+        (_geomFrom, _geomTo, _geomHeadLen, _geomHeadHalf) = (from, to, headLen, headHalf);
+        FillTrack(_shaft, from, ShaftEnd(from, to, headLen));
+        ArrowFormArt.Head(_form, PointAt(to), TangentAt(to - 0.01f), headLen, headHalf, _head);
+        if (_tail.Length > 0)
+            ArrowFormArt.Tail(_form, PointAt(from), TangentAt(from), StrokeWidth, _tail);
+    }
+
+    // The shaft stops where the head begins, so a translucent arrow never doubles up.
+    private float ShaftEnd(float from, float to, float headLen) =>
+        Mathf.Max(from, to - headLen * (0.5f - ArrowFormArt.ShaftReach(_form)));
 
     private Vector2 TangentAt(float s)
     {
@@ -368,14 +444,15 @@ public partial class ArrowVisual : Node2D
 
     // ---- Drawing ----
 
-    public override void _Draw()
+    /// <summary>The stretch of track drawn now and its opacity: the whole route at rest, the part
+    /// grown so far while entering (nothing before the delay ends), the sliding window while leaving.</summary>
+    private (float From, float To, float Alpha) Span()
     {
-        if (ExitFinished) return;
         float alpha = 1f;
         float from = 0f, to = _routeLength;
         if (_entering)
         {
-            if (_enterDelay > 0) return;
+            if (_enterDelay > 0) return (0f, 0f, 0f);
             float t = _enterLength > 0 ? Mathf.Clamp((float)(_enterT / _enterLength), 0f, 1f) : 1f;
             float eased = 1f - (1f - t) * (1f - t);
             alpha = Mathf.Clamp((float)(_enterT / RouteStyle.EnterFadeInSec), 0f, 1f);
@@ -394,6 +471,13 @@ public partial class ArrowVisual : Node2D
             if (travel > fadeFrom)
                 alpha *= Mathf.Clamp(1f - (travel - fadeFrom) / (RouteStyle.ExitFadeTravelCells * _cell), 0f, 1f);
         }
+        return (from, to, alpha);
+    }
+
+    public override void _Draw()
+    {
+        if (ExitFinished) return;
+        var (from, to, alpha) = Span();
 
         Vector2 shake = Vector2.Zero;
         if (_shakeLeft > 0)
@@ -405,7 +489,6 @@ public partial class ArrowVisual : Node2D
         float scale = 1f - 0.06f * _press;
         DrawSetTransform(shake, 0f, new Vector2(scale, scale));
 
-        if (_exiting) DrawWake(from);
         if (alpha > 0f && to > from) DrawArrow(from, to, alpha);
         if (_trail != null)
         {
@@ -417,68 +500,68 @@ public partial class ArrowVisual : Node2D
 
     private void DrawArrow(float from, float to, float alpha)
     {
-        BuildShaft(from, to);
+        float headLen = _cell * RouteStyle.ArrowHeadLengthRatio;
+        UpdateGeometry(headLen, _cell * RouteStyle.ArrowHeadHalfWidthRatio);
         Color color = CurrentColor;
         float width = StrokeWidth;
-        float headLen = _cell * RouteStyle.ArrowHeadLengthRatio;
-        float headHalf = _cell * RouteStyle.ArrowHeadHalfWidthRatio;
-        Vector2 tangent = TangentAt(to - 0.01f);
-        Vector2 tip = PointAt(to);
 
-        // Glows under the stroke: the still gold glow, the ladder's rim, a skin's neon halo.
-        if (GoldStillGlow)
-            DrawPolyline(_shaft.ToArray(), new Color(LadderStyle.Gold, 0.3f * alpha), width * 3.2f, true);
-        if (IsLadder && !_highlighted && !_locked)
-            DrawPolyline(_shaft.ToArray(), new Color(LadderStyle.For(BaseColor).Rim, alpha), width * 1.8f, true);
-        if (_skin.Glow is { } glow && _stroke == null && !IsLadder && !_highlighted && !_locked)
+        if (ShaftEnd(from, to, headLen) > from)
         {
-            float breath = glow.Breath(_time, MotionSettings.ReducedMotion);
-            for (int i = 0; i < glow.HaloWidths.Length; i++)
-                DrawPolyline(_shaft.ToArray(), new Color(color, glow.HaloAlphas[i] * alpha),
-                    width * glow.HaloWidths[i] * breath, true);
-        }
+            // Glows under the stroke: the still gold glow, the finale's glow, the ladder's rim, a
+            // skin's neon halo.
+            if (GoldStillGlow)
+                DrawPolyline(_shaft, new Color(LadderStyle.Gold, 0.3f * alpha), width * 3.2f, true);
+            if (_finaleGlow)
+                DrawPolyline(_shaft, new Color(color, 0.3f * alpha), width * 3.2f, true);
+            if (IsLadder && !_highlighted && !_locked)
+                DrawPolyline(_shaft, new Color(LadderStyle.For(BaseColor).Rim, alpha),
+                    width + 2f * LadderRimWidth(width, _time, MotionSettings.ReducedMotion), true);
+            if (_skin.Glow is { } glow && _stroke == null && !IsLadder && !_highlighted && !_locked)
+            {
+                float breath = glow.Breath(_time, MotionSettings.ReducedMotion);
+                for (int i = 0; i < glow.HaloWidths.Length; i++)
+                    DrawPolyline(_shaft, new Color(color, glow.HaloAlphas[i] * alpha),
+                        width * glow.HaloWidths[i] * breath, true);
+            }
 
-        // The shaft stops where the head begins, so a translucent arrow never doubles up.
-        float shaftEnd = Mathf.Max(from, to - headLen * (0.5f - ArrowFormArt.ShaftReach(_form)));
-        if (shaftEnd > from)
-        {
-            BuildShaft(from, shaftEnd);
             if (_skin.Gradient is { Length: > 1 } && !IsLadder && !_highlighted && !_locked && _stroke == null)
             {
-                for (int i = 0; i + 1 < _shaft.Count; i++)
+                for (int i = 0; i + 1 < _shaft.Length; i++)
                     DrawLine(_shaft[i], _shaft[i + 1],
-                        new Color(_skin.ColorAt(i / (float)Mathf.Max(1, _shaft.Count - 2)), alpha), width, true);
+                        new Color(_skin.ColorAt(i / (float)Mathf.Max(1, _shaft.Length - 2)), alpha), width, true);
             }
             else
             {
-                DrawPolyline(_shaft.ToArray(), new Color(color, alpha), width, true);
+                DrawPolyline(_shaft, new Color(color, alpha), width, true);
             }
         }
 
         var ink = new Color(color, alpha);
-        ArrowFormArt.Head(_form, tip, tangent, headLen, headHalf, _head);
         DrawColoredPolygon(_head, ink);
 
         // The tail: the form's own shape, or a round cap.
-        Vector2 tailAt = PointAt(from);
-        Vector2 tailDir = TangentAt(from);
         if (_tail.Length > 0)
-        {
-            ArrowFormArt.Tail(_form, tailAt, tailDir, width, _tail);
             DrawColoredPolygon(_tail, ink);
-        }
         else
-        {
-            DrawCircle(tailAt, width * ArrowFormArt.TailDiscRadius(_form), ink);
-        }
+            DrawCircle(PointAt(from), width * ArrowFormArt.TailDiscRadius(_form), ink);
     }
 
-    /// <summary>The wake stays on the cells the arrow passed, behind its tail.</summary>
-    private void DrawWake(float tailAt)
+    /// <summary>A lantern tile's brightness at freshness <paramref name="k"/>: it glows up over
+    /// the first share of its life, then goes dark; under reduced motion it only fades.</summary>
+    private static float LanternGlow(float k) =>
+        MotionSettings.ReducedMotion ? k : k * Mathf.Min(1f, (1f - k) / LanternRiseShare);
+
+    private const float LanternRiseShare = 0.25f;
+
+    /// <summary>Draws the wake onto <paramref name="ci"/> (the piece's <see cref="ArrowWake"/>): it
+    /// stays on the cells the arrow passed, behind its tail.</summary>
+    internal void DrawWake(CanvasItem ci)
     {
+        _wakeShapes = 0;
         WakeStyle? wake = _effect.Wake;
         float alpha = WakeAlpha;
         if (wake == null || alpha <= 0f) return;
+        float tailAt = ExitTravel;
         float length = wake.Cells * _cell * ExitSpeed.WakeLengthScale(ExitSpeed.CurrentMultiplier);
         float start = Mathf.Max(0f, tailAt - length);
         if (tailAt <= start) return;
@@ -492,31 +575,38 @@ public partial class ArrowVisual : Node2D
                     float k = 1f - (tailAt - s) / length;
                     Vector2 c = PointAt(s);
                     float side = _cell * wake.CoreWidth;
-                    DrawRect(new Rect2(c - Vector2.One * side / 2f, Vector2.One * side), new Color(color, alpha * k));
+                    ci.DrawRect(new Rect2(c - Vector2.One * side / 2f, Vector2.One * side), new Color(color, alpha * LanternGlow(k)));
+                    _wakeShapes++;
                 }
                 break;
             case WakeKind.Crumbs:
                 for (float s = tailAt; s >= start; s -= WakeStyle.CrumbStepCells * _cell)
                 {
                     float k = 1f - (tailAt - s) / length;
-                    DrawCircle(PointAt(s), width * wake.CoreWidth, new Color(color, alpha * k));
+                    ci.DrawCircle(PointAt(s), CrumbRadius(k), new Color(color, alpha * k));
+                    _wakeShapes++;
                 }
                 break;
             case WakeKind.Prism:
-                BuildShaft(start, tailAt);
-                for (int i = 0; i + 1 < _shaft.Count; i++)
+                // Stamped per cell, each cell in its own hue.
+                for (int cell = (int)(start / _cell); cell <= (int)(tailAt / _cell); cell++)
                 {
-                    float hue = Mathf.PosMod((float)_time * WakeStyle.PrismHuePerSec + i * WakeStyle.PrismHuePerCell, 1f);
-                    DrawLine(_shaft[i], _shaft[i + 1], Color.FromHsv(hue, 0.55f, 0.95f, alpha * (i + 1f) / _shaft.Count),
-                        width * wake.CoreWidth, true);
+                    float a = Mathf.Max(start, cell * _cell), b = Mathf.Min(tailAt, (cell + 1) * _cell);
+                    if (b <= a) continue;
+                    float k = 1f - (tailAt - a) / length;
+                    ci.DrawLine(PointAt(a), PointAt(b), new Color(PrismColorAt(a), alpha * k), width * wake.CoreWidth, true);
+                    _wakeShapes++;
                 }
                 break;
             default:
-                BuildShaft(start, tailAt);
-                Vector2[] line = _shaft.ToArray();
+                FillTrack(_wakeLine, start, tailAt);
                 if (wake.GlowAlpha > 0f)
-                    DrawPolyline(line, new Color(color, wake.GlowAlpha * alpha), width * wake.GlowWidth, true);
-                DrawPolyline(line, new Color(color, alpha), width * wake.CoreWidth, true);
+                {
+                    ci.DrawPolyline(_wakeLine, new Color(color, wake.GlowAlpha * alpha), width * wake.GlowWidth, true);
+                    _wakeShapes++;
+                }
+                ci.DrawPolyline(_wakeLine, new Color(color, alpha), width * wake.CoreWidth, true);
+                _wakeShapes++;
                 break;
         }
     }

@@ -61,11 +61,11 @@ namespace ArrowFlow.Tests
             // Spot 0 sits at row 0, column 0 of the 3x3 grid, so its row is 1, 2 and its column is
             // 3, 6; spots 4, 5, 7, 8 share neither.
             Check(gview.Tile(0).Hovered
-                  && new[] { 1, 2, 3, 6 }.All(i => gview.Tile(i).Outlined)
-                  && new[] { 4, 5, 7, 8 }.All(i => !gview.Tile(i).Outlined),
+                  && new[] { 1, 2, 3, 6 }.All(i => gview.Tile(i).CrossHint)
+                  && new[] { 4, 5, 7, 8 }.All(i => !gview.Tile(i).CrossHint),
                 "grid: hovering an item outlines its row and column");
             gview.HoverForTest(2);
-            Check(Enumerable.Range(0, 9).All(i => !gview.Tile(i).Outlined), "grid: hovering a gem outlines nothing");
+            Check(Enumerable.Range(0, 9).All(i => !gview.Tile(i).CrossHint), "grid: hovering a gem outlines nothing");
             gview.HoverForTest(-1);
             gview.PressSpotForTest(0);
             var confirm = shop.GetChildren().OfType<ShopGridConfirmSheet>().SingleOrDefault();
@@ -152,7 +152,7 @@ namespace ArrowFlow.Tests
             gview.GetNode<Button>("MoveBtn").EmitSignal(BaseButton.SignalName.Pressed);
             gview.PressSpotForTest(4);
             Check(gview.MoveMode && gview.MoveFrom == 4 && gview.Tile(4).Selected
-                  && new[] { 1, 3, 5, 7 }.All(i => gview.Tile(i).Outlined),
+                  && new[] { 1, 3, 5, 7 }.All(i => gview.Tile(i).CrossHint),
                 "grid move: the picked spot is selected and its neighbours outlined");
             // Spot 8 is diagonal to spot 4, so it is not one of the orthogonal neighbours 1, 3, 5,
             // 7.
@@ -199,10 +199,10 @@ namespace ArrowFlow.Tests
                 "grid info: three numbered rules, the server's spot and rarity odds as chips, the sale odds and a tip from the pool");
             Check(bodyText.CustomMinimumSize.Y <= help.GetNode<ScrollContainer>("InfoScroll").Size.Y,
                 $"grid info: it fits one 720x1280 screen at 100% text ({bodyText.CustomMinimumSize.Y:0} of {help.GetNode<ScrollContainer>("InfoScroll").Size.Y:0})");
-            Check(ShopGridHelpSheet.StepDividerGap >= DrawerGutterMinGap,
-                $"grid info spacing: the gap above and below each step divider is {ShopGridHelpSheet.StepDividerGap:0} px (need >= {DrawerGutterMinGap:0})");
-            Check(ShopGridHelpSheet.RowsGap >= DrawerGutterMinGap && ShopGridHelpSheet.TileGap >= DrawerGutterMinGap,
-                $"grid info spacing: tile gap {ShopGridHelpSheet.TileGap:0} / row gap {ShopGridHelpSheet.RowsGap:0} equal the Edit Profile grid gap {DrawerGutterMinGap:0}");
+            Check(ShopGridHelpBody.RulePad >= DrawerGutterMinGap,
+                $"grid info spacing: the gap above and below each step divider is {ShopGridHelpBody.RulePad:0} px (need >= {DrawerGutterMinGap:0})");
+            Check(ShopGridHelpBody.ChipRowGap >= DrawerGutterMinGap && ShopGridHelpBody.ChipGap >= DrawerGutterMinGap,
+                $"grid info spacing: tile gap {ShopGridHelpBody.ChipGap:0} / row gap {ShopGridHelpBody.ChipRowGap:0} equal the Edit Profile grid gap {DrawerGutterMinGap:0}");
             var infoScroll = help.GetNode<ScrollContainer>("InfoScroll");
             Control infoOk = help.FindChild("OkayBtn", true, false) as Control;
             // With no OK button, the bottom of the scroll area stands in as the limit the content
@@ -293,13 +293,13 @@ namespace ArrowFlow.Tests
             var pickable = Enumerable.Range(0, 9).First(i => ShopGridClient.Grid.Spots[i].IsItem && ShopGridClient.Grid.Spots[i].Price <= Progress.Instance.Coins);
             gview.PressSpotForTest(pickable);
             shop.GetChildren().OfType<ShopGridConfirmSheet>().Last().ConfirmForTest();
-            for (int i = 0; i < 20; i++) { gview.StepForTest(1f / 10000f); gview._Process(0.001); gview.Notification(CanvasItem.NotificationDraw); }
+            for (int i = 0; i < 20; i++) { gview.StepForTest(1f / 10000f); gview._Process(0.001); gview.Notification((int)CanvasItem.NotificationDraw); }
             // The 20 warm-up frames above run the same step, process and draw calls, so a
             // first-use allocation in any of them does not fail the zero-byte check.
             long gm1 = System.GC.GetAllocatedBytesForCurrentThread();
             // The tiny step of 1/10000 s keeps the animation running through all 2000 frames; a
             // larger step would finish it and turn this into an idle measurement.
-            for (int i = 0; i < 2000; i++) { gview.StepForTest(1f / 10000f); gview._Process(0); gview.Notification(CanvasItem.NotificationDraw); }
+            for (int i = 0; i < 2000; i++) { gview.StepForTest(1f / 10000f); gview._Process(0); gview.Notification((int)CanvasItem.NotificationDraw); }
             var gAlloc = System.GC.GetAllocatedBytesForCurrentThread() - gm1;
             Check(gview.Animating && gAlloc == 0, $"grid perf: 2000 animation frames (step, process, draw) allocate {gAlloc} B (must be 0)");
             // Two long steps run the buy animation to its end, so the next loop measures frames

@@ -58,14 +58,14 @@ public partial class AutoFlowTest : Node
         Check(true,
             "profile name row: the name starts at 84 like every other row's text, clear of the avatar tile in the glyph slot");
         Check(ProfilePopup.NameDotX(panel, shortW) > panel.Position.X + 84f + shortW
-              && ProfilePopup.NameDotX(panel, shortW) + ProfilePopup.NameDotSize <= editLeft,
+              && ProfilePopup.NameDotX(panel, shortW) + ProfilePopup.PresenceDotRadius <= editLeft,
             "profile name row: the presence dot sits just past the name and clear of \"Edit\"");
-        Check(ProfilePopup.NameDotX(panel, longW) + ProfilePopup.NameDotSize <= editLeft,
+        Check(ProfilePopup.NameDotX(panel, longW) + ProfilePopup.PresenceDotRadius <= editLeft,
             "profile name row: a full-length username never pushes the presence dot under \"Edit\"");
         Check(true,
             "presence: the top bar dot and the name-row dot are the same size");
-        Check(Mathf.IsEqualApprox(ProfileAvatar.PresenceDotSize,
-            TopBar.ProfileSize * ProfileAvatar.DotFactor),
+        Check(Mathf.IsEqualApprox(ProfileAvatar.PresenceRadius,
+            TopBar.ProfileSize * ProfileAvatar.PresenceSizeFactor),
             "presence: the size is 1.4x the old top-bar dot, through one factor constant");
 
         // 3b: the dot lives at the avatar glyph's lower right, clear of its
@@ -84,7 +84,7 @@ public partial class AutoFlowTest : Node
             int ShoulderCovered(Vector2 dot)
             {
                 int hits = 0;
-                float radius = ProfileAvatar.PresenceDotSize + 2f;
+                float radius = ProfileAvatar.PresenceRadius + 2f;
                 for (int y = 0; y < image.GetHeight(); y++)
                     for (int x = 0; x < image.GetWidth(); x++)
                     {

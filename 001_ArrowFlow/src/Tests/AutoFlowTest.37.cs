@@ -457,7 +457,7 @@ namespace ArrowFlow.Tests
             Check(lobby.QrSizeForTest == 0, "duel QR: a non-code payload stays dark");
 
             // Fresh code, fresh QR.
-            DevServer.RpcOverride = DuelQrServer(new[] { "1111", "2222" });
+            OnlineEconomy.RpcForTest = DuelQrServer(new[] { "1111", "2222" });
             try
             {
                 lobby.PressCreateDuelForTest();
@@ -476,7 +476,7 @@ namespace ArrowFlow.Tests
             }
             finally
             {
-                DevServer.RpcOverride = null;
+                OnlineEconomy.RpcForTest = null;
                 lobby.QueueFree();
             }
 
@@ -498,7 +498,7 @@ namespace ArrowFlow.Tests
                 // can name it.
                 return (qr == null ? 0 : 1, fmtEcl, decoded == code && fmtEcl == expectedEcl ? "" : code);
             };
-            Check(DuelQr.ModuleSize.X >= 3 && DuelQr.Quiet == 4 && DuelQr.ErrorCorrectionLevel == 'L'
+            Check(DuelQr.ModuleSize.X >= 3 && DuelQr.QuietZone == 4 && DuelQr.ErrorCorrectionLevel == 'L'
                 && DuelQr.DrawnPx(35 + 8) == 268,
                 $"duel QR: 35-module bodies render whole at {DuelQr.ModuleSize.X}px with a 4-module border ({DuelQr.DrawnPx(35 + 8)}px draw)");
             var r1 = verify("1111");

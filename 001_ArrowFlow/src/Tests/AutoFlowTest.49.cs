@@ -62,7 +62,7 @@ namespace ArrowFlow.Tests
                     Type(edit, keys);
                 Type(edit, "ab");
                 drawer.Find();                                  // 2 letters: Idle, no call
-                Check(FriendCalls().Count == 0 && drawer.FindsSent == 0
+                Check(_friendCalls.Count == 0 && drawer.FindsSent == 0
                     && drawer.Finding == FriendsDrawer.FindState.Idle,
                     "friends find: typing and a 2-letter Find send no player_card");
 
@@ -72,14 +72,14 @@ namespace ArrowFlow.Tests
                 // The second tap comes while the first search is still Searching, and must not add
                 // a second player_card; the count of 1 below depends on that.
                 drawer.Find();                                  // rapid second tap
-                Check(FriendCalls().Count == 1
-                    && FriendCalls()[0].Item2 == Friends.UsernamePayload("SunnyOtter88")
+                Check(_friendCalls.Count == 1
+                    && _friendCalls[0].Item2 == Friends.UsernamePayload("SunnyOtter88")
                     && drawer.Finding == FriendsDrawer.FindState.Searching,
                     "friends find: Find sends one player_card by the trimmed name ("
-                    + string.Join("|", FriendCalls().Select(c => c.Item2)) + ")");
+                    + string.Join("|", _friendCalls.Select(c => c.Item2)) + ")");
 
                 // --- a hit shows the row; a non-friend offers Add -------------
-                FriendCalls()[0].Item3(new NakamaResponse(NakamaFailure.None,
+                _friendCalls[0].Item3(new NakamaResponse(NakamaFailure.None,
                     FindCardJson("SunnyOtter88", false, false, false, false)));
                 // Every flag false (not you, not a friend, not blocked) is the case that must
                 // offer Add on the card.
@@ -94,7 +94,7 @@ namespace ArrowFlow.Tests
                 // A count still at 1 shows that clearing the answer on an edit sends no new
                 // request.
                 Check(drawer.Finding == FriendsDrawer.FindState.Idle
-                    && !drawer.FoundButton.Visible && FriendCalls().Count == 1,
+                    && !drawer.FoundButton.Visible && _friendCalls.Count == 1,
                     "friends find: editing the name clears the old answer, with no call");
 
                 // --- each error state keeps the field -------------------------
@@ -144,7 +144,7 @@ namespace ArrowFlow.Tests
                 // The list is emptied so that a count of 0 shows the offline Find made no call.
                 _friendCalls.Clear();
                 drawer.Find();
-                Check(FriendCalls().Count == 0
+                Check(_friendCalls.Count == 0
                     && drawer.Finding == FriendsDrawer.FindState.Message
                     && drawer.MessageTitle == "Friends need a connection",
                     "friends find: offline says \"Friends need a connection\" and sends nothing");

@@ -228,7 +228,7 @@ public partial class AutoFlowTest : Node
         screen.QueueFree();
         await WaitFrames(2);
 
-        LeagueRow BobRow() => screen.RowFor("Bob");
+        LeagueRow BobRow() => Row(screen, "Bob");
         async Task Wait(double seconds)
         {
             double elapsed = 0;

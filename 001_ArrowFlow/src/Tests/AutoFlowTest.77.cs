@@ -126,14 +126,14 @@ public partial class AutoFlowTest : Node {
 
         // A claim plays the Pawn to King claim sound.
         SeasonPassScreen.ResetClaimSfxForTest();
-        screen.TierRowsForTest[5].PressForTest(isChest: false);
+        screen.TierRowsForTest[5].PressForTest(premium: false);
         Check(SeasonPassScreen.LastClaimSfx == claimPath, $"season polish: a tier claim plays the Pawn to King claim sound (\"{SeasonPassScreen.LastClaimSfx}\" vs \"{claimPath}\")");
         SeasonPassScreen.ResetClaimSfxForTest();
         screen.PressChestCardForTest();
         Check(SeasonPassScreen.LastClaimSfx == claimPath, $"season polish: a chest claim plays it too (\"{SeasonPassScreen.LastClaimSfx}\")");
 
         // A cosmetic cell opens the Shop grid's preview for that item id.
-        screen.TierRowsForTest[9].PressForTest(isChest: false);
+        screen.TierRowsForTest[9].PressForTest(premium: false);
         SeasonRewardSheet sheet = screen.GetChildren(false).OfType<SeasonRewardSheet>().SingleOrDefault();
         Check(sheet?.ShopPreviewForTest?.Pieces?.Form?.Id == "diamond", "season polish: a cosmetic cell opens the Shop grid's preview for that item id (form diamond)");
         if (sheet != null) {
@@ -148,7 +148,7 @@ public partial class AutoFlowTest : Node {
         int claimsBefore = calls.Count(c => c.Rpc == "season_claim");
         // isChest: true presses a coin, ticket or shield cell, which must neither preview nor
         // claim.
-        screen.TierRowsForTest[3].PressForTest(isChest: true);
+        screen.TierRowsForTest[3].PressForTest(premium: true);
         Check(!screen.GetChildren(false).OfType<SeasonRewardSheet>().Any(s => !s.IsQueuedForDeletion()) && calls.Count(c => c.Rpc == "season_claim") == claimsBefore,
             "season polish: coins, tickets and shields get no preview");
 
@@ -289,7 +289,7 @@ public partial class AutoFlowTest : Node {
         // A zero-width rect means the Duel area takes no layout space, not just that it is hidden.
         Check(!sheet.ShowsDuel && !sheet.DuelButton.Visible && sheet.Body.DuelRect.Size.X == 0,
             $"self card ({when}): no Duel");
-        Check(sheet.RightAction == PlayerCardSheet.RightActionButton.None && sheet.CtaLabel == ""
+        Check(sheet.RightAction == PlayerCardAction.None && sheet.CtaLabel == ""
             && !sheet.FriendButton.Visible && !sheet.MicButton.Visible,
             $"self card ({when}): no Add Friend");
         Check(!sheet.ShowsH2h && sheet.Body.H2hRect.Size.X == 0 && !sheet.ShowsRemind,

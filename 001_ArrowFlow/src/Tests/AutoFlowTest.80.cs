@@ -174,6 +174,25 @@ public partial class AutoFlowTest : Node
     private async Task CheckGridBuyPreviews()    {
         var host = new Control { Size = new Vector2(720, 1280) };
         AddChild(host);
+        // The grid's buy sheet for a built spot of this kind and id, opened on host with the
+        // rarity and price lines.
+        ShopGridConfirmSheet OpenSheet(string kind, string id)
+        {
+            var spot = FakeEconomy.Item(kind, id, "common", 100);
+            var opened = new ShopGridConfirmSheet
+            {
+                Title = $"Buy {ShopGridTile.ItemName(spot)}?",
+                Lines = ["Common · " + ShopGridTile.KindLabel(kind), "100 coins."],
+                NodeName = "GridBuySheet",
+                ConfirmLabel = "Buy · 100 coins",
+                Spot = spot,
+            };
+            host.AddChild(opened);
+            return opened;
+        }
+        // The item preview in a buy sheet's body, or null when the body has none.
+        static ShopGridItemPreview? GridBuyPreview(ShopGridConfirmSheet sheet) =>
+            sheet.FindChild("ItemPreview", true, false) as ShopGridItemPreview;
         var sounds = new List<string>();
         AudioManager.TestPlayCallback = sounds.Add;
         try

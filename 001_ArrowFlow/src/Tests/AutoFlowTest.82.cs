@@ -121,9 +121,9 @@ namespace ArrowFlow.Tests
                 // and the 500-coin pack's head on the Coins page.
                 (string node, string product)[] buys =
                 {
-                    ("FounderPriceBtn", Iap.Founder), ("FlagPackBuyBtn", Iap.FlagPack),
-                    ("FramePackBuyBtn", Iap.FramePack), ("StarterPackBuyBtn", Iap.StarterPack),
-                    ("FeaturedBuyBtn", Iap.Coins500),
+                    ("FounderPriceBtn", IapProducts.Founder), ("FlagPackBuyBtn", IapProducts.FlagPack),
+                    ("FramePackBuyBtn", IapProducts.FramePack), ("StarterPackBuyBtn", IapProducts.Starter),
+                    ("FeaturedBuyBtn", IapProducts.Coins500),
                 };
                 foreach (var (node, product) in buys)
                 {
@@ -133,10 +133,10 @@ namespace ArrowFlow.Tests
                     store.Fail(product, StoreError.Cancelled);       // the handoff completes at once
                 }
                 vault.GetNode<Button>("RestorePurchasesBtn").EmitSignal(BaseButton.SignalName.Pressed);
-                Check(new[] { Iap.Founder, Iap.FlagPack, Iap.FramePack, Iap.StarterPack }.All(p => store.Log.Contains($"purchase:{p}"))
+                Check(new[] { IapProducts.Founder, IapProducts.FlagPack, IapProducts.FramePack, IapProducts.Starter }.All(p => store.Log.Contains($"purchase:{p}"))
                       && store.Log.Contains("restore"),
                     $"single-page shop: the Vault's products buy and Restore purchases restores ({string.Join(" ", store.Log)})");
-                Check(store.Log.Contains($"purchase:{Iap.Coins500}"),
+                Check(store.Log.Contains($"purchase:{IapProducts.Coins500}"),
                     "single-page shop: the 500 coins (Most popular) buys from Coins");
 
                 // Scrolling the page across the Arrow Grid boundary allocates nothing (C# work only).
@@ -329,14 +329,14 @@ namespace ArrowFlow.Tests
                 foreach (bool reduced in new[] { false, true })
                 {
                     MotionSettings.ReducedMotion = reduced;
-                    // The two visuals use the same route, size and grid, so only pitchDown differs
+                    // The two visuals use the same route, size and grid, so only clearWave differs
                     // between them and the duration ratio isolates the slow-motion effect.
                     var normal = new ArrowVisual(Route(1, (2, 1), (3, 1)), 64, Vector2.Zero, 6, 3);
                     var finale = new ArrowVisual(Route(1, (2, 1), (3, 1)), 64, Vector2.Zero, 6, 3);
                     AddChild(normal);
                     AddChild(finale);
-                    normal.BeginExit(pitchDown: false);
-                    finale.BeginExit(pitchDown: true);
+                    normal.BeginExit(clearWave: false);
+                    finale.BeginExit(clearWave: true);
                     string case_ = reduced ? "reduced motion" : "full motion";
                     float ratio = finale.ExitDurationForTest / normal.ExitDurationForTest;
                     // The ratio is 2 with full motion (half speed) and 1 under Reduced Motion.

@@ -73,17 +73,17 @@ public partial class AutoFlowTest : Node
     /// the glyph and the digits on one centre line.
     void CheckTicketChipAlign()
     {
-        const float pad = CoinPill.PadH;
+        const float pad = CoinPill.RightPad;
         const float icon = CoinPill.IconPx;
 
-        Check(TicketChip.Radius == CoinPill.CornerRadius && TicketChip.Height == CoinPill.Height,
+        Check(TicketChip.Radius == CoinPill.PillHeight / 2f && TicketChip.Height == CoinPill.PillHeight,
             "ticket chip: same height, corner radius and icon size as the coin pill");
         Check(Mathf.IsEqualApprox(pad, TicketChip.Pad),
             $"ticket chip: pad is the coin pill's ({TicketChip.Pad} vs {pad})");
         // The gap is whatever height is left after both pads and the icon. For example, a 40 px
         // height with 10 px pads and a 16 px icon leaves 4 px. Equal pads and equal heights then
         // force equal gaps.
-        float pillGap = CoinPill.Height - (pad + icon + pad);
+        float pillGap = CoinPill.PillHeight - (pad + icon + pad);
         float ticketGap = TicketChip.Height - (TicketChip.Pad + icon + TicketChip.Pad);
         Check(Mathf.IsEqualApprox(pillGap, ticketGap),
             $"ticket chip: icon-to-number gap is the coin pill's ({ticketGap} vs {pillGap})");
@@ -96,7 +96,7 @@ public partial class AutoFlowTest : Node
             float width = TicketChip.WidthFor(tickets, time);
             // The glyph is centred inside the icon slot, so the visible left pad includes half of
             // the slot's spare width.
-            float leftPad = TicketChip.Pad + (icon - TicketChip.GlyphPx) / 2f;
+            float leftPad = TicketChip.Pad + (icon - 2f * TicketChip.GlyphHalfPx) / 2f;
             // The right pad is the width left over after the content, laid out left to right: pad,
             // icon slot, gap, digits, then " · " and the refill time when a time is given.
             float rightPad = width - ((TicketChip.Pad + icon + TicketChip.Gap

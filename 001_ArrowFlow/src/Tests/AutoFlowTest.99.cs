@@ -420,7 +420,7 @@ public partial class AutoFlowTest : Node
         /// </summary>
         internal LiveLeagueEntry RankedEntry(long score, int i)
         {
-	        return new LiveLeagueEntry(i + 1, (i == 1) ? "me" : $"p{i + 1}", score, i == 1, 0L, 0, 0, paid: false);
+	        return new LiveLeagueEntry(i + 1, (i == 1) ? "me" : $"p{i + 1}", score, i == 1, 0L, 0, 0, online: false);
         }
 
         internal bool HasRibbon(int i)
@@ -500,7 +500,7 @@ public partial class AutoFlowTest : Node
         /// </summary>
         internal LiveLeagueEntry NumberedEntry(int i)
         {
-	        return new LiveLeagueEntry(i + 1, "P" + i, 1000 - i, online: false, 0L, 0, 0, paid: false);
+	        return new LiveLeagueEntry(i + 1, "P" + i, 1000 - i, isSelf: false, 0L, 0, 0, online: false);
         }
 
         /// <summary>

@@ -42,7 +42,7 @@ public partial class AutoFlowTest
 			{
 				foreach (var effect in effects)
 				{
-					var piece = new PieceSpy();
+					var piece = new ExitWakeRun();
 					// The palette is applied before the piece is built, so it picks up the board's
 					// colors.
 					RouteStyle.ApplyPalette(dark);
@@ -52,7 +52,7 @@ public partial class AutoFlowTest
 					// Counters are reset per effect; endShapes starts at -1 so an effect whose
 					// probe never reaches the end fails the == 0 check.
 					piece.maxShapes = 0; piece.frames = 0; piece.endShapes = -1; piece.bytes = 0; piece.visibleAtEnd = true;
-					probe.Body = piece.Probe;
+					probe.Body = piece.Draw;
 					probe.QueueRedraw();
 					await WaitFrames(2);
 					// The probe is detached before the piece is freed, so its next draw does not

@@ -85,4 +85,8 @@ public partial class AutoFlowTest : Node
         stats.QueueFree();
         return card;
     }
+
+    /// <summary>Puts out the scene's lit hint: the scene shows the manager's current run afresh,
+    /// with no arrow lit and no hint cooldown running.</summary>
+    private static void ClearLitHint(LevelScene scene) => scene.RefreshGrid();
 }

@@ -59,7 +59,7 @@ public partial class ConsumablesShot : Godot.Node
 
         async Task ShopAtConsumables(string shot)
         {
-            ShopPanel.Open(this, ShopPanel.ShopFocus.None, openConsumables: true);
+            ShopPanel.Open(this, ShopPanel.ShopFocus.None, restoreWordmarkOnClose: true);
             // The panel's children need some frames to be built before the single ShopPanel child
             // is looked up; Single throws if there is not exactly one.
             await Frames(10);

@@ -17,6 +17,7 @@ public partial class CoinPill : Button
     public event Action Tapped;
 
     internal const float PillHeight = 58f;            // 膠囊高
+    internal const float IconPx = 50f;                // 金幣圖示大小
     internal const float IconX = 30f;                 // 金幣圖示中心 X
     internal const float TextStartX = 63f;            // 數字文字起始 X
     private const float TextGap = 8f;
@@ -246,7 +247,7 @@ public partial class CoinPill : Button
             // Maps coin-local origin to coinCenter under the breath transform, then shrinks X by
             // spinCos to fake rotation about the vertical axis.
             DrawSetTransform(c0 * (1f - breath) + coinCenter * breath, 0f, new Vector2(breath * spinCos, breath));
-            CoinIcon.DrawCoin(this, Vector2.Zero, 50f, 0d, 1f);
+            CoinIcon.DrawCoin(this, Vector2.Zero, IconPx, 0d, 1f);
             if (spinCos < 1f)
                 DrawCircle(Vector2.Zero, coinR + 2f, new GColor(0.22f, 0.13f, 0.02f, 0.50f * (1f - spinCos) / 0.85f));  // 轉到側面時壓暗
 

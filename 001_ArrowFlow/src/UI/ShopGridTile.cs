@@ -411,6 +411,8 @@ internal sealed partial class ShopGridTile : Control
     internal string ListPriceText => _listPrice;
     internal string RibbonText => _ribbonText;
     internal string SaleText => _saleText;
+    internal bool RibbonVisible => _ribbonText.Length > 0;
+    internal bool SalePanelVisible => _sale.Visible;
 
     /// <summary>The cosmetic's real name; an unknown id falls back to the
     /// id itself in title case.</summary>

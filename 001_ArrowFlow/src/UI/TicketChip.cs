@@ -44,9 +44,14 @@ internal static class TicketChip
     internal const float IconCenterX = Pad + GlyphHalfPx;
 
     /// <summary>
+    /// Gap from the icon's box to the count.
+    /// </summary>
+    internal const float Gap = 8f;
+
+    /// <summary>
     /// Text column start, measured from the chip's left edge.
     /// </summary>
-    internal const float TextStartX = IconCenterX + 33f;
+    internal const float TextStartX = IconCenterX + IconPx / 2f + Gap;
 
     /// <summary>Width of the count text alone.</summary>
     internal static float CountWidth(string text)
