@@ -270,5 +270,36 @@ public partial class AutoFlowTest : Node
         gm.StartCasual(1);
         ls.QueueFree();
         await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
+
+        // The confetti bursts on the UI layer.
+        int CountConfetti() => uiLayer.GetChildren(false).OfType<EagleEyeConfetti>().Count();
+
+        // The small board afresh, the given number of lanes cleared by real taps, then the gate;
+        // true when that tap was called out.
+        bool Call4(int clears)
+        {
+            gm.StartLevel(twoFreedBoard);
+            ls.RefreshGrid();
+            for (int r = 3; r < 3 + clears; r++) grid.EmitSignal(GridNode.SignalName.ArrowTapped, r);
+            grid.EmitSignal(GridNode.SignalName.ArrowTapped, gate.Id);
+            return ls.EagleEyeShown == 1;
+        }
+
+        // One try at the given numbers with the board's count and spacing fresh; true when it was
+        // called out.
+        bool Try(int freed, int movableBefore, int clearedBefore, int total)
+        {
+            ls.RefreshGrid();
+            return ls.TryEagleEye(freed, movableBefore, clearedBefore, total, now);
+        }
+
+        // The big board as level `level`, given six chances 8 s apart; how many were called out.
+        int CallsWith(int level)
+        {
+            gm.StartLevel(new Level(level, 0, 8, 8, GameMode.Casual, threeAtOnce.Arrows));
+            ls.RefreshGrid();
+            for (int i = 0; i < 6; i++) ls.TryEagleEye(3, 3, 6, 10, now + 8 * i);
+            return ls.EagleEyeShown;
+        }
     }
 }

@@ -159,29 +159,6 @@ public partial class AutoFlowTest : Node
         await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
     }
 
-    /// <summary>Plays the state out purely by tapping its current move hints until
-    /// complete (or 200 taps, a runaway guard). Each iteration targets the first
-    /// entry of <see cref="GameState.HintTargets"/>.
-    /// </summary>
-    private async Task SolveByTapping(GridNode grid, GameState state, LevelScene levelScene)
-    {
-        int guard = 0;
-        // The guard caps the loop at 200 taps, so a solver that stops making progress ends the
-        // test instead of hanging it.
-        while (!state.IsComplete && guard++ < 200)
-        {
-            var targets = state.HintTargets();
-            Check(targets.Count > 0, "solver: a movable piece exists whenever the board isn't complete");
-            // With no targets the loop would spin up to the guard limit without doing anything, so
-            // stop early.
-            if (targets.Count == 0) break;          // defensive; Check already flags it
-            grid.EmitSignal(GridNode.SignalName.ArrowTapped, targets[0]);
-        }
-        // Completion is driven by the game loop, so the overlay may only appear on a later frame;
-        // wait for it rather than asserting straight away.
-        await AwaitOverlay(levelScene);
-    }
-
     /// <summary>Blocked tap costs 1 alive droplet (floor 0, blocker stays); repeat
     /// taps while a piece holds a penalty are ignored; blocker removal auto-exits it.</summary>
     private async Task CheckBlockedTapAndCascade(GameManager gm, LevelScene levelScene, GridNode grid)

@@ -180,6 +180,24 @@ namespace ArrowFlow.Tests
                     "friends find: the ladder link closes the drawer and opens the League");
                 home.QueueFree();
                 await WaitFrames(2);
+
+                // Setting Text does not emit TextChanged, so the signal is raised by hand as a
+                // keystroke would.
+                static void Type(LineEdit field, string text)
+                {
+                    field.Text = text;
+                    field.EmitSignal(LineEdit.SignalName.TextChanged, text);
+                }
+
+                // Enter on the typed name, then the player_card it sent answered with the reply;
+                // the drawer's state after a frame.
+                async Task<FriendsDrawer.FindState> Settle(NakamaResponse reply)
+                {
+                    edit.EmitSignal(LineEdit.SignalName.TextSubmitted, edit.Text);
+                    _friendCalls[^1].Done(reply);
+                    await WaitFrames(1);
+                    return drawer.Finding;
+                }
             }
             finally
             {

@@ -287,17 +287,6 @@ public partial class AutoFlowTest : Node
         client.QueueFree();
     }
 
-    /// <summary>Three unread messages before the frozen clock: "a" three hours old, "b" the newest, "c" five days old.</summary>
-    private static InboxMessage[] InboxSample() =>
-    [
-        new("a", "Welcome to gartaVan!", "Tap arrows that have a clear path off the board.\nClear every arrow to win. Have fun!",
-            InboxNowMs - 3 * 3600_000L, 0L, "", "", "", "", 0, 0, 0L, false, "", "", false),
-        new("b", "Tip: hearts and shields", "In Hardcore, each mistake costs a heart. A shield blocks one mistake.",
-            InboxNowMs - 60_000L, 0L, "", "", "", "", 0, 0, 0L, false, "", "", false),
-        new("c", "Maintenance tonight", "Back at noon.",
-            InboxNowMs - 5 * 24 * 3600_000L, 0L, "", "", "", "", 0, 0, 0L, false, "", "", false),
-    ];
-
     private async Task CheckInbox()
     {
         await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);

@@ -59,12 +59,6 @@ public partial class AutoFlowTest : Node
 
 	private static KeyNav NavOf(Node host) => host.GetChildren().OfType<KeyNav>().Single();
 
-	private static void Tap(KeyNav nav, Key key)
-	{
-		nav._UnhandledInput(KeyPress(key, pressed: true));
-		nav._UnhandledInput(KeyPress(key, pressed: false));
-	}
-
 	private async Task CheckKeyNavBankEmpty()
 	{
 		Progress.Instance.ApplyWallet(100, 0, 0, 0, DateTime.UtcNow);

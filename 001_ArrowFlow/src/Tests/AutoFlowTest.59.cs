@@ -119,13 +119,6 @@ namespace ArrowFlow.Tests
             await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
         }
 
-        private const string UsersJson = "{\"users\":[{\"id\":\"u1\",\"username\":\"sunnyotter5034\",\"avatar_url\":\"avatar:03\"},"
-            + "{\"id\":\"u2\",\"username\":\"BRAVE-TURD\",\"avatar_url\":\"avatar:99\"},"
-            + "{\"id\":\"u3\",\"username\":\"Pounder\",\"avatar_url\":\"\"},"
-            + "{\"id\":\"u4\",\"username\":\"Zed\",\"avatar_url\":\"avatar:12\"}]}";
-
-        private double _ladderNow;
-
         private async Task CheckLeagueHeaderTidy()
         {
             var reducedBefore = MotionSettings.ReducedMotion;

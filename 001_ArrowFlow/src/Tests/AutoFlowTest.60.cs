@@ -611,17 +611,4 @@ public partial class AutoFlowTest : Node
 
 public partial class AutoFlowTest
 {
-    private static string MedalLastWeekJson()
-    {
-        // Fixed UTC instants keep the week's start and end the same on every machine and time
-        // zone.
-        long start = new DateTimeOffset(2026, 9, 14, 12, 0, 0, TimeSpan.Zero).ToUnixTimeSeconds();
-        long end = new DateTimeOffset(2026, 9, 20, 12, 0, 0, TimeSpan.Zero).ToUnixTimeSeconds();
-        return "{\"cycle_start\":" + start + ",\"cycle_end\":" + end + ",\"tier\":\"silver\",\"players\":5,"
-             + "\"entries\":[{\"rank\":1,\"name\":\"A\",\"country\":null,\"score\":410,\"moved\":\"up\",\"coins\":150},"
-             + "{\"rank\":2,\"name\":\"B\",\"country\":null,\"score\":380,\"moved\":\"stay\",\"coins\":100},"
-             + "{\"rank\":3,\"name\":\"C\",\"country\":null,\"score\":240,\"moved\":\"stay\",\"coins\":50},"
-             + "{\"rank\":4,\"name\":\"D\",\"country\":null,\"score\":90,\"moved\":\"down\",\"coins\":0},"
-             + "{\"rank\":5,\"name\":\"E\",\"country\":null,\"score\":0,\"moved\":\"down\",\"coins\":0}],\"you\":null}";
-    }
 }

@@ -110,23 +110,6 @@ public partial class AutoFlowTest
     }
     #region Shop works on the grid (v1.42.0 §18)
 
-    private static float Luminance(Color c)
-    {
-        // This is the sRGB decode to linear light. Channels at or below 0.04045 scale linearly,
-        // and brighter ones follow the 2.4 power curve, so 0.5 decodes to about 0.214.
-        float Lin(float v) => v <= 0.04045f ? v / 12.92f : Mathf.Pow((v + 0.055f) / 1.055f, 2.4f);
-        // Relative luminance weights green most and blue least. White gives 1 and black gives 0.
-        return 0.2126f * Lin(c.R) + 0.7152f * Lin(c.G) + 0.0722f * Lin(c.B);
-    }
-
-    private static float Contrast(Color a, Color b)
-    {
-        float la = Luminance(a), lb = Luminance(b);
-        // The ratio runs from 1 to 21 whichever colour is passed first. The +0.05 keeps black from
-        // dividing by zero, so white against black is 1.05 / 0.05 = 21.
-        return (Mathf.Max(la, lb) + 0.05f) / (Mathf.Min(la, lb) + 0.05f);
-    }
-
     /// <summary>Euclidean distance between two colours after a colour-vision
     /// simulation, in RGB space.</summary>
     private static float DichromatDistance(Color a, Color b, float[] m)
@@ -516,13 +499,6 @@ public partial class AutoFlowTest
             Cosmetics.Instance.EquipSurface("default");
             OnlineEconomy.SetTickets(null);
         }
-    }
-
-    private static ShopPanel OpenShop(Node parent)
-    {
-        var panel = new ShopPanel();
-        parent.AddChild(panel);
-        return panel;
     }
 
     /// <summary>The client's tables must match the server's shared

@@ -11,7 +11,6 @@ namespace ArrowFlow.Tests
 {
     public partial class AutoFlowTest : Node
     {
-        private const float InfoDrawerMaxOpenSec = 0.24f;
 
         /// <summary>
         /// The Streak number is a bottom drawer: same container the Inbox uses, same

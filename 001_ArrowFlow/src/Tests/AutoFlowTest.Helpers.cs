@@ -90,3 +90,16 @@ public partial class AutoFlowTest : Node
     /// with no arrow lit and no hint cooldown running.</summary>
     private static void ClearLitHint(LevelScene scene) => scene.RefreshGrid();
 }
+
+internal static class AutoFlowTestInput
+{
+    /// <summary>A left click at a point of the window's viewport: the press, a frame, the release
+    /// and a frame, the frames awaited on <paramref name="waiter"/>.</summary>
+    internal static async Task ClickAt(this Window window, Vector2 at, Node waiter)
+    {
+        window.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = true, Position = at, GlobalPosition = at }, true);
+        await waiter.ToSignal(waiter.GetTree(), SceneTree.SignalName.ProcessFrame);
+        window.PushInput(new InputEventMouseButton { ButtonIndex = MouseButton.Left, Pressed = false, Position = at, GlobalPosition = at }, true);
+        await waiter.ToSignal(waiter.GetTree(), SceneTree.SignalName.ProcessFrame);
+    }
+}

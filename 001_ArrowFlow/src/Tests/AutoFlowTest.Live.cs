@@ -394,12 +394,4 @@ public partial class AutoFlowTest
                 $"live ladder: after {what}, the player name is still the same label");
         }
     }
-
-    // The ladder's rows in list order, top to bottom.
-    private static List<LeagueRow> Rows(LeagueScreen screen) =>
-        screen.LiveScroll.FindChildren("*", "", recursive: true, owned: false).OfType<LeagueRow>().ToList();
-
-    private static LeagueRow Row(LeagueScreen screen, string name) => Rows(screen).First(r => r.Entry.Name == name);
-
-    private static string[] Names(LeagueScreen screen) => Rows(screen).Select(r => r.Entry.Name).ToArray();
 }
