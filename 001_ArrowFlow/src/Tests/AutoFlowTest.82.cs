@@ -409,6 +409,33 @@ namespace ArrowFlow.Tests
             }
         }
 
+        // ---------- one roomy drawer per kind: opening one covers the rest ----------
+
+        /// <summary>Steps a drawer's animation until it settles (at most 2000 frames).
+        /// Returns the number of frames stepped.</summary>
+        private static int PumpDrawer(BottomDrawer drawer, double step = 0.016)
+        {
+            int frames = 0;
+            // The 2000-frame cap stops a drawer that never settles from hanging the run.
+            while (drawer.IsAnimating && frames < 2000) { drawer._Process(step); frames++; }
+            return frames;
+        }
+
+        private static void ClearOtherDrawers(Node parent)
+        {
+            // Only direct children are searched, so drawers nested deeper are left in place.
+            foreach (var drawer in parent.GetChildren(false).OfType<BottomDrawer>()
+                .Where(d => d is not StreakSheet && d is not InboxDrawer))                // mail and the streak own their roles
+                drawer.QueueFree();                                 // one open at a time
+        }
+
+        /// <summary>Open the streak drawer with every other drawer closed first. Returns the sheet.</summary>
+        private static StreakSheet OpenStreakForTest(Node parent, int current, int best)
+        {
+            ClearOtherDrawers(parent);
+            return StreakSheet.Open(parent, current, best, 0);
+        }
+
         /// <summary>Opens the Shop on <paramref name="host"/> at an item, as an "open on" link does, and
         /// returns the one panel once it is laid out.</summary>
         private async Task<ShopPanel> OpenShopOn(Control host, string kind, string id)
@@ -436,5 +463,9 @@ namespace ArrowFlow.Tests
             for (float t = 0f; t < sec; t += ExitStepSec)
                 c._Process(1f / 240f);
         }
+
+        /// <summary>The shop's look rows by type name: the kinds <see cref="Wearable"/> tells owned from not.</summary>
+        private static readonly string[] LookRowTypes =
+            { nameof(ShopItemRow), nameof(ShopSurfaceRow), nameof(ShopEffectRow), nameof(ShopCosmeticRow) };
     }
 }
