@@ -32,8 +32,9 @@ public partial class TopBar : Control
     /// <summary>The band behind the row on a level: clock y 142 and board y 314 sit below it.</summary>
     public const float BandHeight = 116f;
 
-    /// <summary>The drawn size of the avatar slot in the row.</summary>
-    public const float ProfileSize = 56f;
+    /// <summary>The radius of the top bar's old presence dot; <see cref="ProfileAvatar.PresenceSizeFactor"/>
+    /// scales it to the presence dot that the bar and the profile's name row now share.</summary>
+    public const float ProfileSize = 4.5f;
 
     private const float EdgeMargin = 24f;
     private const float BackCenterX = 72f;
