@@ -175,16 +175,16 @@ public partial class AutoFlowTest : Node
         var host = new Control { Size = new Vector2(720, 1280) };
         AddChild(host);
         // The grid's buy sheet for a built spot of this kind and id, opened on host with the
-        // rarity and price lines.
+        // rarity and price lines the grid writes first.
         ShopGridConfirmSheet OpenSheet(string kind, string id)
         {
             var spot = FakeEconomy.Item(kind, id, "common", 100);
             var opened = new ShopGridConfirmSheet
             {
                 Title = $"Buy {ShopGridTile.ItemName(spot)}?",
-                Lines = ["Common · " + ShopGridTile.KindLabel(kind), "100 coins."],
+                Lines = [ShopGridArt.RarityLabel(spot.Rarity) + " · " + ShopGridTile.KindLabel(spot.ItemKind), $"{spot.Price} coins."],
                 NodeName = "GridBuySheet",
-                ConfirmLabel = "Buy · 100 coins",
+                ConfirmLabel = $"Buy · {spot.Price} coins",
                 Spot = spot,
             };
             host.AddChild(opened);

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Text;
 using Godot.Collections;
 
 namespace Godot;
@@ -265,9 +264,9 @@ public partial struct Variant : IDisposable
             case bool b: return b ? "true" : "false";
             case long l: return l.ToString(CultureInfo.InvariantCulture);
             case double d: return FormatFloat(d);
-            case string s: return quoteStrings ? Quote(s) : s;
-            case StringName sn: return quoteStrings ? "&" + Quote(sn) : sn.ToString();
-            case NodePath np: return quoteStrings ? "^" + Quote(np) : np.ToString();
+            case string s: return quoteStrings ? VariantText.Quote(s) : s;
+            case StringName sn: return quoteStrings ? "&" + VariantText.Quote(sn) : sn.ToString();
+            case NodePath np: return quoteStrings ? "^" + VariantText.Quote(np) : np.ToString();
             case Vector2 v2: return $"({FormatFloat(v2.X)}, {FormatFloat(v2.Y)})";
             case Vector2I v2i: return $"({v2i.X}, {v2i.Y})";
             case Vector3 v3: return $"({FormatFloat(v3.X)}, {FormatFloat(v3.Y)}, {FormatFloat(v3.Z)})";
@@ -292,22 +291,6 @@ public partial struct Variant : IDisposable
         return d.ToString("0.##############", CultureInfo.InvariantCulture);
     }
 
-    private static string Quote(string s)
-    {
-        var sb = new StringBuilder("\"");
-        foreach (char ch in s)
-        {
-            switch (ch)
-            {
-                case '"': sb.Append("\\\""); break;
-                case '\\': sb.Append("\\\\"); break;
-                case '\n': sb.Append("\\n"); break;
-                case '\t': sb.Append("\\t"); break;
-                default: sb.Append(ch); break;
-            }
-        }
-        return sb.Append('"').ToString();
-    }
 
     // ---- equality (used for Dictionary keys and Array.Contains) ----
     public override bool Equals(object? obj) => obj is Variant other && ValueEquals(this, other);
