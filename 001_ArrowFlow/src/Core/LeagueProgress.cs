@@ -12,6 +12,7 @@ public partial class LeagueProgress : Node
 	// Compute UTC threshold: next Wednesday 15:00 UTC
 	internal const DayOfWeek CycleResetDay = DayOfWeek.Wednesday;
 	internal const int CycleResetHourUtc = 15;
+	internal const long CycleSeconds = 7 * 24 * 60 * 60;  // one league week, the step between the server's reward cycles
 
 	internal static DateTime NextCycleEndUtc(DateTime utcNow)
 	{

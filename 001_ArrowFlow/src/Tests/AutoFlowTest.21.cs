@@ -241,9 +241,9 @@ public partial class AutoFlowTest : Node
                 "weekly reward: the modal opens on the first read of a cycle");
             Check(!league.TryMarkRewardShown(reward.Cycle),
                 "weekly reward: re-reading get_league never reopens the same cycle");
-            Check(!league.TryMarkRewardShown(reward.Cycle - Leagues.CycleSeconds),
+            Check(!league.TryMarkRewardShown(reward.Cycle - LeagueProgress.CycleSeconds),
                 "weekly reward: an older cycle arriving late never reopens it");
-            Check(league.TryMarkRewardShown(reward.Cycle + Leagues.CycleSeconds),
+            Check(league.TryMarkRewardShown(reward.Cycle + LeagueProgress.CycleSeconds),
                 "weekly reward: next week's payout opens it again");
 
             Check(LeagueRewardModal.Subtitle(reward) == "You finished #3 in Silver last week",

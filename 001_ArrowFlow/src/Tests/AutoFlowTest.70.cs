@@ -185,21 +185,22 @@ public partial class AutoFlowTest : Node
             Check(!sheet.IsAnimating && sheet.Offset == 0f, "my duels drawer: with ReducedMotion it opens at once, no slide");
             CloseMyDuelsSheet(sheet);
 
-            // the shared motion: it slides up off screen and lands within SheetTween.Seconds plus one step
+            // the shared motion: it slides up off screen and lands within BottomDrawer.SlideSec plus one step
             MotionSettings.ReducedMotion = false;
+            const float step = 1f / 60f;  // one frame at 60 fps
             lobby.PressMyDuelsForTest();
             sheet = lobby.MyDuelsSheetForTest;
             // The first tick should leave the sheet off screen and still moving; this shows the
             // slide really ran instead of snapping into place.
-            sheet._Process(SheetTween.Step);
+            sheet._Process(step);
             bool slid = sheet.IsAnimating && sheet.Offset > 0f;
             int frames = 1;
             // The 60-frame limit keeps the loop finite if the animation never ends. It should
-            // finish within SheetTween.Seconds plus one Step of slack.
-            while (frames < 60 && sheet.IsAnimating) { sheet._Process(SheetTween.Step); frames++; }
+            // finish within BottomDrawer.SlideSec plus one step of slack.
+            while (frames < 60 && sheet.IsAnimating) { sheet._Process(step); frames++; }
             Check(slid && !sheet.IsAnimating && sheet.Offset == 0f
-                && frames * SheetTween.Step <= SheetTween.Seconds + SheetTween.Step,
-                $"my duels drawer: the slide up starts off screen and lands within the shared {SheetTween.Seconds * 1000f:0} ms ({frames * SheetTween.Step * 1000f:0} ms)");
+                && frames * step <= BottomDrawer.SlideSec + step,
+                $"my duels drawer: the slide up starts off screen and lands within the shared {BottomDrawer.SlideSec * 1000f:0} ms ({frames * step * 1000f:0} ms)");
             CloseMyDuelsSheet(sheet);
 
             // no per-frame GC growth once it rests, waiting / expired rows included, and ticking doing nothing

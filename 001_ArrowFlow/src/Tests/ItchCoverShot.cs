@@ -186,8 +186,7 @@ public partial class ItchCoverShot : Node
         // the board.
         for (int move = 0; move < 3 && !state.IsComplete; move++)
         {
-            var clearable = state.Grid.MovableIds()
-                .Where(id => state.Grid.Arrows[id].ExitDir != Direction.None).ToList();
+            var clearable = state.Grid.MovableIds().ToList();
             if (clearable.Count == 0)
                 break;
             // The last move prefers an arrow that exits to the right.
