@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using ArrowFlow.Tools.ParityDump;
 using Xunit;
 
@@ -25,5 +26,26 @@ public class BoardFingerprintTests
         Assert.Throws<FormatException>(() => BoardFingerprint.ParseGoldens(new[] { "level:1 abc extra" }));
         Assert.Throws<ArgumentException>(() => BoardFingerprint.ParseGoldens(new[] { "level:1 a", "level:1 b" }));
         Assert.Throws<ArgumentException>(() => BoardFingerprint.Build("board:5"));
+    }
+
+    [Fact]
+    public void ParityDumpFailsOnAGoldenKeyItNoLongerGenerates()
+    {
+        string golden = Path.GetTempFileName();
+        File.WriteAllLines(golden, File.ReadAllLines(Fixture()).Append("level:101 00"));
+        var run = Process.Start(new ProcessStartInfo("dotnet", $"\"{ParityDumpDll()}\" \"{golden}\"") { RedirectStandardOutput = true })!;
+        string output = run.StandardOutput.ReadToEnd();
+        run.WaitForExit();
+        Assert.Contains("mismatch level:101: golden 00, not generated", output);
+        Assert.Equal(1, run.ExitCode);
+    }
+
+    /// <summary>tools/ParityDump as built beside the tests (--artifacts-path) or in its own folder.</summary>
+    static string ParityDumpDll([System.Runtime.CompilerServices.CallerFilePath] string here = "")
+    {
+        string beside = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../ParityDump/debug/ParityDump.dll"));
+        if (File.Exists(beside)) return beside;
+        string root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "../../tools/ParityDump/bin"));
+        return Directory.GetFiles(root, "ParityDump.dll", SearchOption.AllDirectories).OrderByDescending(File.GetLastWriteTimeUtc).First();
     }
 }

@@ -11,7 +11,8 @@ public class MusicTests
 {
     const string HomeScene = "res://src/Gameplay/HomeScreen.tscn";
 
-    // The Settings rows as a person taps them (the page's first rows: Sound, then Music).
+    // The Settings rows as a person taps them (the page's first rows: Sound, then Music), once Home has
+    // settled: a first start's welcome sheet slides in over whatever is open at the end of Home's entrance.
     const string SoundRow = "click 200 392";
     const string MusicRow = "click 200 480";
 
@@ -26,6 +27,7 @@ public class MusicTests
         Assert.Equal(1, Players(MusicPlayer.Instance));
 
         // Settings → Music: the player stops, and the choice outlives a restart.
+        StartTests.SettledHome(game);
         game.Do("press SettingsBtn");
         game.Frames(2);
         game.Do(MusicRow);
@@ -64,6 +66,7 @@ public class MusicTests
         AudioManager.TestPlayCallback = played.Add;
         try
         {
+            StartTests.SettledHome(game);
             game.Do("press SettingsBtn");
             game.Frames(2);
             game.Do(SoundRow);
@@ -73,7 +76,7 @@ public class MusicTests
             Assert.Empty(played);
 
             game.Restart(HomeScene);
-            game.Frames(2);
+            StartTests.SettledHome(game);
             Assert.False(AudioManager.Instance.SfxEnabled);
             game.Do("press SettingsBtn");
             game.Frames(2);

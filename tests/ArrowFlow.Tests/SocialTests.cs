@@ -23,6 +23,7 @@ public class SocialTests
         }
 
         using var game = GameRun.OnHome();
+        StartTests.SettledHome(game);   // the welcome sheet would slide in over the drawer's field
         game.Do("press ProfileBtn");
         game.Do("press FriendsBtn");
         var drawer = game.Find<FriendsDrawer>()!;
@@ -109,6 +110,7 @@ public class SocialTests
     {
         using var server = new ServerStandIn();
         using var game = GameRun.OnHome();
+        StartTests.SettledHome(game);   // the welcome sheet would slide in over the message field
         game.Do("press SettingsBtn");
         game.Do("press FeedbackRowBtn");
         var screen = game.Find<FeedbackScreen>()!;

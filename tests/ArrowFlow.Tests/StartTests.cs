@@ -17,7 +17,7 @@ public class StartTests
 
     /// <summary>Home once its entrance has played, with the cards a first start brings over it (the welcome, the
     /// daily quiver) closed by Escape, as a person would.</summary>
-    static HomeScreen SettledHome(GameRun game)
+    internal static HomeScreen SettledHome(GameRun game)
     {
         HomeScreen? home = null;
         Assert.True(game.FramesUntil(() => (home = game.Find<HomeScreen>()) is { IntroSettled: true }));
