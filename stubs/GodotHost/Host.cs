@@ -192,6 +192,10 @@ public static class Host
             case "key" when Enum.TryParse<Key>(arg, true, out var key):
                 Guard(output, () => KeyPress(tree, key, '\0'));
                 break;
+            // The two halves of a key press, for a key held over frames (Numpad 0 at the start).
+            case "keydown" or "keyup" when Enum.TryParse<Key>(arg, true, out var key):
+                Guard(output, () => KeyButton(tree, key, '\0', parts[0] == "keydown"));
+                break;
             case "type" when arg.Length > 0:
                 Guard(output, () =>
                 {
@@ -203,7 +207,7 @@ public static class Host
                 tree.Quit();
                 return false;
             default:
-                output.WriteLine($"not a command: \"{line.Trim()}\" (frames N | dump | press TEXT|NAME | click X Y | down X Y | up X Y | wheel X Y N | inspect NAME | key NAME | type TEXT | quit)");
+                output.WriteLine($"not a command: \"{line.Trim()}\" (frames N | dump | press TEXT|NAME | click X Y | down X Y | up X Y | wheel X Y N | inspect NAME | key NAME | keydown NAME | keyup NAME | type TEXT | quit)");
                 return true;
         }
 
@@ -346,17 +350,19 @@ public static class Host
     /// <summary>A key press and release: a named key, or a typed character (its Unicode).</summary>
     public static void KeyPress(SceneTree tree, Key key, char unicode)
     {
-        foreach (var pressed in new[] { true, false })
-        {
-            tree.Root.PushInput(new InputEventKey
-            {
-                Keycode = key,
-                PhysicalKeycode = key,
-                Unicode = unicode,
-                Pressed = pressed,
-            });
-        }
+        KeyButton(tree, key, unicode, true);
+        KeyButton(tree, key, unicode, false);
     }
+
+    /// <summary>A key press or release, through the window's input.</summary>
+    public static void KeyButton(SceneTree tree, Key key, char unicode, bool pressed)
+        => tree.Root.PushInput(new InputEventKey
+        {
+            Keycode = key,
+            PhysicalKeycode = key,
+            Unicode = unicode,
+            Pressed = pressed,
+        });
 
     private static IEnumerable<Node> Descendants(Node node)
     {

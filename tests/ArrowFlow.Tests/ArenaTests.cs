@@ -102,6 +102,42 @@ public class ArenaTests : IDisposable
         Assert.Equal(ArenaTickets.FreePerDay, OnlineEconomy.Tickets);
     }
 
+    [Fact]
+    public void AFriendsChallengeShowsOnHomeAsACardThatGoesIn10sOrOnItsCloseAndWhoseJoinOpensTheDuel()
+    {
+        NewProcess();
+        using var server = new ServerStandIn();
+        using var game = GameRun.OnHome();
+        string name = NetworkService.Instance.Username;
+        // Each challenge comes from another friend (a friend's second one, still open, sends no new letter).
+        string Challenge()
+        {
+            var friend = new Device(server);
+            var me = System.Text.Json.Nodes.JsonNode.Parse(friend.Rpc("player_card", "{\"username\":\"" + name + "\"}").Body)!["user_id"]!.GetValue<string>();
+            var duel = ArenaDuels.ParseCreate(friend.Rpc("arena_challenge", "{\"friend_id\":\"" + me + "\",\"best_of\":3}").Body)!;
+            // The inbox's next sync pops it.
+            Assert.True(game.WaitUntil(() => ChallengePopup.Current?.Challenge.Code == duel.Code, 30));
+            return duel.DuelId;
+        }
+
+        // The card at the foot of Home, with its Join and its ✕; left alone, it goes after 10 s.
+        Challenge();
+        Assert.True(game.FramesUntil(() => game.Dump().Contains("ChallengePopup ChallengePopup [24,1064 672x168]")));
+        Assert.Contains("Button JoinBtn [512,1112 140x72]", game.Dump());
+        game.Frames(540);
+        Assert.NotNull(ChallengePopup.Current);
+        Assert.True(game.FramesUntil(() => ChallengePopup.Current == null, 60));
+
+        Challenge();
+        game.Do("press CloseBtn");
+        Assert.Null(ChallengePopup.Current);
+
+        string duelId = Challenge();
+        game.Do("press JoinBtn");
+        Assert.Null(ChallengePopup.Current);
+        Assert.True(game.WaitUntil(() => ArenaMatch.Active?.DuelId == duelId));
+    }
+
     // ---- the rules under them ----
 
     [Fact]
@@ -233,6 +269,9 @@ public class ArenaTests : IDisposable
         const BindingFlags Static = BindingFlags.NonPublic | BindingFlags.Static;
         typeof(ArenaDuelStore).GetField("_loaded", Static)!.SetValue(null, false);
         ((List<ArenaDuelStore.Entry>)typeof(ArenaDuelStore).GetField("Entries", Static)!.GetValue(null)!).Clear();
+        // No mailbox read yet, and its watcher (one a process) not started.
+        InboxClient.ResetForTest();
+        typeof(InboxClient).GetField("_watching", Static)!.SetValue(null, false);
     }
 
     /// <summary>A device signed in to the server through the game's own REST client, for the rules

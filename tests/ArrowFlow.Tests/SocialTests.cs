@@ -109,6 +109,10 @@ public class SocialTests
     {
         using var server = new ServerStandIn();
         using var game = GameRun.OnHome();
+        // A new player's Home opens its welcome sheet once the intro is done; a sheet open over
+        // Home keeps Feedback shut, so it is closed first.
+        Assert.True(game.FramesUntil(() => game.Find<WelcomeSheet>() != null));
+        Assert.True(game.FramesUntil(() => game.Do("key Escape").Length == 0 && game.Find<WelcomeSheet>() == null));
         game.Do("press SettingsBtn");
         game.Do("press FeedbackRowBtn");
         var screen = game.Find<FeedbackScreen>()!;
@@ -148,6 +152,42 @@ public class SocialTests
         Assert.False(again.Value.Claimed);
         Assert.Equal(1, DailyQuiverClient.TotalDays);
         Assert.Equal(coins + paid, GameRun.ServerCoins(game));
+    }
+
+    [Fact]
+    public void AQuiverClaimThatAnotherDeviceTookIsNotAnnouncedAsAGain()
+    {
+        using var server = new ServerStandIn();
+        using var game = GameRun.OnHome();
+        game.Find<HomeScreen>()!.OpenDailyQuiver();
+        Assert.True(game.WaitUntil(() => DailyQuiverClient.StateKnown && !DailyQuiverClient.ClaimedToday));
+        // Today's claim taken by another device of the account while the card is open.
+        bool taken = false;
+        Assert.True(OnlineEconomy.Rpc("claim_daily_quiver", "{}", _ => taken = true));
+        Assert.True(game.WaitUntil(() => taken));
+        game.Do("press ClaimBtn");
+        Assert.True(game.WaitUntil(() => DailyQuiverClient.ClaimedToday));
+        Assert.Contains("_resultLine = \"\"", game.Do("inspect DailyQuiverModal"));
+    }
+
+    [Fact]
+    public void TheVoiceClipPollRunsOutsideADuelFromTheStart()
+    {
+        using var server = new ServerStandIn();
+        VoiceClips.ResetForTest();   // as a new process: the clip setting not read yet
+        try
+        {
+            using var game = GameRun.OnHome();
+            Assert.Contains("  VoiceAmbient VoiceAmbient", game.Dump());
+            // Home reads nothing of voice clips itself: the ambient node reads the setting, then polls.
+            Assert.True(game.WaitUntil(() => VoiceClips.PrefKnown, 30));
+            VoiceClips.SetPref(true);
+            Assert.True(game.WaitUntil(() => VoiceClips.PollsSent > 0, 30));
+        }
+        finally
+        {
+            VoiceClips.ResetForTest();
+        }
     }
 
     [Fact]

@@ -156,6 +156,30 @@ public class StartTests
     }
 
     [Fact]
+    public void NumpadZeroHeldFromTheStartOpensTheDevPinSheetAndAServerWithoutDevModeRefusesThePin()
+    {
+        using var server = new ServerStandIn();
+        using var game = new GameRun(GodotHost.Host.MainScene);
+        try
+        {
+            game.Do("keydown Kp0");
+            game.Frames(170);   // under 3 s: nothing yet
+            Assert.Null(game.Find<DevPinSheet>());
+            Assert.True(game.FramesUntil(() => game.Find<DevPinSheet>() != null, 20));
+        }
+        finally
+        {
+            game.Do("keyup Kp0");
+        }
+        var sheet = game.Find<DevPinSheet>()!;
+        Assert.True(game.WaitUntil(() => NetworkService.Instance.State == OnlineState.Online && sheet.Input.HasFocus()));
+        game.Do("type 2468");
+        game.Do("press UnlockBtn");
+        Assert.True(game.WaitUntil(() => sheet.StatusText == "Dev mode is off on the server"));
+        Assert.False(DevCommander.Enabled);
+    }
+
+    [Fact]
     public void CardsUnlockAtTheirLevelsAndThenOpenTheirScreens()
     {
         using var game = new GameRun(HomeScene);

@@ -9,9 +9,10 @@ namespace ArrowFlow.Gameplay;
 /// <summary>
 /// Dev mode: the PIN that DevPinSheet takes is checked by the server (dev_unlock); its ok
 /// enables the session. The door: Numpad 0 held for 3 s from the start of the game opens the
-/// PIN sheet, in a build that has dev mode at all.
+/// PIN sheet, in a build that has dev mode at all. The commander is an autoload, a canvas layer
+/// of its own, so the sheet it opens draws over the scene.
 /// </summary>
-public partial class DevCommander : Node
+public partial class DevCommander : CanvasLayer
 {
     private const double HoldSec = 3.0;
     /// <summary>A hold only counts when it began this early after the commander arrived.</summary>

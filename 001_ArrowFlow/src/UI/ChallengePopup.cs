@@ -96,6 +96,56 @@ namespace ArrowFlow.UI
             return popup;
         }
 
+        public override void _Ready()
+        {
+            Name = "ChallengePopup";
+            // The card sits centred at the foot of the screen and fades in from nothing (Tick).
+            var view = GetViewportRect().Size;
+            Position = new Vector2((view.X - CardW) / 2f, view.Y - BottomGap - CardH);
+            Size = new Vector2(CardW, CardH);
+            Modulate = new Color(1f, 1f, 1f, 0f);
+
+            // The countdown ring sits left of Join; ChallengeRing draws 4 px inside its box, so a
+            // box of 2 * (RingR + 4) gives a ring of radius RingR.
+            float box = (RingR + 4f) * 2f;
+            _ring.Name = "Ring";
+            _ring.MouseFilter = MouseFilterEnum.Ignore;
+            _ring.Position = new Vector2(JoinRect.Position.X - Pad - box, (CardH - box) / 2f);
+            _ring.Size = new Vector2(box, box);
+            _ring.Left = (float)_left;
+            AddChild(_ring);
+
+            HitButton("JoinBtn", JoinRect, OnJoin);
+            HitButton("CloseBtn", CloseRect, Close);
+        }
+
+        public override void _Draw()
+        {
+            var card = new Rect2(Vector2.Zero, Size);
+            CanvasDrawing.DrawCardShadow(this, card, Radius, 0f);
+            CanvasDrawing.DrawRoundedFlatRect(this, card, RouteStyle.PanelCream, Radius);
+
+            // The sender's letter on their hue, then the title and the duel's terms beside it.
+            var avatar = new Vector2(Pad + AvatarR, CardH / 2f);
+            DrawCircle(avatar, AvatarR, LeagueRow.AvatarColorFor(Challenge.SenderUsername), true, -1f, antialiased: true);
+            LeagueArt.TextCentered(this, UiType.Bold, LeagueRow.InitialFor(Challenge.SenderUsername), avatar,
+                UiType.Heading, RouteStyle.PanelCream);
+            float textX = avatar.X + AvatarR + Pad;
+            float textW = _ring.Position.X - Pad - textX;
+            DrawString(UiType.Bold, new Vector2(textX, CardH / 2f - 8f),
+                UiType.Ellipsize(UiType.Bold, TitleText, UiType.Heading, textW),
+                HorizontalAlignment.Left, -1f, UiType.Heading, RouteStyle.TextDark);
+            DrawString(UiType.Medium, new Vector2(textX, CardH / 2f + 32f),
+                UiType.Ellipsize(UiType.Medium, DetailText, UiType.Body, textW),
+                HorizontalAlignment.Left, -1f, UiType.Body, RouteStyle.TitleWarm);
+
+            CanvasDrawing.DrawPrimaryButton(this, JoinRect, JoinLabel);
+            // The ✕: two strokes across the middle of its hit area.
+            var x = CloseRect.GetCenter();
+            DrawLine(x + new Vector2(-9f, -9f), x + new Vector2(9f, 9f), RouteStyle.TitleWarm, 3f, true);
+            DrawLine(x + new Vector2(-9f, 9f), x + new Vector2(9f, -9f), RouteStyle.TitleWarm, 3f, true);
+        }
+
         private void HitButton(string name, Rect2 rect, Action pressed)
         {
             var button = new Button

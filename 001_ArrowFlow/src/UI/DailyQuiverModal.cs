@@ -411,6 +411,13 @@ namespace ArrowFlow.UI
                     InfoToast.Show("Couldn't reach the server — try again", "");
                     return;
                 }
+                // A refusal (another device took today's claim): the day now reads as claimed,
+                // with its countdown, and no gain is announced.
+                if (!result.Claimed)
+                {
+                    QueueRedraw();
+                    return;
+                }
                 AudioManager.Instance?.PlaySfx(QuiverSeasons.ClaimSfxFor(_season, result.TotalDays, QuiverSeasons.SfxFileExists));
                 _resultLine = BuildResultLine(result.DayInCycle, result.Coins, result.MilestoneBonus);
                 if (!MotionSettings.ReducedMotion) _burstT = 0d;
