@@ -160,7 +160,18 @@ public class SocialTests
         using var server = new ServerStandIn();
         using var game = GameRun.OnHome();
         game.Find<HomeScreen>()!.OpenDailyQuiver();
-        Assert.True(game.WaitUntil(() => DailyQuiverClient.StateKnown && !DailyQuiverClient.ClaimedToday));
+        // A read of the state of our own answered, so none is still out when the other device claims.
+        bool read = false, asking = false;
+        Assert.True(game.WaitUntil(() =>
+        {
+            if (!read && !asking)
+            {
+                asking = true;
+                DailyQuiverClient.RefreshState(ok => (read, asking) = (ok, false));
+            }
+            return read;
+        }));
+        Assert.False(DailyQuiverClient.ClaimedToday);
         // Today's claim taken by another device of the account while the card is open.
         bool taken = false;
         Assert.True(OnlineEconomy.Rpc("claim_daily_quiver", "{}", _ => taken = true));
