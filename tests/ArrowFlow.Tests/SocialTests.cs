@@ -153,6 +153,53 @@ public class SocialTests
     }
 
     [Fact]
+    public void AQuiverClaimThatAnotherDeviceTookIsNotAnnouncedAsAGain()
+    {
+        using var server = new ServerStandIn();
+        using var game = GameRun.OnHome();
+        game.Find<HomeScreen>()!.OpenDailyQuiver();
+        // A read of the state of our own answered, so none is still out when the other device claims.
+        bool read = false, asking = false;
+        Assert.True(game.WaitUntil(() =>
+        {
+            if (!read && !asking)
+            {
+                asking = true;
+                DailyQuiverClient.RefreshState(ok => (read, asking) = (ok, false));
+            }
+            return read;
+        }));
+        Assert.False(DailyQuiverClient.ClaimedToday);
+        // Today's claim taken by another device of the account while the card is open.
+        bool taken = false;
+        Assert.True(OnlineEconomy.Rpc("claim_daily_quiver", "{}", _ => taken = true));
+        Assert.True(game.WaitUntil(() => taken));
+        game.Do("press ClaimBtn");
+        Assert.True(game.WaitUntil(() => DailyQuiverClient.ClaimedToday));
+        Assert.Contains("_resultLine = \"\"", game.Do("inspect DailyQuiverModal"));
+    }
+
+    [Fact]
+    public void TheVoiceClipPollRunsOutsideADuelFromTheStart()
+    {
+        using var server = new ServerStandIn();
+        VoiceClips.ResetForTest();   // as a new process: the clip setting not read yet
+        try
+        {
+            using var game = GameRun.OnHome();
+            Assert.Contains("  VoiceAmbient VoiceAmbient", game.Dump());
+            // Home reads nothing of voice clips itself: the ambient node reads the setting, then polls.
+            Assert.True(game.WaitUntil(() => VoiceClips.PrefKnown, 30));
+            VoiceClips.SetPref(true);
+            Assert.True(game.WaitUntil(() => VoiceClips.PollsSent > 0, 30));
+        }
+        finally
+        {
+            VoiceClips.ResetForTest();
+        }
+    }
+
+    [Fact]
     public void AVoiceClipSentInADuelIsListedOnTheOtherSide()
     {
         using var server = new ServerStandIn();
