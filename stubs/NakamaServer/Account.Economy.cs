@@ -1,6 +1,7 @@
 // Part of the plain stand-in for the game's server: the shop's per-player state (receipts of spends,
 // the Arrow Grid, the redeem pass) and the owned-items helpers the shop RPCs share.
 using System.Text.Json.Nodes;
+using ArrowFlow.Core;
 
 namespace NakamaServer;
 
@@ -12,6 +13,9 @@ internal sealed partial class Account
 
     /// <summary>The account's Arrow Grid; null until it is first read.</summary>
     public ShopGridState? Grid { get; set; }
+
+    /// <summary>What each look that can still be sold back was paid, by kind and id.</summary>
+    public Dictionary<(string Kind, string Id), long> PaidPrices { get; } = new();
 
     /// <summary>The last redeem pass made for this account.</summary>
     public string? RedeemPass { get; set; }
@@ -37,9 +41,10 @@ internal sealed partial class Account
     }
 
     /// <summary>Every flag is owned with the flag pack or the founder badge; every frame with the
-    /// frame pack or the founder badge.</summary>
+    /// frame pack or the founder badge; a tap sound once its level is cleared (TapSound.IsOwned).</summary>
     public bool OwnsLook(string kind, string itemId) =>
         Owns(kind, itemId)
         || (kind == "flag" && (Owns("badge", "flagpack") || Owns("badge", "founder")))
-        || (kind == "frame" && (Owns("badge", "framepack") || Owns("badge", "founder")));
+        || (kind == "frame" && (Owns("badge", "framepack") || Owns("badge", "founder")))
+        || (kind == TapSound.Kind && TapSound.Find(itemId)?.IsOwned(HighestCleared, false) == true);
 }

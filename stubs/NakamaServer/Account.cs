@@ -36,7 +36,57 @@ internal sealed partial class Account
     public DateTime UpdatedUtc { get; set; }
 
     // The wallet. A new account starts with full hearts, the server's start coins and nothing else.
-    public long Coins { get; set; }
+    private long _coins;
+
+    /// <summary>The coins held. A rise counts as coins earned, a fall as coins spent (the player
+    /// card's totals); Refund and Withhold change them without counting either.</summary>
+    public long Coins
+    {
+        get => _coins;
+        set
+        {
+            Tally(Math.Max(0, value - _coins), Math.Max(0, _coins - value));
+            _coins = value;
+        }
+    }
+
+    /// <summary>A new account's coins: held, not earned.</summary>
+    public long StartingCoins { init => _coins = value; }
+
+    // Coins earned and spent, over the account's life and in the league week CoinWeek.
+    public long CoinsEarned { get; private set; }
+    public long CoinsSpent { get; private set; }
+    public long CoinsEarnedWeek { get; private set; }
+    public long CoinsSpentWeek { get; private set; }
+    public DateTime CoinWeek { get; private set; }
+
+    /// <summary>Coins back for a spend undone (a sell-back): the spend no longer counts.</summary>
+    public void Refund(long coins)
+    {
+        _coins += coins;
+        Tally(0, -coins);
+    }
+
+    /// <summary>Coins taken back out of a reward just paid (a clear paid at a halving era).</summary>
+    public void Withhold(long coins)
+    {
+        _coins -= coins;
+        Tally(-coins, 0);
+    }
+
+    private void Tally(long earned, long spent)
+    {
+        var week = Server.LeagueWeekStart(Server.Now);
+        if (CoinWeek != week)
+            (CoinWeek, CoinsEarnedWeek, CoinsSpentWeek) = (week, 0, 0);
+        CoinsEarned += earned;
+        CoinsEarnedWeek += earned;
+        CoinsSpent += spent;
+        CoinsSpentWeek += spent;
+    }
+
+    /// <summary>The time of the runs validated, from each start_level to its submit.</summary>
+    public long PlaytimeSeconds { get; set; }
     public long Hearts { get; set; } = HeartCap;
     public long Shields { get; set; }
     public long NameChanges { get; set; }
@@ -68,6 +118,8 @@ internal sealed partial class Account
     public int StreakCurrent { get; set; }
     public int StreakBest { get; set; }
     public DateTime? StreakDay { get; set; }
+    /// <summary>The last game day a shield kept the streak over; null until one did.</summary>
+    public DateTime? StreakSavedDay { get; set; }
 
     /// <summary>Adds the hearts the refill clock has earned since it started.</summary>
     public void SettleHearts(DateTime nowUtc)

@@ -47,7 +47,7 @@ internal sealed partial class Server
             var username = request.Query["username"] is { Length: > 0 } asked ? asked : NewUsername();
             if (FindByUsername(username) is not null)
                 throw new RpcError(RpcError.AlreadyExists, "Username is already in use.");
-            account = new Account(Guid.NewGuid().ToString(), deviceId, username, Now) { Coins = StartCoins };
+            account = new Account(Guid.NewGuid().ToString(), deviceId, username, Now) { StartingCoins = StartCoins };
             Accounts.Add(account.Id, account);
         }
         return Reply.Json(SessionJson(account, created));

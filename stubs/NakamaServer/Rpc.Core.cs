@@ -150,6 +150,9 @@ internal sealed partial class Server
 
         var level = run.DailyDay is { } day ? DailyChallenge.GenerateTodays(day) : AuthoredLevels.GetLevel(run.LevelId);
         account.SettleHearts(Now);
+        // A daily's streak first takes the shields it needs for days missed before the run's day.
+        if (run.DailyDay is { } runDay)
+            SettleStreak(account, runDay);
         // Duel rounds and the daily carry the boosts the game grants them.
         bool boosts = run.DuelRound is null;
         int shields = (int)Math.Min(account.Shields, Consumable.ShieldCap);
@@ -198,8 +201,13 @@ internal sealed partial class Server
             coins = Rewards.GrindCutIf(Rewards.CoinsForClear(outcome.Stars, previousBest, run.Mode), grind);
             account.BestStars[run.LevelId] = Math.Max(previousBest, outcome.Stars);
             account.HighestCleared = Math.Max(account.HighestCleared, run.LevelId);
+            // A song with an unlock level (Dreadmarch song n at level n·10) is earned once that level is cleared.
+            foreach (var track in MusicTrack.Catalog)
+                if (track.UnlockLevel > 0 && track.UnlockLevel <= account.HighestCleared && !account.Owns("track", track.Id))
+                    account.Own("track", track.Id, Now, 0);
         }
         account.Coins += coins + streakBonus;
+        account.PlaytimeSeconds += (long)(Now - run.StartedUtc).TotalSeconds;
 
         int shieldsUsed = shields - state.ShieldsRemaining;
         account.Shields -= shieldsUsed;
@@ -251,17 +259,36 @@ internal sealed partial class Server
         return new JsonObject { ["wallet"] = WalletJson(account) };
     }
 
-    /// <summary>The daily streak; a missed game day ends it.</summary>
+    /// <summary>The daily streak, with the last day a shield kept it over.</summary>
     private JsonNode GetStreak(Account account, JsonObject body)
     {
         var today = GameDay.Today(Now);
-        if (account.StreakDay is { } last && last < today.AddDays(-1))
-            account.StreakCurrent = 0;
-        return new JsonObject
+        SettleStreak(account, today);
+        var streak = new JsonObject
         {
             ["current"] = account.StreakCurrent,
             ["best"] = account.StreakBest,
             ["counted_today"] = account.StreakDay == today,
         };
+        if (account.StreakSavedDay is { } saved)
+            streak["saved_day"] = GameDay.Key(saved);
+        return streak;
+    }
+
+    /// <summary>Brings the streak up to <paramref name="today"/>: a missed game day ends it, unless the
+    /// account holds a shield for each day missed; those are spent and the streak is kept, counted up
+    /// to yesterday.</summary>
+    private static void SettleStreak(Account account, DateTime today)
+    {
+        if (account.StreakCurrent == 0 || account.StreakDay is not { } last || last >= today.AddDays(-1))
+            return;
+        int missed = (today.AddDays(-1) - last).Days;
+        if (account.Shields < missed)
+        {
+            account.StreakCurrent = 0;
+            return;
+        }
+        account.Shields -= missed;
+        account.StreakDay = account.StreakSavedDay = today.AddDays(-1);
     }
 }

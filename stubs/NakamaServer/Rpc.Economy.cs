@@ -1,8 +1,9 @@
 // Part of the plain stand-in for the game's server: the shop's spends. purchase buys a consumable
-// (up to its cap), a look, a music pack, arena tickets, or a heart or shield during a run; sell_back
-// returns a look bought with coins inside its refund window for its price; each is charged once per
-// idempotency key. redeem_pass_create hands out a pass. iap_validate_apple refuses every receipt:
-// this server holds no App Store keys, so no store purchase can be verified here and none grants.
+// (up to its cap), a look, a tap sound, a music pack, arena tickets, or a heart or shield during a run;
+// sell_back returns a look bought with coins (here or in the Arrow Grid) inside its refund window for
+// what was paid; each is charged once per idempotency key. redeem_pass_create hands out a pass.
+// iap_validate_apple refuses every receipt: this server holds no App Store keys, so no store
+// purchase can be verified here and none grants.
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using ArrowFlow.Core;
@@ -146,11 +147,19 @@ internal sealed partial class Server
             price = 0;
         }
         Charge(account, price);
-        // Only a look paid for with coins can be sold back, inside the refund window.
-        long refundableUntil = price > 0 && ShopCatalog.IsRefundable(kind)
-            ? new DateTimeOffset(Now + ShopCatalog.RefundWindow).ToUnixTimeMilliseconds()
-            : 0;
-        account.Own(kind, itemId, Now, refundableUntil);
+        OwnBought(account, kind, itemId, price);
+    }
+
+    /// <summary>Owns a look just paid for. Only a look paid for with coins can be sold back, inside
+    /// the refund window, for what was paid.</summary>
+    private static void OwnBought(Account account, string kind, string itemId, long price)
+    {
+        bool refundable = price > 0 && ShopCatalog.IsRefundable(kind);
+        account.Own(kind, itemId, Now, refundable ? new DateTimeOffset(Now + ShopCatalog.RefundWindow).ToUnixTimeMilliseconds() : 0);
+        if (refundable)
+            account.PaidPrices[(kind, itemId)] = price;
+        else
+            account.PaidPrices.Remove((kind, itemId));
     }
 
     /// <summary>Every song of a pack not owned yet, at the pack's price for the missing songs.</summary>
@@ -167,18 +176,21 @@ internal sealed partial class Server
             account.Own("track", track.Id, Now, 0);
     }
 
-    /// <summary>A look bought with coins, sold back inside its refund window for its price.</summary>
+    /// <summary>A look bought with coins, in the shop or the Arrow Grid, sold back inside its refund
+    /// window for what was paid.</summary>
     private JsonNode SellBack(Account account, JsonObject body) => Once(account, body, () =>
     {
         var kind = Text(body, "kind") ?? throw RpcError.Refuse("kind required");
         var itemId = Text(body, "item_id") ?? throw RpcError.Refuse("item_id required");
         var row = account.OwnedRow(kind, itemId) ?? throw RpcError.Refuse("not owned");
-        var price = ShopCatalog.LookPrice(kind, itemId) ?? throw RpcError.Refuse("not for sale");
+        if (!account.PaidPrices.TryGetValue((kind, itemId), out var paid))
+            throw RpcError.Refuse("not for sale");
         var until = Number(row, "refundable_until") ?? 0;
         if (until <= new DateTimeOffset(Now).ToUnixTimeMilliseconds())
             throw RpcError.Refuse("the sell-back window has closed");
         account.Owned.Remove(row);
-        account.Coins += price;
+        account.PaidPrices.Remove((kind, itemId));
+        account.Refund(paid);
         return SpendReply(account);
     });
 

@@ -1,8 +1,9 @@
 // Part of the plain stand-in for the game's server: friends and player cards. A friend edge is
 // one-way (the caller added them); adding someone leaves a friend_add letter in their inbox, and
 // a reminder (friend_bump) to someone who has not added back leaves another, once a day. A card
-// is computed from the player's account: level, streak, look, duels between the two. Blocking
-// ends the caller's edge and stops adds both ways; reports are kept, a few a day.
+// is computed from the player's account: level, league week and best finish, coins earned and
+// spent, playtime, streak, look, duels between the two. Blocking ends the caller's edge and stops
+// adds both ways; reports are kept, a few a day.
 using System.Text.Json.Nodes;
 using ArrowFlow.Core;
 
@@ -102,19 +103,31 @@ internal sealed partial class Server
             throw new RpcError(RpcError.NotFound, "player not found");
         bool self = other == account;
         var (wins, losses) = HeadToHead(account, other);
+        // Their league week (rank 0 while they have no points), coins over the league week and their
+        // life, and the time of their validated runs. No country: this server places no connection.
+        var own = LiveLeagueRows(other).Find(row => row.Self);
+        bool week = other.CoinWeek == LeagueWeekStart(Now);
+        var founder = other.OwnedRow("badge", "founder");
         var card = new JsonObject
         {
             ["user_id"] = other.Id,
             ["username"] = other.Username,
             ["avatar_url"] = other.AvatarUrl,
             ["level"] = LevelOf(other),
-            ["tier"] = "bronze",
-            ["rank"] = 0,
+            ["tier"] = LeagueTierNames[other.LeagueTier],
+            ["rank"] = own?.Rank ?? 0,
             ["online"] = self || IsOnline(other),
             ["is_friend"] = account.FriendIds.Contains(other.Id),
             ["is_self"] = self,
-            ["founder"] = other.Owned.Any(item => item["kind"]?.GetValue<string>() == "badge"
-                                                  && item["item_id"]?.GetValue<string>() == "founder"),
+            ["founder"] = founder is not null,
+            // The founders in the order their badges came.
+            ["founder_no"] = founder is null ? 0 : 1 + Accounts.Values.Count(a => a.OwnedRow("badge", "founder") is { } badge
+                && Number(badge, "purchased_at") < Number(founder, "purchased_at")),
+            ["coins_week"] = week ? other.CoinsEarnedWeek : 0,
+            ["coins_lifetime"] = other.CoinsEarned,
+            ["coins_spent_week"] = week ? other.CoinsSpentWeek : 0,
+            ["coins_spent_lifetime"] = other.CoinsSpent,
+            ["playtime_s"] = other.PlaytimeSeconds,
             ["streak"] = other.StreakCurrent,
             ["best_streak"] = other.StreakBest,
             ["joined_at"] = new DateTimeOffset(other.CreatedUtc).ToUnixTimeSeconds(),
@@ -129,6 +142,11 @@ internal sealed partial class Server
             ["blocked"] = account.BlockedIds.Contains(other.Id),
             ["can_bump"] = !self && CanBump(account, other),
         };
+        if (other.LeagueBest is { } best)
+        {
+            card["best_tier"] = LeagueTierNames[best.Tier];
+            card["best_rank"] = best.Rank;
+        }
         return card;
     }
 

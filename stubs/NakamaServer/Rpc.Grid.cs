@@ -61,7 +61,7 @@ internal sealed partial class Server
         if (account.OwnsLook(bought.ItemKind, bought.ItemId))
             throw RpcError.Refuse("already owned");
         Charge(account, bought.Price);
-        account.Own(bought.ItemKind, bought.ItemId, Now, 0);
+        OwnBought(account, bought.ItemKind, bought.ItemId, bought.Price);
 
         var gems = new JsonArray();
         grid.Spots[spot] = GridSpot.Empty;

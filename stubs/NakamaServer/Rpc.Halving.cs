@@ -104,7 +104,7 @@ internal sealed partial class Server
         if (era > 0 && reply["coins_granted"] is JsonValue granted && granted.TryGetValue<int>(out var coins))
         {
             int paid = coins >> era;
-            account.Coins -= coins - paid;
+            account.Withhold(coins - paid);
             reply["coins_granted"] = paid;
         }
         reply["halving_era"] = era;

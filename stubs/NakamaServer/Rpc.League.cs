@@ -30,6 +30,9 @@ internal sealed partial class Account
     /// <summary>The last settled week's paid reward as get_league's last_reward; null when it paid
     /// nothing.</summary>
     public JsonObject? LeagueReward { get; set; }
+
+    /// <summary>The best finish of a settled week: the highest tier, then the best rank in it.</summary>
+    public (int Tier, int Rank)? LeagueBest { get; set; }
 }
 
 internal sealed partial class Server
@@ -70,10 +73,7 @@ internal sealed partial class Server
     /// (null while they have no points), the prize ladder and the last paid reward.</summary>
     private JsonNode GetLeague(Account account, JsonObject body)
     {
-        SettleLeague(account);
-        var week = LeagueWeekStart(Now);
-        var rows = LeagueRows(account, week, account.LeagueTier, account.LeaguePoints,
-            Math.Clamp((Now - week) / TimeSpan.FromDays(7), 0, 1));
+        var rows = LiveLeagueRows(account);
         var records = new JsonArray();
         JsonObject? own = null;
         foreach (var row in rows)
@@ -95,7 +95,7 @@ internal sealed partial class Server
         {
             ["tier"] = tier,
             ["leaderboard"] = "league_" + tier,
-            ["cycle_end"] = new DateTimeOffset(week.AddDays(7)).ToUnixTimeSeconds(),
+            ["cycle_end"] = new DateTimeOffset(LeagueWeekStart(Now).AddDays(7)).ToUnixTimeSeconds(),
             ["records"] = records,
             ["own"] = own,
             ["prizes"] = new JsonObject
@@ -106,6 +106,16 @@ internal sealed partial class Server
             },
             ["last_reward"] = account.LeagueReward?.DeepClone(),
         };
+    }
+
+    /// <summary>The account's bracket this week, settled up to now: the generated players at the
+    /// week's progress.</summary>
+    private List<LeagueRow> LiveLeagueRows(Account account)
+    {
+        SettleLeague(account);
+        var week = LeagueWeekStart(Now);
+        return LeagueRows(account, week, account.LeagueTier, account.LeaguePoints,
+            Math.Clamp((Now - week) / TimeSpan.FromDays(7), 0, 1));
     }
 
     /// <summary>A validated level clear earns the gold arrows' points, once per level.</summary>
@@ -128,7 +138,7 @@ internal sealed partial class Server
 
     /// <summary>The start of the week holding <paramref name="utc"/>: the Wednesday 15:00 UTC at or
     /// before it.</summary>
-    private static DateTime LeagueWeekStart(DateTime utc)
+    internal static DateTime LeagueWeekStart(DateTime utc)
     {
         int back = ((int)utc.DayOfWeek - (int)DayOfWeek.Wednesday + 7) % 7;
         var start = utc.Date.AddDays(-back).AddHours(15);
@@ -204,6 +214,8 @@ internal sealed partial class Server
                 }
                 : null;
             account.LeagueTier = next;
+            if (account.LeagueBest is not { } best || tier > best.Tier || (tier == best.Tier && row.Rank < best.Rank))
+                account.LeagueBest = (tier, row.Rank);
         }
         account.LeagueLastWeek = new JsonObject
         {

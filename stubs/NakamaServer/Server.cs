@@ -74,8 +74,11 @@ internal sealed partial class Server
     /// <summary>How every body is written: non-ASCII and quotes stay readable.</summary>
     internal static readonly JsonSerializerOptions Wire = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
-    /// <summary>The clock every rule reads.</summary>
-    internal static DateTime Now => DateTime.UtcNow;
+    /// <summary>The clock every rule reads: the real one, moved ahead by the days a `days N` command
+    /// on standard input asked for (Program.cs).</summary>
+    internal static DateTime Now => DateTime.UtcNow + Ahead;
+
+    internal static TimeSpan Ahead { get; set; }
 
     public async Task RunAsync(string prefix, CancellationToken stop)
     {

@@ -1,8 +1,8 @@
 // Part of the plain stand-in for the game's server: what the shop sells and at what price, read from
 // the game's own catalogues (the core's consumables, flags, frames, tracks and ticket packs, and the
-// cosmetic catalogues under 001_ArrowFlow/src/Core that this project compiles as they are). Tap
-// sounds are not among them: their catalogue reads the game's live settings and progress, so it
-// can't be built here, and this server does not sell them.
+// cosmetic catalogues and tap sounds under 001_ArrowFlow/src/Core that this project compiles as they
+// are). A tap sound sells at its PriceCoins until its UnlockLevel is cleared, when it is owned for
+// free; GameAutoloads.cs stands in for the device settings TapSound.Current reads.
 using ArrowFlow.Core;
 
 namespace NakamaServer;
@@ -18,7 +18,7 @@ internal static class ShopCatalog
 
     /// <summary>Kinds that are owned once and listed in the wallet's owned items.</summary>
     public static bool IsLook(string kind) =>
-        kind is "skin" or "surface" or "effect" or "form" or "palette" or "flag" or "frame" or "track";
+        kind is "skin" or "surface" or "effect" or "form" or "palette" or "flag" or "frame" or "track" or TapSound.Kind;
 
     /// <summary>Looks that can be sold back inside the refund window when bought with coins.</summary>
     public static bool IsRefundable(string kind) => kind is "skin" or "surface" or "flag" or "frame";
@@ -36,6 +36,7 @@ internal static class ShopCatalog
         "flag" => FlagAvatar.Find(id) is { Free: false } flag ? flag.PriceCoins : null,
         "frame" => PaidFrame.Find(id)?.PriceCoins,
         "track" => Array.Find(MusicTrack.PaidCatalog, t => t.Id == id)?.PriceCoins,
+        TapSound.Kind => TapSound.Find(id) is { PriceCoins: > 0 } sound ? sound.PriceCoins : null,
         _ => null,
     };
 

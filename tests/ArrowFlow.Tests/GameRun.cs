@@ -146,10 +146,13 @@ public sealed class GameRun : IDisposable
         return scene.ArenaOverlay!;
     }
 
+    /// <summary>Quits the game. The toasts are the process's: those still due (the unlocks a test's clears
+    /// raised) go with the game, not into the next test's.</summary>
     public void Dispose()
     {
         Tree.Quit();
         Host.Frames(Tree, 1);
+        InfoToast.ResetForTest();
     }
 }
 
@@ -167,7 +170,8 @@ public sealed class ServerStandIn : IDisposable
         probe.Start();
         Port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        var start = new ProcessStartInfo("dotnet", $"\"{ServerDll()}\"") { RedirectStandardOutput = true, RedirectStandardError = true };
+        var start = new ProcessStartInfo("dotnet", $"\"{ServerDll()}\"")
+            { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
         start.Environment["ARROWFLOW_NAKAMA_PORT"] = Port.ToString();
         start.Environment["ARROWFLOW_NAKAMA_START_COINS"] = startCoins.ToString();
         _process = Process.Start(start)!;
@@ -191,6 +195,19 @@ public sealed class ServerStandIn : IDisposable
         if (File.Exists(beside)) return beside;
         string root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "../../stubs/NakamaServer/bin"));
         return Directory.GetFiles(root, "NakamaServer.dll", SearchOption.AllDirectories).OrderByDescending(File.GetLastWriteTimeUtc).First();
+    }
+
+    /// <summary>Days go by on the server: its `days N` command moves its clock ahead, and it says when.</summary>
+    public void DaysLater(int days)
+    {
+        using var moved = new ManualResetEventSlim();
+        DataReceivedEventHandler said = (_, e) => { if (e.Data?.StartsWith("clock ") == true) moved.Set(); };
+        _process.OutputDataReceived += said;
+        _process.StandardInput.WriteLine($"days {days}");
+        bool done = moved.Wait(TimeSpan.FromSeconds(10));
+        _process.OutputDataReceived -= said;
+        if (!done)
+            throw new InvalidOperationException("the server stand-in did not move its clock");
     }
 
     /// <summary>Stops the server; the game stays pointed at its port, where nothing answers now.</summary>

@@ -162,7 +162,7 @@ public class LeagueTests
 
     /// <summary>The board of that level cleared as a player clears it: a tap on an arrow whose way out is
     /// free until the board is empty; then the complete panel once the server validated the run.</summary>
-    private static void ClearBoard(GameRun game, int levelId)
+    internal static void ClearBoard(GameRun game, int levelId)
     {
         Assert.True(game.WaitUntil(() => game.Find<LevelScene>() is { IsInputHeld: false } && CoverGone
             && GameManager.Instance.CurrentLevel?.Id == levelId
@@ -179,7 +179,7 @@ public class LeagueTests
         Assert.True(game.WaitUntil(() => game.Find<CompletePanel>() != null && OnlineRuns.PendingRunCount == 0));
     }
 
-    private static HomeScreen BackHome(GameRun game)
+    internal static HomeScreen BackHome(GameRun game)
     {
         game.Do("press HomeBtn");
         return WaitFor<HomeScreen>(game);
@@ -190,7 +190,7 @@ public class LeagueTests
     private static bool CoverGone => !((Godot.Control)SceneTransition.Instance!.GetChild(0)).Visible;
 
     /// <summary>That screen on show, with the scene change over.</summary>
-    private static T WaitFor<T>(GameRun game) where T : Godot.Node
+    internal static T WaitFor<T>(GameRun game) where T : Godot.Node
     {
         Assert.True(game.WaitUntil(() => game.Find<T>() is { } node && node == game.Tree.CurrentScene && CoverGone));
         return game.Find<T>()!;

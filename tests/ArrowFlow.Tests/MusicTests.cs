@@ -90,6 +90,34 @@ public class MusicTests
     }
 
     [Fact]
+    public void TheFirstDreadmarchSongIsEarnedByClearingLevelTen()
+    {
+        using var server = new ServerStandIn();
+        using var game = GameRun.OnHome();
+        game.Do("press CtaButton");
+        for (int level = 1; level <= MusicTrack.Dreadmarch01.UnlockLevel; level++)
+        {
+            LeagueTests.ClearBoard(game, level);
+            game.Do(level < MusicTrack.Dreadmarch01.UnlockLevel ? "press PrimaryBtn" : "press HomeBtn");
+        }
+        LeagueTests.WaitFor<HomeScreen>(game);
+
+        // The shop's Dreadmarch pack: its sheet reads the wallet and shows song 1 owned, song 2 still to earn.
+        ShopPanel.Toggle(game.Tree.CurrentScene);
+        game.Frames(2);
+        var row = game.Find<ShopPanel>()!.FindChild("Pack_" + MusicPack.Dreadmarch.Id, true, false)!;
+        row.GetNode<Button>("PackBtn").EmitSignal(BaseButton.SignalName.Pressed);
+        Assert.NotNull(MusicPackSheet.Current);
+        Assert.True(game.WaitUntil(() => MusicPackSheet.Owns(MusicTrack.Dreadmarch01)));
+        Assert.False(MusicPackSheet.Owns(MusicTrack.Dreadmarch02));
+        Assert.Equal(MusicPackSheet.EarnAction, MusicPackSheet.ActionText(MusicPack.Dreadmarch, MusicPackSheet.Owns, false));
+
+        // From the next start, the song plays among the player's music.
+        game.Restart(HomeScene);
+        Assert.Contains(MusicTrack.Dreadmarch01.Path, MusicPlayer.Instance.Playlist);
+    }
+
+    [Fact]
     public void BoughtTracksJoinAtTheirCatalogPlaceOnce()
     {
         using var game = new GameRun();

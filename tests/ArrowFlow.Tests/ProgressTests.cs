@@ -31,6 +31,35 @@ public class ProgressTests
     }
 
     [Fact]
+    public void AShieldHeldKeepsTheDailyStreakOverAMissedDay()
+    {
+        using var server = new ServerStandIn(startCoins: Consumable.Shield.PriceCoins);
+        using var game = new GameRun(LevelTests.HomeScene);
+        // The Daily Challenge's card opens at level 25: today's daily cleared, then a shield bought.
+        for (int id = 1; id <= 25; id++)
+            Progress.Instance.ReportCompletion(id, 3);
+        game.Restart(LevelTests.HomeScene);
+        Assert.True(game.WaitUntil(() => game.Find<HomeScreen>() != null && OnlineEconomy.IsOnline));
+        game.Find<HomeScreen>()!.DailyCard.Activate();
+        LevelScene? scene = null;
+        Assert.True(game.WaitUntil(() => (scene = game.Find<LevelScene>()) is { IsInputHeld: false }
+            && GameManager.Instance is { IsDailyChallenge: true, CurrentState: not null }, 30));
+        var panel = LevelTests.PlayToClear(game, scene!);
+        Assert.True(game.WaitUntil(() => panel.Sync == CompletePanel.SyncState.Server && Progress.Instance.StreakCurrent == 1));
+        SpendResult? bought = null;
+        Assert.True(OnlineEconomy.Purchase("shield", null, null, null, result => bought = result));
+        Assert.True(game.WaitUntil(() => bought is { Ok: true } && Progress.Instance.ShieldCount == 1));
+
+        // Two days on, the day between missed: the shield is spent on it and the streak stays.
+        server.DaysLater(2);
+        game.Restart(LevelTests.HomeScene);
+        Assert.True(game.WaitUntil(() => InfoToast.CurrentText == "A shield saved your streak!"));
+        Assert.True(game.WaitUntil(() => Progress.Instance.ShieldCount == 0));
+        Assert.Equal(1, Progress.Instance.StreakCurrent);
+        Assert.False(Progress.Instance.StreakCountedToday);
+    }
+
+    [Fact]
     public void DamagedSaveStartsAsANewAccountAndAnInterruptedSaveIsRecoveredFromItsCopy()
     {
         using var server = new ServerStandIn();

@@ -129,6 +129,53 @@ public class ShopTests : IDisposable
         Assert.False(view.MoveMode);
     }
 
+    [Fact]
+    public void AGridBoughtSkinIsSoldBackInItsWindowForWhatItCost()
+    {
+        using var server = new ServerStandIn(startCoins: 5000);
+        using var game = NewPlayerInTheShop();
+        int spot = AffordableGridSpot(game, s => s.ItemKind == "skin");
+        var item = ShopGridClient.Grid!.Spots[spot];
+        BuyGridSpot(game, spot);
+        // The reveal (a card with Nice!, or for a rarer look a spotlight with none) closes on Escape.
+        game.Do("key Escape");
+        Until(game, () => game.Find<ShopGridReveal>() == null);
+        int coins = Progress.Instance.Coins;
+
+        // The skin's row in "your looks" shows Sell while the window runs; Sell gives the price back.
+        var row = (ShopItemRow)RowButton(game, "skin", item.ItemId).GetParent();
+        Until(game, () => row.SellCountdownLive);
+        row.GetChildren().OfType<Button>().ElementAt(1).EmitSignal(BaseButton.SignalName.Pressed);
+        Until(game, () => !Cosmetics.Instance.IsOwned(item.ItemId));
+        Assert.Equal(coins + item.Price, Progress.Instance.Coins);
+        Assert.Equal(coins + item.Price, GameRun.ServerCoins(game));
+    }
+
+    [Fact]
+    public void ATapSoundIsBoughtAtItsPriceBeforeItsLevel()
+    {
+        using var server = new ServerStandIn(startCoins: 1000);
+        using var game = GameRun.OnHome();
+        var felt = TapSound.Find("felt");
+        Assert.True(Progress.Instance.HighestClearedLevel < felt.UnlockLevel);
+
+        // On a level, the top bar's look drawer and its tap sounds: Felt's price chip, then Buy.
+        LevelTests.PlayFromHome(game);
+        Press(game, "ThemeBtn");
+        var sounds = LookDrawer.Current!.TapSounds;
+        int index = Array.IndexOf(TapSound.All, felt);
+        Assert.Equal(PillState.Buy, sounds.StateOf(index));
+        sounds.ScrollToShow(index, true);
+        var at = sounds.GetGlobalRect().Position + sounds.PriceChipRect(index).GetCenter();
+        game.Do(string.Create(CultureInfo.InvariantCulture, $"click {at.X} {at.Y}"));
+        Press(game, "ConfirmBtn");
+
+        Until(game, () => TapSound.IsBought(felt.Id));
+        Assert.Equal(1000 - felt.PriceCoins, Progress.Instance.Coins);
+        Assert.Equal(felt, TapSound.Current);
+        Assert.Equal(PillState.InUse, sounds.StateOf(index));
+    }
+
     // ---- the rules under them ----
 
     [Fact]

@@ -42,6 +42,47 @@ public class SocialTests
     }
 
     [Fact]
+    public void AFriendsCardShowsTheirLeagueRankAndTheCoinsTheyEarned()
+    {
+        using var server = new ServerStandIn();
+        string otherDir = Directory.CreateTempSubdirectory("arrowflow-user-").FullName;
+        long earned;
+        using (var other = GameRun.OnHome(otherDir))
+        {
+            // Robin plays to level 10 in Hardcore, whose gold arrows put them on this week's league board.
+            Assert.True(NetworkService.Instance.TrySetUsername("Robin Arrow"));
+            other.Do("press CtaButton");
+            for (int level = 1; level <= 9; level++)
+            {
+                LeagueTests.ClearBoard(other, level);
+                other.Do(level < 9 ? "press PrimaryBtn" : "press HomeBtn");
+            }
+            LeagueTests.WaitFor<HomeScreen>(other);
+            Assert.True(SettingsContent.ToggleHardcore());
+            other.Do("press CtaButton");
+            Assert.True(other.WaitUntil(() => GameManager.Instance.CurrentLevel?.Id == 10 && other.Find<GridNode>() != null));
+            LeagueTests.ClearBoard(other, 10);
+            earned = GameRun.ServerCoins(other);
+        }
+
+        using var game = GameRun.OnHome();
+        game.Do("press ProfileBtn");
+        game.Do("press FriendsBtn");
+        Click(game, game.Find<FriendsDrawer>()!.FindChild("NameEdit", true, false) as Godot.Control);
+        game.Do("type Robin Arrow");
+        game.Do("press FindBtn");
+        Assert.True(game.WaitUntil(() => game.Do("press FoundBtn").Length == 0));
+        var card = game.Find<PlayerCardSheet>()!;
+        Assert.True(game.WaitUntil(() => card.Card?.Username == "Robin Arrow"));
+        Assert.Equal("bronze", card.Card!.Tier);
+        Assert.InRange(card.Card.Rank, 1, 12);
+        Assert.Equal($"#{card.Card.Rank}", card.Body.RankText);
+        Assert.True(earned > 0);
+        Assert.Equal(earned, card.Card.CoinsLifetime);
+        Assert.Equal(0, card.Card.CoinsSpentLifetime);
+    }
+
+    [Fact]
     public void AnInboxGiftIsClaimedOnce()
     {
         using var server = new ServerStandIn();
@@ -112,11 +153,16 @@ public class SocialTests
         game.Do("press SettingsBtn");
         game.Do("press FeedbackRowBtn");
         var screen = game.Find<FeedbackScreen>()!;
-        game.Do("press SendBtn");
-        Assert.Equal("Please type a message", InfoToast.CurrentText);
+        // Sent empty (again while the screen still slides in, or a new player's welcome sheet comes over it).
+        Assert.True(game.WaitUntil(() => game.Do("press SendBtn") == "" && InfoToast.CurrentText == "Please type a message"));
         Assert.True(screen.SendReady);
 
-        Click(game, screen.FindChildren("*", nameof(Godot.TextEdit), true, false).OfType<Godot.TextEdit>().Single());
+        var message = screen.FindChildren("*", nameof(Godot.TextEdit), true, false).OfType<Godot.TextEdit>().Single();
+        Assert.True(game.WaitUntil(() =>
+        {
+            Click(game, message);
+            return message.HasFocus();
+        }));
         game.Do("type The arrows are great");
         Assert.Equal("The arrows are great", screen.MessageText);
         game.Do("press SendBtn");
