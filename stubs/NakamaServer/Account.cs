@@ -85,8 +85,6 @@ internal sealed partial class Account
         CoinsSpentWeek += spent;
     }
 
-    /// <summary>The time of the runs validated, from each start_level to its submit.</summary>
-    public long PlaytimeSeconds { get; set; }
     public long Hearts { get; set; } = HeartCap;
     public long Shields { get; set; }
     public long NameChanges { get; set; }
@@ -111,6 +109,8 @@ internal sealed partial class Account
 
     public Dictionary<int, int> BestStars { get; } = new();
     public int HighestCleared { get; set; }
+    /// <summary>The time of the runs validated, from each start_level to its submit.</summary>
+    public TimeSpan Playtime { get; set; }
     /// <summary>The game day whose Daily Challenge reward was paid.</summary>
     public DateTime? DailyPaidDay { get; set; }
 

@@ -1,7 +1,8 @@
 // Part of the plain stand-in for the game's server: the RPCs the home screen and a level run
 // call (wallet, account, username, start/submit/leave a run, streak). Runs are checked by
 // replaying the sent taps on the board with the core's own rules; the elapsed time is the
-// server's clock from start_level to the submit.
+// server's clock from start_level to the submit. A clear that reaches a song's unlock level
+// earns that song; a missed day of the streak takes a held shield instead of ending it.
 using System.Text.Json.Nodes;
 using ArrowFlow.Core;
 
@@ -207,7 +208,7 @@ internal sealed partial class Server
                     account.Own("track", track.Id, Now, 0);
         }
         account.Coins += coins + streakBonus;
-        account.PlaytimeSeconds += (long)(Now - run.StartedUtc).TotalSeconds;
+        account.Playtime += Now - run.StartedUtc;
 
         int shieldsUsed = shields - state.ShieldsRemaining;
         account.Shields -= shieldsUsed;

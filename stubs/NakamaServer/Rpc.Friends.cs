@@ -127,7 +127,7 @@ internal sealed partial class Server
             ["coins_lifetime"] = other.CoinsEarned,
             ["coins_spent_week"] = week ? other.CoinsSpentWeek : 0,
             ["coins_spent_lifetime"] = other.CoinsSpent,
-            ["playtime_s"] = other.PlaytimeSeconds,
+            ["playtime_s"] = (long)other.Playtime.TotalSeconds,
             ["streak"] = other.StreakCurrent,
             ["best_streak"] = other.StreakBest,
             ["joined_at"] = new DateTimeOffset(other.CreatedUtc).ToUnixTimeSeconds(),

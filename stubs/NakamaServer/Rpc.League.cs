@@ -5,7 +5,7 @@
 // whose scores grow over the week; the player is on the board once they have points. When a week
 // the player scored in is over, it is settled: the top move up, the bottom fifth and every zero
 // move down (the game's LeaguePrizes rules), the top ten win the tier's coins once ten are ranked,
-// and the result becomes last week's table and the weekly reward.
+// and the result becomes last week's table, the weekly reward and, when it beats it, the best finish.
 using System.Text.Json.Nodes;
 using ArrowFlow.Core;
 
