@@ -155,7 +155,7 @@ public class SocialTests
         game.Do("press SettingsBtn");
         game.Do("press FeedbackRowBtn");
         var screen = game.Find<FeedbackScreen>()!;
-        // Sent empty (again while the screen still slides in, or a new player's welcome sheet comes over it).
+        // Sent empty (again while the screen still slides in).
         Assert.True(game.WaitUntil(() => game.Do("press SendBtn") == "" && InfoToast.CurrentText == "Please type a message"));
         Assert.True(screen.SendReady);
 
