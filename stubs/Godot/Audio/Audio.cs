@@ -1,6 +1,7 @@
-// Plain stand-in for the Godot engine (GodotSharp 4.6), written from the game's callers: audio streams, the
-// AudioStreamPlayer (plays nothing; its position advances with the frames and it finishes at the stream's length),
-// AudioServer buses, and a microphone that has no frames.
+// Plain stand-in for the Godot engine (GodotSharp 4.6), written from the game's callers: audio streams (a blank
+// placeholder .ogg is a silent stream that plays until stopped), the AudioStreamPlayer (plays nothing; its position
+// advances with the frames and it finishes at the stream's length), AudioServer buses, and a microphone that hears a
+// plain tone while capture runs.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -107,12 +108,15 @@ public partial class AudioStreamOggVorbis : AudioStream
     public double Bpm { get; set; }
     public int BeatCount { get; set; }
     public int BarBeats { get; set; } = 4;
-    internal override bool Loops => Loop;
+    internal override bool Loops => Loop || Bytes.Length == 0;
 
     public static AudioStreamOggVorbis? LoadFromFile(string path)
     {
         string full = ProjectSettings.GlobalizePath(path);
-        return File.Exists(full) ? LoadFromBuffer(File.ReadAllBytes(full)) : null;
+        if (!File.Exists(full)) return null;
+        var bytes = File.ReadAllBytes(full);
+        // A blank placeholder (the game's songs are not in the repository) loads as a silent stream.
+        return bytes.Length == 0 ? new AudioStreamOggVorbis() : LoadFromBuffer(bytes);
     }
 
     public static AudioStreamOggVorbis? LoadFromBuffer(byte[] streamData)
@@ -295,7 +299,8 @@ public partial class AudioEffectRecord : AudioEffect
     public AudioStreamWav GetRecording() => new() { Format = Format, MixRate = (int)AudioServer.GetMixRate(), Stereo = true };
 }
 
-/// <summary>The audio buses (names, volume, mute, sends, effects). No device plays; the microphone gives no frames.</summary>
+/// <summary>The audio buses (names, volume, mute, sends, effects). No device plays; while the input device is active
+/// the microphone hears a plain 440 Hz tone, a frame per 1/mix rate of the clock.</summary>
 public static partial class AudioServer
 {
     public enum SpeakerMode : long { ModeStereo = 0, Surround31 = 1, Surround51 = 2, Surround71 = 3 }
@@ -312,6 +317,8 @@ public static partial class AudioServer
 
     private static readonly List<BusData> Buses = new() { new BusData { Name = "Master" } };
     private static bool _inputActive;
+    private static ulong _inputSinceUsec;
+    private static long _inputRead;
 
     public static int BusCount { get => Buses.Count; set => SetBusCount(value); }
     public static string OutputDevice { get; set; } = "Default";
@@ -386,10 +393,27 @@ public static partial class AudioServer
     public static string[] GetInputDeviceList() => new[] { "Default" };
     public static string GetInputDevice() => InputDevice;
     public static void SetInputDevice(string name) => InputDevice = name;
-    public static Error SetInputDeviceActive(bool active) { _inputActive = active; return Error.Ok; }
-    public static int GetInputFramesAvailable() => 0;
+    public static Error SetInputDeviceActive(bool active)
+    {
+        if (active && !_inputActive) (_inputSinceUsec, _inputRead) = (Time.GetTicksUsec(), 0);
+        _inputActive = active;
+        return Error.Ok;
+    }
+
+    public static int GetInputFramesAvailable()
+        => _inputActive ? (int)((Time.GetTicksUsec() - _inputSinceUsec) * (double)GetInputMixRate() / 1e6 - _inputRead) : 0;
     public static int GetInputBufferLengthFrames() => 0;
-    public static Vector2[] GetInputFrames(int frames) => System.Array.Empty<Vector2>();
+
+    public static Vector2[] GetInputFrames(int frames)
+    {
+        var heard = new Vector2[Math.Clamp(frames, 0, GetInputFramesAvailable())];
+        for (int i = 0; i < heard.Length; i++, _inputRead++)
+        {
+            float s = 0.25f * (float)Math.Sin(2 * Math.PI * 440 * _inputRead / GetInputMixRate());
+            heard[i] = new Vector2(s, s);
+        }
+        return heard;
+    }
     public static double GetOutputLatency() => 0;
     public static double GetTimeToNextMix() => 0;
     public static double GetTimeSinceLastMix() => 0;

@@ -28,10 +28,11 @@ internal static class Logging
         foreach (var l in Snapshot()) Safe(() => l._LogMessage(text + "\n", error));
     }
 
-    public static void Error(string message, Logger.ErrorType type, Exception? exception = null)
+    /// <summary>An error under the name of the function that reported it: the given one, else the caller's.</summary>
+    public static void Error(string message, Logger.ErrorType type, Exception? exception = null, string? reporter = null)
     {
         var frame = new System.Diagnostics.StackTrace(2, true).GetFrame(0);
-        string function = frame?.GetMethod()?.Name ?? "";
+        string function = reporter ?? frame?.GetMethod()?.Name ?? "";
         string file = frame?.GetFileName() ?? "";
         int line = frame?.GetFileLineNumber() ?? 0;
         string head = type == Logger.ErrorType.Warning ? "WARNING" : "ERROR";

@@ -115,7 +115,7 @@ public static partial class DisplayServer
     public static float ScreenGetRefreshRate(int screen = -1) => 60;
     public static ScreenOrientation ScreenGetOrientation(int screen = -1) => ScreenOrientation.Portrait;
     public static void ScreenSetOrientation(ScreenOrientation orientation, int screen = -1) { }
-    public static bool IsTouchscreenAvailable() => false;
+    public static bool IsTouchscreenAvailable() => OS.Mobile;
     public static long WindowGetNativeHandle(HandleType handleType, int windowId = 0) => 0;
     public static void WindowSetTitle(string title, int windowId = 0) { if (SceneTree.Current is { } t) t.Root.Title = title; }
     public static Vector2I WindowGetSize(int windowId = 0) => RootSize;

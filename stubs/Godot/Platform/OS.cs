@@ -1,5 +1,6 @@
 // Plain stand-in for the Godot engine (GodotSharp 4.6), written from the game's callers: OS (this machine: Linux,
-// run as from the editor; opening URLs does nothing; permissions are granted), Engine, Time.
+// run as from the editor, or the phone that GODOT_OS_NAME names; opening URLs does nothing; permissions are granted),
+// Engine, Time.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -28,14 +29,20 @@ public static partial class OS
     public static int LowProcessorUsageModeSleepUsec { get; set; } = 6900;
     public static bool DeltaSmoothing { get; set; } = true;
 
-    public static string GetName() => "Linux";
+    /// <summary>The OS the run stands in for: GODOT_OS_NAME (Android or iOS for a phone run), else this Linux machine.</summary>
+    internal static string Name => Environment.GetEnvironmentVariable("GODOT_OS_NAME") is { Length: > 0 } name ? name : "Linux";
+
+    /// <summary>A phone run: the "mobile" feature tag and a touchscreen.</summary>
+    internal static bool Mobile => Name is "Android" or "iOS";
+
+    public static string GetName() => Name;
     public static string GetDistributionName() => "Linux";
     public static string GetVersion() => Environment.OSVersion.VersionString;
     public static string GetVersionAlias() => GetVersion();
     public static string GetModelName() => "GenericDevice";
     public static string GetProcessorName() => "";
     public static int GetProcessorCount() => Environment.ProcessorCount;
-    public static bool HasFeature(string tagName) => Features.Contains(tagName);
+    public static bool HasFeature(string tagName) => tagName == "mobile" ? Mobile : Features.Contains(tagName);
     public static bool IsDebugBuild() => true;
     public static bool IsStdOutVerbose() => false;
     public static bool IsUserfsPersistent() => true;
