@@ -57,6 +57,25 @@ public class MusicTests
     }
 
     [Fact]
+    public void OnAPhoneHomesMusicIconOpensTheDrawerThatPicksATrack()
+    {
+        Environment.SetEnvironmentVariable("GODOT_OS_NAME", "Android");
+        try
+        {
+            using var game = new GameRun(HomeScene);
+            game.Frames(2);
+            game.Do("press LeftIcon0");
+            Assert.NotNull(game.Find<MusicDrawer>());
+            game.Do("press Track1");
+            Assert.Equal(MusicPlayer.Instance.Playlist[1], MusicPlayer.Instance.CurrentTrackPath);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("GODOT_OS_NAME", null);
+        }
+    }
+
+    [Fact]
     public void SoundSwitchInSettingsSilencesEffectsAndPersists()
     {
         using var game = new GameRun(HomeScene);

@@ -154,8 +154,6 @@ public class SocialTests
     public void AVoiceClipSentInADuelIsListedOnTheOtherSide()
     {
         using var server = new ServerStandIn();
-        var micBefore = VoiceClips.MicFactory;
-        VoiceClips.MicFactory = () => new ToneMic();
         try
         {
             // The creator's device: clips switched on, a duel made with a code.
@@ -201,7 +199,6 @@ public class SocialTests
         }
         finally
         {
-            VoiceClips.MicFactory = micBefore;
             ArenaMatch.Cancel();
         }
     }
@@ -275,26 +272,6 @@ public class SocialTests
         Assert.True(game.WaitUntil(() => NetworkService.Instance.State == OnlineState.Online
             && game.Find<ArenaLobbyScreen>() is { IsChooseForTest: true }));
         return game;
-    }
-
-    /// <summary>The microphone of these devices: a steady tone (the engine's stand-in microphone
-    /// hears nothing).</summary>
-    private sealed class ToneMic : VoiceMic
-    {
-        private bool _open;
-        private long _phase;
-        public override int MixRate => 16000;
-        public override bool Start() => _open = true;
-        public override void Stop() => _open = false;
-
-        public override int Read(float[] into, int offset, int max)
-        {
-            if (!_open) return 0;
-            int count = Math.Min(MixRate / 60, max);
-            for (int i = 0; i < count; i++, _phase++)
-                into[offset + i] = 0.5f * MathF.Sin(2f * MathF.PI * 440f * _phase / MixRate);
-            return count;
-        }
     }
 
     /// <summary>Settings, then its "Save Your Progress" row.</summary>

@@ -120,6 +120,34 @@ public class StartTests
     }
 
     [Fact]
+    public void AThrowInAGameCallbackLeavesANoteThatTheNextStartSends()
+    {
+        using var server = new ServerStandIn();
+        using var game = GameRun.OnHome();
+        game.Do("press SettingsBtn");
+        game.Do("press CrashReportsRowBtn");
+        Assert.True(UserSettings.Instance.AutoSendCrashReports);
+
+        // Each start is a process of its own, with no note saved or offered yet.
+        CrashReport.ResetForTest(UserPath.For(CrashReport.NoteFile));
+        Callable.From(() => throw new InvalidOperationException("a callback failed")).CallDeferred();
+        game.Frames(1);
+        string note = Path.Combine(game.UserDir, CrashReport.NoteFile);
+        Assert.Contains("Error: System.InvalidOperationException: a callback failed", File.ReadAllText(note));
+
+        CrashReport.ResetForTest(UserPath.For(CrashReport.NoteFile));
+        game.Restart(HomeScene);
+        // The report goes once nothing is over Home: the cards a start brings are closed as a person would.
+        var home = game.Find<HomeScreen>()!;
+        Assert.True(game.WaitUntil(() =>
+        {
+            if (home.OverlayUp) game.Do("key Escape");
+            return InfoToast.CurrentText == CrashAutoSend.ToastText;
+        }));
+        Assert.False(File.Exists(note));
+    }
+
+    [Fact]
     public void KeyboardNavigationReachesAndPressesPlay()
     {
         using var game = new GameRun(HomeScene);
