@@ -68,6 +68,8 @@ internal sealed partial class Server
         {
             ["rank"] = rank,
             ["username"] = a.Username,
+            // A two-letter country code (HalvingState keeps no other), not the profile's flag avatar
+            // ("japan"): no state here holds a country, as this server places no connection.
             ["flag"] = "",
             ["clears"] = count,
             ["is_self"] = a == account,
