@@ -108,17 +108,23 @@ public sealed class GameRun : IDisposable
     /// <summary>The coins of the account's wallet on the server, read as the game reads it.</summary>
     public static long ServerCoins(GameRun game)
     {
+        game.AskUntilAnswered(done => OnlineEconomy.RefreshWallet(done));
+        return Progress.Instance.Coins;
+    }
+
+    /// <summary>Asks the server (one request out at a time) until an answer is ok.</summary>
+    public void AskUntilAnswered(Action<Action<bool>> ask)
+    {
         bool read = false, asking = false;
-        Assert.True(game.WaitUntil(() =>
+        Assert.True(WaitUntil(() =>
         {
             if (!read && !asking)
             {
                 asking = true;
-                OnlineEconomy.RefreshWallet(ok => (read, asking) = (ok, false));
+                ask(ok => (read, asking) = (ok, false));
             }
             return read;
         }));
-        return Progress.Instance.Coins;
     }
 
     /// <summary>A duel round played as a player plays it: the 3-2-1, then a tap on an arrow whose

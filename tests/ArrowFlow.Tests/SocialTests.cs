@@ -205,16 +205,7 @@ public class SocialTests
         using var game = GameRun.OnHome();
         game.Find<HomeScreen>()!.OpenDailyQuiver();
         // A read of the state of our own answered, so none is still out when the other device claims.
-        bool read = false, asking = false;
-        Assert.True(game.WaitUntil(() =>
-        {
-            if (!read && !asking)
-            {
-                asking = true;
-                DailyQuiverClient.RefreshState(ok => (read, asking) = (ok, false));
-            }
-            return read;
-        }));
+        game.AskUntilAnswered(done => DailyQuiverClient.RefreshState(done));
         Assert.False(DailyQuiverClient.ClaimedToday);
         // Today's claim taken by another device of the account while the card is open.
         bool taken = false;
