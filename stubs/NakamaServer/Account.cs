@@ -114,7 +114,7 @@ internal sealed partial class Account
     /// <summary>The game day whose Daily Challenge reward was paid.</summary>
     public DateTime? DailyPaidDay { get; set; }
 
-    // The daily streak: consecutive game days with a Daily Challenge clear.
+    // The daily streak: consecutive game days with a clear (a level or a Daily; not a duel round).
     public int StreakCurrent { get; set; }
     public int StreakBest { get; set; }
     public DateTime? StreakDay { get; set; }

@@ -2,7 +2,8 @@
 // call (wallet, account, username, start/submit/leave a run, streak). Runs are checked by
 // replaying the sent taps on the board with the core's own rules; the elapsed time is the
 // server's clock from start_level to the submit. A clear that reaches a song's unlock level
-// earns that song; a missed day of the streak takes a held shield instead of ending it.
+// earns that song; every clear but a duel round counts the day's streak, and a missed day of the
+// streak takes a held shield instead of ending it. A run adds at most 10 minutes of playtime.
 using System.Text.Json.Nodes;
 using ArrowFlow.Core;
 
@@ -15,6 +16,9 @@ internal sealed partial class Server
 
     /// <summary>Hearts a Hardcore run takes from the wallet at most.</summary>
     private const int HardcoreStake = 3;
+
+    /// <summary>Playtime one run adds at most ("up to 10 minutes each", PlayerCardSheet.TipText).</summary>
+    private static readonly TimeSpan RunPlaytimeCap = TimeSpan.FromMinutes(10);
 
     [Setup]
     private void CoreRpcs()
@@ -151,9 +155,10 @@ internal sealed partial class Server
 
         var level = run.DailyDay is { } day ? DailyChallenge.GenerateTodays(day) : AuthoredLevels.GetLevel(run.LevelId);
         account.SettleHearts(Now);
-        // A daily's streak first takes the shields it needs for days missed before the run's day.
-        if (run.DailyDay is { } runDay)
-            SettleStreak(account, runDay);
+        // A clear that counts the streak first takes the shields it needs for days missed before today.
+        var today = GameDay.Today(Now);
+        if (run.DuelRound is null)
+            SettleStreak(account, today);
         // Duel rounds and the daily carry the boosts the game grants them.
         bool boosts = run.DuelRound is null;
         int shields = (int)Math.Min(account.Shields, Consumable.ShieldCap);
@@ -183,18 +188,24 @@ internal sealed partial class Server
         bool grind = Rewards.InGrind(account.HighestCleared);
         int coins = 0;
         int streakBonus = 0;
+        int streakBefore = account.StreakCurrent;
+        // Every clear but a duel round (a level, or a Daily of any day) counts today toward the streak.
+        if (run.DuelRound is null && account.StreakDay != today)
+        {
+            account.StreakCurrent = account.StreakDay == today.AddDays(-1) ? account.StreakCurrent + 1 : 1;
+            account.StreakBest = Math.Max(account.StreakBest, account.StreakCurrent);
+            account.StreakDay = today;
+        }
         if (run.DailyDay is { } dailyDay)
         {
-            // The Daily Challenge pays once a game day and counts toward the streak.
-            coins = account.DailyPaidDay == dailyDay ? 0 : DailyChallenge.RewardCoinsFor(run.Mode, grind);
-            account.DailyPaidDay = dailyDay;
-            if (account.StreakDay != dailyDay)
+            // The Daily Challenge pays once a game day, with the streak bonus as LevelScene.ProvisionalDailyCoins
+            // previews it: today's at the streak this clear counts, a past day's at the streak as it stood.
+            if (account.DailyPaidDay != dailyDay)
             {
-                account.StreakCurrent = account.StreakDay == dailyDay.AddDays(-1) ? account.StreakCurrent + 1 : 1;
-                account.StreakBest = Math.Max(account.StreakBest, account.StreakCurrent);
-                account.StreakDay = dailyDay;
-                streakBonus = Rewards.StreakBonusCoins(account.StreakCurrent);
+                coins = DailyChallenge.RewardCoinsFor(run.Mode, grind);
+                streakBonus = Rewards.StreakBonusCoins(dailyDay == today ? account.StreakCurrent : streakBefore);
             }
+            account.DailyPaidDay = dailyDay;
         }
         else if (run.DuelRound is null)
         {
@@ -208,7 +219,8 @@ internal sealed partial class Server
                     account.Own("track", track.Id, Now, 0);
         }
         account.Coins += coins + streakBonus;
-        account.Playtime += Now - run.StartedUtc;
+        var played = Now - run.StartedUtc;
+        account.Playtime += played < RunPlaytimeCap ? played : RunPlaytimeCap;
 
         int shieldsUsed = shields - state.ShieldsRemaining;
         account.Shields -= shieldsUsed;

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace ArrowFlow.Tests;
 
-/// <summary>Progress and its save: a clear recorded and kept across a restart; a damaged save; what a clear pays.</summary>
+/// <summary>Progress and its save: a clear recorded and kept across a restart; the streak; a damaged save; what a clear pays.</summary>
 public class ProgressTests
 {
     static string SaveFile(GameRun game) => Path.Combine(game.UserDir, "progress.json");
@@ -28,6 +28,23 @@ public class ProgressTests
         Assert.Equal(3, Progress.Instance.BestStars[1]);
         Assert.Equal(coins, Progress.Instance.Coins);
         Assert.Equal(2, Progress.Instance.NextLevelId);
+    }
+
+    [Fact]
+    public void ALevelClearedOnEachOfTwoDaysCountsTheStreakWithoutTheDaily()
+    {
+        using var server = new ServerStandIn();
+        using var game = new GameRun(LevelTests.HomeScene);
+        var panel = LevelTests.PlayToClear(game, LevelTests.PlayFromHome(game));
+        Assert.True(game.WaitUntil(() => panel.Sync == CompletePanel.SyncState.Server && Progress.Instance.StreakCountedToday));
+        Assert.Equal(1, Progress.Instance.StreakCurrent);
+
+        server.DaysLater(1);
+        game.Restart(LevelTests.HomeScene);
+        panel = LevelTests.PlayToClear(game, LevelTests.PlayFromHome(game));
+        Assert.Equal(2, GameManager.Instance.CurrentLevel!.Id);
+        Assert.True(game.WaitUntil(() => panel.Sync == CompletePanel.SyncState.Server && Progress.Instance.StreakCountedToday));
+        Assert.Equal(2, Progress.Instance.StreakCurrent);
     }
 
     [Fact]
