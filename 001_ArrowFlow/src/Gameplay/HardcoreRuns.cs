@@ -110,10 +110,12 @@ internal static class HardcoreRuns
         // succeeds.
         OnlineEconomy.ForgetActiveHardcore(runToken);
         // When LeaveRun returns true the save is cleared at once; a later report of non-delivery
-        // recreates it through MarkLeft so the removal is retried.
+        // recreates it through MarkLeft so the removal is retried, unless a run begun since holds
+        // the save.
+        var before = Saved;
         if (OnlineEconomy.LeaveRun(runToken, grace, delivered =>
         {
-            if (!delivered)
+            if (!delivered && (_saved == null || _saved == before))
                 MarkLeft(runToken);
         }))
         {
