@@ -291,7 +291,7 @@ public static class OnlineRuns
             if (result.Wallet != null && !OnlineEconomy.ApplyWallet(result.Wallet, WalletChange.Grant, sequence))
                 OnlineEconomy.RefreshWallet();
             RefreshStreak();
-            RunValidated?.Invoke(run!, result);
+            if (run != null) RunValidated?.Invoke(run, result);
             onFinished?.Invoke(true, result);
         }
         else if (IsDefinitiveRejection(response.Failure))
@@ -299,7 +299,7 @@ public static class OnlineRuns
             GD.PushWarning($"OnlineRuns: level {entry.LevelId} rejected ({response.Failure}): {response.Body}");
             RemoveFromQueue(entry);
             if (entry.RunToken != null) OnlineEconomy.ForgetActiveHardcore(entry.RunToken);
-            RunRejected?.Invoke(run!);
+            if (run != null) RunRejected?.Invoke(run);
             onFinished?.Invoke(true, null);
         }
         else
