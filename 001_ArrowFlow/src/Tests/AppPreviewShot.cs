@@ -38,7 +38,17 @@ public partial class AppPreviewShot : Node
         // Process last, so the per-frame suppression below runs after everything else.
         ProcessPriority = int.MaxValue;
         // Run is not awaited, and the clip proceeds through its own awaits after _Ready returns.
-        Run();
+        _ = RunOrQuit();
+    }
+
+    private async Task RunOrQuit()
+    {
+        try { await Run(); }
+        catch (Exception e)
+        {
+            GD.PushError($"AppPreviewShot failed: {e}");
+            GetTree().Quit(1);
+        }
     }
 
     public override void _Process(double delta)
@@ -234,6 +244,7 @@ public partial class AppPreviewShot : Node
             panel.ConfigureProgress(match, 6.3, false);
             panel.OnPolledForTest(ArenaDuels.ParseDuel(ArenaJson));
         });
+        Caption("Duel a friend, best of three", 2.4);
         // ArenaMatch.Cancel runs right after this hold.
         await Wait(2.4);
         // Never strand a live round past the clip (ArenaMatch is process-global).
