@@ -36,9 +36,9 @@ public partial class ArenaDrawerPillShot : Node
         // the Dictionary constructor throw.
         var args = new Dictionary<string, string>(
             OS.GetCmdlineUserArgs().Select(a => a.Split('=', 2)).Where(p => p.Length == 2)
-                .Select(p => new KeyValuePair<string, string>(p[0], p[1])));
-        // Keys keep any leading dashes, so the directory comes from "out=<dir>"; "--out=<dir>" is
-        // stored under "--out" and the default is used.
+                .Select(p => new KeyValuePair<string, string>(p[0].TrimStart('-'), p[1])));
+        // Leading dashes are stripped from keys, so both "--out=<dir>" and "out=<dir>" are
+        // stored under "out".
         var outDir = args.GetValueOrDefault("out", "C:/Users/shotuser/Dropbox/ArrowFlow-dev-shots/arena-drawer-pill");
         DirAccess.MakeDirRecursiveAbsolute(outDir);
         MotionSettings.ReducedMotion = false;
