@@ -104,10 +104,10 @@ public partial class AutoFlowTest
 
                 // Prizes come from LeaguePrizes, not a re-typed table.
                 var bronze = LeaguePrizes.RewardCoins[0];
-                // Every one of the four chips shows the same Bronze coin value, which is read from
+                // Each of the four chips shows the Bronze coin value for its rank, which is read from
                 // LeaguePrizes so a change to that table moves the chips with it.
                 Check(sheet.PrizeTexts.SequenceEqual(Enumerable.Range(0, 4)
-                        .Select(p => $"{bronze}")),
+                        .Select(p => $"+{bronze[p]}")),
                     $"league intro: the prize chips are the Bronze row of LeaguePrizes " +
                     $"({string.Join(" ", sheet.PrizeTexts)})");
                 Check(sheet.CtaText == "Keep Climbing" && sheet.GotItText == "Got it",
