@@ -73,12 +73,12 @@ public partial class AutoFlowTest : Node
 	{
 		var p = Progress.Instance;
 		// Two moments 18 h apart on the same date: same day, same puzzle.
-		var dayA = new DateTime(2026, 3, 1, 0, 0, 0, DateTimeKind.Utc);
-		var dayB = new DateTime(2026, 3, 1, 18, 0, 0, DateTimeKind.Utc);
-		var nextDay = new DateTime(2026, 3, 2, 0, 0, 0, DateTimeKind.Utc);
+		var dayA = new DateTime(2026, 3, 1, 5, 0, 0, DateTimeKind.Utc);
+		var dayB = new DateTime(2026, 3, 1, 23, 0, 0, DateTimeKind.Utc);
+		var nextDay = new DateTime(2026, 3, 2, 5, 0, 0, DateTimeKind.Utc);
 
-		// dayA and dayB are 00:00 and 18:00 UTC on March 1, which are both Feb 28 in Eastern time,
-		// so they share one game day while nextDay is March 1.
+		// dayA and dayB are 05:00 and 23:00 UTC on March 1, which are both March 1 in Eastern time,
+		// so they share one game day while nextDay is March 2.
 		Level a = DailyChallenge.GenerateTodays(dayA), b = DailyChallenge.GenerateTodays(dayB);
 		Check(a.Seed == b.Seed && a.Arrows.Count == b.Arrows.Count, "daily challenge: same game day generates the identical puzzle");
 		Level c = DailyChallenge.GenerateTodays(nextDay);
