@@ -206,14 +206,14 @@ namespace ArrowFlow.Tests
             if (d == null) return false;
             foreach (string f in d.GetFiles())
             {
-                using FileAccess file = FileAccess.Open(dir.TrimEnd('/') + "/" + f, FileAccess.ModeFlags.Read);
+                using FileAccess file = FileAccess.Open((dir.EndsWith("/") ? dir : dir + "/") + f, FileAccess.ModeFlags.Read);
                 // Files that can't be opened, or are over 4 MB, are skipped and so count as not
                 // holding the needle.
                 if (file == null || file.GetLength() > 4_000_000) continue;
                 if (Encoding.UTF8.GetString(file.GetBuffer((long)file.GetLength())).Contains(needle)) return true;
             }
             foreach (string sub in d.GetDirectories())
-                if (UserFilesContain(dir.TrimEnd('/') + "/" + sub, needle)) return true;
+                if (UserFilesContain((dir.EndsWith("/") ? dir : dir + "/") + sub, needle)) return true;
             return false;
         }
 
