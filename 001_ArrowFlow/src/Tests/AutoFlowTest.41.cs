@@ -155,6 +155,11 @@ public partial class AutoFlowTest
             // 40 pieces at 12 each would ask for 480 particles, far past 144, so this check proves
             // the shared cap clamps the load rather than each piece's pool.
             var visuals = Enumerable.Range(0, 40).Select(_ => TrailPiece(effect)).ToList();
+            foreach (ArrowVisual visual in visuals)
+            {
+                AddChild(visual);
+                visual.BeginExit(clearWave: false);
+            }
 
             int peak = 0;
             // The loop stops once no piece's state is Local, and 600 frames (10 s at 60 fps) is a
