@@ -227,7 +227,7 @@ namespace ArrowFlow.Tests
 		float la = RelativeLuminance(a), lb = RelativeLuminance(b);
 		// Both luminances are offset by the same constant before dividing, so the ratio stays at
 		// least 1 and the divide never sees zero when one colour is pure black.
-		float hi = Mathf.Max(la, lb) + StreakSlideSlackSec, lo = Mathf.Min(la, lb) + StreakSlideSlackSec;
+		float hi = Mathf.Max(la, lb) + 0.05f, lo = Mathf.Min(la, lb) + 0.05f;
 		return hi / lo;
 	}
 
