@@ -288,12 +288,14 @@ public partial class AutoFlowTest
               $"level line: a gold clear still plays its sound (got {string.Join(",", played)})");
         Check(InfoToast.CurrentText == "" && (eagleSound || !scene.MetaFlashing),
               $"level line: a gold clear shows no words (got \"{InfoToast.CurrentText}\")");
+        // The phrase is built from two parts so that this file does not match its own scan.
+        var phrase = "Gold arrow " + "cleared";
         var stale = Directory.GetFiles(ProjectSettings.GlobalizePath("res://src"), "*.cs",
                 SearchOption.AllDirectories)
-            .Where(f => File.ReadAllText(f).Contains("Gold arrow cleared"))
+            .Where(f => File.ReadAllText(f).Contains(phrase))
             .ToList();
         Check(stale.Count == 0,
-              $"level line: no source still says \"Gold arrow cleared\" ({string.Join(",", stale)})");
+              $"level line: no source still says \"{phrase}\" ({string.Join(",", stale)})");
 
         // Teardown puts back the flags, queues, motion setting and a plain casual run before the
         // scene is freed.
