@@ -434,6 +434,7 @@ public partial class AutoFlowTest : Node
 	
 	private async Task CheckTextSizeFit()
 	{
+		UiType.SetTextScale(1.4f);
 		SettingsPanel card = new() { RestoreWordmarkOnClose = false };
 		AddChild(card);
 		await ToSignal(GetTree(), SceneTree.SignalName.ProcessFrame);
