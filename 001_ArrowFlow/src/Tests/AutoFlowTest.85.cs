@@ -248,7 +248,7 @@ public partial class AutoFlowTest : Node
                 // These warm-up draws run before the counter is read, so one-time caches such as
                 // shaped text are not counted as per-frame allocation.
                 for (int i = 0; i < 3; i++)
-                    TicketBody.DrawCountCard(ci, probe.Size.X, "3", coinTexts[i], UiType.Hero);
+                    TicketBody.DrawCountCard(ci, probe.Size.X, "3", coinTexts[i], UiType.Hero - 4 * i);
                 // The counter is per thread, and it is read inside the draw callback, on the same
                 // thread that does the drawing.
                 long before = GC.GetAllocatedBytesForCurrentThread();
@@ -325,7 +325,7 @@ public partial class AutoFlowTest : Node
     private static bool IsGold(Color c) => c.A > .6f && c.S > .4f && c.H is > .07f and < .15f;
 
     /// A visible purple: hue 0.72 to 0.85.
-    private static bool IsPurpleHue(Color c) => c.A > StreakSlideSlackSec && c.H is > .72f and < .85f;
+    private static bool IsPurpleHue(Color c) => c.A > .05f && c.H is > .72f and < .85f;
     private static bool IsPurple(Color c) => c.A > .6f && IsPurpleHue(c);
 
     /// Two renders of a glyph with no motion between them, compared exactly: a still
