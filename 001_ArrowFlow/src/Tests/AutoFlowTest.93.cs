@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Godot;
 using ArrowFlow.Gameplay;
@@ -196,6 +197,7 @@ namespace ArrowFlow.Tests
                 "SetInputDevice", "AudioStreamMicrophone", "AudioEffectCapture", "AudioEffectRecord", "RequestPermission" };
             var offenders = Directory.EnumerateFiles(ProjectSettings.GlobalizePath("res://src"), "*.cs", SearchOption.AllDirectories)
                 .Where(f => Path.GetFileName(f) != "VoiceClipsRecorder.cs")
+                .Where(f => Path.GetFileName(f) != Path.GetFileName(ThisSourceFile()))
                 .Where(f =>
                 {
                     var text = File.ReadAllText(f);
@@ -348,6 +350,9 @@ namespace ArrowFlow.Tests
             VoiceClips.ResetForTest();
             _voiceCalls.Clear();
         }
+
+        // The path of this source file as the compiler saw it; it lists the names as literals.
+        private static string ThisSourceFile([CallerFilePath] string path = "") => path;
 
         /// <summary>
         /// A missing or unreadable file counts as no input, the same as the key being false.
