@@ -79,19 +79,19 @@ public partial class AutoFlowTest
                 sheet._GuiInput(tap);
                 // Closing frees the node, so a frame must pass before IsInstanceValid can report
                 // it gone.
-                await ToSignal(GetTree(), "ProcessFrame");
+                await ToSignal(GetTree(), Godot.SceneTree.SignalName.ProcessFrame);
                 Check(!Godot.GodotObject.IsInstanceValid(sheet) && S.WelcomeSeen,
                     "welcome: a tap on the dim closes it and marks it seen");
             }
             home.QueueFree();
-            await ToSignal(GetTree(), "ProcessFrame");
+            await ToSignal(GetTree(), Godot.SceneTree.SignalName.ProcessFrame);
 
             // Seen once -> gone for good: the next Home is clean.
             var again = await OpenHomeForWelcome();
             Check(!again.GetChildren(false).OfType<WelcomeSheet>().Any(),
                 "welcome: the next Home does not open it again");
             again.QueueFree();
-            await ToSignal(GetTree(), "ProcessFrame");
+            await ToSignal(GetTree(), Godot.SceneTree.SignalName.ProcessFrame);
 
             // A player who has cleared anything never sees it, even with the flag unset.
             ForgetWelcome();
@@ -102,7 +102,7 @@ public partial class AutoFlowTest
             Check(!WelcomeSheet.Due && !veteran.GetChildren(false).OfType<WelcomeSheet>().Any(),
                 "welcome: a save with HighestClearedLevel > 0 and no flag never opens it");
             veteran.QueueFree();
-            await ToSignal(GetTree(), "ProcessFrame");
+            await ToSignal(GetTree(), Godot.SceneTree.SignalName.ProcessFrame);
             // Progress is reset again so the later checks run as a fresh profile that would be due
             // the welcome.
             P.ResetProgress();
@@ -128,7 +128,7 @@ public partial class AutoFlowTest
             // CloseDrawer finishes the closing slide so the node is freed before the next frame is
             // checked.
             CloseDrawer(slides);
-            await ToSignal(GetTree(), "ProcessFrame");
+            await ToSignal(GetTree(), Godot.SceneTree.SignalName.ProcessFrame);
             // A swipe must mark the welcome seen but never start play; plays staying 0 proves the
             // callback did not run.
             Check(plays == 0 && S.WelcomeSeen, "welcome: a swipe down closes it, marks it seen and starts nothing");
@@ -141,7 +141,7 @@ public partial class AutoFlowTest
             SettleDrawer(playing);
             playing.PressActionForTest();
             CloseDrawer(playing);
-            await ToSignal(GetTree(), "ProcessFrame");
+            await ToSignal(GetTree(), Godot.SceneTree.SignalName.ProcessFrame);
             // plays reaching 1 shows Let's play ran the play callback exactly once.
             Check(plays == 1 && S.WelcomeSeen, "welcome: Let's play closes it, marks it seen and plays (Home's Play)");
 
@@ -151,7 +151,7 @@ public partial class AutoFlowTest
             SettleDrawer(esc);
             esc._UnhandledKeyInput(new Godot.InputEventKey { Pressed = true, Keycode = Godot.Key.Escape });
             CloseDrawer(esc);
-            await ToSignal(GetTree(), "ProcessFrame");
+            await ToSignal(GetTree(), Godot.SceneTree.SignalName.ProcessFrame);
             Check(S.WelcomeSeen, "welcome: Escape closes it and marks it seen");
 
             // At rest the sheet allocates nothing per frame.
@@ -167,7 +167,7 @@ public partial class AutoFlowTest
             // bytes.
             Check(workingKiB == 0, $"welcome perf: {2000} resting frames allocate {workingKiB} B (must be 0)");
             resting.QueueFree();
-            await ToSignal(GetTree(), "ProcessFrame");
+            await ToSignal(GetTree(), Godot.SceneTree.SignalName.ProcessFrame);
 
             // Never lost: Settings' "How to play" row reopens it — seen or not.
             var settingsHome = await OpenHomeForWelcome();
@@ -175,14 +175,14 @@ public partial class AutoFlowTest
             // only drawers on this Home.
             ClearOtherDrawers(settingsHome);
             SettingsPanel.Toggle(settingsHome, true);
-            await ToSignal(GetTree(), "ProcessFrame");
+            await ToSignal(GetTree(), Godot.SceneTree.SignalName.ProcessFrame);
             var panel = settingsHome.GetChildren(false).OfType<SettingsPanel>().Single();
             var howToPlay = panel.FindChild("HowToPlayRowBtn", true, false) as Godot.Button;
             Check(howToPlay != null, "welcome: Settings carries the How to play row");
             // Emitting Pressed directly tests the row's handler without simulating a tap on its
             // exact position.
             howToPlay?.EmitSignal(Godot.BaseButton.SignalName.Pressed);
-            await ToSignal(GetTree(), "ProcessFrame");
+            await ToSignal(GetTree(), Godot.SceneTree.SignalName.ProcessFrame);
             var reopened = settingsHome.GetChildren(false).OfType<WelcomeSheet>().SingleOrDefault();
             // A higher child index means the welcome is drawn above Settings, not hidden under it.
             Check(reopened != null && reopened.GetIndex(false) > panel.GetIndex(false),
@@ -190,7 +190,7 @@ public partial class AutoFlowTest
             // Toggle is called with true again to close the open panel before the Home is freed.
             SettingsPanel.Toggle(settingsHome, true);
             settingsHome.QueueFree();
-            await ToSignal(GetTree(), "ProcessFrame");
+            await ToSignal(GetTree(), Godot.SceneTree.SignalName.ProcessFrame);
         }
         finally
         {
@@ -201,7 +201,7 @@ public partial class AutoFlowTest
             TipsQueue.ResetForTest();
             P.ResetProgress();
             host.QueueFree();
-            await ToSignal(GetTree(), "ProcessFrame");
+            await ToSignal(GetTree(), Godot.SceneTree.SignalName.ProcessFrame);
         }
     }
 
