@@ -63,7 +63,9 @@ public partial class FramesShot : Node
             DrawRect(new Rect2(24, 24, Size.X - 48, Size.Y - 48), RouteStyle.PanelCream);
             float[] sizes = { 128, 60, 44, 32 };
             // Frame ids 1 to 11 are drawn; each one gets a 250 px band, so row 11 starts at y = 60
-            // + 10 * 250 = 2560.
+            // + 10 * 250 = 2560. The grid is scaled down so all rows end above the Home button label.
+            float gridScale = (800f - 2 * UiType.Body) / (60 + 11 * 250);
+            DrawSetTransform(Vector2.Zero, 0, Vector2.One * gridScale);
             for (int i = 1; i < 12; i++)
             {
                 float y = 60 + (i - 1) * 250;
@@ -87,6 +89,7 @@ public partial class FramesShot : Node
                 // frame.
                 AvatarArt.DrawFramed(this, 0, i, lockRect);
             }
+            DrawSetTransform(Vector2.Zero, 0, Vector2.One);
             DrawString(UiType.SemiBold, new Vector2(40, 800),
                 "Home button: frame worn, dot on",
                 HorizontalAlignment.Left, -1, UiType.Body, RouteStyle.TextDark);
