@@ -33,7 +33,18 @@ public partial class InviteFriendShot : Node
     /// </summary>
     private string _status = "waiting_for_opponent";
 
-    public override void _Ready() => _ = Run();
+    public override async void _Ready()
+    {
+        try
+        {
+            await Run();
+        }
+        catch (Exception e)
+        {
+            GD.PushError("INVITE FRIEND SHOTS FAILED: " + e);
+            GetTree().Quit(1);
+        }
+    }
 
     private async Task Run()
     {
@@ -42,7 +53,7 @@ public partial class InviteFriendShot : Node
         var args = OS.GetCmdlineUserArgs()
             .Select(a => a.Split('=', 2))
             .Where(p => p.Length == 2)
-            .ToDictionary(p => p[0], p => p[1]);
+            .ToDictionary(p => p[0].TrimStart('-'), p => p[1]);
         _out = args.GetValueOrDefault("out", "C:/Users/devuser/Dropbox/ArrowFlow-dev-shots/invite-friend");
         DirAccess.MakeDirRecursiveAbsolute(_out);
 
