@@ -166,8 +166,14 @@ public partial class PawnPolishShot : Node
         await ToSignal(GetTree().CreateTimer(0.7), SceneTreeTimer.SignalName.Timeout);
 
         var path = $"{OutDir}/{name}";
-        viewport.GetTexture().GetImage().SavePng(path);
-        GD.Print($"SHOT {path}");
+        var image = viewport.GetTexture().GetImage();
+        if (image == null)
+            GD.PrintErr($"SHOT {path} skipped: no rendered image (needs a renderer, not --headless)");
+        else
+        {
+            image.SavePng(path);
+            GD.Print($"SHOT {path}");
+        }
         viewport.QueueFree();
         Icons.ScaleOverrideForTest = 0f;
         // One frame for the QueueFree before the next viewport is added.
