@@ -34,7 +34,7 @@ public partial class ShareMyProfileShot : Node
     {
         // Only "key=value" arguments are kept; a bare flag is dropped, and a repeated key throws
         // from ToDictionary.
-        var args = OS.GetCmdlineUserArgs().Select(a => a.Split('=', 2)).Where(p => p.Length == 2).ToDictionary(p => p[0], p => p[1]);
+        var args = OS.GetCmdlineUserArgs().Select(a => a.Split('=', 2)).Where(p => p.Length == 2).ToDictionary(p => p[0].TrimStart('-'), p => p[1]);
         _out = args.GetValueOrDefault("out", ProjectSettings.GlobalizePath("user://shots/share-my-profile"));
         DirAccess.MakeDirRecursiveAbsolute(_out);
         DisplayServer.WindowSetSize(new Vector2I(540, 960));
