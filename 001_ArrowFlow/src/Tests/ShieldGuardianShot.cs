@@ -25,7 +25,7 @@ public partial class ShieldGuardianShot : Node
 
     async System.Threading.Tasks.Task Run()
     {
-        var args = OS.GetCmdlineUserArgs().Select(a => a.Split('=', 2)).Where(p => p.Length == 2).ToDictionary(p => p[0], p => p[1]);
+        var args = OS.GetCmdlineUserArgs().Select(a => a.Split('=', 2)).Where(p => p.Length == 2).ToDictionary(p => p[0].TrimStart('-'), p => p[1]);
         // This default is used only when no "out=" argument is given.
         _out = args.GetValueOrDefault("out", "C:/Users/qauser/Dropbox/ArrowFlow-dev-shots/shield-guardian");
         DirAccess.MakeDirRecursiveAbsolute(_out);
