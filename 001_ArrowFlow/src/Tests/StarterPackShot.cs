@@ -32,7 +32,13 @@ public partial class StarterPackShot : Node
         var path = OutDir + "/" + name + ".png";
         // Grabs what the viewport last rendered, so the frames awaited above have to come before
         // this.
-        GetViewport().GetTexture().GetImage().SavePng(path);
+        var image = GetViewport().GetTexture().GetImage();
+        if (image == null)
+        {
+            GD.PrintErr("NO IMAGE for " + path);
+            return;
+        }
+        image.SavePng(path);
         GD.Print("SHOT " + path);
     }
 
