@@ -75,7 +75,18 @@ public partial class StoreShot : Node
 	string _outRoot = "";
 	bool _caption = true;
 
-	public override void _Ready() => Run();
+	public override async void _Ready()
+	{
+		try
+		{
+			await Run();
+		}
+		catch (Exception e)
+		{
+			GD.PushError($"StoreShot failed: {e}");
+			GetTree().Quit(1);
+		}
+	}
 
 	async Task Run()
 	{
