@@ -21,7 +21,11 @@ public partial class TextSizeShot : Node
     private string _only = "";
     private SubViewport _sub;
 
-    public override void _Ready() => Run();
+    public override async void _Ready()
+    {
+        try { await Run(); }
+        catch (Exception e) { GD.PushError("TEXT SIZE SHOTS FAILED: " + e); GetTree().Quit(1); }
+    }
 
     private async Task Run()
     {
