@@ -57,7 +57,18 @@ namespace ArrowFlow.Tests
             public string Prefix = "";
             public string Only = "";
 
-            public override void _Ready() => Run();
+            public override async void _Ready()
+            {
+                try
+                {
+                    await Run();
+                }
+                catch (Exception e)
+                {
+                    GD.PrintErr("UI1 SHOT FAILED: " + e);
+                    GetTree().Quit(1);
+                }
+            }
 
             /// <summary>
             /// An empty "only" runs every group. Names must match exactly, with no trimming, so "a,
