@@ -81,7 +81,8 @@ namespace ArrowFlow.UI
 		protected float SheetHeight => FitContentHeight >= 0
 			? Mathf.Min(Mathf.Max(Size.Y, 400.0f) - SheetTopMargin,
 				// ActionGap between body and button always holds
-				ContentTop + FitContentHeight + ActionGap + UnderActionHeight + ActionHeight + ActionBottom)
+				ContentTop + FitContentHeight + ActionGap + UnderActionHeight + ActionHeight + ActionBottom
+					+ SafeArea.Bottom)
 			: Mathf.Max(Size.Y, 400.0f) - SheetTopMargin;
 		// Where the sheet rests: below the gap when full height, at the sheet's own top when fitted
 		private float RestTop => FitContentHeight >= 0 ? Size.Y - SheetHeight : SheetTopMargin;
