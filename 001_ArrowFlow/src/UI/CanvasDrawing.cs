@@ -67,6 +67,11 @@ namespace ArrowFlow.UI
             AddCorner(new Vector2(rect.Position.X + rect.Size.X, rect.Position.Y), new Vector2(-1, 1), radiusTopRight, 270, top);
             AddCorner(rect.Position + rect.Size, new Vector2(-1, -1), radiusBottomRight, 0, bottom);
             AddCorner(new Vector2(rect.Position.X, rect.Position.Y + rect.Size.Y), new Vector2(1, -1), radiusBottomLeft, 90, bottom);
+            if (points.Count > 1 && points[^1].DistanceSquaredTo(points[0]) < 0.01f)
+            {
+                points.RemoveAt(points.Count - 1);
+                cols.RemoveAt(cols.Count - 1);
+            }
             return (points.ToArray(), cols.ToArray());
         }
 
