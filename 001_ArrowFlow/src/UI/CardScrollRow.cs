@@ -43,7 +43,7 @@ public partial class CardScrollRow : ScrollContainer
 			// Frame-rate independent ease: each frame closes a fraction a of the gap. At 60 fps,
 			// delta≈0.0167 gives a≈0.125, so about 12.5% of the remaining distance per frame.
 			float a = 1f - Mathf.Exp(-8f * (float)delta);
-			float cur = Mathf.Lerp(ScrollHorizontal, target, a);
+			float cur = Mathf.Lerp(_autoScrollPos, target, a);
 			// ScrollHorizontal is an int, so the glide snaps once it is within half a pixel or the
 			// step no longer moves a whole pixel, instead of stalling just short of the target.
 			if (Mathf.Abs(target - cur) < 0.5f || (int)cur == ScrollHorizontal) { cur = target; _scrollAnimTarget = null; _autoResumeCooldown = 2f; }
@@ -81,6 +81,7 @@ public partial class CardScrollRow : ScrollContainer
 		float maxScroll = Mathf.Max(0f, (float)(bar.MaxValue - bar.Page));
 		// Clamped so cards near either end glide only to the scroll limit rather than past it.
 		_scrollAnimTarget = Mathf.Clamp(target, 0f, maxScroll);
+		_autoScrollPos = ScrollHorizontal;
 	}
 
 	// Drag/swipe. Mouse goes through a left button; touch goes through
