@@ -452,7 +452,7 @@ public partial class CompletePanel : Control
     {
         // With zero moves, accuracy shows as 100 and no division happens.
         int accuracy = _moves > 0
-            ? Mathf.Clamp(Mathf.RoundToInt((_moves - _mistakes) / (float)_moves * CardX), 0, 100)
+            ? Mathf.Clamp(Mathf.RoundToInt((_moves - _mistakes) / (float)_moves * 100f), 0, 100)
             : 100;
         DrawStripCell(rect, 0, (c) => DrawTargetGlyph(c, 16f, Card(RouteStyle.AccentOrange)), $"{accuracy}%");
         DrawStripCell(rect, 1, (c) => DrawXGlyph(c, 12f, Card(RouteStyle.LockedPiece)), _mistakes.ToString());
@@ -688,6 +688,6 @@ public partial class CompletePanel : Control
         float y = 1002f + UiType.Body / StarBreathPeriod;
         DrawString(UiType.SemiBold, new Vector2(CenterX - textSize.X / 2, y), line,
             HorizontalAlignment.Left, -1, UiType.Body,
-            Card(new Color(RouteStyle.TextDark, active ? 0.55f : ConfettiPopVolume)));
+            Card(new Color(RouteStyle.TextDark, active ? 0.55f : 1f)));
     }
 }
