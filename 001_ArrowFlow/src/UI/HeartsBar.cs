@@ -184,7 +184,8 @@ public partial class HeartsBar : Control
 
     public override void _GuiInput(InputEvent @event)
     {
-        if (!(@event is InputEventMouseButton mb && mb.Pressed && mb.ButtonIndex == MouseButton.Left)
+        if (!(@event is InputEventMouseButton mb && mb.Pressed && mb.ButtonIndex == MouseButton.Left
+              && mb.Device != InputEvent.DeviceIdEmulation)
             && !(@event is InputEventScreenTouch st && st.Pressed))
             return;
         double now = Time.GetTicksMsec() / 1000.0;
