@@ -22,14 +22,18 @@ public partial class IosStoreShot : Node
     /// </summary>
     private Vector2I Phone = new(720, 1280);
 
-    public override void _Ready() => _ = Run();
+    public override async void _Ready()
+    {
+        try { await Run(); }
+        catch (System.Exception e) { GD.PushError("IOS STORE SHOTS FAILED: " + e); GetTree().Quit(1); }
+    }
 
     private async Task Run()
     {
         var args = OS.GetCmdlineUserArgs()
             .Select(a => a.Split('=', 2))
             .Where(p => p.Length == 2)
-            .ToDictionary(p => p[0], p => p[1]);
+            .ToDictionary(p => p[0].TrimStart('-'), p => p[1]);
         string outDir = args.GetValueOrDefault(
             "out", ProjectSettings.GlobalizePath("user://shots/ios-store-fixes"));
         DirAccess.MakeDirRecursiveAbsolute(outDir);

@@ -20,7 +20,7 @@ public partial class KeyNavShot : Node
         var args = OS.GetCmdlineUserArgs()
             .Select(a => a.Split('=', 2))
             .Where(p => p.Length == 2)
-            .ToDictionary(p => p[0], p => p[1]);
+            .ToDictionary(p => p[0].TrimStart('-'), p => p[1]);
         string outDir = args.GetValueOrDefault("out",
             "C:/Users/dev/Dropbox/ArrowFlow-dev-shots/keyboard-popups");
         DirAccess.MakeDirRecursiveAbsolute(outDir);

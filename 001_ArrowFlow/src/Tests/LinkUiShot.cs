@@ -47,7 +47,11 @@ public partial class LinkUiShot : Node
         /// </summary>
         private int _devices = 3; // start on the 3-device warning state
 
-        public override void _Ready() => _ = Run();
+        public override async void _Ready()
+        {
+            try { await Run(); }
+            catch (Exception e) { GD.PushError("LINK UI SHOTS FAILED: " + e); GetTree().Quit(1); }
+        }
 
         private async Task Frames(int n)
         {

@@ -15,7 +15,11 @@ public partial class Phase1Shot : Node
 {
     private const string OutDir = "user://shots";
 
-    public override void _Ready() => _ = Run();
+    public override async void _Ready()
+    {
+        try { await Run(); }
+        catch (Exception e) { GD.PushError("SCREENSHOTS FAILED: " + e); GetTree().Quit(1); }
+    }
 
     private async Task Run()
     {

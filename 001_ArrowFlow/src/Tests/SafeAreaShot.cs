@@ -20,10 +20,14 @@ namespace ArrowFlow.Tests
     {
         private const string OutDir = "C:/Users/builder/Dropbox/ArrowFlow-dev-shots/android-back-safearea";
 
-        public override void _Ready() { Run(); }
+        public override async void _Ready()
+        {
+            try { await Run(); }
+            catch (System.Exception e) { GD.PushError("SAFE AREA SHOTS FAILED: " + e); GetTree().Quit(1); }
+        }
 
         /// <summary>
-        /// Async void-style entry: _Ready does not await this, so the node keeps running across
+        /// Awaited from the async void _Ready, so the node keeps running across
         /// timer awaits until Quit ends the process.
         /// </summary>
         private async Task Run()

@@ -26,7 +26,11 @@ namespace ArrowFlow.Tests
         // fetches before the player's first interaction.
         private string _season = "";
 
-        public override void _Ready() { Run(); }
+        public override async void _Ready()
+        {
+            try { await Run(); }
+            catch (Exception e) { GD.PushError("SEASON PASS SHOTS FAILED: " + e); GetTree().Quit(1); }
+        }
 
         private async Task Run()
         {

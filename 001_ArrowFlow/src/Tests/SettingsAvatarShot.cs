@@ -39,7 +39,11 @@ namespace ArrowFlow.Tests
             public string OutDir = "";
             public string Prefix = "";
 
-            public override void _Ready() { Run(); }
+            public override async void _Ready()
+            {
+                try { await Run(); }
+                catch (System.Exception e) { GD.PushError("SETTINGS AVATAR SHOTS FAILED: " + e); GetTree().Quit(1); }
+            }
 
             private async Task Frames(int n)
             {

@@ -21,7 +21,11 @@ public partial class ShareMyProfileShot : Node
 {
     private string _out = "";
 
-    public override void _Ready() => Run();
+    public override async void _Ready()
+    {
+        try { await Run(); }
+        catch (System.Exception e) { GD.PushError("SHARE MY PROFILE SHOTS FAILED: " + e); GetTree().Quit(1); }
+    }
 
     /// <summary>
     /// Username has a non-public setter, so reflection writes it on the live NetworkService

@@ -21,7 +21,11 @@ public partial class ShieldGuardianShot : Node
 {
     string _out = "";
 
-    public override void _Ready() => Run();
+    public override async void _Ready()
+    {
+        try { await Run(); }
+        catch (Exception e) { GD.PushError("SHIELD GUARDIAN SHOTS FAILED: " + e); GetTree().Quit(1); }
+    }
 
     async System.Threading.Tasks.Task Run()
     {

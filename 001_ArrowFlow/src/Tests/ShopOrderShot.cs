@@ -19,9 +19,13 @@ public partial class ShopOrderShot : Node
     private static readonly string[] Sections = { "Exit Trails", "Route Palettes", "Arrow Skins" };
 
     /// <summary>
-    /// The task is discarded on purpose; _Ready cannot await.
+    /// Run is awaited so a failure (a null image headless) is reported and quits with 1.
     /// </summary>
-    public override void _Ready() => _ = Run();
+    public override async void _Ready()
+    {
+        try { await Run(); }
+        catch (Exception e) { GD.PushError("SHOP ORDER SHOTS FAILED: " + e); GetTree().Quit(1); }
+    }
 
     private async Task Frames(int n = 3)
     {

@@ -17,7 +17,11 @@ public partial class SliderSnapShot : Node
 {
     private const string OutDir = "C:/Users/dev/Dropbox/ArrowFlow-dev-shots/slider-snap";
 
-    public override void _Ready() => _ = Run();
+    public override async void _Ready()
+    {
+        try { await Run(); }
+        catch (Exception e) { GD.PushError("SLIDER SNAP SHOTS FAILED: " + e); GetTree().Quit(1); }
+    }
 
     private async Task Frames(int n = 3)
     {

@@ -20,7 +20,11 @@ public partial class VolumeDragShot : Node
     /// </summary>
     private const string OutDir = "C:/Users/dev/Dropbox/ArrowFlow-dev-shots/volume-drag2";
 
-    public override void _Ready() => Run();
+    public override async void _Ready()
+    {
+        try { await Run(); }
+        catch (System.Exception e) { GD.PushError("VOLUME DRAG SHOTS FAILED: " + e); GetTree().Quit(1); }
+    }
 
     private async Task Frames(int n = 3)
     {

@@ -18,7 +18,11 @@ public partial class WelcomeSheetShot : Node
     /// </summary>
     private static readonly Vector2I Base = new(720, 1280);
 
-    public override void _Ready() => Run();
+    public override async void _Ready()
+    {
+        try { await Run(); }
+        catch (System.Exception e) { GD.PushError("WELCOME SHOTS FAILED: " + e); GetTree().Quit(1); }
+    }
 
     private async Task Run()
     {
@@ -26,7 +30,7 @@ public partial class WelcomeSheetShot : Node
         // repeated key makes ToDictionary throw.
         var parsed = System.Linq.Enumerable.ToDictionary(System.Linq.Enumerable.Where(
             System.Linq.Enumerable.Select(OS.GetCmdlineUserArgs(), a => a.Split('=', 2)),
-            p => p.Length == 2), p => p[0], p => p[1]);
+            p => p.Length == 2), p => p[0].TrimStart('-'), p => p[1]);
         // Without --out the shots go to a fixed folder.
         var outDir = parsed.GetValueOrDefault("out", "C:/Users/dev/Dropbox/ArrowFlow-dev-shots/welcome-sheet");
         DirAccess.MakeDirRecursiveAbsolute(outDir);

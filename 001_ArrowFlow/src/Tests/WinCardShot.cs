@@ -18,7 +18,11 @@ public partial class WinCardShot : Node
     /// </summary>
     private const string OutDir = "C:/Users/dev/Dropbox/ArrowFlow-dev-shots/wincard-layout";
 
-    public override void _Ready() => Run();
+    public override async void _Ready()
+    {
+        try { await Run(); }
+        catch (System.Exception e) { GD.PushError("WIN CARD SHOTS FAILED: " + e); GetTree().Quit(1); }
+    }
 
     private async Task Run()
     {
