@@ -91,7 +91,7 @@ public partial class TapRipple : Control
         switch (@event)
         {
             // Only the left button makes a ripple; other buttons fall through and are ignored.
-            case InputEventMouseButton mb when mb.ButtonIndex == MouseButton.Left:
+            case InputEventMouseButton mb when mb.ButtonIndex == MouseButton.Left && mb.Device != InputEvent.DeviceIdEmulation:
                 if (mb.Pressed) BeginRipple(MouseKey, mb.Position);
                 else EndRipple(MouseKey);
                 break;
