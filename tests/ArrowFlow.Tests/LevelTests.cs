@@ -8,7 +8,7 @@ using Xunit;
 namespace ArrowFlow.Tests;
 
 /// <summary>Playing a level: from Home onto the board, taps through LevelScene and GameManager, the win card and
-/// Next; a blocked tap; running out of droplets; leaving by Escape; the level's offer rules.</summary>
+/// Next; a blocked tap; running out of droplets; a phone tap on the hearts; leaving by Escape; the level's offer rules.</summary>
 public class LevelTests
 {
     internal const string HomeScene = "res://src/Gameplay/HomeScreen.tscn";
@@ -151,6 +151,24 @@ public class LevelTests
 
         game.Do("key Escape");
         Assert.True(game.FramesUntil(() => game.Find<HomeScreen>() != null && game.Find<LevelScene>() == null));
+    }
+
+    [Fact]
+    public void APhoneTapOnTheHeartsOpensTheInGameShop()
+    {
+        using var server = new ServerStandIn();
+        using var game = new GameRun(HomeScene);
+        PlayFromHome(game);
+        var hearts = game.Find<HeartsBar>()!;
+        Vector2 at = hearts.GetGlobalRect().GetCenter();
+        // One finger's tap: the touch, then the mouse press the engine emulates from it.
+        foreach (bool pressed in new[] { true, false })
+        {
+            game.Tree.Root.PushInput(new InputEventScreenTouch { Position = at, Pressed = pressed });
+            game.Tree.Root.PushInput(new InputEventMouseButton
+                { Position = at, ButtonIndex = MouseButton.Left, Pressed = pressed, Device = InputEvent.DeviceIdEmulation });
+        }
+        Assert.True(game.FramesUntil(() => ShopPanel.IsOpen, 60));
     }
 
     [Theory]
