@@ -21,7 +21,11 @@ public partial class ShareMyProfileShot : Node
 {
     private string _out = "";
 
-    public override void _Ready() => Run();
+    public override async void _Ready()
+    {
+        try { await Run(); }
+        catch (System.Exception e) { GD.PushError("SHARE MY PROFILE SHOTS FAILED: " + e); GetTree().Quit(1); }
+    }
 
     /// <summary>
     /// Username has a non-public setter, so reflection writes it on the live NetworkService
@@ -34,7 +38,7 @@ public partial class ShareMyProfileShot : Node
     {
         // Only "key=value" arguments are kept; a bare flag is dropped, and a repeated key throws
         // from ToDictionary.
-        var args = OS.GetCmdlineUserArgs().Select(a => a.Split('=', 2)).Where(p => p.Length == 2).ToDictionary(p => p[0], p => p[1]);
+        var args = OS.GetCmdlineUserArgs().Select(a => a.Split('=', 2)).Where(p => p.Length == 2).ToDictionary(p => p[0].TrimStart('-'), p => p[1]);
         _out = args.GetValueOrDefault("out", ProjectSettings.GlobalizePath("user://shots/share-my-profile"));
         DirAccess.MakeDirRecursiveAbsolute(_out);
         DisplayServer.WindowSetSize(new Vector2I(540, 960));
