@@ -9,7 +9,7 @@ using Godot;
 
 namespace ArrowFlow.Tests
 {
-    // Moved here from AutoFlowTest.59.cs, which stays out of the build (README, "Test files out of the Godot build"):
+    // Moved here from AutoFlowTest.PullRules.cs, which stays out of the build (README, "Test files out of the Godot build"):
     // these members are used by test files that compile.
     public partial class AutoFlowTest : Node
     {

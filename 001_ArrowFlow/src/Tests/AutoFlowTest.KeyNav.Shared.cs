@@ -8,7 +8,7 @@ using ArrowFlow.UI;
 using Godot;
 
 namespace ArrowFlow.Tests;
-// Moved here from AutoFlowTest.58.cs, which stays out of the build (README, "Test files out of the Godot build"):
+// Moved here from AutoFlowTest.KeyNav.cs, which stays out of the build (README, "Test files out of the Godot build"):
 // these members are used by test files that compile.
 public partial class AutoFlowTest : Node
 {

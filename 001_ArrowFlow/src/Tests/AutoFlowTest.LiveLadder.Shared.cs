@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 
 namespace ArrowFlow.Tests
 {
-    // Moved here from AutoFlowTest.66.cs, which stays out of the build (README, "Test files out of the Godot build"):
+    // Moved here from AutoFlowTest.LiveLadder.cs, which stays out of the build (README, "Test files out of the Godot build"):
     // these members are used by test files that compile.
     public partial class AutoFlowTest : Node
     {

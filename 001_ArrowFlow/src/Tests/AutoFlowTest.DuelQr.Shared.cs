@@ -11,7 +11,7 @@ using ArrowFlow.UI;
 
 namespace ArrowFlow.Tests
 {
-    // Moved here from AutoFlowTest.37.cs, which stays out of the build (README, "Test files out of the Godot build"):
+    // Moved here from AutoFlowTest.DuelQr.cs, which stays out of the build (README, "Test files out of the Godot build"):
     // these members are used by test files that compile.
     public partial class AutoFlowTest : Node
     {

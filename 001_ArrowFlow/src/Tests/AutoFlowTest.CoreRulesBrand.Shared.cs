@@ -10,7 +10,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 
 namespace ArrowFlow.Tests;
-// Moved here from AutoFlowTest.18.cs, which stays out of the build (README, "Test files out of the Godot build"):
+// Moved here from AutoFlowTest.CoreRulesBrand.cs, which stays out of the build (README, "Test files out of the Godot build"):
 // these members are used by test files that compile.
 public partial class AutoFlowTest : Node
 {
