@@ -1,7 +1,0 @@
-using Godot;
-
-namespace ArrowFlow.UI;
-
-public partial class CompletePanel : Control
-{
-}
