@@ -116,7 +116,7 @@ public partial class AutoFlowTest : Node
         }
     }
 
-    /// <summary>Vibration haptics Phase 0 — PuzzleTap and other haptic feedback test.</summary>
+    /// <summary>Vibration haptics — PuzzleTap and other haptic feedback test.</summary>
     private void CheckVibrationAndHaptics()
     {
         // A new UserSettings instance shows the built-in default, whatever the live profile holds.
@@ -333,7 +333,7 @@ public partial class AutoFlowTest : Node
             "modal: Softcore OutOfHeartsModal restarts immediately and for free");
         casualScene.QueueFree();
 
-        // ArrowFlow_hearts step 3 (Feature.md §8.5): Hardcore restart is plain and free — no
+        // Hardcore restart is plain and free — no
         // coin cost and no rescue badge.
         Progress.Instance.ApplyWallet(20, 2, 0, 0L, DateTime.UtcNow);
         var modal = new OutOfHeartsModal { Mode = RunMode.Hardcore };
@@ -360,7 +360,7 @@ public partial class AutoFlowTest : Node
             "modal: the bank-empty badge counts down to the server's next heart");
         Progress.Instance.ApplyWallet(0, 3, 0, 0L, default); // back to the seeded frame
 
-        // ArrowFlow_hearts step 4 (Feature.md §8.5): only a Hardcore level offers the bank
+        // Only a Hardcore level offers the bank
         // refill. Casual never takes the path.
         Check(LevelScene.OffersBankRefill(RunMode.Hardcore, false, 0)
                 && !LevelScene.OffersBankRefill(RunMode.Hardcore, true, 0)

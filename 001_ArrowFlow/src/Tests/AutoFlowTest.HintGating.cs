@@ -11,7 +11,7 @@ namespace ArrowFlow.Tests
 {
     public partial class AutoFlowTest : Node
     {
-        // Phase 8 hearts gestures: a tap arms a window and settles as
+        // Hearts gestures: a tap arms a window and settles as
         // single-tap or double-tap; a rapid pair fires only the double's
         // action, a lone tap fires the single's action once the window ends.
         private async Task CheckHeartsGestures()
@@ -71,7 +71,7 @@ namespace ArrowFlow.Tests
                 "in-run: a blocked tap costs one ephemeral droplet");
             state.RefillToCap();
             Check(state.Droplets == 3, "in-run: RefillToCap tops the run pool back to cap");
-            Check(progress.BankDroplets == coinsBefore, "in-run: the refill never touches the persistent bank (Phase 9b ruling)");
+            Check(progress.BankDroplets == coinsBefore, "in-run: the refill never touches the persistent bank");
 
             state.RewindSeconds(10.0);
             // Rewinding 10 seconds from about 5 floors at 0. A clamp to zero, not a signed
@@ -121,7 +121,7 @@ namespace ArrowFlow.Tests
                 "daily mode: the flat reward is 50 Softcore, 60 Hardcore");
         }
 
-        // Phase 8 hints, headless half: the gate (HintsAllowed), the press
+        // Hints, headless half: the gate (HintsAllowed), the press
         // (press-down shows the price, release inside commits, release
         // outside cancels), the lit hint (full strength, no fade, a second
         // press refused), the cooldown and its ring, the price notice ahead

@@ -13,7 +13,7 @@ namespace ArrowFlow.Tests
     public partial class AutoFlowTest : Node
     {
         // ------------------------------------------------------------------
-        // Friends Phase 2b — invitations & loops.
+        // Friends — invitations & loops.
         // ------------------------------------------------------------------
 
         private async Task CheckInviteFriend()
@@ -65,8 +65,8 @@ namespace ArrowFlow.Tests
                 OnlineEconomy.SetTickets(2);
                 MotionSettings.ReducedMotion = false;
 
-                // 1) "Not now" closes the drawer (T17), and the Arena card
-                //    line opens the Friends drawer (T20).
+                // 1) "Not now" closes the drawer, and the Arena card
+                //    line opens the Friends drawer.
                 HomeScreen.ArenaEnabledForTest = true;
                 // This reports completion for levels 1 to 4, four reports in all, before
                 // HomeScreen is built from the scene.
@@ -135,7 +135,7 @@ namespace ArrowFlow.Tests
                 await WaitFrames(1);
                 Check(invite.ChallengeEnabled, "invite: Challenge wakes up again when tickets arrive");
 
-                // 3) Share gartaVan (T18): copies the link, shows the link + QR.
+                // 3) Share gartaVan: copies the link, shows the link + QR.
                 invite.PressShareForTest();
                 await WaitFrames(2);
                 Check(clipboard == StoreLinks.SiteUrl && invite.ShareShown && invite.SiteQrShown,
@@ -174,7 +174,7 @@ namespace ArrowFlow.Tests
                 // Returning still runs the finally block.
                 if (duel == null) return;
 
-                // The one-thumb waiting CTA (T10): one done step, the captions,
+                // The one-thumb waiting CTA: one done step, the captions,
                 // Share link copies the duel link, Show QR folds in/out.
                 Check(duel.StepsDone == 1 && duel.WaitingText == "Waiting for your friend…",
                       $"invite: step 1 done, waiting for the friend ({duel.StepsDone}, \"{duel.WaitingText}\")");
@@ -268,7 +268,7 @@ namespace ArrowFlow.Tests
                 Check(!GodotObject.IsInstanceValid(duel) || duel.IsQueuedForDeletion(),
                       "invite: the drawer goes once the duel starts");
 
-                // 5) Waiting states (T16): cancel while waiting opens NO
+                // 5) Waiting states: cancel while waiting opens NO
                 //    confirm, drops the match and leaves it in My Duels
                 //    with the quiet toast; a swipe or dim tap keeps it waiting.
                 ArenaMatch.Cancel(); // the started duel's match ends here

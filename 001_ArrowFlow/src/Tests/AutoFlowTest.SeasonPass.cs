@@ -18,7 +18,7 @@ namespace ArrowFlow.Tests;
 /// </summary>
 public partial class AutoFlowTest : Node
 {
-    /// <summary>Task 212 — the Royal Climb popup takes the music down to silence.</summary>
+    /// <summary>The Royal Climb popup takes the music down to silence.</summary>
     private async Task CheckRoyalClimbMusic()
     {
         // Music, SFX and motion settings are saved first and put back in the finally block so
@@ -98,7 +98,7 @@ public partial class AutoFlowTest : Node
                 $"royal climb music: re-opening mid fade-back still restores the exact level ({music.ActiveVolumeDb:0.00} dB)");
 
             // Both ducks independent: a screen can hold the music down together with the popup
-            // (task 95 lets a row preview play behind a modal) — the music comes back only once
+            // (a row preview may play behind a modal) — the music comes back only once
             // BOTH are gone, from either order, still exact.
             MotionSettings.ReducedMotion = true;
             // Both orders are run because the popup duck and the preview duck are released
@@ -244,7 +244,7 @@ public partial class AutoFlowTest : Node
         ResetEconomyCaches();
     }
 
-    // ── Task 201 · Season Pass screen ─────────────────────────────────────
+    // ── Season Pass screen ─────────────────────────────────────
 
     /// <summary>A season_get answer for the mock server and these tests: the doc's example shape at
     /// a chosen tier, with the states the doc's sample day-answers use (past claimed / now ready /
@@ -323,10 +323,10 @@ public partial class AutoFlowTest : Node
             return false;
         };
 
-    /// <summary>Task 201 — the Season Pass: the doc's season_get example reading into the model,
+    /// <summary>The Season Pass: the doc's season_get example reading into the model,
     /// the read-only screen drawn straight from the parse (every lane state its own look, tapping a
     /// Claim Button claiming exactly one reward), the offline MISSING state, the Home footer line
-    /// and dot, and the polish of task 240 (calm day-tail, honest rails, friendlier evidence,
+    /// and dot, and the polish (calm day-tail, honest rails, friendlier evidence,
     /// summary strip, and the claim burst's unchanged contract).</summary>
     private async Task CheckSeasonPass()
     {

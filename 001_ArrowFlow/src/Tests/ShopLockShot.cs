@@ -10,7 +10,7 @@ using ArrowFlow.UI;
 namespace ArrowFlow.Tests;
 
 /// <summary>
-/// #457: at level 5 the home COINS pill is the "what becomes available" hook — a
+/// At level 5 the home COINS pill is the "what becomes available" hook — a
 /// standing affordance that doubles as a lock badge until the shop's first
 /// level-5 storefront section opens (Vault). Renders the pill locked/unlocked in
 /// both themes, then its info-stroked state; writes PNGs to `out=`.

@@ -6,7 +6,7 @@ using Godot;
 
 namespace ArrowFlow.Tests;
 
-/// <summary>#466: renders the shop sections in displayed order (Exit Trails ->
+/// <summary>Renders the shop sections in displayed order (Exit Trails ->
 /// Route Palettes -> Arrow Skins) in both themes. Run: godot4 --headless
 /// res://tests/ShopOrderShot.tscn</summary>
 public partial class ShopOrderShot : Node

@@ -6,7 +6,7 @@ using Godot;
 namespace ArrowFlow.Tests;
 
 /// <summary>
-/// #486: the shop as ONE scrolling page. Shoots the top, the Vault section,
+/// The shop as ONE scrolling page. Shoots the top, the Vault section,
 /// and the bottom, in both themes.
 /// Run: godot4 --headless res://tests/ShopSinglePageShot.tscn out=&lt;dir&gt;
 /// </summary>
@@ -81,13 +81,13 @@ public partial class ShopSinglePageShot : Node
         ToSignal(GetTree().CreateTimer(seconds), SceneTreeTimer.SignalName.Timeout);
 
     /// <summary>
-    /// Refuses to "pass" when nothing rendered (#486): headless Godot has no
+    /// Refuses to "pass" when nothing rendered: headless Godot has no
     /// renderer — SavePng fails — and reporting success would
     /// let the headless ctest pass vacuously.
     /// </summary>
     private bool Save(string name)
     {
-        // #489: the toast is a time-driven overlay that would otherwise
+        // The toast is a time-driven overlay that would otherwise
         // ghost across grids captured in the same session.
         InfoToast.ResetForTest();
         // A draw is forced so the capture reflects the toast reset and the latest scroll, not the

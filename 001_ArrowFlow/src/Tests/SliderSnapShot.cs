@@ -7,7 +7,7 @@ using ArrowFlow.UI;
 namespace ArrowFlow.Tests;
 
 /// <summary>
-/// #540 follow-up: capture the arrow-speed control in its two live states —
+/// Capture the arrow-speed control in its two live states —
 /// mid-snap (knob/fill springing to a tapped notch) and after settling — so
 /// the step animation is visually verifiable (report.md rule). The real
 /// arrow-speed notch is snapshotted and restored, so the developer's setting

@@ -9,9 +9,9 @@ using Godot;
 namespace ArrowFlow.Tests;
 
 /// <summary>
-/// #530 evidence: the last route captured against the real dark+light boards,
-/// before and after it exits, under IDENTICAL `out=` filenames so pre- and
-/// post-#530 checkouts can be compared.
+/// The last route captured against the real dark+light boards,
+/// before and after it exits, under IDENTICAL `out=` filenames so checkouts
+/// before and after a change can be compared.
 /// Run: godot4 --headless res://tests/Slowmo.tscn out=&lt;dir&gt;
 /// </summary>
 public partial class SlowmoShot : Node
@@ -51,7 +51,7 @@ public partial class SlowmoShot : Node
             backdrop.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
             AddChild(backdrop);
 
-            // Level 30 is #530's subject.
+            // Level 30 is the level captured.
             var level = AuthoredLevels.GetLevel(30);
             var vp = GetViewport().GetVisibleRect().Size;
 

@@ -7,7 +7,7 @@ namespace ArrowFlow.Tests;
 
 /// <summary>
 /// Manual visual check that the lobby's ticket chip shows the icon and the figure as the
-/// matched pair they now are (#2527): one flex flow, gap 6, the glyph's content box flush
+/// matched pair they now are: one flex flow, gap 6, the glyph's content box flush
 /// with the centre line, the figure right behind it.
 ///
 /// Runs the REAL ArenaLobbyScreen — the chip is lobby chrome, so no stub substitutes the

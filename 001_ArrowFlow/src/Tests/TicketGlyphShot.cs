@@ -29,7 +29,7 @@ namespace ArrowFlow.Tests;
 ///   lobby_zero_{light,dark}_{720,1080}.png
 ///       chip at 0 tickets — Bg.South directly (figure suppressed at exactly 0, core rule
 ///       #11), still the shared glyph.
-///   strip_{light,dark}_{720,1080}.png  (isolated ticket-strip renders, pre-#2590)
+///   strip_{light,dark}_{720,1080}.png  (isolated ticket-strip renders)
 ///       The TILE-glyph membership drills from ticket-token-variants: offsets (0,0.99,
 ///       1.1) for the TILE spec's 0-12 notch->dot cases; 64x marker included via the
 ///       same row, not the composed UI.

@@ -10,7 +10,7 @@ using Godot;
 namespace ArrowFlow.Tests;
 
 /// <summary>
-/// Head proof for currency digit sets (docs/ios/typography-currency.md, issue #5263): the
+/// Head proof for currency digit sets (docs/ios/typography-currency.md): the
 /// ticket sheet opened from the lobby chip, with the wallet figures beside it.
 ///
 /// Coin amounts 12, 1,240 and 1,234,567 (small, large and overflow rows), captured in both

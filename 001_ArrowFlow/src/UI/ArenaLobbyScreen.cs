@@ -53,7 +53,7 @@ public partial class ArenaLobbyScreen : Control
     private FriendSheet? OpenFriendSheet => _friendSheet != null && GodotObject.IsInstanceValid(_friendSheet) && !_friendSheet.IsQueuedForDeletion() ? _friendSheet : null;
     private string? _challengeJoinId;
 
-    // Spec 13 step 14: the wording when the challenge was canceled under us.
+    // The wording when the challenge was canceled under us.
     internal const string ChallengeEndedToast = "This challenge ended";
 
     // The friends strip sits centered under the header.
@@ -103,7 +103,7 @@ public partial class ArenaLobbyScreen : Control
                 || response.Body.Contains("already_full", StringComparison.OrdinalIgnoreCase)
                 || response.Failure == NakamaFailure.NotFound);
 
-    // Spec 13 step 14: the Inbox's Join on a challenge lands here - the Arena
+    // The Inbox's Join on a challenge lands here - the Arena
     // lobby is entered now (its paused parent is reached through the back
     // chain), or the lobby already there is reused, so Leave keeps working.
     internal static System.Action<InboxMessage>? JoinChallengeForTest;
@@ -141,7 +141,7 @@ public partial class ArenaLobbyScreen : Control
         lobby.StartChallengeJoin(challenge);
     }
 
-    // Spec 13 step 14: open the shared Join-the-duel view on this challenge.
+    // Open the shared Join-the-duel view on this challenge.
     // No server call - the challenge already carries the code and the stake.
     internal void StartChallengeJoin(InboxMessage challenge)
     {
@@ -174,7 +174,7 @@ public partial class ArenaLobbyScreen : Control
         _matchPoll = new ArenaMatchPoll(OnMatchStatus, OnMatchPollGaveUp);
         MouseFilter = MouseFilterEnum.Stop;
         // Fixed amber brand only over a painted warm-cream lobby, never the
-        // live gradient it would wash against (spec 13 step 4).
+        // live gradient it would wash against.
         SceneTransition.Instance.HideFixedWordmark(this);
         _backdrop = new AnimatedBackdrop
         {
@@ -220,7 +220,7 @@ public partial class ArenaLobbyScreen : Control
         OnlineEconomy.TicketsChanged += OnTicketsChanged;
         RouteStyle.PaletteChanged += LayoutCreateWait;
         Resized += LayoutCreateWait;
-        // Spec 13 step 12: a disconnect mid-lobby takes the My-Duels row with
+        // A disconnect mid-lobby takes the My-Duels row with
         // it - the DuelStrip draw path checks IsOnline.
         var net = NetworkService.Instance;
         if (net != null)
@@ -296,7 +296,7 @@ public partial class ArenaLobbyScreen : Control
     private void OnBackPressed()
     {
         AudioManager.Instance?.PlaySfx("ui_open");
-        // The back chain is synchronous (spec 10 step 13): mutate local
+        // The back chain is synchronous: mutate local
         // state first, then navigate. No server call waits on this press.
         if (_state == State.Searching)
         {
@@ -324,7 +324,7 @@ public partial class ArenaLobbyScreen : Control
     }
 
     // Leave and run `then` - the one escape taken behind a trail (Match's
-    // sheet, spec 10 step 13). A live matchmaking ticket rides home and
+    // sheet). A live matchmaking ticket rides home and
     // cancels on arrival; an own open duel asks first.
     internal void LeaveThen(System.Action then)
     {
@@ -384,7 +384,7 @@ public partial class ArenaLobbyScreen : Control
     private const float AvatarChipGap = 16f;
     private double _chipRefillAccum;
 
-    // The chip's countdown ticks without a roundtrip (spec 12 step 12)
+    // The chip's countdown ticks without a roundtrip
     // but recomputes onto TEXT only when the minute moves. A wallet
     // change forces the recompute so the new count redraws at once.
     private void RefreshChipRefill(bool force = false)
@@ -453,7 +453,7 @@ public partial class ArenaLobbyScreen : Control
     private void OnProfilePressed()
     {
         AudioManager.Instance?.PlaySfx("ui_open");
-        // One branch now (profile sheet, spec 13 step 8) - the Arena back
+        // One branch now (profile sheet) - the Arena back
         // chain reads "Lobby > Arena > Profile" through CallerChain's
         // Match/Lobby climb.
         ProfilePopup.Toggle(this, ProfileCenter(Size.X, _chipRefill).X);
@@ -593,12 +593,12 @@ public partial class ArenaLobbyScreen : Control
 
     // The badge is a pure function of the count - unit-testable without a
     // live tree, and formatted off the invariant culture however the game's
-    // other digits format (spec 13 refine-2 step 13).
+    // other digits format.
     internal static string BadgeText(int count)
         => count <= 0 ? "" : count <= 9 ? count.ToString(System.Globalization.CultureInfo.InvariantCulture) : "9+";
 
     // One GET .../record - the badge and the sheet's stats share its
-    // answer (spec 13 refine-2 step 12). No-ops with no session.
+    // answer. No-ops with no session.
     private void FetchRecord()
     {
         // One record GET at a time. A false return means nothing was sent and no callback will
@@ -1389,7 +1389,7 @@ public partial class ArenaLobbyScreen : Control
         QueueRedraw();
     }
 
-    // Copies the duel's join link (spec 12 step 3).
+    // Copies the duel's join link.
     private void OnShareLinkPressed()
     {
         if (_pendingCode == null) return;
@@ -1425,7 +1425,7 @@ public partial class ArenaLobbyScreen : Control
             QueueRedraw();
         }
         // The countdown text is checked about once a second; it only
-        // changes when its minute moves (spec 12 step 12).
+        // changes when its minute moves.
         _chipRefillAccum += delta;
         if (_chipRefillAccum >= 1.0)
         {
@@ -1667,7 +1667,7 @@ public partial class ArenaLobbyScreen : Control
             }
             // A challenge that ended under the player (created the entry
             // screen, the creator canceled meanwhile) is dropped from the
-            // Inbox, as is one just joined (spec 13 step 14).
+            // Inbox, as is one just joined.
             var challenge = _challengeJoinId;
             // The Inbox entry is deleted on success or when the challenge is gone. An ordinary
             // failure keeps it, so the player can retry from the Inbox.
@@ -1721,7 +1721,7 @@ public partial class ArenaLobbyScreen : Control
         }
     }
 
-    // Enter the round's gameplay (spec 10 step 3 and rule 7): once the
+    // Enter the round's gameplay: once the
     // round is entered the lobby frees itself; if it cannot be entered the
     // lobby falls back to Choose.
     private void BeginRound(ArenaMatch match, int roundIndex)

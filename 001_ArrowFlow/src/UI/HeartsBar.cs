@@ -3,7 +3,7 @@ using System;
 
 namespace ArrowFlow.UI;
 
-/// <summary>Lives as pink hearts (ADR-0014 §3 / T14 / ADR-0017 §3): a dot row — filled pink
+/// <summary>Lives as pink hearts (ADR-0014 §3 / ADR-0017 §3): a dot row — filled pink
 /// hearts for lives, broken hearts for spent ones, both in warm-sand palette. <b>Single
 /// tap</b> (delayed <c>Tapped</c>)/<b>double tap</b> (<c>DoubleTapped</c>) — <b>nothing
 /// auto</b> (the player chooses; double-tap = spend a promo token at the
