@@ -7,7 +7,7 @@ using Xunit;
 namespace ArrowFlow.Tests;
 
 /// <summary>The league, the season pass and the halving against the server stand-in; the rules
-/// beneath them (which clears pay league points, the promote and drop lines, claim refusals).</summary>
+/// beneath them (which clears pay league points, the promote and drop lines, claim refusals, a Hardcore run's save).</summary>
 public class LeagueTests
 {
     const string HomeScene = "res://src/Gameplay/HomeScreen.tscn";
@@ -101,6 +101,36 @@ public class LeagueTests
         Assert.True(game.WaitUntil(() => sheet.CurrentStatus == HalvingSheet.Status.Ready && sheet.Shown!.ClearsIntoEra == 1));
         Assert.Equal(0, sheet.Shown!.Era);
         Assert.Equal((NetworkService.Instance.Username, 1L), (sheet.Shown.Own?.Name, sheet.Shown.Own?.Clears));
+    }
+
+    [Fact]
+    public void ALeaveFoundUndeliveredAfterTheNextHardcoreRunBeganKeepsThatRunsSave()
+    {
+        using var game = new GameRun();
+        Action<NakamaResponse>? answer = null;
+        OnlineEconomy.RpcForTest = (id, _, done) => { if (id == "leave_run") answer = done; return true; };
+        try
+        {
+            var left = new RunRecord(10, RunMode.Hardcore, false);
+            left.AttachToken("run-left");
+            var next = new RunRecord(11, RunMode.Hardcore, false);
+            next.AttachToken("run-next");
+            HardcoreRuns.Begin(left, "", 3, 0, DateTime.UtcNow);
+            HardcoreRuns.Leave("run-left");
+            // The next run begins while the leave is on its way; then every send of it is lost.
+            HardcoreRuns.Begin(next, "", 3, 0, DateTime.UtcNow);
+            while (answer is { } send)
+            {
+                answer = null;
+                send(new NakamaResponse(NakamaFailure.Network, ""));
+            }
+            Assert.Equal(("run-next", false), (HardcoreRuns.Saved.RunToken, HardcoreRuns.Saved.Left));
+        }
+        finally
+        {
+            OnlineEconomy.RpcForTest = null;
+            HardcoreRuns.Clear("run-next");
+        }
     }
 
     [Theory]
