@@ -84,7 +84,7 @@ namespace ArrowFlow.Tests
             AddChild(piece);
             // Stepping a resting piece first shows that time passing alone does not produce a
             // wake; only an exit may.
-            piece.Step(StreakSlideSlackSec);
+            piece.Step(0.05f);
             Check(!piece.WakeVisible, "arrow trail: a resting piece has no wake");
             piece.BeginExit(false);
             // Exactly one wake per exit; a second wake node would mean the exit started the effect

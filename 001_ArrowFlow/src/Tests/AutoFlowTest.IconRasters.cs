@@ -108,9 +108,8 @@ public partial class AutoFlowTest
             Icons.ScaleOverrideForTest = 0.6f;
             var smallScaled = Icons.Tex("chess-rook", 20);
             Icons.ScaleOverrideForTest = 1f;
-            var smallNative = Icons.Tex("chess-rook", DrawerGutterMinGap);
-            // 20 × 0.6 = 12 and DrawerGutterMinGap is drawn at 1x, so this check only holds while
-            // that constant is 12; the two inks must then agree within 0.01.
+            var smallNative = Icons.Tex("chess-rook", 12f);
+            // 20 × 0.6 = 12, the size drawn here at 1x; the two inks must agree within 0.01.
             Check(smallScaled.GetWidth() == 12 && smallNative.GetWidth() == 12
                 && Mathf.IsEqualApprox(InkOf(smallScaled.GetImage()), InkOf(smallNative.GetImage()), 0.01f),
                 "icons: 12 device pixels rasters identically whatever the window scale "

@@ -217,9 +217,9 @@ public partial class AutoFlowTest : Node
             Check(first == arrow.ShaftForTest && first[0] == firstTip,
                 "gold arrow: a resting arrow reuses its shaft instead of rebuilding it every frame");
             arrow.BeginExit(false);
-            // One step of the slide slack is enough to move the tip off its resting position, so a
+            // One 0.05 s step is enough to move the tip off its resting position, so a
             // refill can be seen.
-            arrow.Step(StreakSlideSlackSec);
+            arrow.Step(0.05f);
             arrow.UpdateGeometry(10f, 6f);
             // The array is the same object but its tip has moved, so the contents were rewritten
             // in place.

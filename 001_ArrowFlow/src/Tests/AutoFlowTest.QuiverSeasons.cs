@@ -517,7 +517,7 @@ public partial class AutoFlowTest : Node
         // The cell at column 3 spans from 3 to 4 cells across, so 4 * cs is its right edge. The
         // extra slack fraction of a cell moves the tap just outside the cell but still within the
         // misclick radius.
-        var margin = new Vector2(4 * cs + cs * StreakSlideSlackSec, TapAtCell(3, 3).Y);
+        var margin = new Vector2(4 * cs + cs * 0.05f, TapAtCell(3, 3).Y);
         Check(grid.ArrowAtForTest(margin)?.Id == 0,
             "misclick: a near-miss tap next to an arrow snaps to it");
 

@@ -245,7 +245,7 @@ namespace ArrowFlow.Tests
             c.FingerLift(releaseX);
             Check(c.IsGliding && Mathf.Abs(c.KnobDrawX - heldAt) < 0.01f, "slider snap: release starts a glide from where the knob was");
             c._Process(0.05f);
-            Check(c.IsGliding && Mathf.Abs(c.KnobDrawX - c.PipX(4)) > StreakSlideSlackSec,
+            Check(c.IsGliding && Mathf.Abs(c.KnobDrawX - c.PipX(4)) > 0.05f,
                 "slider snap: the glide is in flight after 50 ms");
             PumpSlider(c, 0.20f);
             Check(!c.IsGliding && Mathf.Abs(c.KnobDrawX - c.PipX(4)) < 0.01f && settings.ArrowSpeedNotch == 4,

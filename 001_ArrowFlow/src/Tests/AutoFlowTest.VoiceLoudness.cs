@@ -24,7 +24,7 @@ public partial class AutoFlowTest : Node
         float Peak(float[] s) => s.Max(MathF.Abs);
         // -- a speech-like quiet clip is lifted up to the -16 dBFS RMS target
         float ceiling = 0.8911f;
-        float[] quiet = Tone(StreakSlideSlackSec, 48000);
+        float[] quiet = Tone(0.05f, 48000);
         float gain = ArrowFlow.UI.VoiceRecorder.Normalize(quiet, 48000);
         // 0.1585 is 10^(-16/20), the -16 dBFS RMS target. 5.623 is the +15 dB gain cap, and the
         // tolerance is ±0.005 RMS.
@@ -32,7 +32,7 @@ public partial class AutoFlowTest : Node
               $"({Rms(quiet, 0, 48000):0.000}, gain {gain:0.00})");
 
         // -- a huge spike does not stop the clip being lifted, and still is never clipped
-        float[] spiky = Tone(StreakSlideSlackSec, 48000);
+        float[] spiky = Tone(0.05f, 48000);
         // A single full-scale sample would keep a peak-normalising design from lifting the clip at
         // all. This check requires the clip to be lifted anyway and the spike to be caught
         // afterwards.
@@ -86,7 +86,7 @@ public partial class AutoFlowTest : Node
         Check(ArrowFlow.UI.VoiceRecorder.Normalize(peaked, 48000) == 1f && Peak(peaked) <= ceiling && Rms(peaked, 0, 48000) > 0.5f, "voice normalize: a clip with peaks over -1 dBFS gets no gain, only the limiter's gentle catch");
 
         // -- the allocation contract: after a warm-up run, normalising allocates nothing
-        float[] gcAlloc = Tone(StreakSlideSlackSec, 48000);
+        float[] gcAlloc = Tone(0.05f, 48000);
         // A warm-up call comes first, so any one-time setup falls outside the measured window.
         ArrowFlow.UI.VoiceRecorder.Normalize(gcAlloc, 48000);
         long bytes = GC.GetAllocatedBytesForCurrentThread();

@@ -49,7 +49,7 @@ public partial class AutoFlowTest : Node
         // Profile name row: text from x=84 (like every Online arrow row), pill
         // like StatusRow — a dot after the text that cannot touch "Edit", and
         // one size with the top-bar presence dot.
-        var panel = new Rect2(DrawerGutterMinGap, 0f, 396f, 72f);
+        var panel = new Rect2(12f, 0f, 396f, 72f);
         var shortW = UiType.SemiBold.GetStringSize("ava", HorizontalAlignment.Left, -1,
             UiType.Heading).X;
         var longW = UiType.SemiBold.GetStringSize(new string('W', 24), HorizontalAlignment.Left, -1,

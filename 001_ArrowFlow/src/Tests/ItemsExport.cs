@@ -195,7 +195,7 @@ public partial class ItemsExport : Node
             // drawn as frame 4 + i.
             int frameId = 4 + i;
             await Add("avatar-frames", "Avatar Frames", frame.Id, frame.Name, "shop", frame.PriceCoins,
-                () => Canvas(ci => AvatarArt.DrawFramed(ci, 1, frameId, new Rect2(CardRadius, CardRadius, Px - 2 * CardRadius, Px - 2 * CardRadius), 1f)));
+                () => Canvas(ci => AvatarArt.DrawFramed(ci, 1, frameId, new Rect2(40f, 40f, Px - 2 * 40f, Px - 2 * 40f), 1f)));
         }
 
         _expected["music"] = MusicTrack.Catalog.Length;
