@@ -10,7 +10,7 @@ public static class LadderArrows
     public static int[] Select(Level level, RunMode mode, bool isDaily)
     {
         int total = level.Arrows.Count;
-        if (isDaily || mode != RunMode.Hardcore || level.Id < PointsPerGoldArrow || total <= 0)
+        if (isDaily || mode != RunMode.Hardcore || level.Id < 10 || total <= 0)
         {
             return None;
         }

@@ -7,9 +7,6 @@ namespace ArrowFlow.Core;
 /// </summary>
 public static class Rewards
 {
-    /// <summary>
-    /// Also used as the 2-star payout and the streak cap, so changing it moves both.
-    /// </summary>
     public const int LeagueUnlockLevel = 10;
 
     /// <summary>
@@ -38,7 +35,7 @@ public static class Rewards
         var gross = stars switch
         {
             1 => 5,
-            2 => LeagueUnlockLevel,
+            2 => 10,
             3 => 15,
             _ => 0,
         };
@@ -72,7 +69,7 @@ public static class Rewards
     {
         if (streakDay < 1) return 0;
         // The cap only bounds the base amount; the bonuses below use the raw day.
-        int clampedForGross = Math.Min(streakDay, LeagueUnlockLevel);
+        int clampedForGross = Math.Min(streakDay, 10);
         int gross = clampedForGross;
         // Only day 7 exactly, not every seventh day: day 7 pays 32, day 14 pays 10.
         if (streakDay == 7) gross += 25;
