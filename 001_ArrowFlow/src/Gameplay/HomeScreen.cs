@@ -1677,7 +1677,7 @@ public partial class HomeScreen : Control
         {
             // The bar is inset 12 px from the sides and bottom and is 6 px tall. At half a hold on
             // the 570 px button it spans 546 × 0.5 = 273 px.
-            var fillTrack = new Rect2(rect.Position.X + HeartsGap, rect.End.Y - HeartsGap - 6, (rect.Size.X - HeartsGap * 2) * fill, 6);
+            var fillTrack = new Rect2(rect.Position.X + 12f, rect.End.Y - 12f - 6, (rect.Size.X - 12f * 2) * fill, 6);
             CanvasDrawing.DrawRoundedFlatRect(this, fillTrack, new Color(RouteStyle.CtaTitle, alpha), 3f);
         }
     }
