@@ -146,7 +146,7 @@ public static class AmbientMotion
         float s = Mathf.Lerp(-radius - half * 2.5f, radius + half * 2.5f, pos);
         // a faint broad veil, with the crisp body inside it
         DrawBand(ci, center, radius, s, half * 2.5f, new Color(color, a * 0.4f));
-        DrawBand(ci, center, radius, s, half, new Color(color, a * TwinkleLifeSec));
+        DrawBand(ci, center, radius, s, half, new Color(color, a * 0.6f));
     }
 
     /// <summary>A 45°-diagonal band of the disc, its chords drawn as a 4-vertex polygon.</summary>
@@ -191,7 +191,7 @@ public static class AmbientMotion
         if (offset >= TwinkleLifeSec)
             return 0f;
         // the spot depends on the window too, so each life lands on a new spot
-        angle = -Mathf.Pi * (0.2f + TwinkleLifeSec
+        angle = -Mathf.Pi * (0.2f + 0.6f
             * Unit(seed + (int)f * 31, SaltTwinkleSpot));
         float env = Mathf.Sin(offset / TwinkleLifeSec * Mathf.Pi);
         return env * env * amount;

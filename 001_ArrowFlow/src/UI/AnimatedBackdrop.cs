@@ -275,7 +275,7 @@ public partial class AnimatedBackdrop : Control
 		float y = Frac(f0 - p * lane) * (size.Y + 20f) - 10f;
 		float x2 = x + MathF.Sin(TwoPi * (p * lane + f0)) * 8f;
 		float twinkle = 0.5f + 0.5f * MathF.Sin(TwoPi * (p * 3f + f0));
-		return new DustMote(new Vector2(x2, y), rise, DustMinAlpha + StillPhase * twinkle);
+		return new DustMote(new Vector2(x2, y), rise, DustMinAlpha + 0.25f * twinkle);
 	}
 
 	/// <summary>

@@ -1755,7 +1755,7 @@ public partial class ArenaLobbyScreen : Control
 
     private void DrawHeader()
     {
-        TopBar.DrawRowIcon(this, "arrow-back-up", new Vector2(RefreshBtnSize, HeaderCenterY), RouteStyle.TitleWarm);
+        TopBar.DrawRowIcon(this, "arrow-back-up", new Vector2(72f, HeaderCenterY), RouteStyle.TitleWarm);
         TopBar.DrawRowTitle(this, HeaderTitle, Size.X);
         TopBar.DrawRowAvatar(this, ProfileCenter(Size.X, _chipRefill));
         TicketChip.Draw(this, Size.X - Margin, HeaderCenterY, OnlineEconomy.Tickets, _chipRefill);

@@ -17,8 +17,7 @@ namespace ArrowFlow.UI;
 public static partial class AvatarFrames
 {
     /// <summary>
-    /// Used both as the orbit head's inner glow strength and as how far along a laurel leaf its
-    /// widest point falls.
+    /// How far along a laurel leaf its widest point falls.
     /// </summary>
     public const float ReachFraction = 0.3f;
 
@@ -434,7 +433,7 @@ public static partial class AvatarFrames
         var line = dark ? OrbitHeadDark : OrbitHeadLight;
         var glow = dark ? OrbitGlowDark : OrbitLineLight;
         ci.DrawCircle(position, s * 0.14f, Fade(glow, alpha * 0.16f), true, -1f, true);
-        ci.DrawCircle(position, s * NeonGrow, Fade(glow, alpha * ReachFraction), true, -1f, true);
+        ci.DrawCircle(position, s * NeonGrow, Fade(glow, alpha * 0.3f), true, -1f, true);
 
         var length = s * NeonGrow;
         var wing = s * 0.058f;
@@ -536,7 +535,7 @@ public static partial class AvatarFrames
         var radius = s * 0.34f;
         if (tier == Tier.Tiny)
         {
-            DrawLoop(ci, c, s * 0.5575f, s * 0.3075f, Fade(ring, alpha), s * BadgeRadius);
+            DrawLoop(ci, c, s * 0.5575f, s * 0.3075f, Fade(ring, alpha), s * 0.11f);
             return;
         }
 
@@ -712,7 +711,7 @@ public static partial class AvatarFrames
         {
             DrawTri(ci, knot, knot + new Vector2(side * 0.085f, -0.045f) * size,
                 knot + new Vector2(side * 0.085f, 0.045f) * size, ribbon);
-            DrawTri(ci, knot, knot + new Vector2(side * 0.06f, BadgeRadius) * size,
+            DrawTri(ci, knot, knot + new Vector2(side * 0.06f, 0.11f) * size,
                 knot + new Vector2(side * 0.015f, 0.105f) * size, ribbon);
         }
         ci.DrawCircle(knot, size * 0.028f, ribbon, true, -1f, true);
@@ -768,8 +767,8 @@ public static partial class AvatarFrames
         }
         // The ribbon scratch arrays are shared with DrawEmber and rewritten on each call. They
         // must be filled just before these passes, on the same thread.
-        if (full) DrawRibbonPass(ci, s * BracketRadius, alpha * (dark ? 0.20f : 0.14f), 0f);
-        DrawRibbonPass(ci, s * (full ? 0.065f : NeonGrow), alpha * 0.5f, 0f);
+        if (full) DrawRibbonPass(ci, s * 0.15f, alpha * (dark ? 0.20f : 0.14f), 0f);
+        DrawRibbonPass(ci, s * (full ? 0.065f : 0.09f), alpha * 0.5f, 0f);
         DrawRibbonPass(ci, Stroke(s, full ? 0.022f : 0.035f), alpha * 0.95f, dark ? 0.35f : 0f);
     }
 

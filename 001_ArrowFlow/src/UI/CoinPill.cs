@@ -272,7 +272,7 @@ public partial class CoinPill : Button
     private void DrawPillBand(Vector2 size, float bandX)
     {
         float halfH = size.Y / 2f, slantX = (size.Y - 12f) / 2f;
-        float r = RightPad;                              // 亮帶半寬
+        float r = 14f;                                   // 亮帶半寬
         // Clamping to [halfH, size.X − halfH] keeps the band out of the rounded caps, where a
         // straight quad would spill past the curve.
         float lo = halfH, hi = size.X - halfH;          // x∈[lo,hi]：只在膠囊直段內

@@ -123,7 +123,7 @@ public partial class CompletePanel : Control
             new Color(CoinBadgeFill, CoinBadgeFill.A * fade), pill.Size.Y / 2f);
         DrawString(CoinFont,
             new Vector2(CoinBadgeMargin + CoinBadgeTextStartX,
-                CoinBadgeRowCenterY + CoinFontPx / StarBreathPeriod),
+                CoinBadgeRowCenterY + CoinFontPx / 2.8f),
             _displayedCoins.ToString(), HorizontalAlignment.Left, -1, CoinFontPx,
             new Color(CoinTextColor, fade));
     }
@@ -344,7 +344,7 @@ public partial class CompletePanel : Control
             DrawRoundedFlatRect(new Rect2(cx - w / 2, subTop, w, subh),
                 Card(new Color(RouteStyle.TextGold, 0.16f)), subh / 2);
         }
-        DrawString(UiType.SemiBold, new Vector2(cell.Position.X, subTop + subh / 2 + subSize / StarBreathPeriod),
+        DrawString(UiType.SemiBold, new Vector2(cell.Position.X, subTop + subh / 2 + subSize / 2.8f),
             sub, HorizontalAlignment.Center, cell.Size.X, subSize,
             Card(subGold ? RouteStyle.TextGold : new Color(RouteStyle.TitleWarm, 0.85f)));
     }
@@ -417,7 +417,7 @@ public partial class CompletePanel : Control
         // The pop runs over 0.15 s, starting when the last prefix character has been shown for one
         // interval.
         float popT = Mathf.Clamp((elapsed - prefix.Length * TitleCharIntervalSec) / 0.15f, 0f, 1f);
-        float scale = 1f + (1f - popT) * (1f - popT) * ConfettiPopVolume; // ease-out
+        float scale = 1f + (1f - popT) * (1f - popT) * 0.8f; // ease-out
         // Placing the transform at the end of the prefix lets the scale grow out of that point.
         DrawSetTransform(new Vector2(left + prefixWidth, TitleY), 0, new Vector2(scale, scale));
         DrawString(UiType.Cursive, Vector2.Zero, last, HorizontalAlignment.Left, -1,
@@ -477,10 +477,10 @@ public partial class CompletePanel : Control
         float cellW = rect.Size.X / 3f;
         float slotCx = rect.Position.X + cellW * (index + 0.5f);
         float yMid = rect.Position.Y + rect.Size.Y / 2f;
-        drawIcon(new Vector2(slotCx - TopIconGlowR, yMid));
+        drawIcon(new Vector2(slotCx - 30f, yMid));
         int valueSize = UiType.FitScaled(UiType.SemiBold, value, 26, cellW / 2f + 6f - 10f);
         DrawString(UiType.SemiBold,
-            new Vector2(slotCx - 6f, yMid + valueSize / StarBreathPeriod),
+            new Vector2(slotCx - 6f, yMid + valueSize / 2.8f),
             value, HorizontalAlignment.Left, -1, valueSize, Card(RouteStyle.TextDark));
     }
 
@@ -502,7 +502,7 @@ public partial class CompletePanel : Control
         bool s1 = _stars >= 1;
         bool s2 = _stars >= 2;
         bool s3 = _stars >= 3;
-        // Side stars sit 30 px below the centre star and are smaller (52 vs TitleH radius).
+        // Side stars sit 30 px below the centre star and are smaller (52 vs 72 radius).
         DrawStar(new Vector2(268, 396), 52f, s2, 1);
         bool trophyDrawn = false;
         if (_duel != null && _duelWon)
@@ -510,16 +510,16 @@ public partial class CompletePanel : Control
             var trophy = CrownTexture();
             if (trophy != null)
             {
-                DrawStarGlow(new Vector2(CenterX, 366), TitleH);
+                DrawStarGlow(new Vector2(CenterX, 366), 72f);
                 float box = 150f * StarBreath(_time, 0);
-                DrawTextureRect(trophy, new Rect2(new Vector2(CenterX, CenterX) - new Vector2(box, box) / 2f,
+                DrawTextureRect(trophy, new Rect2(new Vector2(CenterX, 360f) - new Vector2(box, box) / 2f,
                     box, box), false, Card(Colors.White));
                 trophyDrawn = true;
             }
         }
         // If there is no trophy texture, or this isn't a duel win, the ordinary centre star is
         // drawn.
-        if (!trophyDrawn) DrawStar(new Vector2(CenterX, 366), TitleH, s1, 0);
+        if (!trophyDrawn) DrawStar(new Vector2(CenterX, 366), 72f, s1, 0);
         DrawStar(new Vector2(452, 396), 52f, s3, 2);
     }
 
@@ -544,14 +544,14 @@ public partial class CompletePanel : Control
     {
         for (int ring = 4; ring >= 1; ring--)
             DrawCircle(center, outerR * (0.55f + ring * 0.14f),
-                Card(new Color(1f, 0.78f, CardDelaySec, 0.045f)));
+                Card(new Color(1f, 0.78f, 0.35f, 0.045f)));
     }
 
     /// <summary>Four-point sparkle drawn as two thin diamonds, sized and faded by <paramref name="k"/>.</summary>
     private void DrawGlint(Vector2 at, float size, float k)
     {
         var c = Card(new Color(1f, 0.98f, 0.9f, 0.9f * k));
-        float half = size * (0.6f + UnearnedStarAlpha * k);
+        float half = size * (0.6f + 0.4f * k);
         DrawColoredPolygon(new[] { at + new Vector2(0, -half), at + new Vector2(half * 0.16f, 0), at + new Vector2(0, half), at + new Vector2(-half * 0.16f, 0) }, c);
         DrawColoredPolygon(new[] { at + new Vector2(-half, 0), at + new Vector2(0, half * 0.16f), at + new Vector2(half, 0), at + new Vector2(0, -half * 0.16f) }, c);
     }
@@ -685,7 +685,7 @@ public partial class CompletePanel : Control
         // Text dims to 0.55 while sync is checking or pending.
         bool active = Sync is SyncState.Checking or SyncState.Pending;
         var textSize = UiType.SemiBold.GetStringSize(line, HorizontalAlignment.Left, -1, UiType.Body);
-        float y = 1002f + UiType.Body / StarBreathPeriod;
+        float y = 1002f + UiType.Body / 2.8f;
         DrawString(UiType.SemiBold, new Vector2(CenterX - textSize.X / 2, y), line,
             HorizontalAlignment.Left, -1, UiType.Body,
             Card(new Color(RouteStyle.TextDark, active ? 0.55f : 1f)));

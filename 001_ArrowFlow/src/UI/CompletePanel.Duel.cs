@@ -250,7 +250,7 @@ namespace ArrowFlow.UI
             if (_duel != null) { DrawDuelRow(); return; }
 
             var ctaRect = new Rect2(CardX, CtaTop, CardWidth, CtaHeight);
-            DrawRoundedFlatRect(ctaRect, Card(RouteStyle.AccentOrange), CoinBadgeMargin);
+            DrawRoundedFlatRect(ctaRect, Card(RouteStyle.AccentOrange), 24f);
 
             string label = _prototypeDone ? "Play Again" : "Next Level";
             var labelSize = UiType.SemiBold.GetStringSize(label, HorizontalAlignment.Center, -1,

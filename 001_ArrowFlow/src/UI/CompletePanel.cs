@@ -145,7 +145,7 @@ public partial class CompletePanel : Control
     public event Action MenuPressed;
 
     private static float CoinBadgeH => 58f * TopBar.Scale;
-    private static float CoinBadgeIconX => TopIconGlowR * TopBar.Scale;
+    private static float CoinBadgeIconX => 30f * TopBar.Scale;
     private static float CoinBadgeTextStartX => CoinBadgeIconX + TopBar.IconPx / 2f + 6f * TopBar.Scale;
     private static int CoinFontPx => Mathf.RoundToInt(UiType.Heading * TopBar.Scale);
 

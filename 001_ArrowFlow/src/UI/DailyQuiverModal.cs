@@ -642,7 +642,7 @@ namespace ArrowFlow.UI
             {
                 if (parent.GetChild(i) is Control c && c.Visible
                     && c.Size.X > 0f && c.Size.Y > 0f
-                    && c.Size.X >= Size.X * BurstSec && c.Size.Y >= Size.Y * BurstSec)
+                    && c.Size.X >= Size.X * 0.9f && c.Size.Y >= Size.Y * 0.9f)
                     return true;
             }
             return false;

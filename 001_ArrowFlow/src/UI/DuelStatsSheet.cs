@@ -215,7 +215,7 @@ internal sealed partial class DuelStatsSheet : BottomDrawer
     {
         // The panel wraps the whole players row — the score and best-of read as part of the
         // head-to-head, not against flat background.
-        CanvasDrawing.DrawRoundedFlatRect(ci, new Rect2(0f, top, ContentWidth, PlayersHeight), RouteStyle.PanelInset, TablePad);
+        CanvasDrawing.DrawRoundedFlatRect(ci, new Rect2(0f, top, ContentWidth, PlayersHeight), RouteStyle.PanelInset, 24f);
 
         var youX = YouX;
         var themX = ThemX;
@@ -283,7 +283,7 @@ internal sealed partial class DuelStatsSheet : BottomDrawer
         // The 8px matches the bottom padding subtracted in the fit, so the panel ends just under
         // the last drawn row.
         var panelHeight = TableHeadH + fitRows * RoundRowH + 8f;
-        CanvasDrawing.DrawRoundedFlatRect(ci, new Rect2(0f, top, ContentWidth, panelHeight), RouteStyle.PanelInset, TablePad);
+        CanvasDrawing.DrawRoundedFlatRect(ci, new Rect2(0f, top, ContentWidth, panelHeight), RouteStyle.PanelInset, 24f);
 
         var headTextY = top + 20f + UiType.Caption * 0.36f;
         ci.DrawString(UiType.Medium, new Vector2(TablePad, headTextY), "Round",

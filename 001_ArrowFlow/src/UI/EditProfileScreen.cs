@@ -1082,7 +1082,7 @@ public partial class EditProfileScreen : Control
         CanvasDrawing.DrawRoundedFlatRect(this, strip, RouteStyle.PanelInset, PillRadius);
         Rect2 track = TabRect(Tab.Avatar);
         Rect2 marker = new(track.Position.X + track.Size.X * TabPosition, track.Position.Y, track.Size.X, track.Size.Y);
-        CanvasDrawing.DrawRoundedFlatRect(this, marker.Grow(-6f), RouteStyle.AccentOrange, PreviewReach);
+        CanvasDrawing.DrawRoundedFlatRect(this, marker.Grow(-6f), RouteStyle.AccentOrange, 18f);
         DrawCentered(TabRect(Tab.Avatar), "Avatar", UiType.Heading, CurrentTab == Tab.Avatar ? RouteStyle.PanelCream : RouteStyle.TitleWarm);
         DrawCentered(TabRect(Tab.Frame), "Frame", UiType.Heading, CurrentTab == Tab.Frame ? RouteStyle.PanelCream : RouteStyle.TitleWarm);
     }
@@ -1293,8 +1293,8 @@ public partial class EditProfileScreen : Control
         // The coin is 18 wide plus a 4 gap, so 22 plus the text width is centred under the tile.
         float startX = tile.GetCenter().X - (22f + width) / 2f;
         float baseline = tile.End.Y + RingGrow + 16f;
-        CoinIcon.DrawCoin(ci, new Vector2(startX + 9f, baseline - UiType.Caption / 2.8f), PreviewReach);
-        ci.DrawString(UiType.SemiBold, new Vector2(startX + PreviewReach + 4f, baseline), priceText, HorizontalAlignment.Left, -1, UiType.Caption, RouteStyle.TitleWarm);
+        CoinIcon.DrawCoin(ci, new Vector2(startX + 9f, baseline - UiType.Caption / 2.8f), 18f);
+        ci.DrawString(UiType.SemiBold, new Vector2(startX + 18f + 4f, baseline), priceText, HorizontalAlignment.Left, -1, UiType.Caption, RouteStyle.TitleWarm);
     }
 
     private void DrawFreeUnder(Rect2 tile)

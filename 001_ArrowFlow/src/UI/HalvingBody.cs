@@ -328,7 +328,7 @@ internal sealed partial class HalvingBody : Control
     private void DrawHeader()
     {
         // The title with its coin icon, then the live subtitle centered beneath.
-        Icons.Draw(this, "currency-bitcoin", BottomDrawer.DrawTitle(this, "The Halving", 0f, 0f, ContentWidth, RowHeight), RowHeight, HalvingSheet.CoinOrange);
+        Icons.Draw(this, "currency-bitcoin", BottomDrawer.DrawTitle(this, "The Halving", 0f, 0f, ContentWidth, 46.0f), 46.0f, HalvingSheet.CoinOrange);
         Vector2 subSize = UiType.Medium.GetStringSize(_subtitle, HorizontalAlignment.Left, -1f, UiType.Body);
         DrawString(UiType.Medium, new Vector2((ContentWidth - subSize.X) / 2.0f, SubtitleBaseline), _subtitle, HorizontalAlignment.Left, -1f, UiType.Body, RouteStyle.TitleWarm);
     }
@@ -364,7 +364,7 @@ internal sealed partial class HalvingBody : Control
         Vector2 chipSize = UiType.Bold.GetStringSize(reward, HorizontalAlignment.Left, -1f, UiType.Body);
         var chip = new Rect2(left, ticksY + 24.0f, chipSize.X + 44.0f, 52.0f);
         DrawFlat(chip, HalvingSheet.CoinOrange with { A = 0.20f }, 26);
-        DrawString(UiType.Bold, new Vector2(chip.Position.X + PartGap, chip.Position.Y + 26.0f + UiType.Body / 2.8f), reward, HorizontalAlignment.Left, -1f, UiType.Body, HalvingSheet.CoinOrange);
+        DrawString(UiType.Bold, new Vector2(chip.Position.X + 22.0f, chip.Position.Y + 26.0f + UiType.Body / 2.8f), reward, HorizontalAlignment.Left, -1f, UiType.Body, HalvingSheet.CoinOrange);
         string small = HalvingSheet.CounterSmall(_state, _status);
         if (small.Length > 0)
         {

@@ -76,7 +76,7 @@ public partial class HotkeysPanel : Control
         // caller passing false leaves it hidden afterwards.
         SceneTransition.Instance.HideFixedWordmark();   // peeking up from under it, like Settings and Menu
 
-        var back = new Button { Position = new Vector2(KeyTextInset, HeaderCenterY - 32f), Size = new(64f, 64f) };
+        var back = new Button { Position = new Vector2(40f, HeaderCenterY - 32f), Size = new(64f, 64f) };
         var empty = new StyleBoxEmpty();
         // Empty styleboxes in every state leave only the hit area; the visible arrow is drawn in
         // _Draw.

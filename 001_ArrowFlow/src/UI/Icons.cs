@@ -278,7 +278,7 @@ public static class Icons
             // Cburnett uses a fixed crop whatever viewBox the file declares, fitted into a
             // 22-unit-high box. For example, s = min(22/39, 22/36) ≈ 0.564.
             vx = 3f; vy = 4f; vbW = 39f; vbH = 36f;
-            boxY = 1f; boxH = PieceBoxW;
+            boxY = 1f; boxH = 22f;
         }
         // center the art in the fit box
         var s = Mathf.Min(boxW / vbW, boxH / vbH);
@@ -303,7 +303,7 @@ public static class Icons
         // Gradient range in the art's own units: the piece box for Tabler,
         // the viewBox height otherwise.
         float gradTop = set == PieceSet.Tabler ? 2f : vy;
-        float gradBottom = set == PieceSet.Tabler ? PieceBoxW : vy + vbH;
+        float gradBottom = set == PieceSet.Tabler ? PieceBoxTop + PieceBoxH : vy + vbH;
         // Only self-closing path elements are copied. Other shapes in the source are not drawn in
         // the outline or face layers.
         var paths = string.Concat(Regex.Matches(source, @"<path[^>]*/>").Select(m => m.Value));

@@ -1093,7 +1093,7 @@ public partial class InboxDrawer : BottomDrawer {
     }
 
     private static void DrawGiftItem(InboxList list, InboxMessage m, Rect2 rect) {
-        AvatarArt.DrawRing(list, rect, new Color(RouteStyle.TitleWarm, 0.3f), 2, RowPadTop);
+        AvatarArt.DrawRing(list, rect, new Color(RouteStyle.TitleWarm, 0.3f), 2, 20f);
         Vector2 center = new(rect.Position.X + ClaimPadX + GiftArtSize / 2f, rect.GetCenter().Y);
         SeasonPassScreen.DrawRewardArt(list, GiftReward(m), center, GiftArtSize);
         float textX = center.X + GiftArtSize / 2f + RowPadTop;

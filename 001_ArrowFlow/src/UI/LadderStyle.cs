@@ -34,10 +34,9 @@ public static class LadderStyle
         float Cab1 = Mathf.Sqrt(A1 * A1 + B1 * B1);
         float Cab2 = Mathf.Sqrt(A2 * A2 + B2 * B2);
         float pow7 = Mathf.Pow((Cab1 + Cab2) / 2f, 7);
-        // SafeDistance stands in for the CIEDE2000 constant 25, so G reaches 0.5 for neutral pairs
-        // and falls toward 0 as mean chroma passes 25; changing it alters the whole distance, not
-        // just a margin.
-        float G = 0.5f * (1 - Mathf.Sqrt(pow7 / (pow7 + Mathf.Pow(SafeDistance, 7))));
+        // The CIEDE2000 constant 25: G reaches 0.5 for neutral pairs and falls toward 0 as mean
+        // chroma passes 25.
+        float G = 0.5f * (1 - Mathf.Sqrt(pow7 / (pow7 + Mathf.Pow(25f, 7))));
 
         float ap1 = (1 + G) * A1;
         float ap2 = (1 + G) * A2;
@@ -83,11 +82,10 @@ public static class LadderStyle
                   + 0.24f * Mathf.Cos(Mathf.DegToRad(2 * meanH))
                   + 0.32f * Mathf.Cos(Mathf.DegToRad(3 * meanH + 6))
                   - 0.2f * Mathf.Cos(Mathf.DegToRad(4 * meanH - 63));
-        // Rotation term peaks at 30 degrees near a mean hue of 275 (blue), with a width set by
-        // SafeDistance.
-        float dTheta = 30 * Mathf.Exp(-Mathf.Pow((meanH - 275) / SafeDistance, 2));
+        // Rotation term peaks at 30 degrees near a mean hue of 275 (blue), with a width of 25.
+        float dTheta = 30 * Mathf.Exp(-Mathf.Pow((meanH - 275) / 25f, 2));
         float powC = Mathf.Pow(meanC, 7);
-        float RC = 2 * Mathf.Sqrt(powC / (powC + Mathf.Pow(SafeDistance, 7)));
+        float RC = 2 * Mathf.Sqrt(powC / (powC + Mathf.Pow(25f, 7)));
         float SL = 1 + 0.015f * Mathf.Pow(meanL - 50, 2) / Mathf.Sqrt(20 + Mathf.Pow(meanL - 50, 2));
         float SC = 1 + 0.045f * meanC;
         float SH = 1 + 0.015f * meanC * T;

@@ -89,7 +89,7 @@ internal sealed partial class LeagueInfoBody : Control
                 float w = LeagueArt.Width(UiType.Bold, _chest.state, 15) + 24f;
                 var capsule = new Rect2(contentX, cy + rewH + LineGap, w, 30f);
                 CanvasDrawing.DrawRoundedFlatRect(draw, capsule,
-                    new Color(stateCol, 0.18f), LineGap);
+                    new Color(stateCol, 0.18f), 10f);
                 LeagueArt.TextCentered(draw, UiType.Bold, _chest.state, capsule.GetCenter(),
                     15, stateCol);
             }

@@ -77,7 +77,7 @@ internal sealed partial class LeagueIntroBody : Control
         // The demo fills the card's left slot, 150 wide. The points text starts just past it, at
         // textX in _Draw.
         Demo.Position = new Vector2(CardPad, CardTop + CardPad + 1);
-        Demo.Size = new Vector2(CardHeight, 100);
+        Demo.Size = new Vector2(150, 100);
         AddChild(Demo);
     }
 
@@ -120,7 +120,7 @@ internal sealed partial class LeagueIntroBody : Control
             _prizes[i] = rows[i].rank <= coins.Count ? $"+{coins[(int)rows[i].rank - 1]}" : "";
             // Name placeholder width grows 12 px per unit of n, held to 84–220. For example, n =
             // 10 gives 144, and n = 20 gives 264, capped at 220.
-            _blobs[i] = Mathf.Clamp(24 + rows[i].n * RowGap, 84, 220);
+            _blobs[i] = Mathf.Clamp(24 + rows[i].n * 12f, 84, 220);
         }
         Placeholder = placeholder;
         QueueRedraw();
@@ -146,7 +146,7 @@ internal sealed partial class LeagueIntroBody : Control
         for (int i = 0; i < _ranks.Length; i++) { DrawRow(new(0, y0, Width, RowHeight), i); y0 += RowHeight + RowGap; }
 
         // y0 now sits just below the last row, so the ellipsis marks the gap before the you row.
-        LeagueArt.TextCentered(this, UiType.Bold, Gap, new Vector2(RankX, y0 + AvatarR), UiType.Heading, RouteStyle.TitleWarm);
+        LeagueArt.TextCentered(this, UiType.Bold, Gap, new Vector2(RankX, y0 + GapRowHeight / 2), UiType.Heading, RouteStyle.TitleWarm);
         DrawFooter();
 
         Rect2 cardRect = new(0, CardTop, Width, CardHeight);
@@ -180,7 +180,7 @@ internal sealed partial class LeagueIntroBody : Control
         // Outer pale pill behind a darker inner bar, drawn in that order so the bar stays on top.
         Box.SetCornerRadiusAll(12);
         Box.BgColor = new Color(RouteStyle.TextDark, 0.06f);
-        DrawStyleBox(Box, new(116, cy - RowGap, blob + 8, 24));
+        DrawStyleBox(Box, new(116, cy - 12, blob + 8, 24));
         Box.SetCornerRadiusAll(8);
         Box.BgColor = new Color(RouteStyle.TextDark, 0.14f);
         DrawStyleBox(Box, new(NameX, cy - 7, blob, 14));

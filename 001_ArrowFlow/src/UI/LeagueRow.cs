@@ -300,7 +300,7 @@ internal partial class LeagueRow : Control
 
         // The name stops short of the badge by a gap that scales with k; Fit ellipsizes it to that
         // width.
-        float maxRight = badge.Position.X - TapSlop * k;
+        float maxRight = badge.Position.X - 12f * k;
         var nameFont = highlightPlayer ? UiType.Bold : UiType.SemiBold;
         // With a result line the name moves up to make room for the tag line below it.
         float nameY = result is null ? center.Y : cy - 15f;
@@ -347,7 +347,7 @@ internal partial class LeagueRow : Control
         if (result.Moved == "stay")
         {
             LeagueArt.Text(ci, UiType.Medium, "Stayed", new Vector2(x, origin.Y), 16, RouteStyle.TitleWarm);
-            x += LeagueArt.Width(UiType.Medium, "Stayed", 16) + AvatarShift;
+            x += LeagueArt.Width(UiType.Medium, "Stayed", 16) + 10f;
         }
         else
         {
@@ -366,9 +366,9 @@ internal partial class LeagueRow : Control
     /// </summary>
     private static float DrawTag(CanvasItem ci, float x, float cy, string text, Color ink)
     {
-        float w = LeagueArt.Width(UiType.Bold, text, 15) + AvatarNameGap;
-        // The pill is 24 px tall, centred on cy because TapSlop is 12.
-        var pill = new Rect2(x, cy - TapSlop, w, 24f);
+        float w = LeagueArt.Width(UiType.Bold, text, 15) + 18f;
+        // The pill is 24 px tall, centred on cy.
+        var pill = new Rect2(x, cy - 12f, w, 24f);
         CanvasDrawing.DrawRoundedFlatRect(ci, pill, new Color(ink, 0.16f), 8f);
         LeagueArt.TextCentered(ci, UiType.Bold, text, pill.GetCenter(), 15, ink);
         return w;

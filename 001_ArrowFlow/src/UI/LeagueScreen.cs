@@ -1875,9 +1875,8 @@ namespace ArrowFlow.UI
                 DrawCircle(center, 56f + ring * 6f, new GFColor(accent, 0.07f));
             LeagueArt.DrawCrest(this, center, CrestSize, accent, _showLast ? 0.25f : 0f);
 
-            // The 28px offset reuses CtaBottomMargin as the gap between the crest and the text
-            // column.
-            float x = center.X + 56f + CtaBottomMargin;
+            // The 28px offset is the gap between the crest and the text column.
+            float x = center.X + 56f + 28f;
             LeagueArt.Text(this, UiType.Bold, LeagueTierInfo.DisplayName(tier).ToUpperInvariant(),
                 new Vector2(x, rect.Position.Y + 38f), UiType.Headline, accent);
             // last week's path centers on the tier the result led to
@@ -1905,7 +1904,7 @@ namespace ArrowFlow.UI
                 x += 20f + LeagueArt.Width(UiType.Bold, name, 18) + 4f;
             }
 
-            x = center.X + 56f + CtaBottomMargin;
+            x = center.X + 56f + 28f;
             float pillY = rect.Position.Y + 130f;
             if (_showLast)
             {
@@ -1926,7 +1925,7 @@ namespace ArrowFlow.UI
             if (PromotePillText is { Length: > 0 } promotePill)
                 DrawPill(x, pillY, promotePill, RouteStyle.TitleWarm, PillGlyph.Up);
             if (DemotePillText is { Length: > 0 } demotePill)
-                DrawPill(center.X + 56f + CtaBottomMargin, pillY + CrestPillLineHeight, demotePill,
+                DrawPill(center.X + 56f + 28f, pillY + CrestPillLineHeight, demotePill,
                     RouteStyle.LockedPiece, PillGlyph.Down);
         }
 

@@ -563,7 +563,7 @@ public partial class LinkDeviceModal : Control
         string text = show ? LinkCode.Format(_code) : (Current == Stage.Making ? "…" : "••••-••••");
         Vector2 size = UiType.Bold.GetStringSize(text, fontSize: 60);
         DrawString(UiType.Bold,
-            new Vector2(well.GetCenter().X - size.X / 2, well.GetCenter().Y + ButtonGap),
+            new Vector2(well.GetCenter().X - size.X / 2, well.GetCenter().Y + 20),
             text, fontSize: 60,
             modulate: show ? RouteStyle.TextDark : new Color(RouteStyle.TextDark, 0.35f));
 
@@ -587,7 +587,7 @@ public partial class LinkDeviceModal : Control
         float statusY = card.Position.Y + StatusTop;
         Vector2 s = UiType.Medium.GetMultilineStringSize(_status, HorizontalAlignment.Center,
             InnerWidth, 20, 2);
-        DrawMultilineString(UiType.Medium, new Vector2(card.Position.X + Inset, statusY + (StatusH - s.Y) / 2 + ButtonGap),
+        DrawMultilineString(UiType.Medium, new Vector2(card.Position.X + Inset, statusY + (StatusH - s.Y) / 2 + 20),
             _status, HorizontalAlignment.Center, InnerWidth, 20, 2, RouteStyle.LockedPiece);
     }
 

@@ -718,7 +718,7 @@ public partial class LinkDeviceSheet : BottomDrawer
 
 	private void DrawChooseRow(Rect2 row, string icon, string label, bool chevron)
 	{
-		Icons.Draw(this, icon, new Vector2(row.Position.X + PillH, row.GetCenter().Y),
+		Icons.Draw(this, icon, new Vector2(row.Position.X + 44f, row.GetCenter().Y),
 			50, RouteStyle.TitleWarm);
 		DrawRowLabel(row, label, RouteStyle.TextDark, false);
 		if (chevron)

@@ -590,15 +590,13 @@ public partial class LookDrawer : BottomDrawer
             DrawString(font, new Vector2(RowPadX, RowsTop + GoldOffset + CarouselLabelBaseline), GoldEntranceLabel, alignment: HorizontalAlignment.Left, -1f, UiType.Body, RouteStyle.TextDark);
 
             var dark = RouteStyle.IsDark;
-            // CarouselLabelBaseline (18) is reused as half the 36 px toggle height, and TopGap
-            // (12) as the knob radius; changing either constant moves or resizes the toggle too.
-            var at = new Vector2(Size.X - RowPadX - ToggleW, darkRowMid - CarouselLabelBaseline);
+            var at = new Vector2(Size.X - RowPadX - ToggleW, darkRowMid - ToggleH / 2f);
             _box.BgColor = dark ? RouteStyle.AccentOrange : new Color("#AEB4C8");
             _box.SetCornerRadiusAll(18);
             DrawStyleBox(_box, new Rect2(at, new Vector2(ToggleW, ToggleH)));
             // The knob sits 22 px in from either end of the 64 px track: 18 plus 4.
-            var knobX = dark ? at.X + ToggleW - CarouselLabelBaseline - 4f : at.X + CarouselLabelBaseline + 4f;
-            DrawCircle(new Vector2(knobX, at.Y + CarouselLabelBaseline), TopGap, RouteStyle.PanelCream, antialiased: true);
+            var knobX = dark ? at.X + ToggleW - ToggleH / 2f - 4f : at.X + ToggleH / 2f + 4f;
+            DrawCircle(new Vector2(knobX, at.Y + ToggleH / 2f), 12f, RouteStyle.PanelCream, antialiased: true);
         }
     }
 
@@ -642,7 +640,7 @@ public partial class LookDrawer : BottomDrawer
             var pillW = font.GetStringSize(ShopPillText, fontSize: UiType.Caption).X;
             // The pill is the text width plus 32 px of padding, right aligned to the row's padded
             // edge with 6 px of slack.
-            var pill = new Rect2(Size.X - RowPadX + 6f - pillW - ChipH, center - ChipPadX, pillW + ChipH, ChipH);
+            var pill = new Rect2(Size.X - RowPadX + 6f - pillW - 2f * ChipPadX, center - ChipH / 2f, pillW + 2f * ChipPadX, ChipH);
             _box.BgColor = RouteStyle.AccentOrange;
             _box.SetCornerRadiusAll(16);
             DrawStyleBox(_box, pill);

@@ -105,6 +105,6 @@ internal sealed partial class MusicPackRow : Control
                  : new Color(RouteStyle.TitleWarm,
                      priced && !OnlineEconomy.IsOnline ? 0.5f : 1f));
         if (priced)
-            CoinIcon.DrawCoin(this, new Vector2(right - priceSize.X - 8f - CardRadius, centre), 40f);
+            CoinIcon.DrawCoin(this, new Vector2(right - priceSize.X - 8f - 20f, centre), 40f);
     }
 }

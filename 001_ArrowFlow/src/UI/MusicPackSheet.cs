@@ -265,7 +265,7 @@ public partial class MusicPackSheet : BottomDrawer
         if (line is not { } parts) return;
         var (amount, rest) = parts;
         // The line is placed from the action button's top, so it moves with the sheet.
-        float baseline = SheetRect.Position.Y + ActionTop + RowHeight + 30;  // under the action button
+        float baseline = SheetRect.Position.Y + ActionTop + ActionHeight + 30;  // under the action button
         var gold = RouteStyle.TitleWarm;
         float amountWidth = UiType.Medium.GetStringSize(amount, HorizontalAlignment.Left, -1, UiType.Body).X;
         float restWidth = UiType.Medium.GetStringSize(rest, HorizontalAlignment.Left, -1, UiType.Body).X;

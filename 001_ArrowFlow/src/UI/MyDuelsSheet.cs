@@ -551,7 +551,7 @@ internal sealed partial class MyDuelsSheet : BottomDrawer
         }
         if (Cancellable(row))
         {
-            DrawPill(ci, new Rect2(right, top + RowPad, RowRightW, 34f), badge, UiType.Caption, RouteStyle.TitleWarm, RouteStyle.PanelCream);
+            DrawPill(ci, new Rect2(right, top + 24f, RowRightW, 34f), badge, UiType.Caption, RouteStyle.TitleWarm, RouteStyle.PanelCream);
             DrawPill(ci, CancelPillRect(rect), row.Cancelling ? CancellingLabel : CancelLabel, UiType.Caption,
                 RouteStyle.AccentPurple, new Color(RouteStyle.AccentPurple, 0.12f));
             return;

@@ -346,7 +346,7 @@ public partial class PillCarousel : Control
                 // The lock icon sits 6 px left of the lock text. Its left edge becomes the
                 // boundary for the name.
                 actionStart = lockX - LockSize - 6f;
-                var tex = Icons.SvgTexture("lock", LockSvg, ChevronW, LockSize);
+                var tex = Icons.SvgTexture("lock", LockSvg, 24f, LockSize);
                 if (tex != null) Icons.DrawSharp(this, tex, new Vector2(actionStart + LockSize / 2, midY), RouteStyle.TitleWarm);
                 break;
             }
@@ -382,7 +382,7 @@ public partial class PillCarousel : Control
         DrawText(pill.Name, left, midY - BuyLineOffset, size, RouteStyle.TitleWarm, titleWidth);
 
         float lineY = midY + BuyLineOffset;
-        var tex = Icons.SvgTexture("lock", LockSvg, ChevronW, LockSize);
+        var tex = Icons.SvgTexture("lock", LockSvg, 24f, LockSize);
         if (tex != null) Icons.DrawSharp(this, tex, new Vector2(left + LockSize / 2 - 2, lineY), RouteStyle.TitleWarm);
         DrawText(pill.LockText, left + LockSize + 2, lineY, UiType.Caption, RouteStyle.TitleWarm,
                  titleWidth - LockSize - 2);

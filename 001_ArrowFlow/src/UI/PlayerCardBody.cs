@@ -686,7 +686,7 @@ internal sealed partial class PlayerCardBody : Control
         // Only tiles 3 and 4 draw a coin here; the streak tile's flame is a separate child
         // control.
         if (i >= 3)
-            CoinIcon.DrawCoin(this, new Vector2(x + IconSlot / 2f - 4f, rect.Position.Y + 34f), FlagH, 0d, 1f);
+            CoinIcon.DrawCoin(this, new Vector2(x + IconSlot / 2f - 4f, rect.Position.Y + 34f), 30f, 0d, 1f);
         DrawString(UiType.Bold, new Vector2(x + icon, baseline), value, HorizontalAlignment.Left, -1f, size, ink);
         DrawCentered(UiType.Medium, UiType.Caption, back ? BackLabels[i] : TileLabels[i], centreX, rect.Position.Y + 74f, Muted);
 

@@ -215,7 +215,7 @@ public partial class ProfilePopup : Control
         Rect2 row = RowRect(Row.Status);
         // Right-aligned 20 in from the row's end, 128 wide and 44 tall, starting 14 below the row
         // top, which centres it in the 72-high row: 14 + 44 + 14 = 72.
-        return new Rect2(row.End.X - 20f - 128f, row.Position.Y + PresenceDotGap, 128f, 44f);
+        return new Rect2(row.End.X - 20f - 128f, row.Position.Y + 14f, 128f, 44f);
     }
 
     private void Place(string name, Rect2 rect, bool visible = true)
@@ -402,7 +402,7 @@ public partial class ProfilePopup : Control
             nameRow.GetCenter().Y - AvatarSize / 2f, AvatarSize, AvatarSize);
         AvatarArt.DrawFramed(this, UserSettings.Instance?.AvatarId ?? 0,
             AvatarFrames.Equipped, portraitRect);
-        AvatarArt.DrawRing(this, portraitRect, new Color(RouteStyle.TitleWarm, 0.35f), 2, Pad);
+        AvatarArt.DrawRing(this, portraitRect, new Color(RouteStyle.TitleWarm, 0.35f), 2, 12f);
         string username = network.Username.Length > 0 ? network.Username : "No username yet";
         // Space is held back on the right so a long name clips before it reaches the Edit label.
         DrawRowText(nameRow, NameTextX, username, UiType.Heading, RouteStyle.TextDark, NameRightReserve);
@@ -532,7 +532,7 @@ public partial class ProfilePopup : Control
         // height so it stays inside the rounded ends.
         var knobCenter = new Vector2(on ? toggle.End.X - PillHeight / 2f : toggle.Position.X + PillHeight / 2f,
             toggle.GetCenter().Y);
-        DrawCircle(knobCenter, Pad, RouteStyle.PanelCream);
+        DrawCircle(knobCenter, 12f, RouteStyle.PanelCream);
     }
 
     // Room kept at the right of the name row for the Edit label, so a long name

@@ -595,7 +595,7 @@ public partial class SeasonPassScreen : Control
             : LookOf(chest.FreeState) == CellLook.Claimed ? "Opened ✓"
             : $"{QuestsDone(season)} of {season.Quests.Count} quests done";
         DrawString(UiType.Bold, new Vector2(textLeft, rect.Position.Y + 40), title, HorizontalAlignment.Left, -1, UiType.Heading, RouteStyle.TextDark);
-        DrawString(UiType.Medium, new Vector2(textLeft, rect.Position.Y + TabsH), line2, HorizontalAlignment.Left, -1, UiType.Body, ready ? LadderStyle.Green : RouteStyle.TitleWarm);
+        DrawString(UiType.Medium, new Vector2(textLeft, rect.Position.Y + 68), line2, HorizontalAlignment.Left, -1, UiType.Body, ready ? LadderStyle.Green : RouteStyle.TitleWarm);
 
         // At least 1 to avoid dividing by zero; with no quests the loop draws nothing.
         int n = Math.Max(1, season.Quests.Count);
@@ -618,7 +618,7 @@ public partial class SeasonPassScreen : Control
         CanvasDrawing.DrawRoundedFlatRect(this, rect, RouteStyle.PanelInset, 18);
         // The selected chip is inset by 6 on each side of its half, so 12 comes off width and
         // height.
-        var chip = new Rect2(rect.Position.X + 6 + (QuestsTab ? rect.Size.X / 2 : 0), rect.Position.Y + 6, rect.Size.X / 2 - ScrollGap, rect.Size.Y - ScrollGap);
+        var chip = new Rect2(rect.Position.X + 6 + (QuestsTab ? rect.Size.X / 2 : 0), rect.Position.Y + 6, rect.Size.X / 2 - 12, rect.Size.Y - 12);
         CanvasDrawing.DrawRoundedFlatRect(this, chip, RouteStyle.PanelCream, 14);
 
         DrawTabLabel(rect.Position.X, rect.Size.X / 2, "Track", !QuestsTab, 0);
@@ -645,7 +645,7 @@ public partial class SeasonPassScreen : Control
     private void DrawLaneHeads()
     {
         float baseline = 542;
-        DrawLaneHead("TIER", MarginX, GiftSize, baseline, RouteStyle.TitleWarm);
+        DrawLaneHead("TIER", MarginX, TierRow.TierW, baseline, RouteStyle.TitleWarm);
         DrawLaneHead("FREE", MarginX + TierRow.FreeX, TierRow.CellW, baseline, RouteStyle.TitleWarm);
         DrawLaneHead("PREMIUM", MarginX + TierRow.PremiumX, TierRow.CellW, baseline, RouteStyle.TextGold);
     }
@@ -883,10 +883,10 @@ public partial class SeasonPassScreen : Control
         internal const float RowH = 88, TierW = 64;
         private const float Gap = 12;
         /// <summary>
-        /// Two equal cells fill the content width after the tier column and a Radius-wide margin.
+        /// Two equal cells fill the content width after the tier column and the two column gaps.
         /// Example: (656 - 64 - 24) / 2 = 284.
         /// </summary>
-        internal static float CellW => (SeasonPassScreen.ContentWidth - TierW - SeasonPassScreen.Radius) / 2;
+        internal static float CellW => (SeasonPassScreen.ContentWidth - TierW - 2 * Gap) / 2;
         internal static float FreeX => TierW + Gap;
         internal static float PremiumX => FreeX + CellW + Gap;
 
@@ -966,7 +966,7 @@ public partial class SeasonPassScreen : Control
                     ci.DrawString(UiType.Bold, new Vector2(rect.End.X - 10 - cw, rect.End.Y - 12), claim, HorizontalAlignment.Left, -1, UiType.Caption, LadderStyle.Green);
                     break;
                 case CellLook.Claimed: DrawCheck(ci, stateCenter, LadderStyle.Green); break;
-                case CellLook.NeedsPremium: Icons.Draw(ci, "shield-lock", stateCenter, Radius, RouteStyle.TextGold); break;
+                case CellLook.NeedsPremium: Icons.Draw(ci, "shield-lock", stateCenter, 24, RouteStyle.TextGold); break;
             }
         }
     }
@@ -1063,7 +1063,7 @@ public partial class SeasonPassScreen : Control
             DrawString(UiType.Bold, new Vector2(xpRight - xpWidth, 42), xp, HorizontalAlignment.Left, -1, UiType.Body, new Color(RouteStyle.TextGold, alpha));
             if (Quest.Done) DrawCheck(this, new Vector2(Size.X - 28, 35), LadderStyle.Green);
 
-            DrawString(UiType.SemiBold, new Vector2(20, 40), Quest.Title, HorizontalAlignment.Left, xpRight - xpWidth - CtaBottomGap, UiType.Body, new Color(RouteStyle.TextDark, alpha));
+            DrawString(UiType.SemiBold, new Vector2(20, 40), Quest.Title, HorizontalAlignment.Left, xpRight - xpWidth - 36, UiType.Body, new Color(RouteStyle.TextDark, alpha));
             // Progress past the target shows as the target, so "5 / 5" never reads "6 / 5".
             string pan = $"{Math.Min(Quest.Progress, Quest.Target)} / {Quest.Target}";
             DrawString(UiType.Medium, new Vector2(20, 66), pan, HorizontalAlignment.Left, -1, UiType.Caption, new Color(RouteStyle.TitleWarm, alpha));
@@ -1126,7 +1126,7 @@ public partial class SeasonPassScreen : Control
             Color labelColor = IsReady ? LadderStyle.Green : RouteStyle.TitleWarm;
             DrawString(UiType.Bold, new Vector2(Size.X - 20 - labelWidth, 56), label, HorizontalAlignment.Left, -1, UiType.Body, labelColor);
 
-            float availableWidth = Size.X - 96 - labelWidth - CtaBottomGap;
+            float availableWidth = Size.X - 96 - labelWidth - 36;
             DrawString(UiType.Bold, new Vector2(96, 40), $"Week {Chest.Week} chest", HorizontalAlignment.Left, availableWidth, UiType.Body, new Color(RouteStyle.TextDark, alpha));
             DrawString(UiType.Medium, new Vector2(96, 66), RewardList(Chest.Free), HorizontalAlignment.Left, availableWidth, UiType.Caption, new Color(RouteStyle.TitleWarm, alpha));
             if (Chest.Premium.Count > 0)

@@ -781,13 +781,13 @@ internal sealed partial class SettingsContent : Control
         var vw = font.GetStringSize(version, HorizontalAlignment.Left, -1f, UiType.Body).X;
         // Dividing the font size by 2.8 roughly centers the baseline inside the row. The version
         // sits in the first 36-px row and the sponsor line in the next.
-        DrawString(font, new Vector2(((w - vw) / 2f), FooterTop + DividerInset + (UiType.Body / 2.8f)), version,
+        DrawString(font, new Vector2(((w - vw) / 2f), FooterTop + FooterRowH / 2f + (UiType.Body / 2.8f)), version,
             HorizontalAlignment.Left, -1f, UiType.Body, RouteStyle.DropletEmpty);
         // The sponsor text shrinks to fit the width minus 96, with its size capped at the smaller
         // of Body and 16.
         var sponsorSize = SponsorFont(w);
         var swidth = font.GetStringSize(SponsorText, HorizontalAlignment.Left, -1f, sponsorSize).X;
-        DrawString(font, new Vector2(((w - swidth) / 2f), FooterTop + FooterRowH + DividerInset + (sponsorSize / 2.8f)),
+        DrawString(font, new Vector2(((w - swidth) / 2f), FooterTop + FooterRowH + FooterRowH / 2f + (sponsorSize / 2.8f)),
             SponsorText, HorizontalAlignment.Left, -1f, sponsorSize, RouteStyle.DropletEmpty);
     }
 
@@ -1058,8 +1058,8 @@ internal sealed partial class SettingsContent : Control
             if (rowDef.IsToggle)
             {
                 var toggleX = (cardRect.End.X - RightInset - ToggleW);
-                // CardPad × 3 = 24 = ToggleH / 2, so the toggle is vertically centered on the row.
-                DrawToggle(GetToggleState(rowDef.Label), new Vector2(toggleX, iconCenterY - CardPad * 3));
+                // Raised by half its height, the toggle is vertically centered on the row.
+                DrawToggle(GetToggleState(rowDef.Label), new Vector2(toggleX, iconCenterY - ToggleH / 2f));
             }
             else
             {

@@ -192,7 +192,7 @@ sealed partial class ShopGridReveal : Control
         {
             // Common/uncommon: a cream card, small art, the Nice! button.
             float cardW = Mathf.Min(w - 80f, CardMaxWidth);
-            _artR = ChipH;
+            _artR = 44f;
             float y = CardPad + _artR * 2.2f + 14f;              // below the art
             _artAt = new Vector2(cardW / 2f, CardPad + _artR * 1.1f + 6f);
             _nameY = y + UiType.Heading;

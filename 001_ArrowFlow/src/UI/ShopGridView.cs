@@ -705,7 +705,7 @@ internal sealed partial class ShopGridView : Control
         {
             float labelW = UiType.SemiBold.GetStringSize(_moveLabel, HorizontalAlignment.Left, -1, _textSize).X;
             float amountW = UiType.SemiBold.GetStringSize(_movePrice, HorizontalAlignment.Left, -1, _textSize).X;
-            float coin = _textSize * TileAspectMax;
+            float coin = _textSize * 1.1f;
             float x0 = _moveRect.GetCenter().X - (labelW + coin + 4f + amountW) / 2f;
             float baseline = _moveRect.GetCenter().Y + _textSize / 2.8f;
             Color dark = new(RouteStyle.TextDark, pillAlpha);

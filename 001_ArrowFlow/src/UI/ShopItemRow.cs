@@ -118,7 +118,7 @@ internal sealed partial class ShopItemRow : Control
 		if (Skin.Glow is { } sg2) DrawSwatchCore(sg2, swatchCenter, swatchStroke);
 
 		int nameFont = NameFont(centerY);
-		DrawString(UiType.SemiBold, new Vector2(PreviewW, centerY + nameFont / 2.8f),
+		DrawString(UiType.SemiBold, new Vector2(ShopPills.NameX, centerY + nameFont / 2.8f),
 				Skin.Name, HorizontalAlignment.Left, -1f, nameFont, RouteStyle.TextDark);
 
 		if (Skin.Exclusive) DrawExclusiveTag(centerY);
@@ -202,14 +202,14 @@ internal sealed partial class ShopItemRow : Control
 	}
 
 	private int NameFont(float centerY) => ShopPills.NameSize(Skin.Name,
-			ShopPills.SellRect(Size.X, centerY).Position.X - 12f - PreviewW);
+			ShopPills.SellRect(Size.X, centerY).Position.X - 12f - ShopPills.NameX);
 
 	private void DrawExclusiveTag(float centerY)
 	{
 		float tagW = UiType.SemiBold.GetStringSize(ExclusiveLabel, HorizontalAlignment.Left, -1f, UiType.Caption).X + 24;
 		float nameW = UiType.SemiBold.GetStringSize(Skin.Name, HorizontalAlignment.Left, -1f, NameFont(centerY)).X;
 		// The tag starts 20 px before the name's right end, so it overlaps the name's tail.
-		float left = PreviewW + nameW - 20f;
+		float left = ShopPills.NameX + nameW - 20f;
 		// The skew is applied around the tag's own center, raised 32 px above the row's middle.
 		DrawSetTransformMatrix(new Transform2D(new Vector2(1f, 0f), new Vector2(ShopEffectRow.SkewX, 1f),
 				new Vector2(left + tagW / 2, centerY - 32f)));

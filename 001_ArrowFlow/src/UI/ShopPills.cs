@@ -290,8 +290,8 @@ namespace ArrowFlow.UI
 			}
 
 			// name on the left; the columns clear the Preview pill (sits to the left of Sell)
-			int nameFont = ShopPills.NameSize(Surface.Name, ShopPills.SellRect(rect.Size.X, cy).Position.X - 12f - PreviewW);
-			DrawString(UiType.SemiBold, new Vector2(PreviewW, cy + nameFont / 2.8f), Surface.Name,
+			int nameFont = ShopPills.NameSize(Surface.Name, ShopPills.SellRect(rect.Size.X, cy).Position.X - 12f - ShopPills.NameX);
+			DrawString(UiType.SemiBold, new Vector2(ShopPills.NameX, cy + nameFont / 2.8f), Surface.Name,
 				HorizontalAlignment.Left, -1, nameFont, RouteStyle.TextDark);
 
 			// Preview pill

@@ -472,12 +472,12 @@ internal sealed partial class ShopRefillsView : Control
     // The flag pill's size for a caption-sized label.
     private static (float W, float H) FlagSize(string text)
         => (UiType.Bold.GetStringSize(text, HorizontalAlignment.Left, -1f, UiType.Caption).X + 20f,
-            UiType.Caption + Gap); // capsule height tracks the caps + 12px of padding, not a fixed band
+            UiType.Caption + 12f); // capsule height tracks the caps + 12px of padding, not a fixed band
 
     private void DrawSaleTag(string text, Rect2 card)
     {
         float w = UiType.Bold.GetStringSize(text, HorizontalAlignment.Left, -1f, UiType.Caption).X;
-        Rect2 r = new(card.End.X - w - 20f, card.Position.Y + 8f, w + Gap, UiType.Caption + 10f);
+        Rect2 r = new(card.End.X - w - 20f, card.Position.Y + 8f, w + 12f, UiType.Caption + 10f);
         // The shared pill style is restyled before every use, since flags, sale tags and buttons
         // all draw with it.
         _pill.SetCornerRadiusAll(8);

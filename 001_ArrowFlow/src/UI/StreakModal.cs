@@ -200,9 +200,7 @@ public partial class StreakModal : Control
 
         // Orange Okay button.
         Rect2 okay = OkayRect();
-        // The corner radius reuses InsetX (24), so changing InsetX also changes the button's
-        // rounding.
-        DrawRoundedFlatRect(okay, RouteStyle.AccentOrange, InsetX); // SemiBold 34 paper centered
+        DrawRoundedFlatRect(okay, RouteStyle.AccentOrange, 24f); // SemiBold 34 paper centered
         Vector2 okaySize = UiType.SemiBold.GetStringSize("Okay", HorizontalAlignment.Center, -1f, 34);
         float okayBaseline = OkayTop + 59.3333f; // baseline 809.333
         DrawString(UiType.SemiBold, new Vector2(CenterX - okaySize.X / 2f, okayBaseline), "Okay", HorizontalAlignment.Left, -1f, 34, RouteStyle.PanelCream);

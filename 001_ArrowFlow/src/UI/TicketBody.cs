@@ -136,7 +136,7 @@ internal sealed partial class TicketBody : Control
             // of the wrapped block.
             float iconCenterY = y + UiType.Body * 0.55f;
 
-            DrawLineIcon(i, new Vector2(HalfPad, iconCenterY));
+            DrawLineIcon(i, new Vector2(IconSize / 2f, iconCenterY));
             DrawMultilineString(UiType.Medium, new Vector2(TextX, y + UiType.Body), _lines[i],
                 width: textWidth, fontSize: UiType.Body, modulate: RouteStyle.TextDark);
             y += height;

@@ -91,9 +91,8 @@ internal sealed partial class TipsSheet : ListSheet
         // fit that width.
         float w = rect.Size.X - TextX - RightPad;
 
-        // The icon's Y offset reuses IconX (44), which is half of RowH (88), so the icon is
-        // centred vertically in the row.
-        Icons.Draw(ci, tip.Icon, new Vector2(rect.Position.X + IconX, rect.Position.Y + IconX), 50f,
+        // The icon's Y offset is half of RowH (88), so the icon is centred vertically in the row.
+        Icons.Draw(ci, tip.Icon, new Vector2(rect.Position.X + IconX, rect.Position.Y + RowH / 2f), 50f,
             RouteStyle.TitleWarm);
         ci.DrawString(UiType.SemiBold, new Vector2(tx, rect.Position.Y + NameBaseline),
             UiType.Ellipsize(UiType.SemiBold, tip.Title, UiType.Heading, w), HorizontalAlignment.Left, -1,

@@ -23,9 +23,9 @@ internal static class VoiceArt
         // 36 is the glyph plus its gap (24 + 12), so the pair is centred as one block. LabelSize
         // takes off the same 36 again.
         float left = rect.GetCenter().X - (36f + label_width) / 2f;
-        // The mic centre sits one gap in. With half of the 24 glyph on each side of it, the mic
-        // spans left..left+24, and the word starts 12 further on, at left+36.
-        DrawMic(ci, new Vector2(left + LabelGlyphGap, rect.GetCenter().Y), LabelGlyph, ink);
+        // The mic centre sits half the 24 glyph in, so the mic spans left..left+24, and the word
+        // starts 12 further on, at left+36.
+        DrawMic(ci, new Vector2(left + LabelGlyph / 2f, rect.GetCenter().Y), LabelGlyph, ink);
         // Adding 0.36 of the font size drops the baseline so the text reads as vertically centred
         // on the rect.
         ci.DrawString(UiType.SemiBold, new Vector2(left + LabelGlyph + LabelGlyphGap, rect.GetCenter().Y + size * 0.36f),

@@ -222,7 +222,7 @@ public partial class VoiceInboxRows : Control
             LeagueArt.TextCentered(this, UiType.Bold, LeagueRow.InitialFor(clip.FromUsername),
                 avatarC, UiType.Heading, RouteStyle.PanelCream);
             if (played == null)
-                DrawCircle(new Vector2(AvatarR, y + 32), 8f, RouteStyle.AccentOrange,
+                DrawCircle(new Vector2(28f, y + 32), 8f, RouteStyle.AccentOrange,
                     true, -1f, antialiased: true);
 
             float textX = avatarC.X + AvatarR + 16;
@@ -259,7 +259,7 @@ public partial class VoiceInboxRows : Control
             else
             {
                 PlayerCardBody.DrawCheck(this, new Vector2(textX, top), 18f, dim, 3f);
-                DrawString(UiType.SemiBold, new Vector2(textX + AvatarR, top + 7), "Played · " + dur,
+                DrawString(UiType.SemiBold, new Vector2(textX + 28f, top + 7), "Played · " + dur,
                     HorizontalAlignment.Left, -1, UiType.Body, dim);
             }
 

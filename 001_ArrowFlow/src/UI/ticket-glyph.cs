@@ -79,9 +79,9 @@ internal static class TicketGlyph {
     /// </summary>
     internal static float Nudge(double time) {
         float p = Phase(time);
-        if (p < DimAlpha) return NudgeUnits * Smooth(p / DimAlpha);
-        if (p < 0.55f) return Mathf.Lerp(NudgeUnits, -NudgeUnits / 5f, Smooth((p - DimAlpha) / 0.1f));
-        return Mathf.Lerp(-NudgeUnits / 5f, 0, Smooth((p - 0.55f) / DimAlpha));
+        if (p < 0.45f) return NudgeUnits * Smooth(p / 0.45f);
+        if (p < 0.55f) return Mathf.Lerp(NudgeUnits, -NudgeUnits / 5f, Smooth((p - 0.45f) / 0.1f));
+        return Mathf.Lerp(-NudgeUnits / 5f, 0, Smooth((p - 0.55f) / 0.45f));
     }
 
     /// <summary>
