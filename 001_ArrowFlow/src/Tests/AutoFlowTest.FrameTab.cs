@@ -50,7 +50,7 @@ namespace ArrowFlow.Tests
                   && screen.GridRect().Position.Y >= screen.TabsRect().End.Y,
                   "frame tab: every hit button sits on its tile; the tiles start right under the tabs (no hint line between)");
             Check(Enumerable.Range(0, 12).All(id => screen.FrameNameShown(id, out int _, out float width) != "" && width <= screen.FrameNameMaxWidth + 0.01f
-                      && screen.FrameNameMaxWidth <= screen.FrameTileRect(id).Size.X + 12f - 12f),
+                      && screen.FrameNameMaxWidth <= screen.FrameTileRect(id).Size.X + EditProfileScreen.TileGap - 12f),
                   "frame tab: no frame name is wider than its tile (a little margin each side)");
             Check(Enumerable.Range(0, 4).All(i => screen.FrameTileRect(i).Size == screen.TileRect(i).Size
                       && Mathf.IsEqualApprox(screen.FrameTileRect(i).Position.X, screen.TileRect(i).Position.X)
