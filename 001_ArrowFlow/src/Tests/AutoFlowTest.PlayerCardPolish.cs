@@ -71,6 +71,12 @@ namespace ArrowFlow.Tests
                 var hardcoreHolds = RequireState(manager.CurrentState).SaversNeeded().ParFreeze;
                 manager.StartDailyChallenge(RunMode.Softcore);
                 var daily = RequireState(manager.CurrentState);
+                // The Daily is played through with its clock 1 s over par, a clear a held
+                // freeze would cover.
+                var dailySolution = BoardSolver.Solve(daily.Level.CreateGrid())!;
+                daily.Tap(dailySolution[0]);
+                daily.Tick(daily.ParSeconds + 1);
+                foreach (var id in dailySolution.Skip(1)) daily.Tap(id);
                 Check(softcoreHolds && hardcoreHolds, "par freeze: a held one rides Softcore and Hardcore runs");
                 Check(daily.IsComplete && daily.SaversNeeded() == default(StarSavers)
                       && daily.ComputeStars(0) == new StarOutcome(daily.ComputeStars(), default(StarSavers)),
